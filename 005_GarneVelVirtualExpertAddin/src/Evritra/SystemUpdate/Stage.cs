@@ -1,0 +1,8 @@
+namespace Evritra.SystemUpdate
+{
+    public enum Stage
+    {
+        DownloadPackages = 0, 
+        InstallPackages
+    }
+}

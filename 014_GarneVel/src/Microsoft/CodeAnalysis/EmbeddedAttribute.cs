@@ -1,0 +1,7 @@
+namespace Microsoft.CodeAnalysis {
+    /// <summary>
+    /// Marker type with no members; it carries no data.
+    /// </summary>
+    internal sealed class EmbeddedAttribute : System.Attribute {
+    }
+}
