@@ -59,7 +59,7 @@ namespace VPPWrapper
 
             List<string> manufacturer = await Task<List<string>>.Run(() =>
             {
-                return func.GetWin32Property(functions.Win32Table.Win32_ComputerSystem, properties);
+                return func.GetWin32Property(functions.Win32Table.ComputerSystem, properties);
             });
 
             // Matching is case-insensitive and on any substring, so a maker name that merely
@@ -86,7 +86,7 @@ namespace VPPWrapper
                 properties[0] = "manufacturer";
                 Task<List<string>> qt = Task<List<string>>.Run(() =>
                 {
-                    return func.GetWin32Property(functions.Win32Table.Win32_ComputerSystem, properties);
+                    return func.GetWin32Property(functions.Win32Table.ComputerSystem, properties);
                 });
                 await qt;
                 machineInformation machineInformation = new machineInformation
@@ -99,7 +99,7 @@ namespace VPPWrapper
                 // The properties array is reused only after the first query has been awaited, so
                 // that query is unaffected.
                 properties[0] = "SystemFamily";
-                List<string> manufacturer = func.GetWin32Property(functions.Win32Table.Win32_ComputerSystemProduct, properties).Result;
+                List<string> manufacturer = func.GetWin32Property(functions.Win32Table.ComputerSystemProduct, properties).Result;
                 // An empty result throws here, and the catch turns that into false.
                 machineInformation.modelName = manufacturer[0];
 

@@ -21,7 +21,8 @@ namespace VPPComponent
         {
             BIOS,
             PnPSignedDriver,
-            ComputerSystem
+            ComputerSystem,
+            ComputerSystemProduct
         }
 
         List<string> propertyList;

@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using Evritra.VantageService.Utilities.Contract;
+using ServiceHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>Every test's service data lives in one temporary VANTAGE_ROOT.</summary>
+    public static class TestEnvironment
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "vantage-tests-" + Guid.NewGuid().ToString("N"));
+
+        static TestEnvironment()
+        {
+            Environment.SetEnvironmentVariable("VANTAGE_ROOT", Root);
+            Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+        }
+
+        /// <summary>A host with the add-in of the given assembly loaded, as the service loads it.</summary>
+        public static AddinHost HostOf(Assembly addinAssembly)
+        {
+            var host = new AddinHost();
+            host.Load(addinAssembly.Location);
+            return host;
+        }
+
+        public static Response Send(this AddinHost host, string contract, string command, string payload)
+        {
+            return host.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload }, null);
+        }
+    }
+
+    /// <summary>A local HTTP service on 127.0.0.1 that answers every request through a handler.</summary>
+    public sealed class LocalHttpServer : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+
+        public LocalHttpServer(Func<string, string, (int status, string json)> handler)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUri = $"http://127.0.0.1:{port}/";
+            listener.Prefixes.Add(BaseUri);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    var (status, json) = handler(context.Request.Url.PathAndQuery, body);
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(json ?? "");
+                    context.Response.StatusCode = status;
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public string BaseUri { get; }
+
+        public void Dispose() => listener.Close();
+    }
+}
