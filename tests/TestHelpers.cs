@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -29,6 +30,13 @@ namespace Tests
             var host = new AddinHost();
             host.Load(addinAssembly.Location);
             return host;
+        }
+
+        /// <summary>The last line that the SDK logger wrote.</summary>
+        public static string LastLogLine()
+        {
+            var newest = Directory.GetFiles(Path.Combine(Root, "Logs")).OrderBy(File.GetLastWriteTimeUtc).Last();
+            return File.ReadAllLines(newest).Last();
         }
 
         public static Response Send(this AddinHost host, string contract, string command, string payload)

@@ -23,14 +23,20 @@ namespace GarneVel.VirtualExpertAddin.RemoteDesktopContract
                 }); 
             }, 5000);
             keepLive.StartKeepLive();
-            
-            var request = StartSessionRequest.FromJson(payload);
 
-            var rescue = new Rescue();
+            int sessionExit;
+            try
+            {
+                var request = StartSessionRequest.FromJson(payload);
 
-            var sessionExit = rescue.StartSession(request.Pin);
-            
-            keepLive.StopKeepLive();
+                var rescue = new Rescue();
+
+                sessionExit = rescue.StartSession(request.Pin);
+            }
+            finally
+            {
+                keepLive.StopKeepLive();
+            }
             
             if (ErrorUtils.IsSuccess(sessionExit))
             {

@@ -41,10 +41,11 @@ namespace GarneVel.VirtualExpertAddin.Utils
             }
 
             cancellationTokenSource = new CancellationTokenSource();
+            var token = cancellationTokenSource.Token;
             keepLiveTask = Task.Run(async () =>
             {
                 var times = 0;
-                while (!cancellationTokenSource.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     if (times % (Interval / MIN_INTERVAL) == 0)
                     {
@@ -52,7 +53,7 @@ namespace GarneVel.VirtualExpertAddin.Utils
                     }
                     try
                     {
-                        await Task.Delay(MIN_INTERVAL, cancellationTokenSource.Token);
+                        await Task.Delay(MIN_INTERVAL, token);
                         times++;
                     }
                     catch (TaskCanceledException)
@@ -60,7 +61,7 @@ namespace GarneVel.VirtualExpertAddin.Utils
                         break;
                     }
                 }
-            }, cancellationTokenSource.Token);
+            });
         }
 
         public void StopKeepLive()

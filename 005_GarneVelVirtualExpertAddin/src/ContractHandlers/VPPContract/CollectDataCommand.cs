@@ -23,60 +23,66 @@ namespace GarneVel.VirtualExpertAddin.ContractHandlers.VPPContract
                 });
             },ProgressInterval);
             keeplive.StartKeepLive();
-            // get ve-bff base uri
-            var veBffBaseUri = AddinSettingHelper.Read("veBffBaseUri");
-            if (string.IsNullOrEmpty(veBffBaseUri))
+            try
             {
-                LogUtil.Logger.Error("Failed to collect data. User session not active");
-                errorCode = (int)ErrorCode.ErrorCollectDataUserSessionNotActive;
-            }
-            else 
-            {
-                var tokenManager = new TokenManager(veBffBaseUri);
-                var vppService = new VPPService(veBffBaseUri);
-
-                // check user session is active or not
-                if (!tokenManager.IsUserSessionActive())
+                // get ve-bff base uri
+                var veBffBaseUri = AddinSettingHelper.Read("veBffBaseUri");
+                if (string.IsNullOrEmpty(veBffBaseUri))
                 {
                     LogUtil.Logger.Error("Failed to collect data. User session not active");
                     errorCode = (int)ErrorCode.ErrorCollectDataUserSessionNotActive;
                 }
-
-                // check for device authorization
-                if (ErrorUtils.IsSuccess(errorCode))
+                else 
                 {
-                    var isEvritraDevice = vppService.IsEvritraDevice().GetAwaiter().GetResult();
-                    if (!isEvritraDevice)
-                    {
-                        LogUtil.Logger.Error("Failed to collect data. This is not a Evritra Device");
-                        errorCode = (int)ErrorCode.ErrorCollectableDeviceCheck;
-                    }
-                }
+                    var tokenManager = new TokenManager(veBffBaseUri);
+                    var vppService = new VPPService(veBffBaseUri);
 
-                // get access token
-                if (ErrorUtils.IsSuccess(errorCode))
-                {
-                    var accessTokenTask = tokenManager.FetchAccessTokenAsync();
-                    var accessToken = accessTokenTask.GetAwaiter().GetResult();
-                    if (String.IsNullOrEmpty(accessToken))
+                    // check user session is active or not
+                    if (!tokenManager.IsUserSessionActive())
                     {
-                        LogUtil.Logger.Error("Failed to collect data. Could not fetch access token");
-                        errorCode = (int)ErrorCode.ErrorCollectDataAccessTokenNull;
+                        LogUtil.Logger.Error("Failed to collect data. User session not active");
+                        errorCode = (int)ErrorCode.ErrorCollectDataUserSessionNotActive;
                     }
-                    else
+
+                    // check for device authorization
+                    if (ErrorUtils.IsSuccess(errorCode))
                     {
-                        // collect and upload data
-                        var collectDataTask = vppService.CollectDataAsync(accessToken);
-                        var collectDataStatus = collectDataTask.GetAwaiter().GetResult();
-                        if (!collectDataStatus)
+                        var isEvritraDevice = vppService.IsEvritraDevice().GetAwaiter().GetResult();
+                        if (!isEvritraDevice)
                         {
-                            LogUtil.Logger.Error("Failed to collect data");
-                            errorCode = (int)ErrorCode.Failed;
+                            LogUtil.Logger.Error("Failed to collect data. This is not a Evritra Device");
+                            errorCode = (int)ErrorCode.ErrorCollectableDeviceCheck;
+                        }
+                    }
+
+                    // get access token
+                    if (ErrorUtils.IsSuccess(errorCode))
+                    {
+                        var accessTokenTask = tokenManager.FetchAccessTokenAsync();
+                        var accessToken = accessTokenTask.GetAwaiter().GetResult();
+                        if (String.IsNullOrEmpty(accessToken))
+                        {
+                            LogUtil.Logger.Error("Failed to collect data. Could not fetch access token");
+                            errorCode = (int)ErrorCode.ErrorCollectDataAccessTokenNull;
+                        }
+                        else
+                        {
+                            // collect and upload data
+                            var collectDataTask = vppService.CollectDataAsync(accessToken);
+                            var collectDataStatus = collectDataTask.GetAwaiter().GetResult();
+                            if (!collectDataStatus)
+                            {
+                                LogUtil.Logger.Error("Failed to collect data");
+                                errorCode = (int)ErrorCode.Failed;
+                            }
                         }
                     }
                 }
             }
-            keeplive.StopKeepLive();
+            finally
+            {
+                keeplive.StopKeepLive();
+            }
             if (ErrorUtils.IsSuccess(errorCode))
             {
                 return new Response
