@@ -10,7 +10,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Single,
         Progress,
         Event,
-        Error
+        Error,
+        RESULT = Result
     }
 
     public class Request : Serialization<Request>

@@ -1,0 +1,70 @@
+using System;
+
+namespace ThinkKBDAddin.Entry.Agents
+{
+    /// <summary>
+    /// Keeps the keyboard-cleaning lock and its timer. SetLockTime locks for the given number of
+    /// seconds (0 releases the lock); the lock holds until the time runs out. Process-wide
+    /// singleton.
+    /// </summary>
+    class QuickCleanAgent
+    {
+        private static volatile QuickCleanAgent instance;
+        private static readonly object syncRoot = new Object();
+
+        /// <summary>
+        /// The longest lock, in seconds. A lock time outside 0..MaxLockTime is refused.
+        /// </summary>
+        private const int MaxLockTime = 600;
+
+        private DateTime _lockEnd = DateTime.MinValue;
+
+        public bool GetLockState()
+        {
+            return GetTimeRemaining() > 0;
+        }
+
+        /// <summary>
+        /// Whole seconds left, rounded up, so a running lock never reads 0; 0 when unlocked.
+        /// </summary>
+        public int GetTimeRemaining()
+        {
+            lock (syncRoot)
+            {
+                double remaining = (_lockEnd - DateTime.UtcNow).TotalSeconds;
+                return remaining > 0 ? (int)Math.Ceiling(remaining) : 0;
+            }
+        }
+
+        public void SetLockTime(int lockTime)
+        {
+            if (lockTime < 0 || lockTime > MaxLockTime)
+            {
+                throw new ArgumentOutOfRangeException(nameof(lockTime), lockTime, $"The lock time must be between 0 and {MaxLockTime} seconds.");
+            }
+
+            lock (syncRoot)
+            {
+                _lockEnd = DateTime.UtcNow.AddSeconds(lockTime);
+            }
+        }
+
+        public static QuickCleanAgent Instannce
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    lock (syncRoot)
+                    {
+                        if (instance == null)
+                        {
+                            instance = new QuickCleanAgent();
+                        }
+                    }
+                }
+                return instance;
+            }
+        }
+    }
+}
