@@ -10,7 +10,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Single,
         Progress,
         Event,
-        Error
+        Error,
+        String
     }
 
     public class Request : Serialization<Request>
