@@ -11,7 +11,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Progress,
         Event,
         Error,
-        RESULT = Result
+        RESULT = Result,
+        String
     }
 
     public class Request : Serialization<Request>
