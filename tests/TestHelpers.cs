@@ -31,6 +31,12 @@ namespace Tests
             return host;
         }
 
+        /// <summary>The plug-in of the given assembly, created as the plug-in host creates it.</summary>
+        public static PluginHost PluginOf(Assembly pluginAssembly)
+        {
+            return PluginHost.Load(pluginAssembly.Location);
+        }
+
         public static Response Send(this AddinHost host, string contract, string command, string payload)
         {
             return host.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload }, null);
