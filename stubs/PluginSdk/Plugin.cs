@@ -83,7 +83,16 @@ namespace Evritra.Modern.ImController.ImClient.Plugin
             using (var cancellation = new CancellationTokenSource())
             {
                 var registration = cancelEvent == null ? null
-                    : ThreadPool.RegisterWaitForSingleObject(cancelEvent, (state, timedOut) => cancellation.Cancel(), null, Timeout.Infinite, true);
+                    : ThreadPool.RegisterWaitForSingleObject(cancelEvent, (state, timedOut) =>
+                    {
+                        try
+                        {
+                            cancellation.Cancel();
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                        }
+                    }, null, Timeout.Infinite, true);
                 try
                 {
                     Func<string, bool> intermediate = answer => !cancellation.IsCancellationRequested && (responseFunction?.Invoke(answer) ?? true);
