@@ -10,7 +10,11 @@ namespace Evritra.VantageService.Utilities.Contract
         Single,
         Progress,
         Event,
-        Error
+        Error,
+        Object,
+        Complete,
+        Pending,
+        Success
     }
 
     public class Request : Serialization<Request>

@@ -13,6 +13,7 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
 
         public static class Smbios
         {
+            public static string Family => Registry.GetValue(BiosKey, "SystemFamily", null) as string;
             public static string Mtm => Registry.GetValue(BiosKey, "SystemSKU", null) as string;
             public static string EvritraSerialNumber => Registry.GetValue(BiosKey, "SystemSerialNumber", null) as string;
         }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace Evritra.VantageService.Utilities.EventHub
@@ -55,6 +56,17 @@ namespace Evritra.VantageService.Utilities.EventHub
                 Subscriptions.Add(subscription);
             }
             return 0;
+        }
+
+        /// <summary>Subscribes the add-in to the undelayed session-change events of the given triggers.</summary>
+        public static int RegisterEvent(UndelayedSessionChangeSubArgs subArgs)
+        {
+            return RegisterCustomEvent(new EventSubscription { Name = "OnUnDelayedSessionChangeEvent:" + string.Join(",", subArgs.Triggers ?? new SessionChangeTrigger[0]) });
+        }
+
+        public static int UnRegisterEvent(UndelayedSessionChangeSubArgs subArgs)
+        {
+            return UnRegisterCustomEvent(new EventSubscription { Name = "OnUnDelayedSessionChangeEvent:" + string.Join(",", subArgs.Triggers ?? new SessionChangeTrigger[0]) });
         }
 
         public static int UnRegisterCustomEvent(EventSubscription subscription)
@@ -150,7 +162,7 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
     public class AppxDeploymentEventArgs : Serialization<AppxDeploymentEventArgs>
     {
         public AppxDeploymentTrigger Trigger { get; set; }
-        public string PackageFamilyName { get; set; }
+        public string AppxPfn { get; set; }
     }
 
     public class ProcessMonitorEventArgs : Serialization<ProcessMonitorEventArgs>

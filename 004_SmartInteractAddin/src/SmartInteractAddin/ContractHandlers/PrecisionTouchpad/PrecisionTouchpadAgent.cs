@@ -3,6 +3,7 @@ namespace SmartInteractAddin.ContractHandlers.PrecisionTouchpad
     using Evritra.ImController.Contracts.SystemManagement.PrecisionTouchpad;
     using GarneVel;
     using Evritra.VantageService.Utilities;
+    using LogUtil = Evritra.VantageService.Utilities.LogUtil;
     using Evritra.VantageService.Utilities.Contract;
     using System;
     using System.Diagnostics;

@@ -13,6 +13,7 @@ namespace SmartInteractAddin.ContractHandlers.SmartGesture
     using Evritra.ImController.Contracts.SystemManagement.SmartGesture;
     using Evritra.VantageService.Utilities.Addin;
     using Evritra.VantageService.Utilities;
+    using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
     /// <summary>
     /// Static helpers that check whether a package family is installed in an accepted version, and

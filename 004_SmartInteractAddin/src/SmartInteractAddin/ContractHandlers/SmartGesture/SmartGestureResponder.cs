@@ -1,6 +1,7 @@
 namespace SmartInteractAddin.ContractHandlers.SmartGesture
 {
     using Evritra.VantageService.Utilities;
+    using LogUtil = Evritra.VantageService.Utilities.LogUtil;
     using Evritra.VantageService.Utilities.Contract;
     using System;
     using Newtonsoft.Json;

@@ -8,6 +8,13 @@ namespace SmartInteractAddin.ContractHandlers.SmartGesture
     public class SmartGestureWrapper
     {
         /// <summary>
+        /// The feature types of GI_SettingControl, as the responder maps the setting keys.
+        /// </summary>
+        public const int TouchPad = 1;
+        public const int TouchPanel = 2;
+        public const int Tof = 3;
+
+        /// <summary>
         /// The native DLL is resolved only from the directory holding this assembly.
         /// </summary>
         [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory)]

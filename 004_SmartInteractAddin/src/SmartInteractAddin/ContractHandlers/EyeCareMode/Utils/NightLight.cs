@@ -1,6 +1,5 @@
 using Evritra.CertificateValidation;
 using Evritra.RuntimeFullPathDllImport;
-using GarneVel.AddinInterface;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
