@@ -78,7 +78,22 @@ namespace ServiceHost
                 .ToArray();
             foreach (var addin in Addins.ToList())
             {
-                callback.Invoke(addin, parameters);
+                Isolated(addin, () => callback.Invoke(addin, parameters));
+            }
+        }
+
+        /// <summary>An add-in's failure in a host event is logged and does not reach the other add-ins or the host.</summary>
+        private static void Isolated(IAddin addin, Action callback)
+        {
+            try
+            {
+                callback();
+            }
+            catch (Exception e)
+            {
+                var error = (e as TargetInvocationException)?.InnerException ?? e;
+                Evritra.VantageService.Utilities.LogUtil.Logger.Error($"{addin.Name}: {error}");
+                Console.Error.WriteLine($"{addin.Name}: {error.GetType().Name}: {error.Message}");
             }
         }
 
@@ -101,7 +116,7 @@ namespace ServiceHost
             AddinEnvironment.ExitRequested -= Dispose;
             foreach (var addin in Addins)
             {
-                addin.OnExiting();
+                Isolated(addin, addin.OnExiting);
             }
             Addins.Clear();
             containers.ForEach(c => c.Dispose());
