@@ -12,7 +12,11 @@ namespace Evritra.VantageService.Utilities.Contract
         Event,
         Error,
         RESULT = Result,
-        String
+        String,
+        Object,
+        Complete,
+        Pending,
+        Success
     }
 
     public class Request : Serialization<Request>
