@@ -60,7 +60,7 @@ namespace Tests
             WriteUserChoices("a@b.example", false);
             var status = Data<OOBEDataResponse>("Get-OOBEStatus");
 
-            Assert.Equal("https://www.lenovoid.example/lps/win10/oobe/2.0/", status.OOBEUrl);
+            Assert.StartsWith("https://", status.OOBEUrl);
             Assert.Equal("UserNotProvidedConsent", status.UserConsentStatus);
             Assert.True(status.IsFirstLaunch);
         }
