@@ -10,7 +10,9 @@ namespace Evritra.VantageService.Utilities.Contract
         Single,
         Progress,
         Event,
-        Error
+        Error,
+        Unknown,
+        ProgressResult
     }
 
     public class Request : Serialization<Request>

@@ -11,15 +11,17 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         private const string BiosKey = @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS";
         private const string WindowsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
 
+        public static RegistryUtil.IRegistryQuery Registry { get; } = new RegistryUtil.RegistryHelper();
+
         public static class Smbios
         {
-            public static string Mtm => Registry.GetValue(BiosKey, "SystemSKU", null) as string;
-            public static string EvritraSerialNumber => Registry.GetValue(BiosKey, "SystemSerialNumber", null) as string;
+            public static string Mtm => Microsoft.Win32.Registry.GetValue(BiosKey, "SystemSKU", null) as string;
+            public static string EvritraSerialNumber => Microsoft.Win32.Registry.GetValue(BiosKey, "SystemSerialNumber", null) as string;
         }
 
         public static class Os
         {
-            public static string OsName => Registry.GetValue(WindowsKey, "ProductName", null) as string ?? Environment.OSVersion.Platform.ToString();
+            public static string OsName => Microsoft.Win32.Registry.GetValue(WindowsKey, "ProductName", null) as string ?? Environment.OSVersion.Platform.ToString();
             public static string OsFullVersion => Environment.OSVersion.Version.ToString();
         }
     }

@@ -145,6 +145,10 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
     public class RegistryChangeEventArgs : Serialization<RegistryChangeEventArgs>
     {
         public string KeyPath { get; set; }
+        public bool Is32BitView { get; set; }
+        public string ValueName { get; set; }
+        public string OldValue { get; set; }
+        public string NewValue { get; set; }
     }
 
     public class AppxDeploymentEventArgs : Serialization<AppxDeploymentEventArgs>

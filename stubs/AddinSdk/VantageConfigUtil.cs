@@ -11,5 +11,7 @@ namespace Evritra.VantageService.Utilities
         public static string VantageRoot => Environment.GetEnvironmentVariable("VANTAGE_ROOT") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage");
         public static string LogFolder => Path.Combine(VantageRoot, "Logs");
         public static string AddinSettingsFolder => Path.Combine(VantageRoot, "AddinSettings");
+        public static string ConfigurationRoot => VantageRoot;
+        public static string ServiceConfigRoot => Path.Combine(VantageRoot, "Service");
     }
 }

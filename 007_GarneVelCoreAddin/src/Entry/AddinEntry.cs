@@ -113,6 +113,7 @@ namespace GarneVel.CoreAddin.Entry
             CustomEvents.CustomEvents.Instance.Stop();
             RegMonitorManager.Stop();
             BleDevicesManager.Instance.UnSubscribe();
+            LocalSettingsDb.Dispose();
         }
     }
 }

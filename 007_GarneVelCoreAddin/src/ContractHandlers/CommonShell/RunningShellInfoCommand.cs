@@ -5,7 +5,6 @@ using GarneVel.CoreAddin.PayloadTypes.CommonShell;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.SerializeUtil;
-using Evritra.VantageService.Utilities.DigitalCertSigning;
 
 namespace GarneVel.CoreAddin.ContractHandlers.CommonShell
 {

@@ -35,7 +35,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegContract
                     {
                         foreach (var keyChild in key.KeyChildren)
                         {
-                            RegistryQuery.WriteValue(key.Location, keyChild.Name, keyChild.Value, true, keyChild.Type);
+                            RegistryQuery.WriteValue(key.Location, keyChild.Name, keyChild.Value, true, (RegistryValueType)keyChild.Type);
                         }
                     }
                 }

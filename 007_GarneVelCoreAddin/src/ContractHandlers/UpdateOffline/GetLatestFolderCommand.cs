@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config;
 using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;

@@ -5,7 +5,6 @@ using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities;
 using Evritra.VantageService.ConfigService.Entity;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.DigitalCertSigning;
 using Evritra.VantageService.Utilities.FileSystemUtil;
 using Evritra.VantageService.Utilities.SerializeUtil;
 
@@ -18,9 +17,10 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config
     /// </summary>
     public class WebAppConfigFetcher
     {
-        private static readonly string CacheConfigLocation =
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
-            + @"\Evritra\Vantage\Experiences\";
+        /// <summary>
+        /// The client's download folder, where the clean-up of old bundles removes the cache too.
+        /// </summary>
+        private static readonly string CacheConfigLocation = UpdateConfig.LocalDownloadBasePath + @"\";
 
         /// <summary>
         /// Static, so the fetch-server override applies to every instance.

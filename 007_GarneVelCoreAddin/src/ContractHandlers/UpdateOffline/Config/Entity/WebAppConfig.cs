@@ -16,6 +16,16 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config.Entity
     [XmlRoot("Apps")]
     public class AppGroup
     {
+        /// <summary>
+        /// The values of the level attribute; the scheduled update takes only High groups.
+        /// </summary>
+        public enum UpdateLevel
+        {
+            Low = 0,
+            Normal = 1,
+            High = 2
+        }
+
         [XmlAttribute("level")]
         public int Level { get; set; }
 

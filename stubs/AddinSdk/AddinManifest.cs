@@ -1,0 +1,14 @@
+// Stand-in for the add-in SDK's add-in manifest (Evritra.VantageService.Utilities.Addin.AddinManifest):
+// the AddinManifest.xml that lies beside each installed add-in.
+using System.Xml.Serialization;
+using Evritra.VantageService.Utilities.SerializeUtil;
+
+namespace Evritra.VantageService.Utilities.Addin
+{
+    [XmlRoot("Addin")]
+    public class AddinManifest : Serialization<AddinManifest>
+    {
+        public string Name { get; set; }
+        public string Version { get; set; }
+    }
+}
