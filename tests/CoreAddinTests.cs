@@ -1,5 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
+using Evritra.VantageService.Utilities.EventHub;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities;
 using GarneVel.CoreAddin.Entry;
+using Evritra.VantageService.Utilities.Contract;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -7,6 +17,18 @@ namespace Tests
     public class CoreAddinTests
     {
         private static ServiceHost.AddinHost Host() => TestEnvironment.HostOf(typeof(AddinEntry).Assembly);
+
+        private static Response Send(ServiceHost.AddinHost host, string contract, string command, string payload, string clientId = null)
+        {
+            return host.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload, ClientId = clientId }, null);
+        }
+
+        private static List<Event> CaptureEvents()
+        {
+            var events = new List<Event>();
+            EventHelper.CustomEventFired += events.Add;
+            return events;
+        }
 
         [Fact]
         public void AddinSettingsAreWrittenReadAndDeletedPerComponentAndUser()
@@ -25,6 +47,130 @@ namespace Tests
                 Assert.Equal(0, host.Send("GarneVel.AddinSetting", "DeleteTable", "{\"Component\":\"my.app\"}").ErrorCode);
                 Assert.Equal(498, host.Send("GarneVel.AddinSetting", "DeleteTable", "{\"Component\":\"my.app\"}").ErrorCode);
             }
+
+            // OnExiting closed the database; the next add-in instance opens it again.
+            using (var host = Host())
+            {
+                Assert.Equal(0, host.Send("GarneVel.AddinSetting", "WriteSetting", "{\"Component\":\"again\",\"Key\":\"k\",\"Value\":\"v\",\"UserName\":\"u\"}").ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void RegistrySubscriptionsAreCountedAndAnUnknownHiveIsRefused()
+        {
+            const string key = "{\"Keys\":[{\"KeyPath\":\"HKLM\\\\SOFTWARE\\\\EvritraTests\",\"ValueName\":\"v\"}]}";
+            using (var host = Host())
+            {
+                Assert.Equal(0, host.Send("GarneVel.RegistryEvent", "SubscribeRegChange", key).ErrorCode);
+                Assert.Equal(0, host.Send("GarneVel.RegistryEvent", "UnSubscribeRegChange", key).ErrorCode);
+                Assert.Equal(-1, host.Send("GarneVel.RegistryEvent", "SubscribeRegChange", "{\"Keys\":[{\"KeyPath\":\"HKXX\\\\Software\"}]}").ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void SelfSelectUpdatesMergeIntoTheStoredConfigAndTheRegistry()
+        {
+            var events = CaptureEvents();
+            using (var host = Host())
+            {
+                Assert.Equal("{\"result\":true}", host.Send("CustomerInfo.SelfSelect", "Update-Config", "{\"segment\":\"SMB\"}").Payload);
+                host.Send("CustomerInfo.SelfSelect", "Update-Config", "{\"smbRole\":\"owner\"}");
+
+                Assert.Equal("{\"customtags\":null,\"segment\":\"SMB\",\"smbRole\":\"owner\"}", host.Send("CustomerInfo.SelfSelect", "Get-Config", "").Payload);
+                Assert.Equal("owner", Registry.GetValue(@"HKEY_CURRENT_USER\Software\WOW6432Node\Evritra\VantageService", "SMBRole", null));
+                Assert.Contains(events, e => e.Name == "SelfSelectChanged");
+            }
+        }
+
+        [Fact]
+        public void SetKeyChildrenWritesOnlyUnderTheWhitelistAndAnswersWhatTheRegistryHolds()
+        {
+            using (var host = Host())
+            {
+                var response = host.Send("SystemUtilities.Registry-Get-KeyChildren", "Set-KeyChildren",
+                    "{\"keyList\":[{\"location\":\"HKCU\\\\SOFTWARE\\\\Evritra\\\\Tests\",\"keyChildren\":[{\"type\":0,\"name\":\"a\",\"value\":\"1\"}]}," +
+                    "{\"location\":\"HKCU\\\\SOFTWARE\\\\EvritraX\",\"keyChildren\":[{\"type\":0,\"name\":\"a\",\"value\":\"1\"}]}]}");
+
+                Assert.Equal(0, response.ErrorCode);
+                Assert.Contains("\"name\":\"a\",\"value\":\"1\"", response.Payload);
+                Assert.Null(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\EvritraX"));
+                Assert.Contains("\"value\":\"1\"", host.Send("SystemUtilities.Registry-Get-KeyChildren", "Get-KeyChildren",
+                    "{\"keyList\":[{\"location\":\"HKCU\\\\SOFTWARE\\\\Evritra\\\\Tests\"}]}").Payload);
+            }
+        }
+
+        [Fact]
+        public void QuietPeriodHoldsOnlyOnNewWindowsWithinAnHourOfStartup()
+        {
+            using (var host = Host())
+            {
+                AddinEnvironment.CloudSettings["NewWindowsMinVersion"] = "999.0";
+                Assert.Equal("{\"isQuietPeriod\":false}", host.Send("VantageService.OOBE", "Calc-QuietPeriod", "").Payload);
+
+                AddinEnvironment.CloudSettings["NewWindowsMinVersion"] = "0.0";
+                var startedWithinAnHour = Environment.TickCount >= 0 && Environment.TickCount < 3600 * 1000;
+                Assert.Equal("{\"isQuietPeriod\":" + (startedWithinAnHour ? "true" : "false") + "}", host.Send("VantageService.OOBE", "Calc-QuietPeriod", "").Payload);
+                AddinEnvironment.CloudSettings.Remove("NewWindowsMinVersion");
+            }
+        }
+
+        [Fact]
+        public void ConfigComponentsShellAndBiosAnswer()
+        {
+            var manifest = Path.Combine(VantageConfigUtil.AddinRootFolder, "SomeAddin", "AddinManifest.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(manifest));
+            File.WriteAllText(manifest, "<Addin><Name>SomeAddin</Name><Version>1.2.3</Version></Addin>");
+            using (var host = Host())
+            {
+                Assert.Equal(498, host.Send("GarneVel.ConfigInfo", "Get-ABParams", "").ErrorCode);
+                AddinEnvironment.CloudSettings["ABParams"] = "{\"exp\":\"b\"}";
+                Assert.Equal("{\"exp\":\"b\"}", host.Send("GarneVel.ConfigInfo", "Get-ABParams", "").Payload);
+                AddinEnvironment.CloudSettings.Remove("ABParams");
+
+                Assert.Equal("1.2.3", JObject.Parse(host.Send("Vantage.Components", "List-All", "").Payload)["SomeAddin"]);
+
+                Assert.Equal(498, host.Send("Vantage.CommonShell", "Set-RunningShellInfo", "not json").ErrorCode);
+                host.Send("Vantage.CommonShell", "Set-RunningShellInfo", "{\"shellName\":\"Vantage\",\"shellVersion\":\"10.1\",\"processId\":42}");
+                Assert.Equal("{\"shellName\":\"Vantage\",\"shellVersion\":\"10.1\",\"processId\":42}", host.Send("Vantage.CommonShell", "Get-RunningShellInfo", "").Payload);
+
+                Assert.True(JObject.Parse(host.Send("Vantage.CoreBiosAssistant", "Get-SupportFunction", "").Payload).ContainsKey("biosVersion"));
+            }
+        }
+
+        [Fact]
+        public void DeviceInfoAnswersAndTheWindowsOnlySamplersFailWithoutTheirDlls()
+        {
+            using (var host = Host())
+            {
+                var device = host.Send("VantageService.DeviceInfo", "Get-DeviceInfo", "");
+                Assert.Equal(Environment.OSVersion.Version.ToString(), (string)JObject.Parse(device.Payload)["os"]["version"]);
+
+                var progress = new List<Response>();
+                foreach (var command in new[] { "Get-DiskInfo", "Get-MemoryUsage", "Monitor-SystemPerformance", "Monitor-PerformanceInfo" })
+                {
+                    var response = host.HandleRequest(new Request { Contract = "VantageService.DeviceInfo", Command = command }, progress.Add);
+                    Assert.Equal(498, response.ErrorCode);
+                }
+                Assert.Empty(progress);
+            }
+        }
+
+        [Fact]
+        public void BleMonitorListsTheConfiguredDevicesAndPowerEventsReachThem()
+        {
+            AddinEnvironment.CloudSettings["AudioMonitorConfig"] = "{\"Filter\":{\"==\":[1,1]},\"BluetoothDevices\":[{\"DataType\":\"FF\",\"VendorId\":\"17EF\",\"ProductId\":\"60A0\"}]}";
+            var events = CaptureEvents();
+            using (var host = Host())
+            {
+                Assert.Equal(0, host.Send("Vantage.BleDeviceMonitor", "Start", "").ErrorCode);
+                Assert.Equal("[{\"DataType\":\"FF\",\"VendorId\":\"17EF\",\"ProductId\":\"60A0\"}]", host.Send("Vantage.BleDeviceMonitor", "GetMonitorDevices", "").Payload);
+                Assert.Equal(0, host.Send("Vantage.BleDeviceMonitor", "Stop", "").ErrorCode);
+
+                host.RaiseEvent("OnPowerEvent", "{\"Trigger\":\"PowerStatusChange\"}");
+                host.RaiseEvent("OnPowerEvent", "{\"Trigger\":\"Suspend\"}");
+                Assert.Contains(events, e => e.Name == "PowerStatusChangeEvent");
+            }
+            AddinEnvironment.CloudSettings.Remove("AudioMonitorConfig");
         }
     }
 }

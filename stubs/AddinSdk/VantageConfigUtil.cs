@@ -13,5 +13,6 @@ namespace Evritra.VantageService.Utilities
         public static string AddinSettingsFolder => Path.Combine(VantageRoot, "AddinSettings");
         public static string ConfigurationRoot => VantageRoot;
         public static string ServiceConfigRoot => Path.Combine(VantageRoot, "Service");
+        public static string AddinRootFolder => Path.Combine(VantageRoot, "Addins");
     }
 }

@@ -41,9 +41,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.Vantage.Components
             {
                 ["GarneVelService"] = GetServiceVersion("GarneVelService")?.ToString()
             };
-            var di =
-                new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
-                                  "\\Evritra\\Vantage\\Addins");
+            var di = new DirectoryInfo(VantageConfigUtil.AddinRootFolder);
 
             // A manifest that fails to read or parse throws out of Handle, since nothing here
             // catches it. A later manifest with the same Name overwrites an earlier one.
