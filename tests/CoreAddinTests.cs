@@ -172,5 +172,80 @@ namespace Tests
             }
             AddinEnvironment.CloudSettings.Remove("AudioMonitorConfig");
         }
+
+        [Fact]
+        public void NeedRefreshAndGetLatestFolderFollowTheNewestValidRevision()
+        {
+            Directory.CreateDirectory(Path.Combine(VantageConfigUtil.ConfigurationRoot, "Preload", "c1", "20240101-0000"));
+            Directory.CreateDirectory(Path.Combine(VantageConfigUtil.ConfigurationRoot, "Experiences", "c1", "20240101-0000"));
+            using (var host = Host())
+            {
+                Assert.EndsWith(Path.Combine("Preload", "c1", "20240101-0000"), Send(host, "Vantage.UpdateUI", "GetLatestFolder", "", "C1").Payload.Replace('\\', '/'));
+
+                Assert.Equal(0, host.Send("Vantage.UpdateUI", "NotifyWebAppStatus", "{\"LatestPreloadFolder\":\"20230101-0000\"}").ErrorCode);
+                Assert.Equal("{\"result\":true}", Send(host, "Vantage.UpdateUI", "NeedRefresh", "", "c1").Payload);
+                Assert.Equal("{\"result\":false}", Send(host, "Vantage.UpdateUI", "NeedRefresh", "20240101-0000", "c1").Payload);
+            }
+        }
+
+        [Fact]
+        public void TriggerUpdateFetchesTheClientConfigAndDropsAnUnsignedOne()
+        {
+            var requests = new List<string>();
+            using (var server = new LocalHttpServer((path, body) => { requests.Add(path); return (200, "<WebAppConfig revision=\"20990101-0000\" />"); }))
+            using (var host = Host())
+            {
+                AddinEnvironment.CloudSettings["SupportedClients"] = "[{\"Id\":\"c3\",\"FetchServer\":\"" + server.BaseUri.TrimEnd('/') + "\"}]";
+                var response = Send(host, "Vantage.UpdateUI", "TriggerUpdate", "", "C3");
+
+                Assert.Equal(0, response.ErrorCode);
+                Assert.Equal(new[] { "/enm/vantage30/service/appconfig/c3.xml" }, requests);
+                Assert.NotEqual(DateTime.MinValue, TimeSettings.ReadLastLaunchTime("c3"));
+                Assert.False(File.Exists(Path.Combine(VantageConfigUtil.ConfigurationRoot, "Experiences", "c3", "ConfigCache.json")));
+                Assert.Equal(-2147024809, Send(host, "Vantage.UpdateUI", "TriggerUpdate", "", "..").ErrorCode);
+                AddinEnvironment.CloudSettings.Remove("SupportedClients");
+            }
+        }
+
+        [Fact]
+        public void TheWeeklyScheduleUpdatesOnlyClientsLaunchedLatelyOrNotUpdatedFor60Days()
+        {
+            var requests = new List<string>();
+            using (var server = new LocalHttpServer((path, body) => { requests.Add(path); return (404, ""); }))
+            using (var host = Host())
+            {
+                var fetch = server.BaseUri.TrimEnd('/');
+                AddinEnvironment.CloudSettings["SupportedClients"] = "[{\"Id\":\"c4\",\"FetchServer\":\"" + fetch + "\",\"Filter\":{\"==\":[1,1]}}," +
+                    "{\"Id\":\"c5\",\"FetchServer\":\"" + fetch + "\",\"Filter\":{\"==\":[1,1]}}," +
+                    "{\"Id\":\"c6\",\"FetchServer\":\"" + fetch + "\",\"Filter\":{\"==\":[1,2]}}]";
+                TimeSettings.UpdateLastLaunchTime("c4", DateTime.Now.AddDays(-1));
+                TimeSettings.UpdateLastLaunchTime("c5", DateTime.Now.AddDays(-10));
+                TimeSettings.UpdateLastUpdateTime("c5", DateTime.Now.AddDays(-1));
+
+                host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"VantageCoreAddinWeekScheduleTask\"}");
+
+                Assert.Equal(new[] { "/enm/vantage30/service/appconfig/c4.xml" }, requests);
+                AddinEnvironment.CloudSettings.Remove("SupportedClients");
+            }
+        }
+
+        [Fact]
+        public void ADownloadIsKeptOnlyWhenItsSha256Matches()
+        {
+            var content = System.Text.Encoding.UTF8.GetBytes("zip content");
+            string hash;
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                hash = BitConverter.ToString(sha.ComputeHash(content)).Replace("-", "").ToLowerInvariant();
+            }
+            var target = Path.Combine(TestEnvironment.Root, "downloads", "app.zip");
+            using (var server = new LocalHttpServer((path, body) => (200, "zip content")))
+            {
+                Assert.False(HttpHelper.Download(server.BaseUri + "app.zip", target, new string('0', 64)));
+                Assert.False(File.Exists(target));
+                Assert.True(HttpHelper.Download(server.BaseUri + "app.zip", target, hash));
+                Assert.Equal(content, File.ReadAllBytes(target));
+            }
+        }
     }
 }
