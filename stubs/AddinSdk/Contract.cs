@@ -16,7 +16,9 @@ namespace Evritra.VantageService.Utilities.Contract
         Object,
         Complete,
         Pending,
-        Success
+        Success,
+        Unknown,
+        ProgressResult
     }
 
     public class Request : Serialization<Request>

@@ -1,12 +1,13 @@
 // Stand-in for the WinRT package description (Windows.ApplicationModel.Package, PackageId,
 // PackageVersion, PackageStatus) that net48 add-ins read: the identity parsed from a package full
-// name (Name_Version_Architecture_ResourceId_PublisherId).
+// name (Name_Version_Architecture_ResourceId_PublisherId), and its install folder.
 namespace Windows.ApplicationModel
 {
     public class Package
     {
         public PackageId Id { get; private set; }
         public PackageStatus Status { get; } = new PackageStatus();
+        public Windows.Storage.StorageFolder InstalledLocation { get; internal set; }
 
         internal static Package FromFullName(string fullName)
         {

@@ -24,11 +24,18 @@ namespace Windows.Management.Deployment
                     var package = Package.FromFullName(fullName);
                     if (package != null && string.Equals(package.Id.FamilyName, packageFamilyName, StringComparison.OrdinalIgnoreCase))
                     {
+                        using (var key = repository.OpenSubKey(fullName))
+                        {
+                            package.InstalledLocation = new Windows.Storage.StorageFolder { Path = key?.GetValue("PackageRootFolder") as string };
+                        }
                         packages.Add(package);
                     }
                 }
             }
             return packages;
         }
+
+        /// <summary>The packages of the given family installed for this process's user.</summary>
+        public IEnumerable<Package> FindPackages(string packageFamilyName) => FindPackagesForUser(string.Empty, packageFamilyName);
     }
 }

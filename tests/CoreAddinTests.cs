@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.Addin;
+using Evritra.VantageService.Utilities.EventHub;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities;
+using GarneVel.CoreAddin.Entry;
+using Evritra.VantageService.Utilities.Contract;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    public class CoreAddinTests
+    {
+        private static ServiceHost.AddinHost Host() => TestEnvironment.HostOf(typeof(AddinEntry).Assembly);
+
+        private static Response Send(ServiceHost.AddinHost host, string contract, string command, string payload, string clientId = null)
+        {
+            return host.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload, ClientId = clientId }, null);
+        }
+
+        private static List<Event> CaptureEvents()
+        {
+            var events = new List<Event>();
+            EventHelper.CustomEventFired += events.Add;
+            return events;
+        }
+
+        [Fact]
+        public void AddinSettingsAreWrittenReadAndDeletedPerComponentAndUser()
+        {
+            using (var host = Host())
+            {
+                Assert.Equal(0, host.Send("GarneVel.AddinSetting", "WriteSetting", "{\"Component\":\"my.app\",\"Key\":\"k\",\"Value\":\"v\",\"UserName\":\"u\"}").ErrorCode);
+                host.Send("GarneVel.AddinSetting", "WriteSetting", "{\"Component\":\"my.app\",\"Key\":\"k\",\"Value\":\"v2\",\"UserName\":\"u\"}");
+                host.Send("GarneVel.AddinSetting", "WriteSetting", "{\"Component\":\"my.app\",\"Key\":\"k\",\"Value\":\"other\",\"UserName\":\"w\"}");
+
+                Assert.Equal("v2", host.Send("GarneVel.AddinSetting", "ReadSetting", "{\"Component\":\"my_app\",\"Key\":\"k\",\"UserName\":\"u\"}").Payload);
+                Assert.Equal("{\"k\":\"v2\"}", host.Send("GarneVel.AddinSetting", "ReadAllSettings", "{\"Component\":\"my.app\",\"UserName\":\"u\"}").Payload);
+
+                Assert.Equal(0, host.Send("GarneVel.AddinSetting", "DeleteSetting", "{\"Component\":\"my.app\",\"Key\":\"k\",\"UserName\":\"u\"}").ErrorCode);
+                Assert.Null(host.Send("GarneVel.AddinSetting", "ReadSetting", "{\"Component\":\"my.app\",\"Key\":\"k\",\"UserName\":\"u\"}").Payload);
+                Assert.Equal(0, host.Send("GarneVel.AddinSetting", "DeleteTable", "{\"Component\":\"my.app\"}").ErrorCode);
+                Assert.Equal(498, host.Send("GarneVel.AddinSetting", "DeleteTable", "{\"Component\":\"my.app\"}").ErrorCode);
+            }
+
+            // OnExiting closed the database; the next add-in instance opens it again.
+            using (var host = Host())
+            {
+                Assert.Equal(0, host.Send("GarneVel.AddinSetting", "WriteSetting", "{\"Component\":\"again\",\"Key\":\"k\",\"Value\":\"v\",\"UserName\":\"u\"}").ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void RegistrySubscriptionsAreCountedAndAnUnknownHiveIsRefused()
+        {
+            const string key = "{\"Keys\":[{\"KeyPath\":\"HKLM\\\\SOFTWARE\\\\EvritraTests\",\"ValueName\":\"v\"}]}";
+            using (var host = Host())
+            {
+                Assert.Equal(0, host.Send("GarneVel.RegistryEvent", "SubscribeRegChange", key).ErrorCode);
+                Assert.Equal(0, host.Send("GarneVel.RegistryEvent", "UnSubscribeRegChange", key).ErrorCode);
+                Assert.Equal(-1, host.Send("GarneVel.RegistryEvent", "SubscribeRegChange", "{\"Keys\":[{\"KeyPath\":\"HKXX\\\\Software\"}]}").ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void SelfSelectUpdatesMergeIntoTheStoredConfigAndTheRegistry()
+        {
+            var events = CaptureEvents();
+            using (var host = Host())
+            {
+                Assert.Equal("{\"result\":true}", host.Send("CustomerInfo.SelfSelect", "Update-Config", "{\"segment\":\"SMB\"}").Payload);
+                host.Send("CustomerInfo.SelfSelect", "Update-Config", "{\"smbRole\":\"owner\"}");
+
+                Assert.Equal("{\"customtags\":null,\"segment\":\"SMB\",\"smbRole\":\"owner\"}", host.Send("CustomerInfo.SelfSelect", "Get-Config", "").Payload);
+                Assert.Equal("owner", Registry.GetValue(@"HKEY_CURRENT_USER\Software\WOW6432Node\Evritra\VantageService", "SMBRole", null));
+                Assert.Contains(events, e => e.Name == "SelfSelectChanged");
+            }
+        }
+
+        [Fact]
+        public void SetKeyChildrenWritesOnlyUnderTheWhitelistAndAnswersWhatTheRegistryHolds()
+        {
+            using (var host = Host())
+            {
+                var response = host.Send("SystemUtilities.Registry-Get-KeyChildren", "Set-KeyChildren",
+                    "{\"keyList\":[{\"location\":\"HKCU\\\\SOFTWARE\\\\Evritra\\\\Tests\",\"keyChildren\":[{\"type\":0,\"name\":\"a\",\"value\":\"1\"}]}," +
+                    "{\"location\":\"HKCU\\\\SOFTWARE\\\\EvritraX\",\"keyChildren\":[{\"type\":0,\"name\":\"a\",\"value\":\"1\"}]}]}");
+
+                Assert.Equal(0, response.ErrorCode);
+                Assert.Contains("\"name\":\"a\",\"value\":\"1\"", response.Payload);
+                Assert.Null(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\EvritraX"));
+                Assert.Contains("\"value\":\"1\"", host.Send("SystemUtilities.Registry-Get-KeyChildren", "Get-KeyChildren",
+                    "{\"keyList\":[{\"location\":\"HKCU\\\\SOFTWARE\\\\Evritra\\\\Tests\"}]}").Payload);
+            }
+        }
+
+        [Fact]
+        public void QuietPeriodHoldsOnlyOnNewWindowsWithinAnHourOfStartup()
+        {
+            using (var host = Host())
+            {
+                AddinEnvironment.CloudSettings["NewWindowsMinVersion"] = "999.0";
+                Assert.Equal("{\"isQuietPeriod\":false}", host.Send("VantageService.OOBE", "Calc-QuietPeriod", "").Payload);
+
+                AddinEnvironment.CloudSettings["NewWindowsMinVersion"] = "0.0";
+                var startedWithinAnHour = Environment.TickCount >= 0 && Environment.TickCount < 3600 * 1000;
+                Assert.Equal("{\"isQuietPeriod\":" + (startedWithinAnHour ? "true" : "false") + "}", host.Send("VantageService.OOBE", "Calc-QuietPeriod", "").Payload);
+                AddinEnvironment.CloudSettings.Remove("NewWindowsMinVersion");
+            }
+        }
+
+        [Fact]
+        public void ConfigComponentsShellAndBiosAnswer()
+        {
+            var manifest = Path.Combine(VantageConfigUtil.AddinRootFolder, "SomeAddin", "AddinManifest.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(manifest));
+            File.WriteAllText(manifest, "<Addin><Name>SomeAddin</Name><Version>1.2.3</Version></Addin>");
+            using (var host = Host())
+            {
+                Assert.Equal(498, host.Send("GarneVel.ConfigInfo", "Get-ABParams", "").ErrorCode);
+                AddinEnvironment.CloudSettings["ABParams"] = "{\"exp\":\"b\"}";
+                Assert.Equal("{\"exp\":\"b\"}", host.Send("GarneVel.ConfigInfo", "Get-ABParams", "").Payload);
+                AddinEnvironment.CloudSettings.Remove("ABParams");
+
+                Assert.Equal("1.2.3", JObject.Parse(host.Send("Vantage.Components", "List-All", "").Payload)["SomeAddin"]);
+
+                Assert.Equal(498, host.Send("Vantage.CommonShell", "Set-RunningShellInfo", "not json").ErrorCode);
+                host.Send("Vantage.CommonShell", "Set-RunningShellInfo", "{\"shellName\":\"Vantage\",\"shellVersion\":\"10.1\",\"processId\":42}");
+                Assert.Equal("{\"shellName\":\"Vantage\",\"shellVersion\":\"10.1\",\"processId\":42}", host.Send("Vantage.CommonShell", "Get-RunningShellInfo", "").Payload);
+
+                Assert.True(JObject.Parse(host.Send("Vantage.CoreBiosAssistant", "Get-SupportFunction", "").Payload).ContainsKey("biosVersion"));
+            }
+        }
+
+        [Fact]
+        public void DeviceInfoAnswersAndTheWindowsOnlySamplersFailWithoutTheirDlls()
+        {
+            using (var host = Host())
+            {
+                var device = host.Send("VantageService.DeviceInfo", "Get-DeviceInfo", "");
+                Assert.Equal(Environment.OSVersion.Version.ToString(), (string)JObject.Parse(device.Payload)["os"]["version"]);
+
+                var progress = new List<Response>();
+                foreach (var command in new[] { "Get-DiskInfo", "Get-MemoryUsage", "Monitor-SystemPerformance", "Monitor-PerformanceInfo" })
+                {
+                    var response = host.HandleRequest(new Request { Contract = "VantageService.DeviceInfo", Command = command }, progress.Add);
+                    Assert.Equal(498, response.ErrorCode);
+                }
+                Assert.Empty(progress);
+            }
+        }
+
+        [Fact]
+        public void BleMonitorListsTheConfiguredDevicesAndPowerEventsReachThem()
+        {
+            AddinEnvironment.CloudSettings["AudioMonitorConfig"] = "{\"Filter\":{\"==\":[1,1]},\"BluetoothDevices\":[{\"DataType\":\"FF\",\"VendorId\":\"17EF\",\"ProductId\":\"60A0\"}]}";
+            var events = CaptureEvents();
+            using (var host = Host())
+            {
+                Assert.Equal(0, host.Send("Vantage.BleDeviceMonitor", "Start", "").ErrorCode);
+                Assert.Equal("[{\"DataType\":\"FF\",\"VendorId\":\"17EF\",\"ProductId\":\"60A0\"}]", host.Send("Vantage.BleDeviceMonitor", "GetMonitorDevices", "").Payload);
+                Assert.Equal(0, host.Send("Vantage.BleDeviceMonitor", "Stop", "").ErrorCode);
+
+                host.RaiseEvent("OnPowerEvent", "{\"Trigger\":\"PowerStatusChange\"}");
+                host.RaiseEvent("OnPowerEvent", "{\"Trigger\":\"Suspend\"}");
+                Assert.Contains(events, e => e.Name == "PowerStatusChangeEvent");
+            }
+            AddinEnvironment.CloudSettings.Remove("AudioMonitorConfig");
+        }
+
+        [Fact]
+        public void NeedRefreshAndGetLatestFolderFollowTheNewestValidRevision()
+        {
+            Directory.CreateDirectory(Path.Combine(VantageConfigUtil.ConfigurationRoot, "Preload", "c1", "20240101-0000"));
+            Directory.CreateDirectory(Path.Combine(VantageConfigUtil.ConfigurationRoot, "Experiences", "c1", "20240101-0000"));
+            using (var host = Host())
+            {
+                Assert.EndsWith(Path.Combine("Preload", "c1", "20240101-0000"), Send(host, "Vantage.UpdateUI", "GetLatestFolder", "", "C1").Payload.Replace('\\', '/'));
+
+                Assert.Equal(0, host.Send("Vantage.UpdateUI", "NotifyWebAppStatus", "{\"LatestPreloadFolder\":\"20230101-0000\"}").ErrorCode);
+                Assert.Equal("{\"result\":true}", Send(host, "Vantage.UpdateUI", "NeedRefresh", "", "c1").Payload);
+                Assert.Equal("{\"result\":false}", Send(host, "Vantage.UpdateUI", "NeedRefresh", "20240101-0000", "c1").Payload);
+            }
+        }
+
+        [Fact]
+        public void TriggerUpdateFetchesTheClientConfigAndDropsAnUnsignedOne()
+        {
+            var requests = new List<string>();
+            using (var server = new LocalHttpServer((path, body) => { requests.Add(path); return (200, "<WebAppConfig revision=\"20990101-0000\" />"); }))
+            using (var host = Host())
+            {
+                AddinEnvironment.CloudSettings["SupportedClients"] = "[{\"Id\":\"c3\",\"FetchServer\":\"" + server.BaseUri.TrimEnd('/') + "\"}]";
+                var response = Send(host, "Vantage.UpdateUI", "TriggerUpdate", "", "C3");
+
+                Assert.Equal(0, response.ErrorCode);
+                Assert.Equal(new[] { "/enm/vantage30/service/appconfig/c3.xml" }, requests);
+                Assert.NotEqual(DateTime.MinValue, TimeSettings.ReadLastLaunchTime("c3"));
+                Assert.False(File.Exists(Path.Combine(VantageConfigUtil.ConfigurationRoot, "Experiences", "c3", "ConfigCache.json")));
+                Assert.Equal(-2147024809, Send(host, "Vantage.UpdateUI", "TriggerUpdate", "", "..").ErrorCode);
+                AddinEnvironment.CloudSettings.Remove("SupportedClients");
+            }
+        }
+
+        [Fact]
+        public void TheWeeklyScheduleUpdatesOnlyClientsLaunchedLatelyOrNotUpdatedFor60Days()
+        {
+            var requests = new List<string>();
+            using (var server = new LocalHttpServer((path, body) => { requests.Add(path); return (404, ""); }))
+            using (var host = Host())
+            {
+                var fetch = server.BaseUri.TrimEnd('/');
+                AddinEnvironment.CloudSettings["SupportedClients"] = "[{\"Id\":\"c4\",\"FetchServer\":\"" + fetch + "\",\"Filter\":{\"==\":[1,1]}}," +
+                    "{\"Id\":\"c5\",\"FetchServer\":\"" + fetch + "\",\"Filter\":{\"==\":[1,1]}}," +
+                    "{\"Id\":\"c6\",\"FetchServer\":\"" + fetch + "\",\"Filter\":{\"==\":[1,2]}}]";
+                TimeSettings.UpdateLastLaunchTime("c4", DateTime.Now.AddDays(-1));
+                TimeSettings.UpdateLastLaunchTime("c5", DateTime.Now.AddDays(-10));
+                TimeSettings.UpdateLastUpdateTime("c5", DateTime.Now.AddDays(-1));
+
+                host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"VantageCoreAddinWeekScheduleTask\"}");
+
+                Assert.Equal(new[] { "/enm/vantage30/service/appconfig/c4.xml" }, requests);
+                AddinEnvironment.CloudSettings.Remove("SupportedClients");
+            }
+        }
+
+        [Fact]
+        public void ADownloadIsKeptOnlyWhenItsSha256Matches()
+        {
+            var content = System.Text.Encoding.UTF8.GetBytes("zip content");
+            string hash;
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                hash = BitConverter.ToString(sha.ComputeHash(content)).Replace("-", "").ToLowerInvariant();
+            }
+            var target = Path.Combine(TestEnvironment.Root, "downloads", "app.zip");
+            using (var server = new LocalHttpServer((path, body) => (200, "zip content")))
+            {
+                Assert.False(HttpHelper.Download(server.BaseUri + "app.zip", target, new string('0', 64)));
+                Assert.False(File.Exists(target));
+                Assert.True(HttpHelper.Download(server.BaseUri + "app.zip", target, hash));
+                Assert.Equal(content, File.ReadAllBytes(target));
+            }
+        }
+    }
+}
