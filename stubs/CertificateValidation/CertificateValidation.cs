@@ -46,8 +46,7 @@ namespace Evritra.CertificateValidation
                         certificate = (X509Certificate2)data.Certificates[0];
                     }
                 }
-                var valid = certificate == null ? signed.CheckSignature() : signed.CheckSignature(certificate, false);
-                return valid ? TrustStatus.OK : TrustStatus.NotTrusted;
+                return certificate != null && signed.CheckSignature(certificate, false) ? TrustStatus.OK : TrustStatus.NotTrusted;
             }
             catch (Exception)
             {
