@@ -1,32 +1,14 @@
 using System;
 using GarneVel.CoreAddin.ContractHandlers.AddinSettingContract.LocalSettings;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.Contract.LocalConfig;
-using Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace GarneVel.CoreAddin.ContractHandlers.AddinSettingContract
 {
-    /// <summary>
-    /// The payload is a LocalSetting (Component, Key, Value, UserName).
-    /// </summary>
     public static class ReadSettingCommand
     {
         public static Response Handle(string payload, Action<Response> progressCallback)
         {
-            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed" };
-            try
-            {
-                var localSetting = Serialization<LocalSetting>.FromJson(payload);
-                response.Payload = LocalSettingsDb.ReadSetting(localSetting);
-            }
-            catch (Exception e)
-            {
-                LogUtil.Logger.Error(e.Message);
-                response.ErrorCode = 498;
-                response.ErrorDesc = "ReadSetting exception:" + e.Message;
-            }
-
-            return response;
+            return LocalSettingCommand.Handle("ReadSetting", payload, localSetting => LocalSettingsDb.ReadSetting(localSetting));
         }
     }
 }
