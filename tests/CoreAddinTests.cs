@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.EventHub;
@@ -10,6 +14,11 @@ using GarneVel.CoreAddin.Entry;
 using Evritra.VantageService.Utilities.Contract;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace Tests
@@ -204,6 +213,61 @@ namespace Tests
                 Assert.False(File.Exists(Path.Combine(VantageConfigUtil.ConfigurationRoot, "Experiences", "c3", "ConfigCache.json")));
                 Assert.Equal(-2147024809, Send(host, "Vantage.UpdateUI", "TriggerUpdate", "", "..").ErrorCode);
                 AddinEnvironment.CloudSettings.Remove("SupportedClients");
+            }
+        }
+
+        [Fact]
+        public void ASecondFetchSendsTheETagAndKeepsTheTrustedCachedConfigOn304()
+        {
+            // Mono 6.8 has no CertificateRequest: the self-signed certificate comes from BouncyCastle.
+            var rsa = new RSACryptoServiceProvider(2048);
+            var keys = DotNetUtilities.GetRsaKeyPair(rsa);
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
+            generator.SetIssuerDN(new X509Name("CN=Config Signer"));
+            generator.SetSubjectDN(new X509Name("CN=Config Signer"));
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            generator.SetPublicKey(keys.Public);
+            var certificate = new X509Certificate2(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private)).GetEncoded());
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml("<WebAppConfig revision=\"20990101-0000\" />");
+            var signed = new SignedXml(doc) { SigningKey = rsa };
+            var reference = new Reference("");
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            signed.AddReference(reference);
+            signed.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
+            signed.ComputeSignature();
+            doc.DocumentElement.AppendChild(signed.GetXml());
+
+            var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            root.Open(OpenFlags.ReadWrite);
+            root.Add(certificate);
+            var etags = new List<string>();
+            try
+            {
+                using (var server = new LocalHttpServer(context =>
+                {
+                    etags.Add(context.Request.Headers["If-None-Match"]);
+                    context.Response.AddHeader("ETag", "\"v1\"");
+                    return etags.Count == 1 ? (200, doc.OuterXml) : (304, "");
+                }))
+                using (var host = Host())
+                {
+                    AddinEnvironment.CloudSettings["SupportedClients"] = "[{\"Id\":\"c7\",\"FetchServer\":\"" + server.BaseUri.TrimEnd('/') + "\"}]";
+                    var first = Send(host, "Vantage.UpdateUI", "TriggerUpdate", "", "c7");
+                    var second = Send(host, "Vantage.UpdateUI", "TriggerUpdate", "", "c7");
+
+                    Assert.Equal(new[] { null, "\"v1\"" }, etags);
+                    Assert.Equal("No need to update!", first.ErrorDesc);
+                    Assert.Equal(first.ErrorDesc, second.ErrorDesc);
+                    AddinEnvironment.CloudSettings.Remove("SupportedClients");
+                }
+            }
+            finally
+            {
+                root.Remove(certificate);
+                root.Close();
             }
         }
 

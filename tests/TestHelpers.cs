@@ -57,6 +57,12 @@ namespace Tests
         private readonly HttpListener listener = new HttpListener();
 
         public LocalHttpServer(Func<string, string, (int status, string json)> handler)
+            : this(context => handler(context.Request.Url.PathAndQuery, new StreamReader(context.Request.InputStream).ReadToEnd()))
+        {
+        }
+
+        /// <summary>A handler that reads the request's headers or sets the response's.</summary>
+        public LocalHttpServer(Func<HttpListenerContext, (int status, string json)> handler)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -70,8 +76,7 @@ namespace Tests
                 while (listener.IsListening)
                 {
                     var context = await listener.GetContextAsync();
-                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    var (status, json) = handler(context.Request.Url.PathAndQuery, body);
+                    var (status, json) = handler(context);
                     var bytes = System.Text.Encoding.UTF8.GetBytes(json ?? "");
                     context.Response.StatusCode = status;
                     context.Response.ContentType = "application/json";
