@@ -18,7 +18,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config
     public class WebAppConfigFetcher
     {
         /// <summary>
-        /// The client's download folder, where the clean-up of old bundles removes the cache too.
+        /// The Experiences folder under the service's configuration root.
         /// </summary>
         private static readonly string CacheConfigLocation = UpdateConfig.LocalDownloadBasePath + @"\";
 
