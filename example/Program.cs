@@ -1,7 +1,9 @@
 // The start: does the service host's part for the add-ins named on the command line.
 //   Example.exe <add-in.dll>... request <contract> <command> [<payload>]
 //   Example.exe <add-in.dll>... event <OnSessionChange|OnSchedulerEvent|...> [<event args JSON>]
-// Every progress response and the final response are printed as JSON.
+// Every progress response and the final response are printed as JSON. Several request and event
+// groups go in order to the same host; "client <id>" before them sets the requests' ClientId:
+//   Example.exe <add-in.dll>... [client <id>] request <contract> <command> [<payload>] request ...
 // With a plug-in among the assemblies (a class implementing IPlugin), the request or event goes to
 // the plug-in (the add-ins beside it serve what it sends over GarneVel.RpcClient):
 //   Example.exe <plug-in.dll> [<add-in.dll>...] request <contract> <command> [<parameter>]
@@ -19,11 +21,11 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            var verb = Array.FindIndex(args, a => a == "request" || a == "event");
-            if (verb < 1 || args.Length < verb + 2 || (args[verb] == "request" && args.Length < verb + 3))
+            var verb = Array.FindIndex(args, IsKeyword);
+            if (verb < 1 || !args.Skip(verb).Any(a => a == "request" || a == "event"))
             {
-                Console.Error.WriteLine("usage: Example.exe <add-in.dll>... request <contract> <command> [<payload>]");
-                Console.Error.WriteLine("       Example.exe <add-in.dll>... event <callback> [<event args JSON>]");
+                Console.Error.WriteLine("usage: Example.exe <add-in.dll>... [client <id>] request <contract> <command> [<payload>] [request|event ...]");
+                Console.Error.WriteLine("       Example.exe <add-in.dll>... event <callback> [<event args JSON>] [request|event ...]");
                 return 2;
             }
 
@@ -43,18 +45,46 @@ namespace Example
                 }
             }
 
-            if (plugin != null)
+            // Groups are handed in order to the same host: "client <id>" sets the ClientId of the
+            // requests after it; each "request" or "event" takes the words up to the next group.
+            string clientId = null;
+            for (var at = verb; at < args.Length;)
             {
-                var parameter = args.Length > verb + 3 ? args[verb + 3] : "";
-                if (args.Length < verb + 3)
+                var kind = args[at];
+                var next = Array.FindIndex(args, at + 1, IsKeyword);
+                var end = next < 0 ? args.Length : next;
+                var group = args.Skip(at + 1).Take(end - at - 1).ToArray();
+                at = end;
+                if (kind == "client")
                 {
-                    Console.Error.WriteLine("usage: Example.exe <plug-in.dll> [<add-in.dll>...] request|event <contract|monitor> <command|trigger> [<parameter>]");
+                    clientId = group.FirstOrDefault();
+                }
+                else if (!Handle(host, plugin, kind, group, clientId))
+                {
                     return 2;
                 }
-                if (args[verb] == "request")
+            }
+
+            host.Dispose();
+            return 0;
+        }
+
+        private static bool IsKeyword(string word) => word == "request" || word == "event" || word == "client";
+
+        private static bool Handle(AddinHost host, PluginHost plugin, string kind, string[] group, string clientId)
+        {
+            if (group.Length < (kind == "request" || plugin != null ? 2 : 1))
+            {
+                Console.Error.WriteLine("usage: request <contract> <command> [<payload>] | event <callback> [<event args JSON>] | (plug-in) request|event <contract|monitor> <command|trigger> [<parameter>]");
+                return false;
+            }
+            var last = group.Length > (kind == "event" && plugin == null ? 1 : 2) ? group[group.Length - 1] : "";
+            if (plugin != null)
+            {
+                if (kind == "request")
                 {
-                    Console.WriteLine("request: " + PluginHost.RequestXml(plugin.PluginName, args[verb + 1], args[verb + 2], parameter));
-                    var answer = plugin.SendRequest(args[verb + 1], args[verb + 2], parameter, intermediate =>
+                    Console.WriteLine("request: " + PluginHost.RequestXml(plugin.PluginName, group[0], group[1], last));
+                    var answer = plugin.SendRequest(group[0], group[1], last, intermediate =>
                     {
                         Console.WriteLine("intermediate: " + intermediate);
                         return true;
@@ -63,24 +93,22 @@ namespace Example
                 }
                 else
                 {
-                    Console.WriteLine("event: " + PluginHost.EventXml(args[verb + 1], args[verb + 2], parameter));
-                    Console.WriteLine("response: " + plugin.RaiseEvent(args[verb + 1], args[verb + 2], parameter));
+                    Console.WriteLine("event: " + PluginHost.EventXml(group[0], group[1], last));
+                    Console.WriteLine("response: " + plugin.RaiseEvent(group[0], group[1], last));
                 }
             }
-            else if (args[verb] == "request")
+            else if (kind == "request")
             {
-                var request = new Request { Contract = args[verb + 1], Command = args[verb + 2], Payload = args.Length > verb + 3 ? args[verb + 3] : "" };
+                var request = new Request { Contract = group[0], Command = group[1], Payload = last, ClientId = clientId };
                 var response = host.HandleRequest(request, progress => Console.WriteLine("progress: " + progress.ToJson()));
                 Console.WriteLine("response: " + response?.ToJson());
             }
             else
             {
-                host.RaiseEvent(args[verb + 1], args.Length > verb + 2 ? args[verb + 2] : null);
-                Console.WriteLine("event raised: " + args[verb + 1]);
+                host.RaiseEvent(group[0], group.Length > 1 ? group[1] : null);
+                Console.WriteLine("event raised: " + group[0]);
             }
-
-            host.Dispose();
-            return 0;
+            return true;
         }
     }
 }

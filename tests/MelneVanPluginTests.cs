@@ -63,6 +63,9 @@ namespace Tests
             Assert.StartsWith("https://", status.OOBEUrl);
             Assert.Equal("UserNotProvidedConsent", status.UserConsentStatus);
             Assert.True(status.IsFirstLaunch);
+
+            File.WriteAllText(UserChoicesXml, "");
+            Assert.Equal("UserChoicesXmlMalformed", Data<OOBEDataResponse>("Get-OOBEStatus").UserConsentStatus);
         }
 
         [Fact]

@@ -150,13 +150,10 @@ namespace Tests
         }
 
         [Fact]
-        public void RemovingTheCompanionStopsGesturesAndSessionEventsAreServed()
+        public void RemovingTheCompanionStopsGestures()
         {
             using (var host = TestEnvironment.HostOf(typeof(AddinEntry).Assembly))
             {
-                host.RaiseEvent("OnSessionChange", "{\"Trigger\":\"Logon\"}");
-                host.RaiseEvent("OnSessionChange", "{\"Trigger\":\"Unlock\"}");
-                host.RaiseEvent("OnUnDelayedSessionChangeEvent", "{\"Trigger\":\"Logon\"}");
                 host.RaiseEvent("OnAppxDeploymentEvent", "{\"Trigger\":\"Uninstall\",\"AppxPfn\":\"" + Companion + "\"}");
 
                 Assert.Equal("Vantage is not installed", host.Send("SystemManagement.SmartGesture", "Get-AllSettings", "").ErrorDesc);

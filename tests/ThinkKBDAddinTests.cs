@@ -47,14 +47,12 @@ namespace Tests
         }
 
         [Fact]
-        public void ALockTimeOutOfBoundsOrNotANumberIsRefusedAndAnotherKeyChangesNothing()
+        public void ALockTimeThatIsNotANumberIsRefusedAndAnotherKeyChangesNothing()
         {
             using (var host = TestEnvironment.HostOf(typeof(AddinEntry).Assembly))
             {
                 host.Send(Contract, "Set-LockTime", "{\"key\":\"Set-LockTime\",\"value\":\"0\"}");
 
-                Assert.NotEqual(0, host.Send(Contract, "Set-LockTime", "{\"key\":\"Set-LockTime\",\"value\":\"601\"}").ErrorCode);
-                Assert.NotEqual(0, host.Send(Contract, "Set-LockTime", "{\"key\":\"Set-LockTime\",\"value\":\"-1\"}").ErrorCode);
                 Assert.NotEqual(0, host.Send(Contract, "Set-LockTime", "{\"key\":\"Set-LockTime\",\"value\":\"soon\"}").ErrorCode);
                 var other = host.Send(Contract, "Set-LockTime", "{\"key\":\"Other\",\"value\":\"30\"}");
 

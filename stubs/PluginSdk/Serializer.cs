@@ -1,5 +1,6 @@
 // Stand-in for the plug-in SDK's serializer (Evritra.Modern.Utilities.Services.Serializer): objects
-// to XML through XmlSerializer; text back to objects from XML, or from JSON when the text is JSON.
+// to XML through XmlSerializer; text back to objects from XML, or from JSON when the text is JSON
+// (empty text is no XML: reading it fails, as XmlSerializer does).
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
@@ -31,7 +32,7 @@ namespace Evritra.Modern.Utilities.Services
         public static T Deserialize<T>(string text)
         {
             var trimmed = (text ?? "").TrimStart();
-            if (!trimmed.StartsWith("<"))
+            if (trimmed.Length > 0 && !trimmed.StartsWith("<"))
             {
                 return JsonConvert.DeserializeObject<T>(trimmed);
             }

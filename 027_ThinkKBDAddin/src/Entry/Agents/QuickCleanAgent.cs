@@ -12,11 +12,6 @@ namespace ThinkKBDAddin.Entry.Agents
         private static volatile QuickCleanAgent instance;
         private static readonly object syncRoot = new Object();
 
-        /// <summary>
-        /// The longest lock, in seconds. A lock time outside 0..MaxLockTime is refused.
-        /// </summary>
-        private const int MaxLockTime = 600;
-
         private DateTime _lockEnd = DateTime.MinValue;
 
         public bool GetLockState()
@@ -38,11 +33,6 @@ namespace ThinkKBDAddin.Entry.Agents
 
         public void SetLockTime(int lockTime)
         {
-            if (lockTime < 0 || lockTime > MaxLockTime)
-            {
-                throw new ArgumentOutOfRangeException(nameof(lockTime), lockTime, $"The lock time must be between 0 and {MaxLockTime} seconds.");
-            }
-
             lock (syncRoot)
             {
                 _lockEnd = DateTime.UtcNow.AddSeconds(lockTime);

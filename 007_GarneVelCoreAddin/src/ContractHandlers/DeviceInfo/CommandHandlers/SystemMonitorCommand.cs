@@ -33,7 +33,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.DeviceInfo.CommandHandlers
                         // Engine instances end in "_engtype_<type>"; the load of one engine type
                         // is the sum over its instances.
                         gpus = samples[GpuEngines].Where(engine => engine.Value > 0)
-                            .GroupBy(engine => engine.Key.Substring(engine.Key.LastIndexOf("engtype_", StringComparison.Ordinal) + 1))
+                            .GroupBy(engine => engine.Key.Substring(engine.Key.LastIndexOf("engtype_", StringComparison.Ordinal) + "engtype_".Length))
                             .Select(type => new Gpu { Name = type.Key, Utilization = type.Sum(engine => engine.Value) })
                             .ToList(),
                         networkAdapters = samples[Received].Select(adapter => new NetworkAdapterInfo
