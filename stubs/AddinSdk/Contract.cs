@@ -18,7 +18,9 @@ namespace Evritra.VantageService.Utilities.Contract
         Pending,
         Success,
         Unknown,
-        ProgressResult
+        ProgressResult,
+        Sync,
+        Data
     }
 
     public class Request : Serialization<Request>

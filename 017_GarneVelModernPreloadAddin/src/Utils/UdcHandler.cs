@@ -9,7 +9,7 @@ namespace GarneVel.ModernPreloadAddin.Utils
     /// <summary>
     /// UdcHandler class
     /// </summary>
-    public class UdcHandler : IUdcHandler
+    public partial class UdcHandler : IUdcHandler
     {
         /// <summary>
         /// Returns a connection with the fixed parameters.

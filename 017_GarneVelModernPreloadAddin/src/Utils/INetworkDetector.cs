@@ -1,0 +1,15 @@
+// INetworkDetector as NetworkDetector.2.cs declares it (NetworkDetector.2.cs stays out of the build, see README).
+namespace GarneVel.ModernPreloadAddin.Utils
+{
+    /// <summary>
+    /// Interface for network detection.
+    /// </summary>
+    public interface INetworkDetector
+    {
+        /// <summary>
+        /// Determine whether the network is available.
+        /// </summary>
+        /// <returns></returns>
+        bool IsNetworkingAvailable();
+    }
+}
