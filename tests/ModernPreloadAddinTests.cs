@@ -138,15 +138,17 @@ namespace Tests
             using (var host = Host())
             {
                 Response response = null;
+                var unshared = -1;
                 // a thread in a network namespace of its own sees only a loopback adapter that is down
                 var offline = new Thread(() =>
                 {
-                    Assert.Equal(0, unshare(0x40000000));
+                    unshared = unshare(0x40000000);
                     response = host.Send(Contract, "Is-Entitled", "{}");
                 });
                 offline.Start();
                 offline.Join();
 
+                Assert.Equal(0, unshared);
                 Assert.Equal(503, response.ErrorCode);
                 Assert.Equal("No internet detected.", response.ErrorDesc);
             }
