@@ -650,7 +650,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
             RegistryHelper registry = RegistryHelper.GetInstance();
             int value = 0;
 
-            registry.GetRegistryInt(Registry.CurrentUser, AutoEnableKeyLockPath, AutoEnableKeyLockValue, ref value);
+            registry.GetRegistryInt(Registry.CurrentUser, AutoEnableKeyLockPath, AutoEnableKeyLockValue, out value);
 
             if (value != 0)
             {

@@ -9,7 +9,6 @@ using Evritra.Modern.Utilities.Services.Logging;
 using GarneVel;
 using Evritra.Modern.Plugins.GamingUtilities;
 using ContractConstants = Evritra.Modern.Contracts.GSync.ContractConstants;
-using Version = Evritra.VantageService.Utilities.Version;
 using Evritra.Modern.Contracts.GameCommon;
 using Evritra.Modern.Contracts.GameDetect;
 using System.Threading;
@@ -74,9 +73,9 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
                 _rpcClient = new RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
             }
 
-            public string MakeRequest(string request, RpcClient.ProgressCallBack progressCallBack = null)
+            public string MakeRequest(string request, Func<string, GarneVel.RpcCommon.RpcCallbackResult> progressCallBack = null)
             {
-                return _rpcClient.MakeRequest(request, progressCallBack);
+                return _rpcClient.MakeRequest(request, progressCallBack, null);
             }
         }
 

@@ -21,6 +21,7 @@ namespace Evritra.Modern.ImController.ImClient.Models
         public bool IsComplete { get; set; }
         public int PercentageComplete { get; set; }
         public ContractResponse ContractResponse { get; set; }
+        public int KeepAliveMinutes { get; set; }
     }
 
     public class ContractResponse

@@ -1,4 +1,5 @@
 using Evritra.Modern.Contracts.Gaming.Enums;
+using Evritra.Modern.Contracts.GameCommon;
 using Evritra.Modern.Plugins.GamingUtilities;
 using Evritra.Modern.Utilities.Services.Logging;
 using System;
@@ -24,7 +25,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
             try
             {
                 var  isSupportCap = GSyncAgent.GetInstance().IsSupportGSync();
-                isSupportGync = (isSupportCap.Capabilities & Capabilities.IsSupportGSync) == Capabilities.IsSupportGSync;
+                isSupportGync = (isSupportCap.Capabilities & CapabilityType.GSyncTechFeatureMask) == CapabilityType.GSyncTechFeatureMask;
                 isSupportDGPU = GSyncAgent.GetInstance().GetDGPUPlugCapability().capabilityList.Count > 0;
                 // The control counts as supported when either the GSync capability bit is set or
                 // the dGPU plug capability list has at least one entry.
