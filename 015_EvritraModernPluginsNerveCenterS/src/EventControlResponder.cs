@@ -672,6 +672,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
 
         private void RegisterAutoSettingsStatusEvent()
         {
+            new RegistryMonitorHelper().SetRegValueMonitor("HKEY_CURRENT_USER", AutoEnableKeyLockPath.Replace("\\", "\\\\"), AutoEnableKeyLockValue, new EventArrivedEventHandler(AutoSettingsStatusEventHandler));
         }
         #endregion
     }

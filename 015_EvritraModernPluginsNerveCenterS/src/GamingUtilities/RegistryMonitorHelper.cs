@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using System.Security.Principal;
 using Evritra.Modern.Utilities.Services.Logging;
 
 namespace Evritra.Modern.Plugins.GamingUtilities
@@ -14,6 +15,12 @@ namespace Evritra.Modern.Plugins.GamingUtilities
         {
             try
             {
+                // WMI watches HKEY_CURRENT_USER only as the user's key under HKEY_USERS.
+                if (hive == "HKEY_CURRENT_USER")
+                {
+                    hive = "HKEY_USERS";
+                    keyPath = WindowsIdentity.GetCurrent().User.Value + "\\\\" + keyPath;
+                }
                 _watcher = new ManagementEventWatcher(new WqlEventQuery(
                     $"SELECT * FROM RegistryValueChangeEvent WHERE Hive='{hive}' AND KeyPath='{keyPath}' AND ValueName='{valueName}'"));
                 _watcher.EventArrived += handler;
