@@ -29,8 +29,7 @@ namespace Evritra.Modern.Contracts.GameCommon
         GameSwitchButtonFeature = 8,
         GSyncTechFeatureMask = 16,
         TouchpadLockCapability = 32,
-        WinKeyLockCapability = 64,
-        GameDetectFeature = 128
+        WinKeyLockCapability = 64
     }
 
     public class Capability
