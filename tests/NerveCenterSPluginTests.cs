@@ -42,16 +42,22 @@ namespace Tests
             return Serializer.Deserialize<BrokerResponseTask>(plugin.SendRequest(contract, command, parameter)).ContractResponse;
         }
 
+        /// <summary>The plug-in log from the given offset, read without keeping the logger from writing.</summary>
+        private static string ReadLog(long from = 0)
+        {
+            using (var reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                reader.BaseStream.Seek(from, SeekOrigin.Begin);
+                return reader.ReadToEnd();
+            }
+        }
+
         /// <summary>What the plug-in logged while the event was handled.</summary>
         private string LogOf(string monitor, string trigger, string parameter)
         {
             var before = File.Exists(Log) ? new FileInfo(Log).Length : 0;
             Assert.Null(Serializer.Deserialize<EventResponse>(plugin.RaiseEvent(monitor, trigger, parameter)).Error);
-            using (var reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-            {
-                reader.BaseStream.Seek(before, SeekOrigin.Begin);
-                return reader.ReadToEnd();
-            }
+            return ReadLog(before);
         }
 
         [Fact]
@@ -87,7 +93,7 @@ namespace Tests
         {
             Assert.Equal("Get-IGPUModeStatus:", Send("Gaming.GSync", "Get-IGPUModeStatus").Response.Data);
             Assert.Equal("Set-IGPUModeStatus:1", Send("Gaming.GSync", "Set-IGPUModeStatus", "1").Response.Data);
-            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Log).Contains("Metric DGPUDataEvent status=HybridIGPUMode"), 5000));
+            Assert.True(SpinWait.SpinUntil(() => ReadLog().Contains("Metric DGPUDataEvent status=HybridIGPUMode"), 5000));
         }
 
         [Fact]
