@@ -38,7 +38,7 @@ namespace PreloadAddins
                     var manifestFile = $@"{Evritra.VantageService.Utilities.VantageConfigUtil.AddinRootFolder}\{addin}\AddinManifest.xml";
                     var manifestContent = File.ReadAllText(manifestFile, System.Text.Encoding.UTF8);
                     var mfst = AddinManifest.FromXml(manifestContent);
-                    var filePath = $@"{Evritra.VantageService.Utilities.VantageConfigUtil.AddinRootFolder}\\{addin}\\{mfst.Version}\\{addin}.cat";
+                    var filePath = $@"{Evritra.VantageService.Utilities.VantageConfigUtil.AddinRootFolder}\{addin}\{mfst.Version}\{addin}.cat";
                     if(!File.Exists(filePath))
                     {
                         Logger.Trace($"{addin} catalogfile {filePath} not exist!");
@@ -87,10 +87,10 @@ namespace PreloadAddins
             }
         }
 
-        private static void RemoveFilteredAddins(string[] applicableAddins)
+        private static Task RemoveFilteredAddins(string[] applicableAddins)
         {
-            // The task is never awaited, so every error is caught and logged inside it.
-            Task.Run(() =>
+            // Every error is caught and logged inside the task.
+            return Task.Run(() =>
             {
                 try
                 {
@@ -137,11 +137,12 @@ namespace PreloadAddins
                 // logged below, and nothing is removed, registered or installed.
                 var applicableAddins = (from o in ConfigService.VantageConfigService.Instance.Subscription.Addins select o.Name);
                 Logger.Debug($"applicableAddins is {string.Join(" ", applicableAddins.ToArray())}");
-                // Stale add-ins are removed first. Catalogs are then registered before
-                // AddinInstall.Execute runs.
-                RemoveFilteredAddins(applicableAddins.ToArray());
+                // Stale add-ins are removed while the catalogs are registered and AddinInstall.Execute
+                // runs; the removal is waited for before Main returns.
+                var removal = RemoveFilteredAddins(applicableAddins.ToArray());
                 InstallCatfile(applicableAddins.ToList());
                 AddinInstall.Execute(applicableAddins.ToArray());
+                removal.Wait();
             }
             catch(Exception e)
             {

@@ -10,5 +10,11 @@ namespace Evritra.VantageService.Utilities.Addin
     {
         public string Name { get; set; }
         public string Version { get; set; }
+        public string File { get; set; }
+        public string Hash { get; set; }
+        public string ManifestHash { get; set; }
+        public RunAs RunAs { get; set; }
+        public bool IsRollback { get; set; }
+        public string LicenseHash { get; set; }
     }
 }

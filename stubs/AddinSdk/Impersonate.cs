@@ -10,5 +10,7 @@ namespace Evritra.VantageService.Utilities.Impersonate
         public void Dispose()
         {
         }
+
+        public bool SuccefullyImpersonated => true;
     }
 }

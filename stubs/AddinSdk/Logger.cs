@@ -26,6 +26,7 @@ namespace Evritra.VantageService.Utilities.LogUtil
 
         private static void Write(string level, string message)
         {
+            WriteConsole(level, message);
             try
             {
                 lock (Sync)
@@ -42,6 +43,34 @@ namespace Evritra.VantageService.Utilities.LogUtil
             }
             catch (UnauthorizedAccessException)
             {
+            }
+        }
+
+        private static Writers.ConsoleWriter consoleWriter;
+        private static Level consoleLevel;
+
+        public enum Level
+        {
+            Trace,
+            Debug,
+            Info,
+            Warn,
+            Error,
+            Fatal
+        }
+
+        /// <summary>Also writes the lines of the given level and above to the console.</summary>
+        public static void Setup(Writers.ConsoleWriter writer, Level level)
+        {
+            consoleWriter = writer;
+            consoleLevel = level;
+        }
+
+        private static void WriteConsole(string level, string message)
+        {
+            if (consoleWriter != null && (Level)Enum.Parse(typeof(Level), level, true) >= consoleLevel)
+            {
+                consoleWriter.Write($"[{level}] {message}");
             }
         }
     }

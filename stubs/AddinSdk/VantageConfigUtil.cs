@@ -14,5 +14,6 @@ namespace Evritra.VantageService.Utilities
         public static string ConfigurationRoot => VantageRoot;
         public static string ServiceConfigRoot => Path.Combine(VantageRoot, "Service");
         public static string AddinRootFolder => Path.Combine(VantageRoot, "Addins");
+        public static string AddinConfigRoot => Path.Combine(VantageRoot, "AddinConfig");
     }
 }

@@ -24,7 +24,7 @@ namespace PreloadAddins.ConfigService
         private const int EightHours = 8 * 60 * 60 * 1000;
 
         private const int TenMinutes = 10 * 60 * 1000;
-        private static readonly string CacheConfigLocation =
+        private static string CacheConfigLocation =>
             VantageConfigUtil.ConfigurationRoot + @"\SystemData\ConfigService\ConfigCache.json";
 
         private readonly AutoResetEvent _updateEvent = new AutoResetEvent(true);

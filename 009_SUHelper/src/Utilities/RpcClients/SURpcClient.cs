@@ -9,7 +9,7 @@ namespace SUHelper.Utilities.RpcClients
         GarneVel.RpcClient _rpcClient;
         public SURpcClient() 
         {
-            _rpcClient = new GarneVel.RpcClient("00000000-0000-0000-0000-000000000000");
+            _rpcClient = new GarneVel.RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
         }
 
         public string MakeRequest(string request) 
