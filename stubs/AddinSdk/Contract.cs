@@ -18,7 +18,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Pending,
         Success,
         Unknown,
-        ProgressResult
+        ProgressResult,
+        Response
     }
 
     public class Request : Serialization<Request>

@@ -173,6 +173,7 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
     {
         public ProcMonitorTrigger Trigger { get; set; }
         public string ProcessName { get; set; }
+        public string AppxPfn { get; set; }
     }
 
     public class DeviceChangeEventArgs : Serialization<DeviceChangeEventArgs>

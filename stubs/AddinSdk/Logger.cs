@@ -44,5 +44,17 @@ namespace Evritra.VantageService.Utilities.LogUtil
             {
             }
         }
+
+        public enum Level
+        {
+            Trace,
+            Debug,
+            Info,
+            Warn,
+            Error,
+            Fatal
+        }
+
+        public static void Log(Level level, string message) => Write(level.ToString().ToUpperInvariant(), message);
     }
 }

@@ -20,7 +20,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
     {
         string QueryValue(string keyPath, string valueName, bool is64BitView);
         IEnumerable<KeyValuePair<string, string>> QueryAll(string keyPath, bool is64BitView);
-        IEnumerable<string> QuerySubKeys(string keyPath, bool is64BitView);
+        string[] QuerySubKeys(string keyPath, bool is64BitView);
         bool WriteValue(string keyPath, string valueName, string value, bool is64BitView, RegistryValueType type);
     }
 
@@ -47,7 +47,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         }
 
         /// <summary>The names of the key's sub-keys, or null when the key is missing.</summary>
-        public IEnumerable<string> QuerySubKeys(string keyPath, bool is64BitView)
+        public string[] QuerySubKeys(string keyPath, bool is64BitView)
         {
             using (var key = Open(keyPath, is64BitView, false))
             {

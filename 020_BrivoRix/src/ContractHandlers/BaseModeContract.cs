@@ -161,7 +161,7 @@ namespace BrivoRix.ContractHandlers
             var featureStatus = FeatureStatusExtension.Default;
             // OK keeps the default status; any other type is recorded as the view error before
             // scanning.
-            if (type != EvritraViewErrorType.OK)
+            if (type != EvritraViewErrorType.Ok)
             {
                 featureStatus.EvritraViewError = type;
             }

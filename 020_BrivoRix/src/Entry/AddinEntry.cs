@@ -82,6 +82,7 @@ namespace BrivoRix.Entry
                 {
                     evritraView,
                     new LLNetInformationProvider(),
+                    new AwareInformationProvider(),
                     new LvfServiceInitializer(awareService, videoEnhanceService)
                 });
             evritraAdaptiveModesInitialization.Execute();

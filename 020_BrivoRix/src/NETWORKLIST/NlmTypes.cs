@@ -46,4 +46,37 @@ namespace NETWORKLIST
         NLM_NETWORK_CATEGORY_PRIVATE,
         NLM_NETWORK_CATEGORY_DOMAIN_AUTHENTICATED
     }
+
+    /// <summary>
+    /// The Network List Manager (CLSID DCB00C01-570F-4A9B-8D69-199FDBA5723B) and the part of its
+    /// dual interface that is called: GetNetworks, the first method after IDispatch.
+    /// </summary>
+    [ComImport]
+    [Guid("DCB00000-570F-4A9B-8D69-199FDBA5723B")]
+    public interface INetworkListManager
+    {
+        [DispId(1)]
+        IEnumNetworks GetNetworks(NLM_ENUM_NETWORK Flags);
+    }
+
+    [ComImport]
+    [Guid("DCB00003-570F-4A9B-8D69-199FDBA5723B")]
+    public interface IEnumNetworks : System.Collections.IEnumerable
+    {
+        [DispId(-4)]
+        new System.Collections.IEnumerator GetEnumerator();
+    }
+
+    [ComImport]
+    [Guid("DCB00000-570F-4A9B-8D69-199FDBA5723B")]
+    [CoClass(typeof(NetworkListManagerClass))]
+    public interface NetworkListManager : INetworkListManager
+    {
+    }
+
+    [ComImport]
+    [Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")]
+    public class NetworkListManagerClass
+    {
+    }
 }

@@ -82,7 +82,17 @@ namespace BrivoRix.ContractHandlers.Eco
 
         public PowerMode GetPowerMode()
         {
-            var powerStatus = PowerGetEffectiveOverlayScheme(out var guid);
+            uint powerStatus;
+            Guid guid;
+            try
+            {
+                powerStatus = PowerGetEffectiveOverlayScheme(out guid);
+            }
+            catch (TypeLoadException)
+            {
+                // powrprof.dll or its overlay API is missing (not Windows 10): a failed query.
+                return PowerMode.Other;
+            }
             if (powerStatus == 0)
             {
                 return ConvertToPowerMode(guid);
@@ -100,7 +110,15 @@ namespace BrivoRix.ContractHandlers.Eco
                 return false;
             }
 
-            var powerStatus = PowerSetActiveOverlayScheme(powerId.Value);
+            uint powerStatus;
+            try
+            {
+                powerStatus = PowerSetActiveOverlayScheme(powerId.Value);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
             if (powerStatus == 0)
             {
                 return true;

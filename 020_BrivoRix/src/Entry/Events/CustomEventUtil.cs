@@ -63,7 +63,7 @@ namespace BrivoRix.Entry.Events
         /// The serialized status is logged at trace level before it is fired, so the same JSON
         /// appears in both places.
         /// </summary>
-        public static void ErrorEvent(FeatureStatus featureStatus)
+        public static void ErrorEvent(this FeatureStatus featureStatus)
         {
             var message = featureStatus.ToJson();
             Logger.Trace($"Error Message is {message}");

@@ -1,0 +1,33 @@
+// Stand-in for the add-in SDK's telemetry client (Evritra.VantageService.Utilities.TelemetryClient.TelemetryLogger).
+// No telemetry service is reached: each event is appended as one JSON line to
+// <VantageConfigUtil.LogFolder>/Telemetry_<app>.log.
+using System;
+using System.IO;
+using Newtonsoft.Json;
+
+namespace Evritra.VantageService.Utilities.TelemetryClient
+{
+    public class TelemetryLogger
+    {
+        private readonly string _app;
+        private readonly string _version;
+        private readonly string _appKey;
+
+        public TelemetryLogger(string app, string version, string appKey)
+        {
+            _app = app;
+            _version = version;
+            _appKey = appKey;
+        }
+
+        public void LogEvent(string name, string data)
+        {
+            Directory.CreateDirectory(VantageConfigUtil.LogFolder);
+            var line = JsonConvert.SerializeObject(new { time = DateTime.UtcNow, app = _app, version = _version, name, data });
+            lock (this)
+            {
+                File.AppendAllText(Path.Combine(VantageConfigUtil.LogFolder, "Telemetry_" + _app + ".log"), line + Environment.NewLine);
+            }
+        }
+    }
+}
