@@ -81,7 +81,21 @@ namespace Tests
             return string.IsNullOrEmpty(response.Payload) ? null : JObject.Parse(response.Payload);
         }
 
-        private static JObject Stored() => JObject.Parse(File.ReadAllText(SettingsFile));
+        /// <summary>The add-in's user settings; the background feature scan may be rewriting the file.</summary>
+        private static JObject Stored()
+        {
+            for (var i = 0; ; i++)
+            {
+                try
+                {
+                    return JObject.Parse(File.ReadAllText(SettingsFile));
+                }
+                catch (Newtonsoft.Json.JsonReaderException) when (i < 20)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+        }
 
         private static FakeLvfService AttachLvfService()
         {
@@ -290,9 +304,12 @@ namespace Tests
             Send("AdaptiveModes.Shield", "Set-Config", "{\"AutoPromptVPN\":true}");
             Send("AdaptiveModes.Shield", "Toggle", "{\"Enable\":true}");
 
+            var log = Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).OrderBy(File.GetLastWriteTimeUtc).Last();
+            var before = File.ReadAllLines(log).Count(l => l.EndsWith("No Default VPN."));
+
             host.RaiseEvent("OnWlanEvent", "{\"Trigger\":\"Connected\"}");
 
-            Assert.EndsWith("No Default VPN.", TestEnvironment.LastLogLine());
+            Assert.Equal(before + 1, File.ReadAllLines(log).Count(l => l.EndsWith("No Default VPN.")));
         }
 
         [Fact]
