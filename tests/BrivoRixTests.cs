@@ -24,6 +24,7 @@ namespace Tests
         private static readonly string SettingsFile = Path.Combine(TestEnvironment.Root, "AddinSettings", "CurrentUser", Environment.UserName, "020_BrivoRix.json");
         private static readonly string StoreFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra", "Vantage", "AddinData", "BrivoRix");
         private static readonly string StartMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", "BrivoRixTests");
+        private static readonly string PowerSlider = BrivoRix.ContractHandlers.Eco.Dispatcher.DispatcherPath.Substring(@"HKEY_LOCAL_MACHINE\".Length);
         private const string Webcam = @"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam";
 
         private readonly List<Event> events = new List<Event>();
@@ -52,6 +53,7 @@ namespace Tests
             if (Directory.Exists(StartMenu)) Directory.Delete(StartMenu, true);
             Registry.CurrentUser.DeleteSubKeyTree(Webcam, false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Evritra\CompanionApp", false);
+            Registry.LocalMachine.DeleteSubKeyTree(PowerSlider, false);
         }
 
         private void Record(Event e)
@@ -273,7 +275,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PowerSchemeChangeRefreshesThePowerMode()
+        public void PowerSchemeAndPowerSliderChangesRefreshThePowerModes()
         {
             Send("AdaptiveModes.Eco", "Set-PowerMode", "{\"PowerMode\":2}");
             lock (events) events.Clear();
@@ -282,6 +284,14 @@ namespace Tests
 
             // powrprof.dll is not here, so the overlay reads Other
             Assert.Contains(Fired(UpdateModesStateEvent), e => (int?)e["PowerMode"] == int.MaxValue);
+
+            // the power slider's setting 1 is the dispatcher's Efficiency
+            using (var key = Registry.LocalMachine.CreateSubKey(PowerSlider))
+            {
+                key.SetValue("ITS_CurrentSetting", 1, RegistryValueKind.DWord);
+            }
+            host.RaiseEvent("OnRegistryChange", "{\"KeyPath\":\"" + BrivoRix.ContractHandlers.Eco.Dispatcher.DispatcherPath.Replace("\\", "\\\\") + "\"}");
+            Assert.Contains(Fired(UpdateModesStateEvent), e => (int?)e["DispatcherMode"] == 0);
         }
 
         [Fact]
