@@ -1,6 +1,6 @@
 // Stand-in for the add-in SDK's telemetry client (Evritra.VantageService.Utilities.TelemetryClient.TelemetryLogger).
 // No telemetry service is reached: each event is appended as one JSON line to
-// <VantageConfigUtil.LogFolder>/Telemetry_<app>.log.
+// <VantageConfigUtil.LogFolder>/Telemetry/<app>.log.
 using System;
 using System.IO;
 using Newtonsoft.Json;
@@ -22,11 +22,12 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
 
         public void LogEvent(string name, string data)
         {
-            Directory.CreateDirectory(VantageConfigUtil.LogFolder);
+            var folder = Path.Combine(VantageConfigUtil.LogFolder, "Telemetry");
+            Directory.CreateDirectory(folder);
             var line = JsonConvert.SerializeObject(new { time = DateTime.UtcNow, app = _app, version = _version, name, data });
             lock (this)
             {
-                File.AppendAllText(Path.Combine(VantageConfigUtil.LogFolder, "Telemetry_" + _app + ".log"), line + Environment.NewLine);
+                File.AppendAllText(Path.Combine(folder, _app + ".log"), line + Environment.NewLine);
             }
         }
     }
