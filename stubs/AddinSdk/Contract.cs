@@ -20,7 +20,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Unknown,
         ProgressResult,
         Sync,
-        Data
+        Data,
+        Response
     }
 
     public class Request : Serialization<Request>

@@ -73,5 +73,6 @@ namespace Evritra.VantageService.Utilities.LogUtil
                 consoleWriter.Write($"[{level}] {message}");
             }
         }
+        public static void Log(Level level, string message) => Write(level.ToString().ToUpperInvariant(), message);
     }
 }
