@@ -19,6 +19,7 @@ namespace Example
     {
         public static int Main(string[] args)
         {
+            if (args.FirstOrDefault() == "udc") return Udc.Run(args.Skip(1).ToArray());
             var verb = Array.FindIndex(args, a => a == "request" || a == "event");
             if (verb < 1 || args.Length < verb + 2 || (args[verb] == "request" && args.Length < verb + 3))
             {
