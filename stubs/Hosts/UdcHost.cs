@@ -67,8 +67,9 @@ namespace ServiceHost
         }
 
         /// <summary>
-        /// Runs the plug-in in this process: Init, each (command, data) notification in turn, then,
-        /// after the file's runSeconds, Stop. Each answer goes to answer.
+        /// Runs the plug-in in this process: Init, each (command, data) notification in turn, each
+        /// followed by the file's runSeconds for the plug-in's own work, then Stop. Each answer goes
+        /// to answer.
         /// </summary>
         public void Run(string assemblyPath, IList<(string command, string data)> notifications, Action<string> answer)
         {
@@ -77,8 +78,8 @@ namespace ServiceHost
             foreach (var (command, data) in notifications)
             {
                 answer((string)Call(plugin, "OnNotification", command, data));
+                Thread.Sleep(TimeSpan.FromSeconds((double?)config["runSeconds"] ?? 0));
             }
-            Thread.Sleep(TimeSpan.FromSeconds((double?)config["runSeconds"] ?? 0));
             Call(plugin, "Stop");
         }
 
