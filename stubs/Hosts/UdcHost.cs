@@ -6,8 +6,8 @@
 // handing the command to the plug-in instance of that target (the file's targets: id -> assembly),
 // run elevated in the host's own process. A plug-in instance runs with the rights of its process:
 // the host runs a user instance in a child process of an unprivileged user (the file's user,
-// default nobody; its profile a folder under
-// $VANTAGE_ROOT/Users), which hands its SendToTarget back to the host over its standard output and input.
+// default nobody, with a profile folder under $VANTAGE_ROOT/Users), which hands its SendToTarget
+// back to the host over its standard output and input.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -47,14 +47,14 @@ namespace ServiceHost
         }
 
         /// <summary>Creates the plug-in class of the assembly with this host as its host object.</summary>
-        public object Create(string assemblyPath)
+        private object Create(string assemblyPath)
         {
             var assembly = Assembly.LoadFrom(Path.GetFullPath(assemblyPath));
             var entry = assembly.GetExportedTypes().First(t => t.IsClass && t.GetConstructor(new[] { typeof(object) }) != null && t.GetMethod("OnNotification") != null);
             return Activator.CreateInstance(entry, this);
         }
 
-        public static object Call(object plugin, string method, params object[] args)
+        private static object Call(object plugin, string method, params object[] args)
         {
             try
             {
