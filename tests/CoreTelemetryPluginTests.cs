@@ -60,7 +60,7 @@ namespace Tests
             }
         }
 
-        private UdcHost Host(string frequency = "7d", bool reporting = true, double runSeconds = 1)
+        private UdcHost Host(string frequency = "7d", bool reporting = true, double runSeconds = 2)
         {
             var reportingPolicy = new JObject { ["app_reporting"] = new JObject { ["frequency"] = frequency, ["packageTypes"] = new JArray("windows-legacy") } };
             var config = new JObject
@@ -165,7 +165,7 @@ namespace Tests
             WriteLastSync();
             statuses.Enqueue(503);
 
-            RunUser(Host(runSeconds: 65), "registerUDCStatusUpdate", "registered");
+            RunUser(Host(runSeconds: 61), "registerUDCStatusUpdate", "registered");
 
             Assert.Equal(2, uploads.Count);
             Assert.Contains("UdcTestApp", File.ReadAllText(AppList));

@@ -30,6 +30,9 @@ namespace ServiceHost
         private const string ChildVariable = "UDC_HOST_CHILD";
         private readonly JObject config;
         private readonly Dictionary<string, object> targets = new Dictionary<string, object>();
+        private readonly object activity = new object();
+        private int callsInProgress;
+        private DateTime lastCall;
 
         public static string DefaultConfigPath => Path.Combine(VantageConfigUtil.VantageRoot, "UdcHost.json");
 
@@ -68,8 +71,8 @@ namespace ServiceHost
 
         /// <summary>
         /// Runs the plug-in in this process: Init, each (command, data) notification in turn, each
-        /// followed by the file's runSeconds for the plug-in's own work, then Stop. Each answer goes
-        /// to answer.
+        /// followed by the plug-in's own work until it has called the host for none of the file's
+        /// runSeconds, then Stop. Each answer goes to answer.
         /// </summary>
         public void Run(string assemblyPath, IList<(string command, string data)> notifications, Action<string> answer)
         {
@@ -78,7 +81,12 @@ namespace ServiceHost
             foreach (var (command, data) in notifications)
             {
                 answer((string)Call(plugin, "OnNotification", command, data));
-                Thread.Sleep(TimeSpan.FromSeconds((double?)config["runSeconds"] ?? 0));
+                Active(0);
+                var quiet = TimeSpan.FromSeconds((double?)config["runSeconds"] ?? 0);
+                while (!Quiet(quiet))
+                {
+                    Thread.Sleep(100);
+                }
             }
             Call(plugin, "Stop");
         }
@@ -124,6 +132,7 @@ namespace ServiceHost
 
         public string Send(string command, string data)
         {
+            Active(1);
             try
             {
                 switch (command)
@@ -142,10 +151,27 @@ namespace ServiceHost
             {
                 return Failure(e.Message);
             }
+            finally
+            {
+                Active(-1);
+            }
         }
 
         /// <summary>Hands the command to the target's instance (created and started on first use).</summary>
         public string SendToTarget(string command, string data, string targetId, string targetName)
+        {
+            Active(1);
+            try
+            {
+                return HandToTarget(command, data, targetId, targetName);
+            }
+            finally
+            {
+                Active(-1);
+            }
+        }
+
+        private string HandToTarget(string command, string data, string targetId, string targetName)
         {
             if (Environment.GetEnvironmentVariable(ChildVariable) != null)
             {
@@ -174,6 +200,7 @@ namespace ServiceHost
 
         public void LogMessage(int severity, string message)
         {
+            Active(0);
             Console.Error.WriteLine("log " + severity + ": " + message);
         }
 
@@ -184,6 +211,24 @@ namespace ServiceHost
                 Call(target, "Stop");
             }
             targets.Clear();
+        }
+
+        /// <summary>Counts a call of the plug-in to the host that begins (1), ends (-1) or is over at once (0).</summary>
+        private void Active(int change)
+        {
+            lock (activity)
+            {
+                callsInProgress += change;
+                lastCall = DateTime.UtcNow;
+            }
+        }
+
+        private bool Quiet(TimeSpan quiet)
+        {
+            lock (activity)
+            {
+                return callsInProgress == 0 && DateTime.UtcNow - lastCall >= quiet;
+            }
         }
 
         private string InvokeHttpRequest(JObject request)
