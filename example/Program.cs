@@ -21,6 +21,7 @@ namespace Example
     {
         public static int Main(string[] args)
         {
+            if (args.FirstOrDefault() == "udc") return Udc.Run(args.Skip(1).ToArray());
             var verb = Array.FindIndex(args, IsKeyword);
             if (verb < 1 || !args.Skip(verb).Any(a => a == "request" || a == "event"))
             {
