@@ -18,7 +18,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Pending,
         Success,
         Unknown,
-        ProgressResult
+        ProgressResult,
+        Notification
     }
 
     public class Request : Serialization<Request>

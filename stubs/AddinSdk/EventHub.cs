@@ -76,6 +76,15 @@ namespace Evritra.VantageService.Utilities.EventHub
                 return Subscriptions.RemoveAll(s => s.Name == subscription?.Name) > 0 ? 0 : -1;
             }
         }
+
+        /// <summary>Drops the subscriptions to the scheduled task of that name.</summary>
+        public static int UnRegisterScheduleEvent(string taskName)
+        {
+            lock (Subscriptions)
+            {
+                return Subscriptions.RemoveAll(s => s.Name == "ScheduleEvent" && (s.SubscriptionArgsJson ?? "").Contains(taskName)) > 0 ? 0 : -1;
+            }
+        }
     }
 }
 
@@ -84,6 +93,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription
     public class EventSubscription : Serialization<EventSubscription>
     {
         public string Name { get; set; }
+        public string SubscriptionArgsJson { get; set; }
     }
 
     public class FullEventSubscrition : Serialization<FullEventSubscrition>

@@ -5,7 +5,7 @@ using System;
 
 namespace Evritra.VantageService.Utilities.Impersonate
 {
-    public class ImpersonateHelper : IDisposable
+    public partial class ImpersonateHelper : IDisposable
     {
         public void Dispose()
         {

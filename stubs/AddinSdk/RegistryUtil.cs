@@ -13,7 +13,8 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         String = 0,
         RegSZ = String,
         DWord = 1,
-        RegDWord = DWord
+        RegDWord = DWord,
+        REG_SZ = String
     }
 
     public interface IRegistryQuery
@@ -111,5 +112,8 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
                     throw new ArgumentException("Unknown registry root " + root);
             }
         }
+
+        /// <summary>Writes a text value in the registry's default view.</summary>
+        public bool WriteValue(string keyPath, string valueName, string value) => WriteValue(keyPath, valueName, value, false, RegistryValueType.String);
     }
 }

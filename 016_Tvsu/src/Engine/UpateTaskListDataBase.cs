@@ -1,4 +1,4 @@
-using Common.telrevex_util;
+using Common.tvt_util;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,8 +15,8 @@ using Tvsu.Util;
 using Tvsu.Util.Log;
 using Tvsu.WMI;
 using Tvsu.WMI.Dock;
-using Telrevex.FileDownloader;
-using Telrevex.Util;
+using Tvt.FileDownloader;
+using Tvt.Util;
 
 namespace Tvsu.Engine
 {

@@ -1,15 +1,12 @@
 namespace GarneVel.SystemUpdateAddin
 {
-    using Client;
     using Common;
     using Evritra.CertificateValidation;
     using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-    using GarneVel.RpcClient;
     using Evritra.Modern.Utilities;
     using Evritra.Modern.Utilities.Services;
     using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
     using Evritra.VantageService.Utilities.Contract;
-    using ModelData;
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;
@@ -20,7 +17,6 @@ namespace GarneVel.SystemUpdateAddin
     using System.Xml.Linq;
     using ConfigScheduledTask;
     using Tvsu.Sdk;
-    using System.Data;
     using System.Threading.Tasks;
     using System.Net.Http.Headers;
     using System.Linq.Expressions;
@@ -28,9 +24,6 @@ namespace GarneVel.SystemUpdateAddin
     using Tvsu.Util;
     using Tvsu.Util.Log;
     using Tvsu.Nls;
-    using Tvsu.Sdk.Wrapper;
-    using Tvsu.PackageProcessApi;
-    using Tvsu.PackageProcessEngine;
     using Tvsu.Beans;
     using Tvsu.Coreq;
     using Tvt.Util.Enum;

@@ -23,7 +23,6 @@ using Tvsu.Logic;
 using Tvsu.Util;
 using static Tvsu.Util.MetricEventFactory;
 using Tvt.Util.Enum;
-using TVTLog.Singleton;
 using Mapping = Tvt.Mapping;
 using Tvsu.Nls;
 using GarneVel.SystemUpdateAddin.PayloadTypes;

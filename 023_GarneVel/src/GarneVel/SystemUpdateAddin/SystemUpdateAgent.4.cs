@@ -15,7 +15,6 @@ using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using Evritra.VantageService.Utilities.RegistryUtil;
-using GarneVel.SystemUpdateAddin.Cmd;
 using GarneVel.SystemUpdateAddin.Config;
 using GarneVel.SystemUpdateAddin.Defer;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
@@ -114,7 +113,7 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     // A null result is turned into an exception so the status is not set to
                     // Success and nothing is saved.
-                    var savedXMLData = _ScheduleUpdateXMLReader?.ReadXMLOrDefault(_UpdateScheduleXmlPath);
+                    var savedXMLData = _ScheduleUpdateXMLReader?.ReadXMLOrDefault(savedPath);
                     if (savedXMLData == null)
                     {
                         throw new Exception("savedXMLData is null");
@@ -371,14 +370,14 @@ namespace GarneVel.SystemUpdateAddin
                 // Pending tasks are handled first; a new search runs only if the task stage is
                 // Idle afterwards and the event is not the pending-once task.
                 await CheckUpdateTasklist(options);
-                if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.Idle.ToString() && (scheduleEventName.ToLowerInvariant() != ConfigScheduleTaskSubscription.PendingUpdateOnceTaskName.ToLowerInvariant()))
+                if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.idle.ToString() && (scheduleEventName.ToLowerInvariant() != ConfigScheduleTaskSubscription.PendingUpdateOnceTaskName.ToLowerInvariant()))
                 {
                     bool isDeferSupported = IsDeferSupported(scheduleEventName);
 
                     // Written in the sortable "s" pattern (yyyy-MM-ddTHH:mm:ss) using local time,
                     // not UTC.
                     new RegistryHelper().WriteValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\Evritra\\SystemUpdateAddin", "LastScheduleRunning", DateTime.Now.ToString("s"));
-                    await SearchAndDownloadInstallUpdates(ExecuteType.Auto, null, isDeferSupported, options);
+                    await SearchAndDownloadInstallUpdates(ExecuteType.Auto, null, null, null, isDeferSupported, options);
                 }
             }
             catch (Exception ex)
@@ -414,7 +413,7 @@ namespace GarneVel.SystemUpdateAddin
             bool isConnected = false;
             // Side effect: the current Vantage version is stored on EnvironmentManager; the
             // connection result is discarded.
-            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(out isConnected);
+            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isConnected);
 
             if (EnvironmentManager.Instance.IsAutoUdpateCancelSupported)
             {
@@ -495,7 +494,7 @@ namespace GarneVel.SystemUpdateAddin
                     tmpInfo.Status = result.Status;
                     tmpInfo.UpdateInfo = result.UpdateInfo;
                     UpateTaskListDataBase.Instance.SetCheckForUpdatesResult(tmpInfo);
-                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.Idle);
+                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
                 }
                 else
                 {

@@ -47,7 +47,7 @@ namespace GarneVel.SystemUpdateAddin
             ///If it's critical update, or recommended when schedulePackageType is "CriticalAndRecommended"
             if ((item.PackageSeverity == SeverityType.Critical.ToString()) ||
                 (item.PackageSeverity == SeverityType.Recommended.ToString() 
-                && packagetype == ScheduleUpdateXML.SchedulePackageType.CriticalAndRecommended.ToString()))
+                && packagetype == ScheduleUpdate.ScheduleUpdateXML.SchedulePackageType.CriticalAndRecommended.ToString()))
             {
                 // Critical always qualifies here. Recommended severity qualifies only under
                 // CriticalAndRecommended.
@@ -56,7 +56,7 @@ namespace GarneVel.SystemUpdateAddin
             else if (Tvsu.Engine.UpateTaskListDataBase.Instance.IsFirstTimeScheduler() == false)
             {
                /// Secondary: if RecommendedAutoUpdates is on, recommended can also install
-               if ((RecommendedAutoUpdates.ToString().ToUpper() == ScheduleUpdateXML.RecommendedSwitch.ON.ToString()) &&
+               if ((RecommendedAutoUpdates.ToString().ToUpper() == ScheduleUpdate.ScheduleUpdateXML.RecommendedSwitch.ON.ToString()) &&
                    (item.PackageType != null))
                {
                     if ((item.PackageType == PackageType.Recommended.ToString()))
@@ -83,7 +83,7 @@ namespace GarneVel.SystemUpdateAddin
                 string[] forcedupdatelist = null;
 
                 //sort original update list into normal list and forcested list
-                Dictionary<string, Update> AvailableupdateList = SeparateListByRebootType(updatelist, out normalupdatelist, out hasRebootDelayed, out isRequiredBios, out hasRestartUpdate);
+                Dictionary<string, Update> AvailableupdateList = SeparateListByRebootType(updatelist, ref normalupdatelist, ref hasRebootDelayed, ref isRequiredBios, ref hasRestartUpdate);
                 ProgressThread.ThreadStatus status = ProgressThread.ThreadStatus.Stopped;
 
                 if (normalupdatelist != null && normalupdatelist.Length != 0)
@@ -297,7 +297,7 @@ namespace GarneVel.SystemUpdateAddin
             DataBase.Instance.ChangeInstallDate(updt, false);
             DataBase.Instance.ChangeStatus(updt, UpdateStatus.Canceled);
 
-            UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, UpdateTaskStatus.Cancelled, true);
+            UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, UpdateTaskStatus.canceled, true);
             // The history goes to WMI only when the LE companion is installed.
             if (Tvt.Util.EnvironmentUtilities.IsVantageLEInstalled())
             {
@@ -426,7 +426,7 @@ namespace GarneVel.SystemUpdateAddin
                 logger.Info($"{familyName} is installed, trying to launch with appUserModelId: {familyName}!App {param}");
                 // The app id is the family name plus "!App". The activated process id is
                 // discarded.
-                ApplicationActivationHelper.ActivateApplication($@"{familyName}!App", param, ActivateOptions.NoErrorUI | ActivateOptions.NoSplashScreen, out pid);
+                ApplicationActivationHelper.ActivateApplication($@"{familyName}!App", param, ActivateOptions.NoErrorUI | ActivateOptions.NoSplashScreen, ref pid);
             }
         }
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Net.NetworkInformation;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using System.Reflection;
-using Tvsu.Logs;
 using Tvsu.Util.Log;
 using System.Threading.Tasks;
 using Evritra.Modern.Utilities;
@@ -17,11 +16,8 @@ using Evritra.VantageService.Utilities.Contract;
 using Tvsu.Util;
 using System.Linq;
 using GarneVel.SystemUpdateAddin.Defer;
-using Tvsu.Badge;
 using GarneVel.SystemUpdateAddin.Config;
-using Evritra.VantageService.Utilities.Config;
 using Microsoft.Win32.TaskScheduler;
-using Tvsu.Extensions;
 using ConfigScheduledTask;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Tvsu.Engine;
@@ -107,7 +103,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
                 else if (UpdateTaskStage.CHECKED.ToString() == stage)
                 {
-                    await SearchAndDownloadInstallUpdates(Tvt.Util.Enum.ExecuteType.AUTOMATIC, null, false, systemUpdateOptions);
+                    await SearchAndDownloadInstallUpdates(Tvt.Util.Enum.ExecuteType.AUTOMATIC, null, null, null, false, systemUpdateOptions);
                 }
                 else if (UpdateTaskStage.INSTALL_FINISHED.ToString() == stage ||
                          UpdateTaskStage.INSTALL_PARTIAL_FINISHED.ToString() == stage)
@@ -305,7 +301,7 @@ namespace GarneVel.SystemUpdateAddin
                             detectInstallProgress.ProgressinPercentage = Percentage;
                             statresponse.detectInstallProgress = detectInstallProgress;
 
-                            int percentcache = new UpateTaskListDataBase().GetCachedInstallPercent();
+                            int percentcache = UpateTaskListDataBase.Instance.GetCachedInstallPercent();
                             Modern.Contracts.SystemOptimization.SystemUpdate.InstallProgress installProgress = new Modern.Contracts.SystemOptimization.SystemUpdate.InstallProgress();
                             installProgress.ProgressinPercentage = percentcache.ToString();
                             statresponse.installprogress = installProgress;
@@ -443,7 +439,7 @@ namespace GarneVel.SystemUpdateAddin
 
                         // After a restart, an item still marked INSTALLING is reported as
                         // "installing".
-                        if (item.Status == Tvsu.Engine.UpdateTaskStatus.INSTALLING.ToString() && SystemStateManager.IsSystemRestarted())
+                        if (item.Status == Tvsu.Engine.UpdateTaskStatus.installing.ToString() && SystemStateManager.IsSystemRestarted())
                         {
                             packitem.PackageState = "installing";
                         }
@@ -527,7 +523,7 @@ namespace GarneVel.SystemUpdateAddin
                             if (!isUpdate)
                             {
                                 //pending remove one item
-                                UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(pendingItem, Tvsu.Engine.UpdateTaskStatus.NOAPPLICABLE, false);
+                                UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(pendingItem, Tvsu.Engine.UpdateTaskStatus.canceled, false);
                             }
                             else
                             {
@@ -800,7 +796,7 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     foreach (Tvsu.Beans.Update update in notOrderedList.ToArray(typeof(Tvsu.Beans.Update)) as Tvsu.Beans.Update[])
                     {
-                        UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(update.Package.Id, Tvsu.Engine.UpdateTaskStatus.NOAPPLICABLE, false);
+                        UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(update.Package.Id, Tvsu.Engine.UpdateTaskStatus.canceled, false);
                     }
                 }
             }

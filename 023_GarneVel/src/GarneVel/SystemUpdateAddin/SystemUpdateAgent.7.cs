@@ -4,14 +4,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Tvsu.Util.Restart;
 using System.IO;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.VantageService.Utilities.ErrorCode;
-using Evritra.VantageService.Utilities.Service.Repositories;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.GeneralService;
 using Evritra.VantageService.Utilities.LogUtil;
 using Tvsu.Util;
 using Tvsu.Util.Log;
@@ -20,9 +17,6 @@ using Tvsu.Environment;
 using Tvsu.Beans;
 using Tvt.DataTypes;
 using Tvt.Util;
-using Tvsu.Rest.Service.Repositories;
-using Evritra.VantageService.Utilities.PackageUtil;
-using Tvsu.Installer;
 using Tvsu.Engine;
 using GarneVel.SystemUpdateAddin.Config;
 using System.Xml.Serialization;
@@ -30,23 +24,10 @@ using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using Tvsu;
-using Tvsu.Common.Log;
-using Tvt.Util.Xml;
-using Evritra.VantageService.Utilities.Service.Repositories.Config;
 using GarneVel.SystemUpdateAddin.Defer;
 using GarneVel.SystemUpdateAddin.Dock;
 using Microsoft.Win32;
-using GarneVel.SystemUpdateAddin.ScheduleUpdate.ToolScheduleService;
-using Evritra.VantageService.Utilities.Enums;
-using Evritra.VantageService.Utilities.ServiceUtil;
-using Evritra.VantageService.Utilities.Service.Repositories.NetworkUtil;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
-using GarneVel.SystemUpdateAddin.GeneralService;
-using Tvt.Common.Win32.Native;
-using GarneVel.SystemUpdateAddin.VersionCheck;
-using static GarneVel.SystemUpdateAddin.Const.SystemUpdateConstant;
-using GarneVel.SystemUpdateAddin.View;
-using Tvsu.Rest.DataType;
 
 namespace GarneVel.SystemUpdateAddin
 {
@@ -74,7 +55,7 @@ namespace GarneVel.SystemUpdateAddin
                             // "searching". SendSystemUpdateStatusResponse() then reports a stored
                             // "checking" status as GetList_Canceled instead of its own code.
                             string currentstage = (string)UpateTaskListDataBase.Instance.GetUpdateTaskStage();
-                            if (currentstage == UpdateTaskStage.searching.ToString())
+                            if (currentstage == UpdateTaskStage.checking.ToString())
                             {
                                 IsCancelingWhenChecking = true;
                                 logger.Info("IsCancelingWhenChecking set true!");

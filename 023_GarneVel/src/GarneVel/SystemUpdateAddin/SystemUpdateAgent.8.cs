@@ -5,52 +5,23 @@ using System.Threading;
 using System.Xml.XPath;
 using System.Collections;
 using System.Collections.Generic;
-using Evritra.VantageService.Utilities.Webservice;
-using GarneVel.Addins.Library;
-using Tvsu.Logger;
-using Evritra.Modern.Utilities.Version;
 using Microsoft.Win32;
 using Tvsu.Util;
 using Tvsu.Engine;
 using Tvsu.Logic;
-using Tvt.Resource;
 using Tvt.Util;
-using Tvsu.Util.WmiWrapper;
 using GarneVel.SystemUpdateAddin.Config;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using Evritra.VantageService.Utilities.IPC;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.Core.Environment;
 using System.Threading.Tasks;
-using Evritra.VantageService.Utilities.Tools;
 using Evritra.VantageService.Utilities.Addin;
-using Tvsu.Util.Command;
-using Evritra.Modern.utilities.Crawler;
-using GarneVel.AddinFramework.Utilities.Language;
-using Evritra.Modern.utilities.installer;
-using Evritra.VantageService.Utilities.Webservice.Json;
-using Evritra.Modern.utilities.Contract.Package;
 using Tvsu.Beans;
-using GarneVel.SystemUpdateAddin.ScheduleTask;
 using Microsoft.Win32.TaskScheduler;
-using PowerChecker;
 using Tvsu.Environment;
 using Tvsu.UpdateHistory;
-using Tvsu.Base;
-using GarneVel.SystemUpdateAddin.PreferredRebootTime;
-using Evritra.Modern.Utilities.File;
 using System.ServiceProcess;
-using GarneVel.RpcClient;
-using GarneVel.RpcClient.Client.SystemInterface;
-using DataContracts = GarneVel.RpcClient.Client.SystemInterface.DataContracts;
 using GarneVel.SystemUpdateAddin.Utilities;
-using Evritra.Modern.Utilities.GlobalSettings;
-using GarneVel.SystemUpdateAddin.Utilities.SystemUpdateDataStore;
-using GarneVel.SystemUpdateAddin.PlatForm;
-using GarneVel.SystemUpdateAddin.PreferNotificationTime;
-using GarneVel.SystemUpdateAddin.Scan;
-using Tvsu.Runtime;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.Net.Http;
@@ -73,7 +44,7 @@ namespace GarneVel.SystemUpdateAddin
             IsCheckingOrInstalling = true;
             try
             {
-                resultNow = await SystemUpdate_DownloadAndInstallUpdates(requestXml, clientId, intermediateResponseFunction);
+                resultNow = await StartDownloadAndInstallUpdatesAsync(requestXml, clientId, intermediateResponseFunction);
 
                 DownloadAndInstallResponse result = resultNow.Item1;
                 // With no result items, the reboot fields are left as the installer returned them
@@ -90,7 +61,7 @@ namespace GarneVel.SystemUpdateAddin
                     bool isRebootRequired = false;
 
 
-                    string successResult = EnvironmentManager.Instance.IsShowRealResultSupported ? UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.Success.ToString()) : DownloadInstallResult.Success.ToString();
+                    string successResult = EnvironmentManager.Instance.IsShowRealResultSupported ? UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.installed.ToString()) : DownloadInstallResult.Success.ToString();
 
                     foreach (ResultItem packageResult in result.UpdateResultItem)
                     {
@@ -118,7 +89,7 @@ namespace GarneVel.SystemUpdateAddin
                         }
                         else if (update.Package.Reboot.Type == RebootType.SaveWork)
                         {
-                            if (packageResult.actionResult == UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.Success.ToString()))
+                            if (packageResult.actionResult == UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.installed.ToString()))
                             {
                                 //SaveWork
                                 isNeedReboot = true;

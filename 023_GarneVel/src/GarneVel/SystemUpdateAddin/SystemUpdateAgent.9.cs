@@ -1,5 +1,4 @@
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using GarneVel.RpcClient;
 using Evritra.VantageService.Utilities.Contract;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
@@ -19,31 +18,13 @@ using System.Xml.XPath;
 using Tvsu.Beans;
 using Tvsu.Engine;
 using Tvsu.Environment;
-using Tvsu.Logic.ProgressThread;
-using Tvsu.Logic.SelectProcess;
-using Tvsu.Logic.UtilityMethods;
-using Tvsu.TaskOperation;
+using static Tvsu.Logic.ProgressThread;
 
 namespace GarneVel.SystemUpdateAddin
 {
     public partial class SystemUpdateAgent
     {
         #region Asynchronos function interface related
-        public enum MSG_TYPE
-        {
-            GetAvailableUpdate,
-            DownloadAndInstall
-        }
-
-        public enum PROGRESS_TYPE
-        {
-            DetectInstallProgress,
-            SearchProgress,
-            DownloadProgress,
-            InstallProgress,
-            None
-        }
-
         public enum DownloadInstallAciton
         {
             DownloadOnly,
@@ -276,7 +257,7 @@ namespace GarneVel.SystemUpdateAddin
                         UpateTaskListDataBase.Instance.CreateUpdateTaskListBeforeDownloadAndInstall(availableBothArr,
                                                                                                     appName,
                                                                                                     isBackWindowMode);
-                        var result = await StartDownLoadAndInstall(availableDownloadArr, availableInstallArr, availableBothArr);
+                        var result = await StartDownLoadAndInstall(availableBothArr, availableDownloadArr);
                         // A null status list means the run produced no tracked tasks. That is
                         // reported below as Exception and the stage is marked accordingly.
                         UpdateStatusItem[] updatestatuslist = UpateTaskListDataBase.Instance.GetUpdateStatusList();
@@ -308,29 +289,29 @@ namespace GarneVel.SystemUpdateAddin
 
                                 switch (updateTaskStatus)
                                 {
-                                    case UpdateTaskStatus.Installed:
+                                    case UpdateTaskStatus.installed:
                                         resultitem.actionResult = DownloadInstallResult.Success.ToString();
                                         break;
-                                    case UpdateTaskStatus.DownloadFail:
+                                    case UpdateTaskStatus.downloadfailed:
                                         resultitem.actionResult = DownloadInstallResult.DownloadFailed.ToString();
                                         bFailed = true;
                                         break;
-                                    case UpdateTaskStatus.InstallFail:
+                                    case UpdateTaskStatus.installfailed:
                                         resultitem.actionResult = DownloadInstallResult.InstallFailed.ToString();
                                         bFailed = true;
                                         break;
-                                    case UpdateTaskStatus.Canceled:
+                                    case UpdateTaskStatus.canceled:
                                         resultitem.actionResult = DownloadInstallResult.Canceled.ToString();
                                         bFailed = true;
                                         break;
                                     // Installing and DownloadStart are still-running states. Their
                                     // wording comes from the task list database instead of
                                     // DownloadInstallResult.
-                                    case UpdateTaskStatus.Installing:
-                                        resultitem.actionResult = UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.Installing.ToString());
+                                    case UpdateTaskStatus.installing:
+                                        resultitem.actionResult = UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.installing.ToString());
                                         break;
-                                    case UpdateTaskStatus.DownloadStart:
-                                        resultitem.actionResult = UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.DownloadStart.ToString());
+                                    case UpdateTaskStatus.downloading:
+                                        resultitem.actionResult = UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.downloading.ToString());
                                         break;
                                     default:
                                         logger.Info(string.Format("haven't found status:{0}", updt.Status));

@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using Evritra.Modern.Utilities.Extensions;
 using Evritra.Modern.Utilities.Services.SystemContext.Settings;
 using Evritra.Modern.Utilities.Services.Wrappers.Settings;
 using GarneVel.SystemUpdateAddin.Defer;

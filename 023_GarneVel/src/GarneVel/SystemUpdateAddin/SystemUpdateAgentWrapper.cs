@@ -1,7 +1,6 @@
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using System;
 using System.Threading.Tasks;
-using Tvsu.Communication;
 using Tvsu.UpdateHistory;
 
 namespace GarneVel.SystemUpdateAddin
@@ -25,11 +24,11 @@ namespace GarneVel.SystemUpdateAddin
         {
             // The remaining agent arguments are fixed here as false and three nulls, so callers
             // cannot set them.
-            return _systemUpdateAgent.SearchAndDownloadInstallUpdates(executeType, DockId, false, null, null, null);
+            return _systemUpdateAgent.SearchAndDownloadInstallUpdates(executeType, null, null, DockId, false, null);
         }
         public Task<Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>> SystemUpdate_DownloadAndInstallUpdates(DownloadAndInstallRequest requestXml, string clientId, Action<VantageService.Utilities.Contract.Response> intermediateResponseFunction)
         {
-            return _systemUpdateAgent.SystemUpdate_DownloadAndInstallUpdates(requestXml, clientId, intermediateResponseFunction);
+            return _systemUpdateAgent.StartDownloadAndInstallUpdatesAsync(requestXml, clientId, intermediateResponseFunction);
         }
         public Task<UpdateInformationResponse> SystemUpdate_GetAvailableUpdates(UpdateInformationRequest requestXml, Action<VantageService.Utilities.Contract.Response> intermediateResponseFunction, bool forDockFirmware = false)
         {

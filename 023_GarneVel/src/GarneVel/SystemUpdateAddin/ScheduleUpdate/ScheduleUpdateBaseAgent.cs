@@ -1,4 +1,5 @@
 using Evritra.VantageService.Utilities.EventHub;
+using Evritra.VantageService.Utilities.EventHub.Subscription;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using Microsoft.Win32.TaskScheduler;

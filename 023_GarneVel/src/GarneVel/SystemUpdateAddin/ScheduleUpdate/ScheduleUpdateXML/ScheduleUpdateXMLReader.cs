@@ -1,6 +1,6 @@
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.Modern.Utilities.Services;
-using GarneVel.SystemUpdateAddin.ConfigScheduleTask;
+using ConfigScheduledTask;
 using System;
 using System.IO;
 using System.Linq;

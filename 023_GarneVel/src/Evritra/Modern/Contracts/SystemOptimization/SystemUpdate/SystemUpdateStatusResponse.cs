@@ -1,6 +1,6 @@
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Newtonsoft.Json;
-using Tvsu.Util.MetricEventFactory.Constants;
+using static Tvsu.Util.MetricEventFactory.Constants;
 using System.Xml.Serialization;
 
 namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
