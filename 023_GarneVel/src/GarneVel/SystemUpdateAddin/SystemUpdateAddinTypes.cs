@@ -54,7 +54,10 @@ namespace GarneVel.SystemUpdateAddin
 
     public delegate void OnSystemResumeDelegate();
 
-    /// <summary>Hands the system's suspend and resume broadcasts (the host's power events) to the agent.</summary>
+    /// <summary>
+    /// Hands the system's suspend and resume broadcasts (the host's power events) to the agent, on
+    /// the pump's own thread as the window-message pump would.
+    /// </summary>
     public class MessagePumpManager
     {
         private OnSystemSuspendDelegate _suspend;
@@ -68,13 +71,13 @@ namespace GarneVel.SystemUpdateAddin
 
         public void OnPowerBroadcast(PowerTrigger trigger)
         {
-            if (trigger == PowerTrigger.Suspend)
+            if (trigger == PowerTrigger.Suspend && _suspend != null)
             {
-                _suspend?.Invoke();
+                System.Threading.Tasks.Task.Run(() => _suspend());
             }
-            else if (trigger == PowerTrigger.Resume || trigger == PowerTrigger.ResumeAutomatic)
+            else if ((trigger == PowerTrigger.Resume || trigger == PowerTrigger.ResumeAutomatic) && _resume != null)
             {
-                _resume?.Invoke();
+                System.Threading.Tasks.Task.Run(() => _resume());
             }
         }
     }

@@ -37,7 +37,7 @@ namespace GarneVel.SystemUpdateAddin
 {
     public partial class SystemUpdateAgent
     {
-        private async Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, string clientId, Action<Response> intermediateResponseFunction, bool isForContract = false)
+        internal async Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, string clientId, Action<Response> intermediateResponseFunction, bool isForContract = false)
         {
             Tuple<DownloadAndInstallResponse, ThreadStatus> resultNow = null;
             bool IsRebootNeeded = false;
