@@ -116,7 +116,7 @@ namespace Tvt.DataTypes
             var parts = (familyName ?? "").Split('_');
             using (var key = Registry.CurrentUser.OpenSubKey(Repository))
             {
-                var name = key?.GetSubKeyNames().FirstOrDefault(n => n.StartsWith(parts[0] + "_") && n.EndsWith("_" + parts.Last()));
+                var name = key?.GetSubKeyNames().FirstOrDefault(n => n.StartsWith(parts[0] + "_", StringComparison.OrdinalIgnoreCase) && n.EndsWith("_" + parts.Last(), StringComparison.OrdinalIgnoreCase));
                 if (name == null)
                 {
                     return null;

@@ -111,6 +111,7 @@ namespace Tvsu.Logic
                         var update = DataBase.Instance.GetUpdate(Update.Load(files[i]));
                         if (update.Status != UpdateStatus.Installed && update.GetDetectVersion() != update.Package.Version)
                         {
+                            update.LoadUpdateDetector(false);
                             found.Add(update);
                         }
                         progress?.Invoke(new SEARCH_PROGRESS_INFO { CurrentStep = i + 1, Percentage = (i + 1) * 100 / files.Length });

@@ -61,7 +61,12 @@ namespace GarneVel.SystemUpdateAddin.Entry
                     Type = ResponseType.Result
                 };
             }
-            ContractAgent.RequestStarted();
+            // the unload request itself does not keep the add-in loaded
+            var counted = req.Command != ContractConstants.Get.CommandNameDoUnloadPlugin;
+            if (counted)
+            {
+                ContractAgent.RequestStarted();
+            }
             try
             {
                 var result = _commands[req.Command](req, progressCallback);
@@ -73,7 +78,10 @@ namespace GarneVel.SystemUpdateAddin.Entry
             }
             finally
             {
-                ContractAgent.RequestFinished();
+                if (counted)
+                {
+                    ContractAgent.RequestFinished();
+                }
             }
         }
 

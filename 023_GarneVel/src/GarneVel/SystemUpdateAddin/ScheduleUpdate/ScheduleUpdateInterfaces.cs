@@ -52,12 +52,17 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate
         public bool Enabled { get; set; }
         public DateTime NextRunTime { get; set; }
 
-        /// <summary>A weekly schedule on the day and at the time of the task's next run.</summary>
-        public UpdateScheduleXMLData ToUpdateScheduleXMLData() => new UpdateScheduleXMLData(NextRunTime.DayOfWeek.ToDaysOfWeek())
+        /// <summary>The saved schedule (or the default one) on the day and at the time of the task's next run.</summary>
+        public UpdateScheduleXMLData ToUpdateScheduleXMLData()
         {
-            UTCTimeToCheck = NextRunTime.ToString("HH:mm:ss"),
-            ScheduleSwitchState = Enabled ? ScheduleSwitch.ON : ScheduleSwitch.OFF
-        };
+            var reader = new ScheduleUpdateXMLReader(new FileWrapper(), Tvsu.Environment.EnvironmentManager.Instance, new ConfigScheduleTaskSubscription(), TvsuLogger.Instance);
+            var data = reader.ReadXMLOrDefault(reader.UpdateScheduleXmlPath);
+            data.ScheduleFrequencyState = ScheduleFrequency.Weekly;
+            data.DayOfWeekState = NextRunTime.DayOfWeek.ToDaysOfWeek();
+            data.UTCTimeToCheck = NextRunTime.ToString("HH:mm:ss");
+            data.ScheduleSwitchState = Enabled ? ScheduleSwitch.ON : ScheduleSwitch.OFF;
+            return data;
+        }
     }
 
     public interface ITool_ScheduleWrapper
