@@ -197,6 +197,29 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSessionEndsWhenEveryPackageIsFinishedAndItsResultsGoToTheHistory()
+        {
+            Repository("fs1 version=\"2.0\" severity=\"Critical\"", "fs2 version=\"2.0\" severity=\"Critical\"");
+            using (var host = Host())
+            {
+                Send(host, "Get-AvailableUpdates", "{}");
+                var tasks = UpateTaskListDataBase.Instance;
+                tasks.SetUpdateTaskStage(UpdateTaskStage.idle);
+                tasks.CreateUpdateTaskListBeforeDownloadAndInstall(PackageRepository.AllUpdates(), "Evritra Vantage", false);
+
+                tasks.ChangeUpdateTaskStatus("fs1", UpdateTaskStatus.installed);
+                Assert.Equal("downloading", tasks.GetUpdateTaskStage());
+                tasks.ChangeUpdateTaskStatus("fs2", UpdateTaskStatus.installfailed);
+                Assert.Equal("idle", tasks.GetUpdateTaskStage());
+
+                var history = Send(host, "Get-UpdateHistory")["updateHistoryList"]
+                    .ToDictionary(h => (string)h["item"][0]["value"], h => (string)h["item"].Single(a => (string)a["name"] == "Status")["value"]);
+                Assert.Equal("Installed", history["fs1"]);
+                Assert.Equal("Failed", history["fs2"]);
+            }
+        }
+
+        [Fact]
         public void ExitWindowsFailsHereAndAnUnknownMethodIsNotAnswered()
         {
             using (var host = Host())
