@@ -273,6 +273,7 @@ namespace Tests
         [Fact]
         public void AScheduledRunUnloadsWithoutVantageAndSearchesWithIt()
         {
+            Registry.CurrentUser.DeleteSubKey(VantagePackageKey, false);
             using (var host = Host())
             {
                 host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"ZenviDex_WeeklyTask\"}");
