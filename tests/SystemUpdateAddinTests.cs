@@ -91,6 +91,7 @@ namespace Tests
         public void DownloadAndInstallAnswersForEachFoundPackageAndLeavesUnknownOnesOut()
         {
             Repository("di1 version=\"2.0\" installedVersion=\"1.0\" severity=\"Critical\" reboot=\"NoReboot\" type=\"Driver\"");
+            UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
             using (var host = Host())
             {
                 Send(host, "Get-AvailableUpdates", "{}");
@@ -105,16 +106,17 @@ namespace Tests
         }
 
         [Fact]
-        public void AutoUpdateFromTheCommandLineAnswersStatusZero()
+        public void AutoUpdateFromTheCommandLineTakesThePackagesItsOptionsSelect()
         {
-            Repository("ca1 version=\"2.0\" installedVersion=\"1.0\" severity=\"Critical\" type=\"Driver\"");
+            Repository("ca1 version=\"2.0\" type=\"Driver\" reboot=\"NoReboot\"", "ca2 version=\"2.0\" type=\"BIOS\" reboot=\"REQUIRE\"", "ca3 version=\"2.0\" type=\"Driver\" reboot=\"NoReboot\"");
+            UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
             using (var host = Host())
             {
-                var result = Send(host, "Do-AutoUpdate", "{\"allowDefer\":false,\"include\":[\"ca1\"],\"exclude\":[],\"rebootType\":[],\"packageType\":[]}", clientId: "Commercial");
+                var result = Send(host, "Do-AutoUpdate", "{\"allowDefer\":false,\"exclude\":[\"ca3\"],\"rebootType\":[0,3],\"packageType\":[2]}", clientId: "Commercial");
 
                 Assert.Equal("0", (string)result["status"]);
-                var lastScan = DateTime.Parse((string)Send(host, "Get-MostRecentUpdateInfo")["MostRecentUpdateList"][0]["value"]);
-                Assert.True(DateTime.Now - lastScan < TimeSpan.FromMinutes(1));
+                Assert.Equal(new[] { "ca1" }, UpateTaskListDataBase.Instance.GetUpdateStatusList().Select(i => i.PackageID));
+                Assert.Equal("Evritra Commercial Vantage", UpateTaskListDataBase.Instance.GetUpdateTaskAppName());
             }
         }
 
