@@ -331,6 +331,7 @@ namespace Tests
                 }
                 Assert.True(EnvironmentManager.Instance.IsSystemSuspend);
             }
+            EnvironmentManager.Instance.IsSystemSuspend = false;
         }
     }
 }
