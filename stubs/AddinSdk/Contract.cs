@@ -21,7 +21,8 @@ namespace Evritra.VantageService.Utilities.Contract
         ProgressResult,
         Sync,
         Data,
-        Response
+        Response,
+        Notification
     }
 
     public class Request : Serialization<Request>
