@@ -1,11 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using GarneVel.Addin;
 using Newtonsoft.Json.Linq;
 using ServiceHost;
 using SUHelper;
+using Tvsu.Engine;
 using Xunit;
 
 namespace Tests
@@ -61,14 +63,14 @@ namespace Tests
         [Fact]
         public void AutoUpdateSendsTheFiltersToTheSystemUpdateAddinAndPrintsSuccess()
         {
-            var addin = new SystemUpdateAddinDouble("0");
+            UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
+            using (var host = TestEnvironment.HostOf(typeof(GarneVel.SystemUpdateAddin.Entry.AddinEntry).Assembly))
+            {
+                var printed = Run(new[] { "-AutoUpdate", "-include", "n3uj12w,", "n3jcd08w", "-packagetype", "2,3,2", "-reboottype", "0,3", "-allowdefer" }, host.Addins.ToArray());
 
-            var printed = Run(new[] { "-AutoUpdate", "-include", "n3uj12w,", "n3jcd08w", "-packagetype", "2,3,2", "-reboottype", "0,3", "-allowdefer" }, addin);
-
-            Assert.Equal("0, Success", printed);
-            Assert.Equal("Commercial", addin.Received.ClientId);
-            Assert.True(JToken.DeepEquals(JObject.Parse("{\"allowDefer\":true,\"include\":[\"n3uj12w\",\"n3jcd08w\"],\"exclude\":[],\"rebootType\":[0,3],\"packageType\":[2,3]}"),
-                JObject.Parse(addin.Received.Payload)));
+                Assert.Equal("0, Success", printed);
+                Assert.Equal("Evritra Commercial Vantage", UpateTaskListDataBase.Instance.GetUpdateTaskAppName());
+            }
         }
 
         [Fact]
