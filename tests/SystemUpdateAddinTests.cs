@@ -300,6 +300,9 @@ namespace Tests
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int unshare(int flags);
+
         [Fact]
         public void ALogonWithoutNetworkUnloadsTheAddin()
         {
@@ -308,7 +311,14 @@ namespace Tests
             {
                 using (var host = Host())
                 {
-                    host.RaiseEvent("OnSessionChange", "{\"Trigger\":\"SessionLogon\"}");
+                    // a thread in a network namespace of its own has no connection
+                    var offline = new Thread(() =>
+                    {
+                        Assert.Equal(0, unshare(0x40000000));
+                        host.RaiseEvent("OnSessionChange", "{\"Trigger\":\"SessionLogon\"}");
+                    });
+                    offline.Start();
+                    offline.Join();
                     Assert.Empty(host.Addins);
                 }
             }
