@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Reflection;
 using ForteMicClient.RpcClient;
+using FMUI;
 
 namespace ForteMicClient.FMAPOCTL
 {

@@ -1,9 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using ForteMicClient.Common;
-using ForteMicClient.Framework;
-using ForteMicClient.Mvvm.Framework;
-using NET6Client;
 
 namespace ForteMicClient.RpcClient
 {
