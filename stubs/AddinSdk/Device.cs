@@ -24,6 +24,7 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         {
             public static string OsName => Microsoft.Win32.Registry.GetValue(WindowsKey, "ProductName", null) as string ?? Environment.OSVersion.Platform.ToString();
             public static string OsFullVersion => Environment.OSVersion.Version.ToString();
+            public static string CurrentLocale => System.Globalization.CultureInfo.CurrentUICulture.Name;
         }
     }
 }

@@ -10,5 +10,10 @@ namespace Evritra.VantageService.Utilities.Impersonate
         public void Dispose()
         {
         }
+
+        /// <summary>Whether this process runs elevated (its token holds the Administrators group).</summary>
+        public static bool IsAdministrator() =>
+            new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent())
+                .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
     }
 }

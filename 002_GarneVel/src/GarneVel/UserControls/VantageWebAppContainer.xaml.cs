@@ -27,7 +27,6 @@ using GarneVel.Features.Metrics.MetricEventCreator;
 using GarneVel.Features.Network;
 using GarneVel.InjectionObject;
 using GarneVel.InjectionObject.Components;
-using GarneVel.InjectionObject.Components.HotkeyWrapper;
 using GarneVel.InjectionObject.Components.RpcClients;
 using GarneVel.Resources;
 using GarneVel.UserControls;
@@ -464,7 +463,7 @@ namespace GarneVel.UserControls
         private void CoreWebView2_ContextMenuRequested(object sender,
             CoreWebView2ContextMenuRequestedEventArgs args)
         {
-            if (args.ContextMenuTarget.Kind == CoreWebView2ContextMenuTargetKind.SelectionText &&
+            if (args.ContextMenuTarget.Kind == CoreWebView2ContextMenuTargetKind.SelectedText &&
                 !string.IsNullOrWhiteSpace(args.ContextMenuTarget.SelectionText))
             {
                 var copyMenu = args.MenuItems.FirstOrDefault(x => x.Name.Equals("copy", StringComparison.InvariantCultureIgnoreCase));
@@ -860,13 +859,13 @@ namespace GarneVel.UserControls
                 VantageUiDispatcher.Run(() =>
                 {
                     ThreadPool.QueueUserWorkItem(_ => DeliveryHelper.SendWithGTA(VantageShellMetricsCreator.CreateWebView2ExceptionCodeIntegrityItemViewMetrics()));
-                    var msg = Resources.Resources.WebView2ExceptionPage_RendererCodeIntegrityMsg
+                    var msg = GarneVel.Resources.Resources.WebView2ExceptionPage_RendererCodeIntegrityMsg
                         .Replace("GarneVel", AppIdentify.GetProductName());
                     var dialogResult =
-                        VantageConfirmationDialog.Show(Resources.Resources.WebView2ExceptionDialog_Title,
+                        VantageConfirmationDialog.Show(GarneVel.Resources.Resources.WebView2ExceptionDialog_Title,
                             msg,
-                            Resources.Resources.WebView2ExceptionPage_RendererCodeIntegrityMsg_OKBtnTxt,
-                            Resources.Resources.LaterBtnTxt);
+                            GarneVel.Resources.Resources.WebView2ExceptionPage_RendererCodeIntegrityMsg_OKBtnTxt,
+                            GarneVel.Resources.Resources.LaterBtnTxt);
                     if (dialogResult == ContentDialogResult.Primary)
                     {
                         RemoveProcessFailedEventHandler();
@@ -899,12 +898,12 @@ namespace GarneVel.UserControls
             VantageUiDispatcher.Run(async () =>
             {
                 ThreadPool.QueueUserWorkItem(_ => DeliveryHelper.SendWithGTA(VantageShellMetricsCreator.CreateWebView2ExceptionItemViewMetrics()));
-                var contentTitle = Resources.Resources.WebView2ExceptionDialog_Title;
-                var contentText = Resources.Resources.WebView2ExceptionDialog_CommonContent;
-                var primaryBtnText = Resources.Resources.WebView2ExceptionDialog_RestartVantageBtnTxt;
+                var contentTitle = GarneVel.Resources.Resources.WebView2ExceptionDialog_Title;
+                var contentText = GarneVel.Resources.Resources.WebView2ExceptionDialog_CommonContent;
+                var primaryBtnText = GarneVel.Resources.Resources.WebView2ExceptionDialog_RestartVantageBtnTxt;
                 var ret = VantageConfirmationDialog.Show(contentTitle, contentText, primaryBtnText,
                     (await FeedBackHubHelper.IsFeedbackHubInstalledAsync()) ?
-                        Resources.Resources.WebView2ExceptionDialog_ReportIssueBtnTxt : string.Empty);
+                        GarneVel.Resources.Resources.WebView2ExceptionDialog_ReportIssueBtnTxt : string.Empty);
                 if (ret == ContentDialogResult.Primary)
                 {
                     ThreadPool.QueueUserWorkItem(_ => DeliveryHelper.SendWithGTA(VantageShellMetricsCreator.CreateWV2CommonErrorFeatureClickMetrics("RestartVantage")));

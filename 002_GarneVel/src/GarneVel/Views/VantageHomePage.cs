@@ -2,7 +2,6 @@ using System;
 using System.Windows.Controls;
 using GarneVel.InjectionObject;
 using GarneVel.UserControls;
-using GarneVel.ViewModel;
 
 namespace GarneVel.Views
 {

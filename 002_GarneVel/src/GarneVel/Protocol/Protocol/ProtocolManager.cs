@@ -53,7 +53,7 @@ namespace GarneVel.Protocol.Protocol
             VantageAPI.Instance.StartUpInfo.LaunchType = LaunchType.Protocol.ToString();
             VantageAPI.Instance.StartUpInfo.LaunchParms = uri?.PathAndQuery ?? string.Empty;
 
-            var uriStr = uri == null ? "bratadex-vantage3:" : uri.ToString();
+            var uriStr = uri == null ? "evritra-vantage3:" : uri.ToString();
 
             if (uri != null && uriStr.StartsWith("evritra-vantage3:toast?", StringComparison.InvariantCultureIgnoreCase) == true)
             {

@@ -147,7 +147,7 @@ namespace GarneVel.InjectionObject.Components.RpcClients
                 Logger.Info("DolbyFusionRpcClient GetVersionNumber error " + e.Message);
             }
             // All four numbers stay 0 when the endpoint is unsupported or the call throws.
-            return SerializeUtil.ToJson(new u<int, int, int, int>(major,minor,patch,build));
+            return SerializeUtil.ToJson(new { major, minor, patch, build });
         }
 
         public string GetProperty(string name)

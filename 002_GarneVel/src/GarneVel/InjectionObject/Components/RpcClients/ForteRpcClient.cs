@@ -24,7 +24,7 @@ namespace GarneVel.InjectionObject.Components.RpcClients
         public int Tick { get; set; } = 100;
         public ForteErrorCode ErrorCode { get; private set; } = ForteErrorCode.Unknown;
         private ForteMicClient.FMAPOCTL.FMAPOControl _fmControl;
-        private FMAPOControl.FortemediaEffectChangeEventHandler _fmHander;
+        private FMAPOControl.RenleliaEffectChangeEventHandler _fmHander;
         private bool _isSynaptics;
         private bool _dynamicAdapt;
         private static readonly Lazy<ForteRpcClient> _instance = new(() => new ForteRpcClient());
@@ -96,7 +96,7 @@ namespace GarneVel.InjectionObject.Components.RpcClients
             {
                 const int Len = 128;
                 var info = new char[Len];
-                _fmControl.GetUIVersionNumber(ref info, Len);
+                _fmControl.GetUIVersionNumber(out info, Len);
                 // The driver fills a fixed 128-char buffer. Trailing NULs and whitespace are
                 // stripped.
                 return new string(info).Replace("\0", string.Empty).Trim();
@@ -178,7 +178,7 @@ namespace GarneVel.InjectionObject.Components.RpcClients
                 //post migration
                 char[] c = new char[128];
                 int Len = 128;
-                _fmControl.GetCurrentMode(ref c, Len);
+                _fmControl.GetCurrentMode(out c, Len);
                 return new string(c).Replace("\0", string.Empty).Trim();
             }
             return string.Empty;
@@ -380,7 +380,7 @@ namespace GarneVel.InjectionObject.Components.RpcClients
                 return;
             }
 
-            isInited = _fmControl.GetFMUIType(ref r);
+            isInited = _fmControl.GetFMUIType(out r);
             if (!isInited)
             {
                 ErrorCode = ForteErrorCode.GetLayoutFailed;
