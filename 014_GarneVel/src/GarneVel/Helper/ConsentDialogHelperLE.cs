@@ -63,10 +63,10 @@ namespace GarneVel.Helper
             {
                 ConsentDialog.CloseDialog();
             }
-            return ConsentDialog.Show(ResourcesLE.ErrorUpdatingGarneVelServiceTitle,
-            ResourcesLE.ErrorUpdatingGarneVelServiceMsg,
-            ResourcesLE.ErrorUpdatingGarneVelServiceBottom1,
-            ResourcesLE.ErrorUpdatingGarneVelServiceBottom2);
+            return ConsentDialog.Show(ResourcesLE.ResourcesLE.ErrorUpdatingGarneVelServiceTitle,
+            ResourcesLE.ResourcesLE.ErrorUpdatingGarneVelServiceMsg,
+            ResourcesLE.ResourcesLE.ErrorUpdatingGarneVelServiceBottom1,
+            ResourcesLE.ResourcesLE.ErrorUpdatingGarneVelServiceBottom2);
         }
 
         private static ContentDialogResult ShowAskForAdminPermissionConsentDialog(bool forceDisplay = false)
@@ -75,10 +75,10 @@ namespace GarneVel.Helper
             {
                 ConsentDialog.CloseDialog();
             }
-            return ConsentDialog.Show(ResourcesLE.PrivilegesInsufficientTitle,
-            ResourcesLE.PrivilegesInsufficientMsg,
-            ResourcesLE.PrivilegesInsufficientOK,
-            ResourcesLE.PrivilegesInsufficientExit);
+            return ConsentDialog.Show(ResourcesLE.ResourcesLE.PrivilegesInsufficientTitle,
+            ResourcesLE.ResourcesLE.PrivilegesInsufficientMsg,
+            ResourcesLE.ResourcesLE.PrivilegesInsufficientOK,
+            ResourcesLE.ResourcesLE.PrivilegesInsufficientExit);
         }
     }
 }
