@@ -161,8 +161,13 @@ namespace GarneVel.Dependency
                 return false;
             }
 
-            // without the runtime no page can be shown
-            return args.DependencyStatus.IsWebView2RuntimeReady;
+            if (!args.DependencyStatus.IsWebView2RuntimeReady)
+            {
+                // without the runtime no web page can be shown
+                await OnMainWindow(window => window.NavigateToWebView2ExceptionPage(string.Empty));
+                return false;
+            }
+            return true;
         }
 
         private static Task OnMainWindow(Action<VantageMainWindow> navigate) =>
