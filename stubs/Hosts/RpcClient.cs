@@ -37,27 +37,5 @@ namespace GarneVel
                 }
             });
         }
-
-        /// <summary>
-        /// A request with no callbacks: an RpcServer that serves this endpoint on the machine (the
-        /// desktop app's single instance) answers it; else the add-in host of this process.
-        /// </summary>
-        public string MakeRequest(string request)
-        {
-            try
-            {
-                using (var pipe = new System.IO.Pipes.NamedPipeClientStream(".", EndpointId, System.IO.Pipes.PipeDirection.InOut))
-                {
-                    pipe.Connect(500);
-                    var writer = new System.IO.StreamWriter(pipe) { AutoFlush = true };
-                    writer.WriteLine(System.Diagnostics.Process.GetCurrentProcess().Id + "\t" + request);
-                    return new System.IO.StreamReader(pipe).ReadToEnd().TrimEnd('\r', '\n');
-                }
-            }
-            catch (Exception)
-            {
-                return MakeRequest(request, null, null);
-            }
-        }
     }
 }

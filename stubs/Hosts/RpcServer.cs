@@ -1,6 +1,7 @@
 // Stand-in for GarneVel.RpcServer, the server side of the app's RPC endpoint: one server a key on this
 // machine, over a named pipe of that name. Start answers false when another process already serves the
-// key; each request is one line "<caller pid>\t<request>" answered by one line of response.
+// key; each request is one line "<caller pid>\t<request>" answered by the response. RpcClient's request
+// without callbacks reaches it (RpcClientExtensions), else the add-in host.
 using System;
 using System.IO;
 using System.IO.Pipes;
@@ -83,6 +84,31 @@ namespace GarneVel
                 {
                     pipe = new NamedPipeServerStream(_key, PipeDirection.InOut, 1);
                 }
+            }
+        }
+    }
+
+    public static class RpcClientExtensions
+    {
+        /// <summary>
+        /// A request with no callbacks: an RpcServer that serves the client's endpoint on this machine
+        /// (the desktop app's single instance) answers it; else the add-in host of this process.
+        /// </summary>
+        public static string MakeRequest(this RpcClient client, string request)
+        {
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(".", client.EndpointId, PipeDirection.InOut))
+                {
+                    pipe.Connect(500);
+                    var writer = new StreamWriter(pipe) { AutoFlush = true };
+                    writer.WriteLine(System.Diagnostics.Process.GetCurrentProcess().Id + "\t" + request);
+                    return new StreamReader(pipe).ReadToEnd().TrimEnd('\r', '\n');
+                }
+            }
+            catch (Exception)
+            {
+                return client.MakeRequest(request, null, null);
             }
         }
     }

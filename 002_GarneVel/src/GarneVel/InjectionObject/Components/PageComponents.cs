@@ -176,10 +176,19 @@ namespace GarneVel.InjectionObject.Components
     {
     }
 
+    /// <summary>The web view's Alt+key presses for the page, as "hotkeydown" events ({"AltKey":true,"Key":"a"}).</summary>
     [ClassInterface(ClassInterfaceType.None)]
     [ComVisible(true)]
-    public class HotkeyWrapper
+    public class HotkeyWrapper : EventListener
     {
+        public HotkeyWrapper()
+        {
+            var container = AppConfiguration.Instance.WebAppContainer;
+            if (container != null)
+            {
+                container.WebView2HotKeyDown += (sender, args) => DispatchEvent("hotkeydown", args.ToJson());
+            }
+        }
     }
 
     public class VantageKeyEventArgs : EventArgs
