@@ -96,7 +96,7 @@ namespace GarneVel.Dependency
             }
         }
 
-        /// <summary>Installs the missing dependencies at the user's request (the install page's buttons), then goes on to the cached URL.</summary>
+        /// <summary>Checks the dependencies again at the user's request (the install pages' buttons): a root certificate still missing shows its page as failed, else the activation goes on to the cached URL.</summary>
         public static async Task ForceManualInstallDependencies(bool force)
         {
             RootCertDetector.Instance.CheckRootCertValidTask();
