@@ -51,6 +51,9 @@ namespace GarneVel.Dependency
     {
         private const string ServiceKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Evritra\VantageService";
 
+        /// <summary>The oldest service the app works with; older ones (up to 3.13.43.0) need an update.</summary>
+        private static readonly Version MinimumServiceVersion = new Version(3, 13, 44, 0);
+
         /// <summary>Asked before the install consent; Block ends the activation.</summary>
         public static event Func<InstallDependencyEventArgs, Task<BeforeAllowInstallingResult>> BeforeAllowInstallingDependency;
 
@@ -122,7 +125,7 @@ namespace GarneVel.Dependency
                 DependencyStatus = new DependencyStatus
                 {
                     IsWebView2RuntimeReady = WebView2RuntimeDetector.CheckWebView2Runtime(),
-                    IsServiceReady = serviceVersion != null,
+                    IsServiceReady = serviceVersion != null && serviceVersion >= MinimumServiceVersion,
                     IsRootCertReady = RootCertDetector.Instance.IsRootCertValid
                 }
             };
