@@ -650,7 +650,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
             RegistryHelper registry = RegistryHelper.GetInstance();
             int value = 0;
 
-            registry.GetRegistryInt(Registry.CurrentUser, AutoEnableKeyLockPath, AutoEnableKeyLockValue, ref value);
+            registry.GetRegistryInt(Registry.CurrentUser, AutoEnableKeyLockPath, AutoEnableKeyLockValue, out value);
 
             if (value != 0)
             {
@@ -672,6 +672,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
 
         private void RegisterAutoSettingsStatusEvent()
         {
+            new RegistryMonitorHelper().SetRegValueMonitor("HKEY_CURRENT_USER", AutoEnableKeyLockPath.Replace("\\", "\\\\"), AutoEnableKeyLockValue, new EventArrivedEventHandler(AutoSettingsStatusEventHandler));
         }
         #endregion
     }

@@ -18,7 +18,10 @@ namespace Evritra.VantageService.Utilities.Contract
         Pending,
         Success,
         Unknown,
-        ProgressResult
+        ProgressResult,
+        Sync,
+        Data,
+        Response
     }
 
     public class Request : Serialization<Request>

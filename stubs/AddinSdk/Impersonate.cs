@@ -11,6 +11,8 @@ namespace Evritra.VantageService.Utilities.Impersonate
         {
         }
 
+        public bool SuccefullyImpersonated => true;
+
         /// <summary>Whether this process runs elevated (its token holds the Administrators group).</summary>
         public static bool IsAdministrator() =>
             new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent())
