@@ -43,7 +43,7 @@ namespace GarneVel
             });
         }
 
-        public string MakeRequest(string request) => MakeRequest(request, null, null);
+        public string MakeRequest(string request) => RpcServer.TryRequest(EndpointId, request, out var response) ? response : MakeRequest(request, null, null);
 
         /// <summary>Loads every assembly of the add-in folder that this process has not loaded yet; those with no add-in add nothing.</summary>
         private static AddinHost StartHost()
