@@ -30,7 +30,6 @@ using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.ProcessUtil;
 using Evritra.VantageService.Utilities.SerializeUtil;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using MessagingEngine = GenericMessagingAddin.Services.MessagingEngine;
 using MessageQueueRequest = GenericMessagingAddin.PayloadTypes.Messaging.QueueMessageCommand.MessageQueueRequest;
 using GetMessagingPreferenceCommand = GenericMessagingAddin.PayloadTypes.Messaging.GetMessagingPreferenceCommand;
@@ -122,13 +121,13 @@ namespace GenericMessagingAddin
                 var toastRes = await ShowToastAsync(message);
                 var result = toastRes == null ? DisplayResult.Error : ToastCompleteReasonToDisplayResult(toastRes.CompletionReason);
                 var eventData = new {result = result.ToString(), toastRes?.ResultArguments};
-                LogUtil.Logger.Info($"Message {message.Id} has been displayed. Display result: {SerializeUtil.ToJson(eventData)}");
+                LogUtil.Logger.Info($"Message {message.Id} has been displayed. Display result: {SerializeUtil.SerializeUtil.ToJson(eventData)}");
 
                 return new Response
                 {
                     ErrorCode = result == DisplayResult.Error ? -1 : 0,
                     ErrorDesc = result == DisplayResult.Error ? "Failed" : "Succeed",
-                    Payload = SerializeUtil.ToJson(eventData) ?? "",
+                    Payload = SerializeUtil.SerializeUtil.ToJson(eventData) ?? "",
                     Type = ResponseType.Void
                 };
             }

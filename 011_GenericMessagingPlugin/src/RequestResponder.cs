@@ -1,12 +1,8 @@
 using GenericMessagingPlugin.Services;
-using GenericMessagingPlugin.Services.Configurations;
 using GenericMessagingPlugin.Services.NotificationHandler;
-using GenericMessagingPlugin.Services.Aumid;
 using GenericMessagingPlugin.Services.Preferences;
 using GenericMessagingPlugin.Services.Repositories.Config;
 using GenericMessagingPlugin.Services.Repositories.Preference;
-using GenericMessagingPlugin.Services.Utility;
-using GenericMessagingPlugin.Services.WindowsScheduler;
 using GenericMessagingPlugin.Shared;
 using GenericMessagingPlugin.Shared.Telemetry;
 using GenericMessagingPlugin.Utilities;

@@ -45,5 +45,8 @@ namespace Evritra.VantageService.Utilities.Addin
         }
 
         public static void Exit() => ExitRequested?.Invoke();
+
+        /// <summary>Sets up the add-in's environment: its cloud settings are read again.</summary>
+        public static void Setup(string addinName) => cloudSettings = null;
     }
 }

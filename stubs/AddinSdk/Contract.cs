@@ -18,7 +18,9 @@ namespace Evritra.VantageService.Utilities.Contract
         Pending,
         Success,
         Unknown,
-        ProgressResult
+        ProgressResult,
+        Void,
+        NOTSET
     }
 
     public class Request : Serialization<Request>
@@ -27,7 +29,7 @@ namespace Evritra.VantageService.Utilities.Contract
         public string Command { get; set; }
         public string Payload { get; set; }
         public string ClientId { get; set; }
-        public int CallerPid { get; set; }
+        public uint CallerPid { get; set; }
     }
 
     public class Response : Serialization<Response>

@@ -57,7 +57,10 @@ namespace Evritra.VantageService.Utilities.Jsonlogic
 
         public LogicResult Evaluate(JToken rule, IEvritraFilterDataProvidor data)
         {
-            return new LogicResult(evaluator.Apply(rule, data?.GetFilterData()));
+            // the facts carry their provider, whose other fields custom operators read by name
+            var facts = data?.GetFilterData();
+            facts?.AddAnnotation(data);
+            return new LogicResult(evaluator.Apply(rule, facts));
         }
     }
 }

@@ -17,7 +17,8 @@ namespace Evritra.Modern.Utilities.Services.Logging
             Information,
             Warning,
             Error,
-            Critical
+            Critical,
+            Exception
         }
 
         public class Configuration

@@ -21,6 +21,21 @@ namespace Evritra.Modern.ImController.ImClient.Models
         public bool IsComplete { get; set; }
         public int PercentageComplete { get; set; }
         public ContractResponse ContractResponse { get; set; }
+
+        public BrokerResponseTask()
+        {
+        }
+
+        /// <summary>A response carrying the data as its result.</summary>
+        public BrokerResponseTask(string data, bool isComplete, int percentageComplete)
+        {
+            IsComplete = isComplete;
+            PercentageComplete = percentageComplete;
+            ContractResponse = new ContractResponse { Response = new ResponseData { Data = data, DataType = string.Empty } };
+        }
+
+        /// <summary>How long the plug-in asks the host to keep it loaded after this response.</summary>
+        public int KeepAliveMinutes { get; set; }
     }
 
     public class ContractResponse
@@ -56,5 +71,6 @@ namespace Evritra.Modern.ImController.ImClient.Models
         public string Parameter { get; set; }
         public int KeepAliveMinutes { get; set; }
         public FailureData Error { get; set; }
+        public string Data { get; set; }
     }
 }

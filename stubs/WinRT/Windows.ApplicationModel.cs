@@ -12,7 +12,7 @@ namespace Windows.ApplicationModel
         internal static Package FromFullName(string fullName)
         {
             var parts = fullName.Split('_');
-            if (parts.Length != 5 || !System.Version.TryParse(parts[1], out var version))
+            if (parts.Length != 5 || !global::System.Version.TryParse(parts[1], out var version))
             {
                 return null;
             }
@@ -28,8 +28,8 @@ namespace Windows.ApplicationModel
                     {
                         Major = (ushort)version.Major,
                         Minor = (ushort)version.Minor,
-                        Build = (ushort)System.Math.Max(version.Build, 0),
-                        Revision = (ushort)System.Math.Max(version.Revision, 0)
+                        Build = (ushort)global::System.Math.Max(version.Build, 0),
+                        Revision = (ushort)global::System.Math.Max(version.Revision, 0)
                     }
                 }
             };

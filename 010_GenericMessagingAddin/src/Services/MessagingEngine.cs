@@ -17,7 +17,7 @@ using GenericMessagingAddin.Services.Repositories.Transaction;
 using GenericMessagingAddin.Services.Evaluation;
 using GenericMessagingAddin.Services.Network;
 using GenericMessagingAddin.Services.Cloud;
-using GenericMessagingAddin.Services.Transform;
+using GenericMessagingPlugin.Services.Transform;
 using Evritra.VantageService.Utilities;
 using GenericMessagingAddin.Services.NotificationCenter;
 using GenericMessagingAddin.Shared;
@@ -385,7 +385,7 @@ namespace GenericMessagingAddin.Services
             }
 
             SendBatchMessageMetrics(batchMetricsForQueued, EventFactory.Constants.ActionType.Queued);
-            if (DailyScheduleSettings.Instance.IsSendDailyNoRequestedMessageStatisticsMetrics)
+            if (DailyScheduleSettings.GetInstance().IsSendDailyNoRequestedMessageStatisticsMetrics)
             {
                 SendBatchMessageMetrics(batchMetricsForCandidate, EventFactory.Constants.ActionType.Pull);
                 SendBatchMessageMetrics(batchMetricsForQueuedError, EventFactory.Constants.ActionType.QueuedError);
@@ -537,7 +537,7 @@ namespace GenericMessagingAddin.Services
                 });
             }
             //send with split
-            var batchSize = DailyScheduleSettings.Instance.MetricsBatchSize;
+            var batchSize = DailyScheduleSettings.GetInstance().MetricsBatchSize;
             var remainItems = eventItems.AsEnumerable();
             do
             {
@@ -652,7 +652,7 @@ namespace GenericMessagingAddin.Services
 
             return new MessageRequestResult
             {
-                Result = messageResult.WasQueued ? Result.Pass : Result.Fail,
+                Result = messageResult.WasQueued ? Result.Success : Result.Fail,
                 Description = messageResult.Description ?? "NULL"
             };
 
@@ -872,7 +872,7 @@ namespace GenericMessagingAddin.Services
         {
             var json = "{\"contract\":\"VantageService.OOBE\",\"command\":\"Calc-QuietPeriod\",\"payload\":null}";
             var response =
-                Evritra.VantageService.Utilities.Contract.Response.FromJson(_rpcClient.MakeRequest(json, (RpcClient.ProgressCallBack)null, (RpcClient.HeartBeatCallBack)null));
+                Evritra.VantageService.Utilities.Contract.Response.FromJson(_rpcClient.MakeRequest(json, null, null));
             if (response.ErrorCode != 0)
             {
                 throw new Exception($"ErrCode: {response.ErrorCode}, ErrDesc: {response.ErrorDesc}");

@@ -19,5 +19,10 @@ namespace GenericMessagingPlugin.Model
 		/// The messages are retrieved from senslib search result
 		/// </summary>
 		SearchSet,
+
+		/// <summary>
+		/// The messages are the recommendation (SLRecs) offers
+		/// </summary>
+		SLRecs,
 	}
 }

@@ -52,7 +52,7 @@ namespace SLRecs
             return Instance.Value;
         }
 
-        public async Task<EventResponse> RespondToDailyEventAsync(EventReaction reaction)
+        public async Task<EventResponse> RespondToDailyEventAsync(EventReaction reaction = null)
         {
             Logger.Log(Logger.LogSeverity.Info, "Daily event received.");
 
@@ -80,7 +80,7 @@ namespace SLRecs
             return new EventResponse();
         }
 
-        public async Task<EventResponse> RespondToUserLoginEventAsync(EventReaction reaction)
+        public async Task<EventResponse> RespondToUserLoginEventAsync(EventReaction reaction = null)
         {
             try
             {
@@ -102,7 +102,7 @@ namespace SLRecs
             return new EventResponse();
         }
 
-        public async Task<EventResponse> RespondToSessionChangeEventAsync(EventReaction reaction)
+        public async Task<EventResponse> RespondToSessionChangeEventAsync(EventReaction reaction = null)
         {
             try
             {
@@ -124,7 +124,7 @@ namespace SLRecs
             return new EventResponse();
         }
 
-        public async Task<EventResponse> RespondToPowerChangeEventAsync(EventReaction reaction)
+        public async Task<EventResponse> RespondToPowerChangeEventAsync(EventReaction reaction = null)
         {
             try
             {
@@ -448,7 +448,7 @@ namespace SLRecs
             {
                 AssociatedApp = "E046963F.EvritraCompanion_k1h2ywk1493x8",
                 Id = messageID,
-                RequestingComponent = Constants.PluginName
+                RequestingComponent = GenericMessagingPlugin.Constants.PluginName
             };
 
             return messageQueueRequest;
@@ -496,7 +496,7 @@ namespace SLRecs
                 var pm = new PackageManager();
                 // An empty user security id makes PackageManager search the current user's
                 // packages. Any exception counts as not installed.
-                var appUxPackages = pm.FindPackagesForUser(string.Empty, Constants.VantageAppID);
+                var appUxPackages = pm.FindPackagesForUser(string.Empty, GenericMessagingPlugin.Constants.VantageAppID);
                 return appUxPackages.Any();
             }
             catch (Exception e)

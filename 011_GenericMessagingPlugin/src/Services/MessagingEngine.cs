@@ -98,7 +98,7 @@ namespace GenericMessagingPlugin.Services
 
         private readonly IConfigAgent _configAgent;
 
-        private PluginConfiguration _config;
+        private MessagingConfiguration _config;
 
         private bool _isInitialized;
 
@@ -889,7 +889,7 @@ namespace GenericMessagingPlugin.Services
             }
         }
 
-        private void AdjustPreferenceItems(PluginConfiguration config, ref IEnumerable<PreferenceItem> preferenceItems)
+        private void AdjustPreferenceItems(MessagingConfiguration config, ref IEnumerable<PreferenceItem> preferenceItems)
         {
             var serviceCategory = config.CategoryList.FirstOrDefault(x => x.CategoryId == "Services");
             if (serviceCategory == null)

@@ -27,7 +27,7 @@ namespace GenericMessagingPlugin.Services
         /// <summary>
         /// Configuration object reference.
         /// </summary>
-        private PluginConfiguration _config;
+        private MessagingConfiguration _config;
 
         /// <summary>
         /// Machine Locale reference.

@@ -73,5 +73,23 @@ namespace GenericMessagingPlugin.Utilities
             // Unknown client ids fall back to the Consumer app id instead of failing.
             return ClientId2AumIdMap["Consumer"];
         }
+
+        /// <summary>
+        /// Turns the app's own toast switch back on; returns whether the app's toasts are then
+        /// enabled (the user's switch for all toasts stays as the user set it).
+        /// </summary>
+        public static bool EnableSystemNotification(string clientId)
+        {
+            try
+            {
+                Microsoft.Win32.Registry.SetValue($@"{AppNotificationSettingsKeyPath}\{GetAppId(clientId ?? string.Empty)}", "Enabled", 1, Microsoft.Win32.RegistryValueKind.DWord);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(Logger.LogSeverity.Error, $"Exception while EnableSystemNotification. ErrMsg: {ex.Message}");
+                return false;
+            }
+            return GetSystemNotificationSettings(clientId) == NotificationSetting.Enabled;
+        }
     }
 }

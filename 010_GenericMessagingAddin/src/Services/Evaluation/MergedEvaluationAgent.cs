@@ -143,7 +143,9 @@ namespace GenericMessagingAddin.Services.Evaluation
             }
 
             //category might requires online campaigndigest fetching which is time consuming
-            var categoryResult = await CategoryEvaluationAgent.Evaluate(message, config, _policyAgent, _transactionAgent, _preferenceAgent, _messageRepository, _campaignDigestManager, _noRequestedMessageScheduleAgent);
+            var categoryResult = await CategoryEvaluationAgent.Evaluate(message, config, await _policyAgent.GetAppCategoryPoliciesAsync(message.Association),
+                EvaluationHelper.GetInstance().GetPreferencesByApp(config), EvaluationHelper.GetInstance().GetCategoryDisplayHistory(config, new[] { message.Category }),
+                _messageRepository, _campaignDigestManager, _noRequestedMessageScheduleAgent);
             if (categoryResult.OverallResult != EvaluationResult.Pass)
             {
                 LogUtil.Logger.Info($"MergedEvalAgent: Category: Message {message.Title} is NOT applicable. Result: {categoryResult.OverallResult}. Reason: {categoryResult.Reason}, Description: {categoryResult.ExtraInfo}");

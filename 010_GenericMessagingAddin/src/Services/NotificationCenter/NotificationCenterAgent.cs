@@ -3,7 +3,7 @@ using GenericMessagingAddin.PayloadTypes.NotificationCenterContract;
 using GenericMessagingAddin.Services.Badge;
 using GenericMessagingAddin.Services.Repositories.NotificationCenter;
 using GenericMessagingAddin.Services.Repositories.Resources;
-using GenericMessagingAddin.Services.Transform;
+using GenericMessagingPlugin.Services.Transform;
 using GenericMessagingAddin.Shared;
 using GenericMessagingAddin.Shared.Telemetry;
 using GenericMessagingAddin.Shared.Telemetry.NotificationCenter;
@@ -231,7 +231,7 @@ namespace GenericMessagingAddin.Services.NotificationCenter
             {
                 // A null hypothesis group counts as "false". Any text other than true or false
                 // makes Parse throw, which also ends in false.
-                return bool.Parse(DeviceFilterHelper.GetHypothesisGroup("NotificationCenterAddActionMectricsControl") ?? "false");
+                return bool.Parse(new DeviceFilterHelper().GetHypothesisGroup("NotificationCenterAddActionMectricsControl") ?? "false");
             }
             catch (Exception e)
             {

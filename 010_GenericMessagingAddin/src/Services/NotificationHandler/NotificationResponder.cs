@@ -11,7 +11,7 @@ namespace GenericMessagingAddin.Services.NotificationHandler
     using Evritra.Modern.ImController.ImClient.Models;
     using Evritra.Modern.ImController.ImClient.Services;
     using Evritra.VantageService.Utilities;
-    using Evritra.VantageService.Utilities.EventHub.EventHelper;
+    using Evritra.VantageService.Utilities.EventHub;
     using SLRecs;
     using System;
     using System.Collections.Specialized;
@@ -315,7 +315,7 @@ namespace GenericMessagingAddin.Services.NotificationHandler
                 }
                 else
                 {
-                    var messageManager = new GenericMessagingAddin.Services.Cloud.CampaignDigestManager();
+                    var messageManager = new CampaignDigestManager();
 
                     // get the message from campaign digest
                     message = await messageManager.GetMessageAsync(guid);

@@ -89,7 +89,7 @@ namespace GenericMessagingAddin.Services.Preferences
                     return categoryPreferenceList;
                 }
 
-                AddinConfiguration config = await _configAgent.GetConfigurationAsync();
+                MessagingConfiguration config = await _configAgent.GetConfigurationAsync();
                 if (config == null || config.CategoryList == null || !config.CategoryList.Any())
                 {
                     return categoryPreferenceList;

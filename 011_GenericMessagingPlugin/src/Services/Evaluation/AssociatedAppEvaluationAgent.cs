@@ -1,5 +1,4 @@
 using GenericMessagingPlugin.Model;
-using GenericMessagingPlugin.Services.Repositories.MessageView;
 using Evritra.Modern.Utilities.Services.Logging;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Windows.Management.Deployment;

@@ -55,7 +55,7 @@ namespace GenericMessagingPlugin.Services.Evaluation
         /// <returns>
         /// Evaluation result
         /// </returns>
-        public static async Task<CategoryResult> Evaluate(Message message, PluginConfiguration config, IEnumerable<CategoryGetPreference> categoryPreferences, IEnumerable<PreferenceItem> preferenceItems, Dictionary<string, IEnumerable<TransactionItem>> categoryToDisplayHistoryMap, IMessageRespository messageRepository, ICampaignDigestManager campaignDigestManager, INoRequestedMessageScheduleAgent noRequestedMessageScheduleAgent)
+        public static async Task<CategoryResult> Evaluate(Message message, MessagingConfiguration config, IEnumerable<CategoryGetPreference> categoryPreferences, IEnumerable<PreferenceItem> preferenceItems, Dictionary<string, IEnumerable<TransactionItem>> categoryToDisplayHistoryMap, IMessageRespository messageRepository, ICampaignDigestManager campaignDigestManager, INoRequestedMessageScheduleAgent noRequestedMessageScheduleAgent)
         {
             // Any exception, including a missing key in categoryToDisplayHistoryMap, ends in the
             // catch below as Fail with ReasonType.Unknown, so an error never lets the message

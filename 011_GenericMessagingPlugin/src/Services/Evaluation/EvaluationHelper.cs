@@ -65,7 +65,7 @@ namespace GenericMessagingPlugin.Services.Evaluation
         /// </summary>
         /// <param name="config">The configuration.</param>
         /// <returns></returns>
-        public IEnumerable<PreferenceItem> GetPreferencesByApp(PluginConfiguration config)
+        public IEnumerable<PreferenceItem> GetPreferencesByApp(MessagingConfiguration config)
         {
             if (config?.CategoryList?.Any() == true)
             {
@@ -83,7 +83,7 @@ namespace GenericMessagingPlugin.Services.Evaluation
         /// <param name="config">The configuration.</param>
         /// <param name="categories">The categories.</param>
         /// <returns></returns>
-        public Dictionary<string, IEnumerable<TransactionItem>> GetCategoryDisplayHistory(PluginConfiguration config, IEnumerable<string> categories)
+        public Dictionary<string, IEnumerable<TransactionItem>> GetCategoryDisplayHistory(MessagingConfiguration config, IEnumerable<string> categories)
         {
             var returnValue = new Dictionary<string, IEnumerable<TransactionItem>>();
 

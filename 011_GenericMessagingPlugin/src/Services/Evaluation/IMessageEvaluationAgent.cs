@@ -40,7 +40,7 @@ namespace GenericMessagingPlugin.Services.Evaluation
 		Task<MergedEvalResult> EvaluateMessageAsync( 
 			Message message,
 			bool requestRequired,
-			PluginConfiguration config,
+			MessagingConfiguration config,
 			MachineInformation machineInfo,
 			IEnumerable<CategoryGetPreference> categoryPolicies,
 			IEnumerable<PreferenceItem> preferenceItems,

@@ -9,12 +9,11 @@ using Evritra.Modern.CoreTypes.Contracts.Messaging.v2.Preferences;
 using Evritra.Modern.CoreTypes.Contracts.CategorySettings;
 using GenericMessagingPlugin.Shared;
 using GenericMessagingPlugin.Services.Repositories.Transaction;
-using GenericMessagingPlugin.Messaging;
 using Evritra.Modern.CoreTypes.Common.Enumerations;
 using Evritra.Modern.CoreTypes.Contracts.Messaging;
 using GenericMessagingPlugin.Services.Repositories.Preference;
 using GenericMessagingPlugin.Shared.Telemetry;
-using GenericMessagingPlugin.Utilities.Extensions;
+using GenericMessagingPlugin.Utilities;
 using GenericMessagingPlugin.Services.Repositories.Messages;
 using GenericMessagingPlugin.Services.Cloud;
 using GenericMessagingPlugin.Services.Repositories;
@@ -43,7 +42,7 @@ namespace GenericMessagingPlugin.Services.Evaluation
         public async Task<MergedEvalResult> EvaluateMessageAsync(
             Message message, 
             bool isRequestRequired, 
-            PluginConfiguration config, 
+            MessagingConfiguration config, 
             MachineInformation machineInfo, 
             IEnumerable<CategoryGetPreference> categoryPolicies,
             IEnumerable<PreferenceItem> preferenceItems,

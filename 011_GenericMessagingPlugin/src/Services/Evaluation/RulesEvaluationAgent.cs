@@ -119,7 +119,7 @@ namespace GenericMessagingPlugin.Services.Evaluation
         /// <param name="machineInfo">machine information</param>
         /// <param name="transactionAgent">message transaction agent</param>
         /// <returns></returns>
-        public static RulesResult Evaluate(Model.Message message, MachineInformation machineInfo, Repositories.Transaction.IMessageTransactionAgent transactionAgent)
+        public static RulesResult Evaluate(Model.Message message, MachineInformation machineInfo, IMessageTransactionAgent transactionAgent)
         {
             // Any exception from the rule engine or the data lookups ends in a failed result,
             // never a pass.

@@ -65,7 +65,7 @@ namespace GenericMessagingPlugin.Services.NotificationCenter
             try
             {
                 var repository = new MessageResourceRepository();
-                string resourceContent = repository.GetResource(message.Id);
+                var resourceContent = repository.GetResource(message.Id);
                 var isResourceResolved = MessageResourceModifier.ResolveResource(resourceContent, message, machineInfo);
                 if (isResourceResolved)
                 {

@@ -24,7 +24,7 @@ namespace GenericMessagingPlugin.Services.Notify
     class QueueAgent
     {
         private IConfigAgent _configAgent;
-        private PluginConfiguration _config;
+        private MessagingConfiguration _config;
         private Model.Message _displayingMsg;
         public DateTime LastDisplayTime { get; set; }
         private readonly AutoResetEvent _hasMessage;

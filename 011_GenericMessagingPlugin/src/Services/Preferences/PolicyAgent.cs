@@ -40,7 +40,7 @@ namespace GenericMessagingPlugin.Services.Preferences
             {
                 IContainer messagingRegistryKey = _registryAgent.LoadContainer(commercialGroupPolicyRegistryKey);
 
-                PluginConfiguration configuration = await _configAgent.GetConfigurationAsync();
+                MessagingConfiguration configuration = await _configAgent.GetConfigurationAsync();
                 // With no configured categories there is nothing to report, so registry policy is
                 // ignored.
                 if (configuration?.CategoryList == null || !configuration.CategoryList.Any()) return categoryPreferenceList;
@@ -72,7 +72,7 @@ namespace GenericMessagingPlugin.Services.Preferences
                 // rather than a default for each category.
                 if (messagingRegistryKey == null) return categoryPreferenceList;
 
-                PluginConfiguration configuration = await _configAgent.GetConfigurationAsync();
+                MessagingConfiguration configuration = await _configAgent.GetConfigurationAsync();
                 if (configuration?.CategoryList == null || !configuration.CategoryList.Any()) return categoryPreferenceList;
 
                 var categories = configuration.CategoryList.ToList();

@@ -5,7 +5,6 @@ using Evritra.Messaging.Desktop.Agent;
 using System.Threading;
 using GenericMessagingPlugin.Services;
 using GenericMessagingPlugin.Shared;
-using GenericMessagingPlugin.Shared.Contracts.Experience;
 using Evritra.Messaging.Desktop.Agent.Model;
 using Evritra.Messaging.Desktop.Agent.Services;
 using Evritra.Modern.CoreTypes.Utilities;

@@ -26,7 +26,7 @@ namespace GenericMessagingAddin.Services.Repositories.Config
         /// This is a static cache. Once set, this class never reloads it, so a newer config.xml on
         /// disk is not read in the same process.
         /// </summary>
-        private static AddinConfiguration _config;
+        private static MessagingConfiguration _config;
 
         private readonly IXmlValidator _xmlValidator;
         private readonly SemaphoreSlim _getConfigSemaphore = new SemaphoreSlim(1);
@@ -49,7 +49,7 @@ namespace GenericMessagingAddin.Services.Repositories.Config
             return Path.Combine(LocalMessageRespository.GetPathToDigestFiles(), "config.xml");
         }
 
-        public async Task<AddinConfiguration> GetConfigurationAsync()
+        public async Task<MessagingConfiguration> GetConfigurationAsync()
         {
             try
             {
@@ -78,7 +78,7 @@ namespace GenericMessagingAddin.Services.Repositories.Config
                         // The config is cached only if it is signed, non-empty and well-formed.
                         if (_xmlValidator.IsXmlSigned(xDoc) && !string.IsNullOrEmpty(xDoc.OuterXml) && _xmlValidator.TryParseXml(xDoc.OuterXml))
                         { 
-                            _config = Serializer.Deserialize<AddinConfiguration>(xDoc.OuterXml);
+                            _config = Serializer.Deserialize<MessagingConfiguration>(xDoc.OuterXml);
                         }
                     }
                 }

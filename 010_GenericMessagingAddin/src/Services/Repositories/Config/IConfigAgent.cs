@@ -12,6 +12,6 @@ namespace GenericMessagingAddin.Services.Repositories.Config
         /// Gets the configuration.
         /// </summary>
         /// <returns>The configuration</returns>
-        Task<AddinConfiguration> GetConfigurationAsync();
+        Task<MessagingConfiguration> GetConfigurationAsync();
     }
 }

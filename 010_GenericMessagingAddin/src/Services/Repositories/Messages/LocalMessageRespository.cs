@@ -71,7 +71,7 @@ namespace GenericMessagingAddin.Services.Repositories.Messages
                 List<string> digestNameList = new List<string>();
                 string digestName;
 
-                AddinConfiguration config = await _configAgent.GetConfigurationAsync();
+                MessagingConfiguration config = await _configAgent.GetConfigurationAsync();
                 var machineInformation = _machineInformationAgent.GetSystemInformation();
 
                 foreach (var digest in config?.CloudConfiguration?.CmsDigests)
@@ -289,7 +289,7 @@ namespace GenericMessagingAddin.Services.Repositories.Messages
         /// <summary>
         /// Never returns null. Errors and an empty collection both give an empty list.
         /// </summary>
-        private IEnumerable<Message> GetMessageCollection(List<string> digestNameList, AddinConfiguration config)
+        private IEnumerable<Message> GetMessageCollection(List<string> digestNameList, MessagingConfiguration config)
         {
             List<Message> messages = new List<Message>();
 
@@ -318,7 +318,7 @@ namespace GenericMessagingAddin.Services.Repositories.Messages
         /// Each digest is handled on its own, so a missing file, bad JSON or failed exception
         /// affects only that digest. Duplicate messages across digests are kept.
         /// </summary>
-        private IEnumerable<Message> GetMessagesCollection(List<string> digestNameList, AddinConfiguration config)
+        private IEnumerable<Message> GetMessagesCollection(List<string> digestNameList, MessagingConfiguration config)
         {
             List<Message> messages = new List<Message>();
 

@@ -32,7 +32,7 @@ namespace GenericMessagingAddin.Services.Repositories.Messages
         private readonly IConfigAgent _configAgent;
         private readonly IMachineInformationAgent _machineInformationAgent;
 
-        private AddinConfiguration _config;
+        private MessagingConfiguration _config;
         private RegistrySystem _regSystem;
         private IContainer _addinContainer;
         private IContainer _genericMessagingContainer;

@@ -5,7 +5,6 @@ using Evritra.Modern.CoreTypes.Contracts.SystemInformation;
 using Evritra.Modern.Utilities.Patterns.Ioc;
 using Evritra.Modern.Utilities.Services.Storage.KeyValueStorage.FlatFileStorage;
 using Evritra.Modern.Utilities.Services.Wrappers.Settings;
-using GarneVel.RpcClient.Models;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Jsonlogic.Model;
 using Newtonsoft.Json;

@@ -16,7 +16,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Config
     /// </summary>
     public class ConfigAgent : IConfigAgent
     {
-        private static PluginConfiguration _config;
+        private static MessagingConfiguration _config;
 
         private static readonly Lazy<ConfigAgent> Instance = new Lazy<ConfigAgent>(() => new ConfigAgent());
 
@@ -32,7 +32,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Config
             return Instance.Value;
         }
 
-        public async Task<PluginConfiguration> GetConfigurationAsync()
+        public async Task<MessagingConfiguration> GetConfigurationAsync()
         {
             try
             {
@@ -66,7 +66,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Config
                         // null.
                         if (XMLValidator.IsXmlSigned(xmlDocument) && !string.IsNullOrEmpty(xmlDocument.OuterXml) && XMLValidator.TryParseXml(xmlDocument.OuterXml))
                         {
-                            _config = Serializer.Deserialize<PluginConfiguration>(xmlDocument.OuterXml);
+                            _config = Serializer.Deserialize<MessagingConfiguration>(xmlDocument.OuterXml);
                         }
 
                     }

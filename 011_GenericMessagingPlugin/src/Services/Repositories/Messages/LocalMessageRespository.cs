@@ -53,7 +53,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
             {
                 List<String> digestNameList = new List<String>();
 
-                PluginConfiguration config = await _configAgent.GetConfigurationAsync();
+                MessagingConfiguration config = await _configAgent.GetConfigurationAsync();
                 MachineInformation machineInformation = await _machineInformationAgent.GetSystemInformationAsync();
                 foreach (var digest in config.CloudConfiguration.CmsDigests)
                 {
@@ -252,7 +252,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
         /// <summary>
         /// Any exception is logged, and the caller gets an empty list.
         /// </summary>
-        private IEnumerable<Message> GetMessageCollection(List<string> digestNameList, PluginConfiguration config)
+        private IEnumerable<Message> GetMessageCollection(List<string> digestNameList, MessagingConfiguration config)
         {
             List<Message> results = new List<Message>();
 
@@ -279,7 +279,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
 
         }
 
-        private static IEnumerable<Message> GetMessagesCollection(List<string> digestNameList, PluginConfiguration config)
+        private static IEnumerable<Message> GetMessagesCollection(List<string> digestNameList, MessagingConfiguration config)
         {
             List<Message> messageCollection = new List<Message>();
 

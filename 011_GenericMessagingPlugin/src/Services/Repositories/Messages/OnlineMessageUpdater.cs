@@ -27,7 +27,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
         private List<string> messageDigestCatalog { get; set; }
         private readonly IConfigAgent _configAgent;
         private readonly IMachineInformationAgent _machineInformationAgent;
-        private PluginConfiguration _config;
+        private MessagingConfiguration _config;
         private RegistrySystem _regSystem;
         private IContainer _pluginContainer;
         private IContainer _genericMessagingContainer;
