@@ -57,6 +57,7 @@ namespace ServiceHost
                     break;
                 }
             }
+            answer = IsUnsupported(answer) ? ServiceContracts.Handle(request) ?? answer : answer;
             return answer;
         }
 

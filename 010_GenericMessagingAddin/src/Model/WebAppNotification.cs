@@ -113,8 +113,9 @@ namespace GenericMessagingAddin.Model
         }
 
         /// <summary>
-        /// Always returns a one-element list mapping an activation type to the launch string. With
-        /// no Launch it gives [{"background":"activationType=background"}]. With a Launch but no
+        /// Always returns one "action" of an activation type and the launch string, in the form
+        /// Get-Notifications reads back. With no Launch it gives
+        /// {"action":{"type":"background","param":"activationType=background"}}. With a Launch but no
         /// ActivationType, the type is inferred from the launch string.
         /// </summary>
         private static string SetLaunch(Toast templateData)
@@ -122,18 +123,17 @@ namespace GenericMessagingAddin.Model
             if (string.IsNullOrWhiteSpace(templateData.Launch))
             {
                 return JsonConvert.SerializeObject(
-                    new List<Dictionary<string, string>>
-                        { new Dictionary<string, string> { { "background", "activationType=background" } } });
+                    new Dictionary<string, WebAppNotificationAction> { { "action", new WebAppNotificationAction { Type = "background", Parameter = "activationType=background" } } });
             }
 
             if (string.IsNullOrWhiteSpace(templateData.ActivationType))
             {
                 return JsonConvert.SerializeObject(
-                    new List<Dictionary<string, string>> { new Dictionary<string, string> { { GetLaunchType(templateData.Launch), templateData.Launch } } });
+                    new Dictionary<string, WebAppNotificationAction> { { "action", new WebAppNotificationAction { Type = GetLaunchType(templateData.Launch), Parameter = templateData.Launch } } });
             }
 
             return JsonConvert.SerializeObject(
-                new List<Dictionary<string, string>> { new Dictionary<string, string> { { templateData.ActivationType, templateData.Launch } } });
+                new Dictionary<string, WebAppNotificationAction> { { "action", new WebAppNotificationAction { Type = templateData.ActivationType, Parameter = templateData.Launch } } });
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace GenericMessagingPlugin.Utilities
         {
             try
             {
-                Microsoft.Win32.Registry.SetValue($@"{AppNotificationSettingsKeyPath}\{GetAppId(clientId ?? string.Empty)}", "Enabled", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                Microsoft.Win32.Registry.SetValue($@"{AppNotificationSettingsKeyPath}\{GetAppId(clientId)}", "Enabled", 1, Microsoft.Win32.RegistryValueKind.DWord);
             }
             catch (Exception ex)
             {

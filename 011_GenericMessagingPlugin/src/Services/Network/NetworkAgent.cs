@@ -6,11 +6,16 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
+using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.LogUtil;
 
 namespace GenericMessagingPlugin.Services.Network
 {
-    /// <summary>HTTP for the messaging engine: connectivity, page text, response headers and downloads.</summary>
+    /// <summary>
+    /// HTTP for the messaging engine: connectivity, page text, response headers and downloads. The
+    /// setting "MessagingServer" (a base address, in the cloud settings) points the engine's web
+    /// addresses at another server, such as one on this machine.
+    /// </summary>
     public class NetworkAgent : INetworkAgent, GenericMessagingAddin.Services.Network.INetworkAgent
     {
         private static readonly HttpClient Client = new HttpClient();
@@ -23,7 +28,7 @@ namespace GenericMessagingPlugin.Services.Network
 
         public async Task<string> GetHttpResponseAsStringAsync(Uri url)
         {
-            using (var response = await Client.GetAsync(url))
+            using (var response = await Client.GetAsync(Redirect(url)))
             {
                 response.EnsureSuccessStatusCode();
                 return await response.Content.ReadAsStringAsync();
@@ -32,7 +37,7 @@ namespace GenericMessagingPlugin.Services.Network
 
         public async Task<Dictionary<string, IEnumerable<string>>> GetHttpResponseHeadersAsync(Uri url)
         {
-            using (var response = await Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url)))
+            using (var response = await Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, Redirect(url))))
             {
                 return response.Headers.Concat(response.Content.Headers).ToDictionary(h => h.Key, h => h.Value, StringComparer.OrdinalIgnoreCase);
             }
@@ -42,7 +47,7 @@ namespace GenericMessagingPlugin.Services.Network
         {
             try
             {
-                using (var response = await Client.GetAsync(downloadUrl, cancelToken))
+                using (var response = await Client.GetAsync(Redirect(downloadUrl), cancelToken))
                 {
                     response.EnsureSuccessStatusCode();
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetFileLocation)));
@@ -58,6 +63,12 @@ namespace GenericMessagingPlugin.Services.Network
                 Logger.Warn($"NetworkAgent : download of {downloadUrl} failed. ErrMsg: {e.Message}");
                 return false;
             }
+        }
+
+        private static Uri Redirect(Uri url)
+        {
+            AddinEnvironment.CloudSettings.TryGetValue("MessagingServer", out var server);
+            return string.IsNullOrEmpty(server) ? url : new Uri(new Uri(server), url.PathAndQuery);
         }
     }
 }
