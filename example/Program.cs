@@ -66,6 +66,10 @@ namespace Example
                     Console.WriteLine("event: " + PluginHost.EventXml(args[verb + 1], args[verb + 2], parameter));
                     Console.WriteLine("response: " + plugin.RaiseEvent(args[verb + 1], args[verb + 2], parameter));
                 }
+                // The plug-in host keeps a plug-in loaded after its answer, so the work it started goes on:
+                // KEEP_PLUGIN_SECONDS keeps the plug-in (and this start) running that long after the answer.
+                int.TryParse(Environment.GetEnvironmentVariable("KEEP_PLUGIN_SECONDS"), out var keepSeconds);
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(keepSeconds));
             }
             else if (args[verb] == "request")
             {

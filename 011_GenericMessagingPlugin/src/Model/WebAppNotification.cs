@@ -79,7 +79,8 @@ namespace GenericMessagingPlugin.Model
         public string Launch { get; set; }
 
         /// <summary>
-        /// Launch must hold the JSON built by SetLaunch, a map from "action" to a type and a param.
+        /// Launch holds the JSON built by SetLaunch, a map from "action" to a type and a param, or
+        /// null (no actions).
         /// </summary>
         public static AddNotificationRequest FromWebAppNotification(WebAppNotification request)
         {
@@ -89,7 +90,7 @@ namespace GenericMessagingPlugin.Model
                 Title = request.Title,
                 Content = request.Content,
                 Initiative = request.Initiative,
-                Actions = JsonConvert.DeserializeObject<Dictionary<string, WebAppNotificationAction>>(request.Launch)
+                Actions = request.Launch == null ? null : JsonConvert.DeserializeObject<Dictionary<string, WebAppNotificationAction>>(request.Launch)
             };
 
             return addNotificationRequest;

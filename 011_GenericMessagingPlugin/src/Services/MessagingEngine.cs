@@ -297,6 +297,7 @@ namespace GenericMessagingPlugin.Services
                 _isHandlingNonRequestedMessagesTriggerByEvent = true;
 
                 await InitializeAsync();
+                _config = await _configAgent.GetConfigurationAsync();
 
                 //Local messages are always available, get them first
                 var realtimeMessages = await _messageRepository.GetAllMessagesAsync();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Evritra.Modern.Utilities.Services.Logging;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Windows.UI.Notifications;
@@ -62,6 +63,9 @@ namespace GenericMessagingPlugin.Utilities
 
             return NotificationSetting.DisabledForApplication;
         }
+
+        /// <summary>The client whose app has this AUMID; an unknown AUMID is taken as the Consumer app.</summary>
+        public static string GetClientId(string aumId) => ClientId2AumIdMap.FirstOrDefault(p => p.Value == aumId).Key ?? "Consumer";
 
         private static string GetAppId(string clientId)
         {

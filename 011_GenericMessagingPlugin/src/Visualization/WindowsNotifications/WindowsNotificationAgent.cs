@@ -97,7 +97,7 @@ namespace GenericMessagingPlugin.Visualization.WindowsNotifications
                 case DisplayResult.Error:
                     // On Error, the system setting for this app is checked. If toasts are turned
                     // off for the user or the app, the message is kept in the notification center.
-                    NotificationSetting notificationSettingFromWindowsStatus = NotificationSettingsHelper.GetSystemNotificationSettings(message.AppUserModelId);
+                    NotificationSetting notificationSettingFromWindowsStatus = NotificationSettingsHelper.GetSystemNotificationSettings(NotificationSettingsHelper.GetClientId(message.AppUserModelId));
                     string notificationSetting = notificationSettingFromWindowsStatus.ToString();
                     switch (notificationSettingFromWindowsStatus)
                     {

@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using Evritra.VantageService.Utilities.EventHub;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using GenericMessagingPlugin;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using ServiceHost;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The messaging plug-in's handlers, through the plug-in host and the real PluginEntry;
+    /// the add-ins beside it (010, 007) serve what it sends over RPC. The config is the add-in tests'.</summary>
+    public class GenericMessagingPluginTests
+    {
+        private const string Contract = "SystemManagement.Messaging";
+        private const string AppId = GenericMessagingAddinTests.AppId;
+
+        static GenericMessagingPluginTests()
+        {
+            Assert.NotNull(GenericMessagingAddinTests.Server);
+        }
+
+        private static AddinHost Host()
+        {
+            var host = TestEnvironment.HostOf(typeof(GenericMessagingAddin.Entry.AddinEntry).Assembly);
+            host.Load(typeof(GarneVel.CoreAddin.Entry.AddinEntry).Assembly.Location);
+            return host;
+        }
+
+        private static PluginHost Plugin() => TestEnvironment.PluginOf(typeof(PluginEntry).Assembly);
+
+        /// <summary>The answer's data, or its error when it has none.</summary>
+        private static string Data(string answer)
+        {
+            var xml = XElement.Parse(answer);
+            return (string)xml.Descendants("Data").FirstOrDefault() ?? (string)xml.Descendants("ResultCode").Single();
+        }
+
+        private static JArray Notifications(AddinHost host)
+        {
+            return JArray.Parse(host.Send("NotificationCenter", "Get-Notifications", "{\"Type\":\"Content\",\"Category\":\"All\"}").Payload);
+        }
+
+        private static string PluginLog()
+        {
+            var path = Path.Combine(TestEnvironment.Root, "Logs", "GenericMessagingPlugin.log");
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        /// <summary>Waits until the plug-in's log, after what it held at <paramref name="from"/>, holds every line part.</summary>
+        private static string WaitForLog(int from, params string[] parts)
+        {
+            var added = "";
+            for (var i = 0; i < 150 && !parts.All(added.Contains); i++)
+            {
+                Thread.Sleep(200);
+                added = PluginLog().Substring(from);
+            }
+            return added;
+        }
+
+        [Fact]
+        public void TheDailyEventRunsTheCollectionWhenThePluginOwnsTheSchedule()
+        {
+            using (Host())
+            {
+                var from = PluginLog().Length;
+                var answer = XElement.Parse(Plugin().RaiseEvent("TimeBased", "TimeBaseChange", "RunDailyEvent"));
+                Assert.Equal("Success", (string)answer.Element("Data"));
+                Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
+                var log = WaitForLog(from, "Daily event received.", "This schedule task message statistic");
+                Assert.Contains("This schedule task message statistic", log);
+                Assert.DoesNotContain("not need GMP to handle schedule task", log);
+            }
+        }
+
+        [Fact]
+        public void TheHourlyEventReplaysTheScheduleTableOnly()
+        {
+            using (Host())
+            {
+                var from = PluginLog().Length;
+                var answer = XElement.Parse(Plugin().RaiseEvent("TimeBased", "TimeBaseChange", "RunUnhandledScheduleToastHourlyEvent"));
+                Assert.Equal("Fail", (string)answer.Element("Data"));
+                Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
+                var log = WaitForLog(from, "Pull Cms and Upe message count");
+                Assert.Contains("Pull Cms and Upe message count", log);
+                Assert.DoesNotContain("Daily event received.", log);
+            }
+        }
+
+        [Theory]
+        [InlineData("SystemEvent", "UserLogin")]
+        [InlineData("WindowMessage", "Session")]
+        [InlineData("WindowMessage", "Power")]
+        public void LoginSessionAndPowerEventsRunSLRecsThenTheScheduleReplay(string monitor, string trigger)
+        {
+            using (Host())
+            {
+                var from = PluginLog().Length;
+                var answer = XElement.Parse(Plugin().RaiseEvent(monitor, trigger, "<PowerBroadcastEventReaction><PbtValue>18</PbtValue></PowerBroadcastEventReaction>"));
+                Assert.Equal("Success", (string)answer.Element("Data"));
+                Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
+                var log = WaitForLog(from, "IsPromotionsEnabledByAD", "Pull Cms and Upe message count");
+                Assert.True(log.IndexOf("IsPromotionsEnabledByAD") < log.IndexOf("Pull Cms and Upe message count"), log);
+            }
+        }
+
+        [Fact]
+        public void PreferencesAreSetAndReadBack()
+        {
+            var plugin = Plugin();
+            var set = plugin.SendRequest(Contract, "Set-MessagingPreference", "<MessagingPreferenceSetRequest><AppPreference appId=\"" + AppId + "\"><CategoryList>" +
+                "<Category categoryId=\"Services\" value=\"Disabled\" /><Category categoryId=\"Marketing\" value=\"Enabled\" /></CategoryList></AppPreference></MessagingPreferenceSetRequest>");
+            Assert.Equal("success", (string)XElement.Parse(Data(set)).Attribute("result"));
+            var get = XElement.Parse(Data(plugin.SendRequest(Contract, "Get-MessagingPreference", "<MessagingPreferenceGetRequest appId=\"" + AppId + "\" />")));
+            var categories = get.Descendants("Category").ToDictionary(c => (string)c.Attribute("categoryId"), c => (string)c.Attribute("value"));
+            Assert.Equal("Disabled", categories["Services"]);
+            Assert.Equal("Enabled", categories["Marketing"]);
+        }
+
+        [Fact]
+        public void APolicyManagedCategoryIsReportedWithThePolicyValueAndCannotBeSet()
+        {
+            using (var policy = Registry.LocalMachine.CreateSubKey(@"Software\Policies\Evritra\" + AppId + @"\Messaging"))
+            {
+                policy.SetValue("Services", 0, RegistryValueKind.DWord);
+                var plugin = Plugin();
+                var get = XElement.Parse(Data(plugin.SendRequest(Contract, "Get-MessagingPreference", "<MessagingPreferenceGetRequest appId=\"" + AppId + "\" />")));
+                var services = get.Descendants("Category").Single(c => (string)c.Attribute("categoryId") == "Services");
+                Assert.Equal("true", (string)services.Attribute("isManaged"));
+                Assert.Equal("Showing", (string)services.Attribute("value"));
+                var set = plugin.SendRequest(Contract, "Set-MessagingPreference",
+                    "<MessagingPreferenceSetRequest><AppPreference appId=\"" + AppId + "\"><CategoryList><Category categoryId=\"Services\" value=\"Disabled\" /></CategoryList></AppPreference></MessagingPreferenceSetRequest>");
+                Assert.Equal("failure", (string)XElement.Parse(Data(set)).Attribute("result"));
+            }
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Policies\Evritra\" + AppId);
+        }
+
+        [Theory]
+        [InlineData("Forward-MessageInvocation")]
+        [InlineData("ForwardMessageInvocation")]
+        public void AClickIsForwardedToTheNamedPluginAndFiredAsItsMessagingEvent(string command)
+        {
+            var events = new List<Event>();
+            EventHelper.CustomEventFired += events.Add;
+            using (Host())
+            {
+                var answer = Plugin().SendRequest(Contract, command,
+                    "<NotificationInvokedDetails arguments=\"notificationId=" + Guid.NewGuid() + "&amp;plugin=DemoPlugin&amp;buttonClicked=ok\" />");
+                Assert.Equal("success", (string)XElement.Parse(Data(answer)).Attribute("result"));
+            }
+            EventHelper.CustomEventFired -= events.Add;
+            var fired = events.Single(e => e.Name == "DemoPlugin_MessagingNotification");
+            Assert.Equal("DemoPlugin", (string)JObject.Parse(fired.EventArgs)["plugin"]);
+        }
+
+        [Fact]
+        public void AQueuedToastThatEndsUnclickedGoesToTheNotificationCenter()
+        {
+            using (var host = Host())
+            {
+                // the notification center takes notifications once the app has asked for them
+                Notifications(host);
+                var id = Guid.NewGuid();
+                var file = GenericMessagingAddinTests.MessageFile(id, "\"Pfn\":\"E046963F.TestApp_k1h2ywk1493x8\"");
+                var answer = Plugin().SendRequest(Contract, "Queue-Message",
+                    "<MessageQueueRequest id=\"" + id + "\" associatedApp=\"" + AppId + "\" fileLocation=\"" + file + "\" />");
+                var result = XElement.Parse(Data(answer));
+                Assert.Equal("success", (string)result.Attribute("result"));
+                Assert.Equal("Message successfully added to queue", (string)result.Attribute("description"));
+                JToken stored = null;
+                for (var i = 0; i < 100 && stored == null; i++)
+                {
+                    Thread.Sleep(200);
+                    stored = Notifications(host).FirstOrDefault(n => (Guid)n["id"] == id);
+                }
+                Assert.NotNull(stored);
+                Assert.Equal("Offer", (string)stored["title"]);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The add-in (010) and the plug-in (011) run in two processes, each with its own service container;
+    /// here they share one. The plug-in registers its services when it loads, so it loads first, as in
+    /// its own process, before the add-in's tests create the classes that the two halves share.
+    /// </summary>
+    internal static class MessagingPluginLoadsFirst
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Load()
+        {
+            Assert.NotNull(TestEnvironment.Root);
+            TestEnvironment.PluginOf(typeof(PluginEntry).Assembly);
+        }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>The C# module initializer attribute, which net48 does not declare.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
