@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
+using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using GenericMessagingPlugin;
@@ -77,6 +78,28 @@ namespace Tests
                 var log = WaitForLog(from, "Daily event received.", "This schedule task message statistic");
                 Assert.Contains("This schedule task message statistic", log);
                 Assert.DoesNotContain("not need GMP to handle schedule task", log);
+            }
+        }
+
+        [Theory]
+        [InlineData(null, true)]
+        [InlineData("GMP", true)]
+        [InlineData("GMA", false)]
+        public void TheAddinOwnsTheScheduleOnlyWhenTheDeviceIsInTheFilterAndItsGroupIsNotGMP(string group, bool pluginOwns)
+        {
+            AddinEnvironment.CloudSettings["HypothesisGroups"] = group == null ? "{}" : "{\"MessagingDailySchedulerHandler\":\"" + group + "\"}";
+            try
+            {
+                using (Host())
+                {
+                    // the controller decides once per process, when it is built; each case builds one
+                    var controller = Activator.CreateInstance(typeof(RequestResponder).Assembly.GetType("GenericMessagingPlugin.Utilities.MigratingFromGMPtoGMAController", true), true);
+                    Assert.Equal(pluginOwns, (bool)controller.GetType().GetProperty("NeedGMPHandleScheduleTask").GetValue(controller));
+                }
+            }
+            finally
+            {
+                AddinEnvironment.CloudSettings.Remove("HypothesisGroups");
             }
         }
 
@@ -185,6 +208,30 @@ namespace Tests
                 Assert.Equal("Offer", (string)stored["title"]);
             }
         }
+
+        [Fact]
+        public void AToastRefusedWhileItsAppsToastsAreOffGoesToTheNotificationCenter()
+        {
+            const string commercial = "E046963F.EvritraSettingsforEnterprise_k1h2ywk1493x8!App";
+            Registry.ClassesRoot.CreateSubKey(@"AppUserModelId\" + commercial).Dispose();
+            using (var settings = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\" + commercial))
+            using (var host = Host())
+            {
+                settings.SetValue("Enabled", 0, RegistryValueKind.DWord);
+                Notifications(host);
+                var id = Guid.NewGuid();
+                var file = GenericMessagingAddinTests.MessageFile(id, "\"Aumid\":\"" + commercial + "\",\"Pfn\":\"E046963F.EvritraSettingsforEnterprise_k1h2ywk1493x8\"");
+                Plugin().SendRequest(Contract, "Queue-Message", "<MessageQueueRequest id=\"" + id + "\" associatedApp=\"" + AppId + "\" fileLocation=\"" + file + "\" />");
+                var stored = false;
+                for (var i = 0; i < 100 && !stored; i++)
+                {
+                    Thread.Sleep(200);
+                    stored = Notifications(host).Any(n => (Guid)n["id"] == id);
+                }
+                settings.SetValue("Enabled", 1, RegistryValueKind.DWord);
+                Assert.True(stored);
+            }
+        }
     }
 
     /// <summary>
@@ -198,6 +245,12 @@ namespace Tests
         internal static void Load()
         {
             Assert.NotNull(TestEnvironment.Root);
+            // the plug-in's manifest (read once a process): the add-in may take the daily schedule on devices in a hypothesis group
+            var manifest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "ImController", "ImControllerSubscription.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(manifest));
+            File.WriteAllText(manifest, "<ImControllerSubscription><Package><PackageInformation name=\"GenericMessagingPlugin\" /><SettingList>" +
+                "<Setting key=\"Migration.SupportedGMAFilter\" value=\"{&quot;!!&quot;:[{&quot;var&quot;:&quot;HypothesisGroups.MessagingDailySchedulerHandler&quot;}]}\" />" +
+                "</SettingList></Package></ImControllerSubscription>");
             TestEnvironment.PluginOf(typeof(PluginEntry).Assembly);
         }
     }

@@ -1,11 +1,13 @@
 // Stand-in for the maker's toast library (Evritra.Modern.Notifications.Toast): the Windows toast is the
 // OS and no person is here to act on it, so a shown toast ends as a toast that nobody touched: it times
 // out (Windows then keeps it in the action center, a dismissal by time). A template that is no toast
-// XML, or a toast with no app id, fails as Windows refuses it.
+// XML, a toast with no app id, or a toast of an app whose toasts are off (the user's toast settings in
+// the registry), fails as Windows refuses it.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
+using Microsoft.Win32;
 using Evritra.Modern.Notifications.Toast.Templates;
 
 namespace Evritra.Modern.Notifications.Toast.Templates
@@ -37,7 +39,10 @@ namespace Evritra.Modern.Notifications.Toast
         public Task<ToastResult> ShowAsync(CancellationToken cancellationToken)
         {
             var valid = _template?.Content?.DocumentElement?.Name == "toast" && !string.IsNullOrEmpty(_configuration?.AppUserModelId)
-                && _configuration.ExpirationTime > DateTimeOffset.Now;
+                && _configuration.ExpirationTime > DateTimeOffset.Now
+                // nor a toast while the user has toasts off, for all apps or for this one
+                && Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\PushNotifications", "ToastEnabled", null)?.ToString() != "0"
+                && Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\" + _configuration.AppUserModelId, "Enabled", null)?.ToString() != "0";
             return Task.FromResult(new ToastResult
             {
                 CompletionReason = valid ? ToastResult.ToastCompleteReason.Timeout : ToastResult.ToastCompleteReason.Error,
