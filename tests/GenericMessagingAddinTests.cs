@@ -265,17 +265,37 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void TheLogonEventUpdatesTheBadge()
+        [Theory]
+        [InlineData("OnPowerEvent", "{\"Trigger\":\"Resume\"}")]
+        [InlineData("OnSessionChange", "{\"Trigger\":\"Logon\"}")]
+        [InlineData("OnSessionChange", "{\"Trigger\":\"Unlock\"}")]
+        public void ResumeLogonAndUnlockUpdateTheBadge(string callback, string args)
         {
             var events = new List<Event>();
             EventHelper.CustomEventFired += events.Add;
             using (var host = Host())
             {
-                host.RaiseEvent("OnSessionChange", "{\"Trigger\":\"Logon\"}");
+                host.RaiseEvent(callback, args);
             }
             EventHelper.CustomEventFired -= events.Add;
             Assert.Contains(events, e => e.Name == "NotificationCenter_Badge");
+        }
+
+        [Fact]
+        public void TheDailyEventAsksTheCoreAddinForTheQuietPeriodAndEvaluatesTheScheduledMessages()
+        {
+            using (var host = Host())
+            {
+                host.Load(typeof(GarneVel.CoreAddin.Entry.AddinEntry).Assembly.Location);
+                host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"GenericMessagingAddin\"}");
+                string logs = "";
+                for (var i = 0; i < 100 && !logs.Contains("This schedule task message statistic"); i++)
+                {
+                    System.Threading.Thread.Sleep(200);
+                    logs = string.Concat(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).Select(f => File.ReadAllText(f)));
+                }
+                Assert.Contains("This schedule task message statistic", logs);
+            }
         }
 
         [Fact]
