@@ -76,6 +76,7 @@ namespace Example
             else
             {
                 host.RaiseEvent(args[verb + 1], args.Length > verb + 2 ? args[verb + 2] : null);
+                KeepAlive.Wait();
                 Console.WriteLine("event raised: " + args[verb + 1]);
             }
 

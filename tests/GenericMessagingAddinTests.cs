@@ -33,6 +33,8 @@ namespace Tests
 
         static GenericMessagingAddinTests()
         {
+            // the engine's temporary folder is %temp%, which only Windows sets
+            Environment.SetEnvironmentVariable("temp", Path.GetTempPath());
             AddinEnvironment.CloudSettings["MessagingServer"] = Server.BaseUri;
             AddinEnvironment.CloudSettings["NotificationCenterFilter"] =
                 "{\"MessageIdsNotAllowed\":[],\"InitivativeAllowed\":[\"Test\"],\"Applicability\":\"true\"}";
