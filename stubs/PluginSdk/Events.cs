@@ -34,6 +34,6 @@ namespace Evritra.Modern.CoreTypes.Events.TimeBased
     {
         public static TimeBasedEventConstants Get { get; } = new TimeBasedEventConstants();
         public string TimeBasedEventMonitorName => "TimeBased";
-        public string TimeBasedEventTriggerName => "Daily";
+        public string TimeBasedEventTriggerName => "TimeBaseChange";
     }
 }

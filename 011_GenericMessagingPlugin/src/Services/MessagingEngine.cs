@@ -331,6 +331,7 @@ namespace GenericMessagingPlugin.Services
             {
                 return;
             }
+            _config = await _configAgent.GetConfigurationAsync();
 
             var queueTimespan = await QueueAgent.GetInstance().GetQueuePaddingTimeSpanAsync();
             var displayTimespan = await QueueAgent.GetInstance().GetScheduleMessagePaddingTimeSpanAsync();

@@ -65,6 +65,12 @@ namespace GenericMessagingPlugin.Utilities
 
         private static string GetAppId(string clientId)
         {
+            // The toast agents pass the message's AUMID itself.
+            if (ClientId2AumIdMap.ContainsValue(clientId))
+            {
+                return clientId;
+            }
+
             if (ClientId2AumIdMap.ContainsKey(clientId))
             {
                 return ClientId2AumIdMap[clientId];

@@ -153,7 +153,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
 
                        if (!String.IsNullOrEmpty(newFileName))
                        {
-                           strFileName = newFileName + ".xml";
+                           strFileName = newFileName + ".json";
                        }
                        else
                        {
@@ -218,14 +218,14 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
         }
 
         /// <summary>
-        /// Deletes "&lt;digestId&gt;.xml" from the message folder. Returns false if that file is
+        /// Deletes "&lt;digestId&gt;.xml" from the digest folder. Returns false if that file is
         /// absent or cannot be deleted.
         /// </summary>
         public Task<bool> RemoveDigestAsync(Guid digestId)
         {
             return Task.Factory.StartNew(() =>
             {
-                var file = new FileInfo(Path.Combine(GetPathToMessageFiles(), digestId.ToString() + ".xml"));
+                var file = new FileInfo(Path.Combine(GetPathToDigestFiles(), digestId.ToString() + ".xml"));
 
                 try
                 {
