@@ -192,7 +192,7 @@ namespace Tests
                 // the notification center takes notifications once the app has asked for them
                 Notifications(host);
                 var id = Guid.NewGuid();
-                var file = GenericMessagingAddinTests.MessageFile(id, "\"Pfn\":\"E046963F.TestApp_k1h2ywk1493x8\"");
+                var file = GenericMessagingAddinTests.MessageFile(id, "\"Pfn\":\"" + AppId + "\"");
                 var answer = Plugin().SendRequest(Contract, "Queue-Message",
                     "<MessageQueueRequest id=\"" + id + "\" associatedApp=\"" + AppId + "\" fileLocation=\"" + file + "\" />");
                 var result = XElement.Parse(Data(answer));

@@ -1,8 +1,8 @@
 // Stand-in for the contracts that the service host answers itself, when no add-in serves them:
 // Utilities.DeviceFilter / calc evaluates the JsonLogic filter of the payload against the device's
 // facts (the SDK's DefaultFilterData) and the hypothesis groups of the cloud settings
-// ("HypothesisGroups", a JSON object), and answers {"result": value}. GarneVel.EventHub / FireEvent
-// fires the custom event of the payload to every add-in.
+// ("HypothesisGroups", a JSON object), and answers {"result": value}; GarneVel.EventHub / FireEvent
+// fires the custom event of the payload to the add-ins (EventHelper.FireCustomEvent).
 using System;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
@@ -22,8 +22,8 @@ namespace ServiceHost
         {
             if (request.Contract == "GarneVel.EventHub" && request.Command == "FireEvent")
             {
-                var fired = EventHelper.FireCustomEvent(Event.FromJson(request.Payload ?? "null"));
-                return new Response { ErrorCode = fired, ErrorDesc = fired == 0 ? "Succeed" : "No event", Type = ResponseType.Result };
+                var code = EventHelper.FireCustomEvent(Event.FromJson(request.Payload));
+                return new Response { ErrorCode = code, ErrorDesc = code == 0 ? "Succeed" : "Failed", Type = ResponseType.Result };
             }
             if (request.Contract != "Utilities.DeviceFilter" || request.Command != "calc")
             {

@@ -297,7 +297,6 @@ namespace GenericMessagingPlugin.Services
                 _isHandlingNonRequestedMessagesTriggerByEvent = true;
 
                 await InitializeAsync();
-                _config = await _configAgent.GetConfigurationAsync();
 
                 //Local messages are always available, get them first
                 var realtimeMessages = await _messageRepository.GetAllMessagesAsync();
@@ -332,6 +331,7 @@ namespace GenericMessagingPlugin.Services
             {
                 return;
             }
+            _config = await _configAgent.GetConfigurationAsync();
 
             var queueTimespan = await QueueAgent.GetInstance().GetQueuePaddingTimeSpanAsync();
             var displayTimespan = await QueueAgent.GetInstance().GetScheduleMessagePaddingTimeSpanAsync();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Evritra.Modern.Utilities.Services.Logging;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Windows.UI.Notifications;
@@ -64,11 +63,14 @@ namespace GenericMessagingPlugin.Utilities
             return NotificationSetting.DisabledForApplication;
         }
 
-        /// <summary>The client whose app has this AUMID; an unknown AUMID is taken as the Consumer app.</summary>
-        public static string GetClientId(string aumId) => ClientId2AumIdMap.FirstOrDefault(p => p.Value == aumId).Key ?? "Consumer";
-
         private static string GetAppId(string clientId)
         {
+            // The toast agents pass the message's AUMID itself.
+            if (ClientId2AumIdMap.ContainsValue(clientId))
+            {
+                return clientId;
+            }
+
             if (ClientId2AumIdMap.ContainsKey(clientId))
             {
                 return ClientId2AumIdMap[clientId];
