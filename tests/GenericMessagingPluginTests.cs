@@ -48,20 +48,20 @@ namespace Tests
             return JArray.Parse(host.Send("NotificationCenter", "Get-Notifications", "{\"Type\":\"Content\",\"Category\":\"All\"}").Payload);
         }
 
-        private static string PluginLog()
+        /// <summary>The text of each log file (the plug-in SDK's logger writes to the file of the plug-in set up last).</summary>
+        private static Dictionary<string, string> Logs()
         {
-            var path = Path.Combine(TestEnvironment.Root, "Logs", "GenericMessagingPlugin.log");
-            return File.Exists(path) ? File.ReadAllText(path) : "";
+            return Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).ToDictionary(f => f, File.ReadAllText);
         }
 
-        /// <summary>Waits until the plug-in's log, after what it held at <paramref name="from"/>, holds every line part.</summary>
-        private static string WaitForLog(int from, params string[] parts)
+        /// <summary>Waits until the logs, after what they held <paramref name="before"/>, hold every line part.</summary>
+        private static string WaitForLog(Dictionary<string, string> before, params string[] parts)
         {
             var added = "";
             for (var i = 0; i < 150 && !parts.All(added.Contains); i++)
             {
                 Thread.Sleep(200);
-                added = PluginLog().Substring(from);
+                added = string.Concat(Logs().Select(f => f.Value.Substring(before.TryGetValue(f.Key, out var old) ? Math.Min(old.Length, f.Value.Length) : 0)));
             }
             return added;
         }
@@ -71,7 +71,7 @@ namespace Tests
         {
             using (Host())
             {
-                var from = PluginLog().Length;
+                var from = Logs();
                 var answer = XElement.Parse(Plugin().RaiseEvent("TimeBased", "TimeBaseChange", "RunDailyEvent"));
                 Assert.Equal("Success", (string)answer.Element("Data"));
                 Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
@@ -108,7 +108,7 @@ namespace Tests
         {
             using (Host())
             {
-                var from = PluginLog().Length;
+                var from = Logs();
                 var answer = XElement.Parse(Plugin().RaiseEvent("TimeBased", "TimeBaseChange", "RunUnhandledScheduleToastHourlyEvent"));
                 Assert.Equal("Fail", (string)answer.Element("Data"));
                 Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
@@ -126,7 +126,7 @@ namespace Tests
         {
             using (Host())
             {
-                var from = PluginLog().Length;
+                var from = Logs();
                 var answer = XElement.Parse(Plugin().RaiseEvent(monitor, trigger, "<PowerBroadcastEventReaction><PbtValue>18</PbtValue></PowerBroadcastEventReaction>"));
                 Assert.Equal("Success", (string)answer.Element("Data"));
                 Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
