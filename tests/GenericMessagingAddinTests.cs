@@ -33,6 +33,7 @@ namespace Tests
 
         static GenericMessagingAddinTests()
         {
+            Directory.CreateDirectory(TestEnvironment.Root);
             // the engine's temporary folder is %temp%, which only Windows sets
             Environment.SetEnvironmentVariable("temp", Path.GetTempPath());
             AddinEnvironment.CloudSettings["MessagingServer"] = Server.BaseUri;
@@ -94,8 +95,9 @@ namespace Tests
                 "\"MessageType\":\"WindowsToastMessage\",\"Initiative\":\"Test\",\"TemplateName\":\"toast\"}");
             message["Id"] = id.ToString();
             message["Association"] = AppId;
+            message["Pfn"] = AppId;
             message["Aumid"] = Aumid;
-            message["TemplateData"] = "<toast launch=\"https://example.com/offer\"><visual><binding template=\"ToastGeneric\"><text>Offer</text><text>Details</text></binding></visual></toast>";
+            message["TemplateData"] = "<toast launch=\"https://example.com/offer\" activationType=\"protocol\"><visual><binding template=\"ToastGeneric\"><text>Offer</text><text>Details</text></binding></visual></toast>";
             message.Merge(JObject.Parse("{" + fields + "}"));
             var path = Path.Combine(TestEnvironment.Root, id + ".json");
             Directory.CreateDirectory(TestEnvironment.Root);
@@ -304,9 +306,9 @@ namespace Tests
         public void TheDailyEventRemovesNotificationsOlderThanThirtyDays()
         {
             var events = new List<Event>();
+            var id = Guid.NewGuid();
             using (var host = Host())
             {
-                var id = Guid.NewGuid();
                 Send(host, "NotificationCenter", "Get-Notifications", "{\"Type\":\"Count\",\"Category\":\"All\"}");
                 Send(host, "NotificationCenter", "Add-Notification", "{\"id\":\"" + id + "\",\"title\":\"Old\",\"initiative\":\"Test\"}");
                 using (var command = new System.Data.SQLite.SQLiteCommand("UPDATE WebAppNotification SET TimeStamp = @old WHERE MessageID = @id"))
@@ -321,14 +323,14 @@ namespace Tests
                 }
                 EventHelper.CustomEventFired += events.Add;
                 host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"GenericMessagingAddin\"}");
-                for (var i = 0; i < 100 && Notifications(host).Any(n => (Guid)n["id"] == id); i++)
+                for (var i = 0; i < 100 && !events.Any(e => e.Name == "NotificationCenter" && e.EventArgs.Contains(id.ToString())); i++)
                 {
                     System.Threading.Thread.Sleep(200);
                 }
                 EventHelper.CustomEventFired -= events.Add;
                 Assert.DoesNotContain(Notifications(host), n => (Guid)n["id"] == id);
             }
-            Assert.Contains(events, e => e.Name == "NotificationCenter" && (string)JObject.Parse(e.EventArgs)["eventType"] == "outOfDate");
+            Assert.Equal("outOfDate", (string)JObject.Parse(events.First(e => e.Name == "NotificationCenter" && e.EventArgs.Contains(id.ToString())).EventArgs)["eventType"]);
         }
     }
 }

@@ -22,6 +22,8 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("VANTAGE_ROOT", Root);
             Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+            // the user's local application data (Mono: XDG_DATA_HOME) of this test run alone
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "LocalAppData"));
         }
 
         /// <summary>A host with the add-in of the given assembly loaded, as the service loads it.</summary>

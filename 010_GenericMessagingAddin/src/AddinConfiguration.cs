@@ -33,6 +33,8 @@ namespace GenericMessagingAddin
             if (_isConfigured) return;
             _isConfigured = true;
 
+            // the common module's registrations first: those below overwrite them
+            GenericMessagingPlugin.PluginConfiguration.EnsureConfigured();
             RegisterImplementations();
             ConfigureSignatureValidator();
         }

@@ -1,10 +1,13 @@
 // Stand-in for the contracts that the service host answers itself, when no add-in serves them:
 // Utilities.DeviceFilter / calc evaluates the JsonLogic filter of the payload against the device's
 // facts (the SDK's DefaultFilterData) and the hypothesis groups of the cloud settings
-// ("HypothesisGroups", a JSON object), and answers {"result": value}.
+// ("HypothesisGroups", a JSON object), and answers {"result": value}; GarneVel.EventHub / FireEvent
+// fires the custom event of the payload to the add-ins (EventHelper.FireCustomEvent).
 using System;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.EventHub;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.Jsonlogic;
 using Evritra.VantageService.Utilities.Jsonlogic.Model;
 using Newtonsoft.Json;
@@ -17,6 +20,11 @@ namespace ServiceHost
         /// <summary>The service's answer, or null when the service has no such contract.</summary>
         public static Response Handle(Request request)
         {
+            if (request.Contract == "GarneVel.EventHub" && request.Command == "FireEvent")
+            {
+                var code = EventHelper.FireCustomEvent(Event.FromJson(request.Payload));
+                return new Response { ErrorCode = code, ErrorDesc = code == 0 ? "Succeed" : "Failed", Type = ResponseType.Result };
+            }
             if (request.Contract != "Utilities.DeviceFilter" || request.Command != "calc")
             {
                 return null;
