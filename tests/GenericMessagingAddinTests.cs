@@ -285,20 +285,51 @@ namespace Tests
             Assert.Contains(events, e => e.Name == "NotificationCenter_Badge");
         }
 
+        /// <summary>How often the add-in's log holds the text, once it holds it more often than before.</summary>
+        private static int LogCount(string text, int before = -1)
+        {
+            var count = 0;
+            for (var i = 0; i < 100 && count <= before || i == 0; i++)
+            {
+                System.Threading.Thread.Sleep(i == 0 ? 0 : 200);
+                var logs = string.Concat(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).Where(f => !f.EndsWith("GenericMessagingPlugin.log")).Select(File.ReadAllText));
+                count = (logs.Length - logs.Replace(text, "").Length) / text.Length;
+            }
+            return count;
+        }
+
         [Fact]
         public void TheDailyEventAsksTheCoreAddinForTheQuietPeriodAndEvaluatesTheScheduledMessages()
         {
             using (var host = Host())
             {
                 host.Load(typeof(GarneVel.CoreAddin.Entry.AddinEntry).Assembly.Location);
+                var runs = LogCount("This schedule task message statistic: Pull");
                 host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"GenericMessagingAddin\"}");
-                string logs = "";
-                for (var i = 0; i < 100 && !logs.Contains("This schedule task message statistic"); i++)
+                Assert.True(LogCount("This schedule task message statistic: Pull", runs) > runs);
+            }
+        }
+
+        [Fact]
+        public void TheAddinLeavesTheScheduleToAnInstalledPlugin()
+        {
+            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra");
+            var existed = Directory.Exists(root);
+            var plugin = Path.Combine(root, "ImController", "Plugins", "GenericMessagingPlugin");
+            Directory.CreateDirectory(plugin);
+            File.WriteAllText(Path.Combine(plugin, "GenericMessagingPlugin.dll"), "");
+            try
+            {
+                using (var host = Host())
                 {
-                    System.Threading.Thread.Sleep(200);
-                    logs = string.Concat(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).Select(f => File.ReadAllText(f)));
+                    var skips = LogCount("Skip OnSchedulerEvent since MessagingPlugin will handle schedule task.");
+                    host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"GenericMessagingAddin\"}");
+                    Assert.True(LogCount("Skip OnSchedulerEvent since MessagingPlugin will handle schedule task.", skips) > skips);
                 }
-                Assert.Contains("This schedule task message statistic", logs);
+            }
+            finally
+            {
+                Directory.Delete(existed ? plugin : root, true);
             }
         }
 
