@@ -33,6 +33,7 @@ namespace Tests
 
         static GenericMessagingAddinTests()
         {
+            Directory.CreateDirectory(TestEnvironment.Root);
             // the engine's temporary folder is %temp%, which only Windows sets
             Environment.SetEnvironmentVariable("temp", Path.GetTempPath());
             AddinEnvironment.CloudSettings["MessagingServer"] = Server.BaseUri;
@@ -94,8 +95,9 @@ namespace Tests
                 "\"MessageType\":\"WindowsToastMessage\",\"Initiative\":\"Test\",\"TemplateName\":\"toast\"}");
             message["Id"] = id.ToString();
             message["Association"] = AppId;
+            message["Pfn"] = AppId;
             message["Aumid"] = Aumid;
-            message["TemplateData"] = "<toast launch=\"https://example.com/offer\"><visual><binding template=\"ToastGeneric\"><text>Offer</text><text>Details</text></binding></visual></toast>";
+            message["TemplateData"] = "<toast launch=\"https://example.com/offer\" activationType=\"protocol\"><visual><binding template=\"ToastGeneric\"><text>Offer</text><text>Details</text></binding></visual></toast>";
             message.Merge(JObject.Parse("{" + fields + "}"));
             var path = Path.Combine(TestEnvironment.Root, id + ".json");
             Directory.CreateDirectory(TestEnvironment.Root);
@@ -283,20 +285,51 @@ namespace Tests
             Assert.Contains(events, e => e.Name == "NotificationCenter_Badge");
         }
 
+        /// <summary>How often the add-in's log holds the text, once it holds it more often than before.</summary>
+        private static int LogCount(string text, int before = -1)
+        {
+            var count = 0;
+            for (var i = 0; i < 100 && count <= before || i == 0; i++)
+            {
+                System.Threading.Thread.Sleep(i == 0 ? 0 : 200);
+                var logs = string.Concat(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).Where(f => !f.EndsWith("GenericMessagingPlugin.log")).Select(File.ReadAllText));
+                count = (logs.Length - logs.Replace(text, "").Length) / text.Length;
+            }
+            return count;
+        }
+
         [Fact]
         public void TheDailyEventAsksTheCoreAddinForTheQuietPeriodAndEvaluatesTheScheduledMessages()
         {
             using (var host = Host())
             {
                 host.Load(typeof(GarneVel.CoreAddin.Entry.AddinEntry).Assembly.Location);
+                var runs = LogCount("This schedule task message statistic: Pull");
                 host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"GenericMessagingAddin\"}");
-                string logs = "";
-                for (var i = 0; i < 100 && !logs.Contains("This schedule task message statistic"); i++)
+                Assert.True(LogCount("This schedule task message statistic: Pull", runs) > runs);
+            }
+        }
+
+        [Fact]
+        public void TheAddinLeavesTheScheduleToAnInstalledPlugin()
+        {
+            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra");
+            var existed = Directory.Exists(root);
+            var plugin = Path.Combine(root, "ImController", "Plugins", "GenericMessagingPlugin");
+            Directory.CreateDirectory(plugin);
+            File.WriteAllText(Path.Combine(plugin, "GenericMessagingPlugin.dll"), "");
+            try
+            {
+                using (var host = Host())
                 {
-                    System.Threading.Thread.Sleep(200);
-                    logs = string.Concat(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).Select(f => File.ReadAllText(f)));
+                    var skips = LogCount("Skip OnSchedulerEvent since MessagingPlugin will handle schedule task.");
+                    host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"GenericMessagingAddin\"}");
+                    Assert.True(LogCount("Skip OnSchedulerEvent since MessagingPlugin will handle schedule task.", skips) > skips);
                 }
-                Assert.Contains("This schedule task message statistic", logs);
+            }
+            finally
+            {
+                Directory.Delete(existed ? plugin : root, true);
             }
         }
 
@@ -304,9 +337,9 @@ namespace Tests
         public void TheDailyEventRemovesNotificationsOlderThanThirtyDays()
         {
             var events = new List<Event>();
+            var id = Guid.NewGuid();
             using (var host = Host())
             {
-                var id = Guid.NewGuid();
                 Send(host, "NotificationCenter", "Get-Notifications", "{\"Type\":\"Count\",\"Category\":\"All\"}");
                 Send(host, "NotificationCenter", "Add-Notification", "{\"id\":\"" + id + "\",\"title\":\"Old\",\"initiative\":\"Test\"}");
                 using (var command = new System.Data.SQLite.SQLiteCommand("UPDATE WebAppNotification SET TimeStamp = @old WHERE MessageID = @id"))
@@ -321,14 +354,14 @@ namespace Tests
                 }
                 EventHelper.CustomEventFired += events.Add;
                 host.RaiseEvent("OnSchedulerEvent", "{\"TaskName\":\"GenericMessagingAddin\"}");
-                for (var i = 0; i < 100 && Notifications(host).Any(n => (Guid)n["id"] == id); i++)
+                for (var i = 0; i < 100 && !events.Any(e => e.Name == "NotificationCenter" && e.EventArgs.Contains(id.ToString())); i++)
                 {
                     System.Threading.Thread.Sleep(200);
                 }
                 EventHelper.CustomEventFired -= events.Add;
                 Assert.DoesNotContain(Notifications(host), n => (Guid)n["id"] == id);
             }
-            Assert.Contains(events, e => e.Name == "NotificationCenter" && (string)JObject.Parse(e.EventArgs)["eventType"] == "outOfDate");
+            Assert.Equal("outOfDate", (string)JObject.Parse(events.First(e => e.Name == "NotificationCenter" && e.EventArgs.Contains(id.ToString())).EventArgs)["eventType"]);
         }
     }
 }

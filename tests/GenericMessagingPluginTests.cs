@@ -172,15 +172,17 @@ namespace Tests
         public void AClickIsForwardedToTheNamedPluginAndFiredAsItsMessagingEvent(string command)
         {
             var events = new List<Event>();
+            var id = Guid.NewGuid();
             EventHelper.CustomEventFired += events.Add;
             using (Host())
             {
                 var answer = Plugin().SendRequest(Contract, command,
-                    "<NotificationInvokedDetails arguments=\"notificationId=" + Guid.NewGuid() + "&amp;plugin=DemoPlugin&amp;buttonClicked=ok\" />");
+                    "<NotificationInvokedDetails arguments=\"notificationId=" + id + "&amp;plugin=DemoPlugin&amp;buttonClicked=ok\" />");
                 Assert.Equal("success", (string)XElement.Parse(Data(answer)).Attribute("result"));
             }
             EventHelper.CustomEventFired -= events.Add;
             var fired = events.Single(e => e.Name == "DemoPlugin_MessagingNotification");
+            Assert.Equal(id.ToString(), (string)JObject.Parse(fired.EventArgs)["notificationId"]);
             Assert.Equal("DemoPlugin", (string)JObject.Parse(fired.EventArgs)["plugin"]);
         }
 
@@ -192,7 +194,7 @@ namespace Tests
                 // the notification center takes notifications once the app has asked for them
                 Notifications(host);
                 var id = Guid.NewGuid();
-                var file = GenericMessagingAddinTests.MessageFile(id, "\"Pfn\":\"" + AppId + "\"");
+                var file = GenericMessagingAddinTests.MessageFile(id);
                 var answer = Plugin().SendRequest(Contract, "Queue-Message",
                     "<MessageQueueRequest id=\"" + id + "\" associatedApp=\"" + AppId + "\" fileLocation=\"" + file + "\" />");
                 var result = XElement.Parse(Data(answer));
@@ -206,6 +208,7 @@ namespace Tests
                 }
                 Assert.NotNull(stored);
                 Assert.Equal("Offer", (string)stored["title"]);
+                Assert.Equal("https://example.com/offer", (string)stored["actions"]["action"]["param"]);
             }
         }
 
@@ -234,24 +237,18 @@ namespace Tests
         }
     }
 
-    /// <summary>
-    /// The add-in (010) and the plug-in (011) run in two processes, each with its own service container;
-    /// here they share one. The plug-in registers its services when it loads, so it loads first, as in
-    /// its own process, before the add-in's tests create the classes that the two halves share.
-    /// </summary>
-    internal static class MessagingPluginLoadsFirst
+    internal static class MessagingPluginManifest
     {
+        /// <summary>The plug-in's manifest, read once a process, so written before anything reads it: the add-in may take
+        /// the daily schedule on devices in a hypothesis group.</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Load()
+        internal static void Write()
         {
-            Assert.NotNull(TestEnvironment.Root);
-            // the plug-in's manifest (read once a process): the add-in may take the daily schedule on devices in a hypothesis group
             var manifest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "ImController", "ImControllerSubscription.xml");
             Directory.CreateDirectory(Path.GetDirectoryName(manifest));
             File.WriteAllText(manifest, "<ImControllerSubscription><Package><PackageInformation name=\"GenericMessagingPlugin\" /><SettingList>" +
                 "<Setting key=\"Migration.SupportedGMAFilter\" value=\"{&quot;!!&quot;:[{&quot;var&quot;:&quot;HypothesisGroups.MessagingDailySchedulerHandler&quot;}]}\" />" +
                 "</SettingList></Package></ImControllerSubscription>");
-            TestEnvironment.PluginOf(typeof(PluginEntry).Assembly);
         }
     }
 }
