@@ -48,7 +48,8 @@ namespace Tests
             return JArray.Parse(host.Send("NotificationCenter", "Get-Notifications", "{\"Type\":\"Content\",\"Category\":\"All\"}").Payload);
         }
 
-        /// <summary>The text of each log file (the plug-in SDK's logger writes to the file of the plug-in set up last).</summary>
+        /// <summary>The text of each log file (the plug-in SDK's logger writes to the file of the plug-in set up last; its
+        /// lines say "[Info]", the add-in SDK's "[INFO]").</summary>
         private static Dictionary<string, string> Logs()
         {
             return Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).ToDictionary(f => f, File.ReadAllText);
@@ -75,8 +76,8 @@ namespace Tests
                 var answer = XElement.Parse(Plugin().RaiseEvent("TimeBased", "TimeBaseChange", "RunDailyEvent"));
                 Assert.Equal("Success", (string)answer.Element("Data"));
                 Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
-                var log = WaitForLog(from, "Daily event received.", "This schedule task message statistic");
-                Assert.Contains("This schedule task message statistic", log);
+                var log = WaitForLog(from, "Daily event received.", "[Info] This schedule task message statistic");
+                Assert.Contains("[Info] This schedule task message statistic", log);
                 Assert.DoesNotContain("not need GMP to handle schedule task", log);
             }
         }
@@ -112,8 +113,8 @@ namespace Tests
                 var answer = XElement.Parse(Plugin().RaiseEvent("TimeBased", "TimeBaseChange", "RunUnhandledScheduleToastHourlyEvent"));
                 Assert.Equal("Fail", (string)answer.Element("Data"));
                 Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
-                var log = WaitForLog(from, "Pull Cms and Upe message count");
-                Assert.Contains("Pull Cms and Upe message count", log);
+                var log = WaitForLog(from, "[Info] Pull Cms and Upe message count");
+                Assert.Contains("[Info] Pull Cms and Upe message count", log);
                 Assert.DoesNotContain("Daily event received.", log);
             }
         }
@@ -130,8 +131,8 @@ namespace Tests
                 var answer = XElement.Parse(Plugin().RaiseEvent(monitor, trigger, "<PowerBroadcastEventReaction><PbtValue>18</PbtValue></PowerBroadcastEventReaction>"));
                 Assert.Equal("Success", (string)answer.Element("Data"));
                 Assert.Equal("5", (string)answer.Element("KeepAliveMinutes"));
-                var log = WaitForLog(from, "IsPromotionsEnabledByAD", "Pull Cms and Upe message count");
-                Assert.True(log.IndexOf("IsPromotionsEnabledByAD") < log.IndexOf("Pull Cms and Upe message count"), log);
+                var log = WaitForLog(from, "IsPromotionsEnabledByAD", "[Info] Pull Cms and Upe message count");
+                Assert.True(log.IndexOf("IsPromotionsEnabledByAD") < log.IndexOf("[Info] Pull Cms and Upe message count"), log);
             }
         }
 
