@@ -122,8 +122,8 @@ namespace Tests
             {
                 addin.Send("NotificationCenter", "Get-Notifications", "{\"Type\":\"Count\",\"Category\":\"All\"}");
                 var id = Guid.NewGuid();
-                var answer = Data(Plugin().SendRequest(Contract, "Queue-Message", "<MessageQueueRequest id=\"" + id + "\" associatedApp=\"" + GenericMessagingAddinTests.AppId +
-                    "\" fileLocation=\"" + GenericMessagingAddinTests.MessageFile(id) + "\" />"));
+                var request = new JObject { ["Id"] = id.ToString(), ["AssociatedApp"] = GenericMessagingAddinTests.AppId, ["FileLocation"] = GenericMessagingAddinTests.MessageFile(id) };
+                var answer = Data(Plugin().SendRequest(Contract, "Queue-Message", request.ToString()));
                 Assert.Contains("result=\"success\"", answer);
                 JArray notifications = null;
                 for (var i = 0; i < 100 && !(notifications?.Any(n => (Guid)n["id"] == id) ?? false); i++)

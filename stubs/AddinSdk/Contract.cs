@@ -20,7 +20,11 @@ namespace Evritra.VantageService.Utilities.Contract
         Unknown,
         ProgressResult,
         Void,
-        NOTSET
+        NOTSET,
+        Sync,
+        Data,
+        Response,
+        Notification
     }
 
     public class Request : Serialization<Request>

@@ -13,14 +13,15 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         String = 0,
         RegSZ = String,
         DWord = 1,
-        RegDWord = DWord
+        RegDWord = DWord,
+        REG_SZ = String
     }
 
     public interface IRegistryQuery
     {
         string QueryValue(string keyPath, string valueName, bool is64BitView);
         IEnumerable<KeyValuePair<string, string>> QueryAll(string keyPath, bool is64BitView);
-        IEnumerable<string> QuerySubKeys(string keyPath, bool is64BitView);
+        string[] QuerySubKeys(string keyPath, bool is64BitView);
         bool WriteValue(string keyPath, string valueName, string value, bool is64BitView, RegistryValueType type);
     }
 
@@ -47,7 +48,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         }
 
         /// <summary>The names of the key's sub-keys, or null when the key is missing.</summary>
-        public IEnumerable<string> QuerySubKeys(string keyPath, bool is64BitView)
+        public string[] QuerySubKeys(string keyPath, bool is64BitView)
         {
             using (var key = Open(keyPath, is64BitView, false))
             {
@@ -111,5 +112,8 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
                     throw new ArgumentException("Unknown registry root " + root);
             }
         }
+
+        /// <summary>Writes a text value in the registry's default view.</summary>
+        public bool WriteValue(string keyPath, string valueName, string value) => WriteValue(keyPath, valueName, value, false, RegistryValueType.String);
     }
 }

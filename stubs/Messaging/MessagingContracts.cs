@@ -1,5 +1,5 @@
 // Stand-in for the plug-in SDK's messaging contract types (Evritra.Modern.CoreTypes.Contracts.Messaging.v2
-// and its Commands, Preferences, Delivery and UPE namespaces), the machine information contract and
+// and its Commands, Preferences, Delivery and UPE namespaces; MessageQueueRequest is in ../MessagingContracts), the machine information contract and
 // the subscription setting: plain data types as the messaging plug-in and add-in exchange them.
 using System;
 using System.Collections.Generic;
@@ -72,34 +72,6 @@ namespace Evritra.Modern.CoreTypes.Contracts.Messaging.v2.Commands
         [XmlEnum("success")] Success,
         [XmlEnum("failure")] Failure,
         [XmlEnum("exceptionOccured")] ExceptionOccured
-    }
-
-    public class MessageQueueResource
-    {
-        [XmlAttribute("key")] [JsonProperty("key")]
-        public string Key { get; set; }
-
-        [XmlAttribute("value")] [JsonProperty("value")]
-        public string Value { get; set; }
-    }
-
-    [XmlRoot("MessageQueueRequest")]
-    public class MessageQueueRequest
-    {
-        [XmlAttribute("id")] [JsonProperty("id")]
-        public string Id { get; set; }
-
-        [XmlAttribute("associatedApp")] [JsonProperty("associatedApp")]
-        public string AssociatedApp { get; set; }
-
-        [XmlAttribute("fileLocation")] [JsonProperty("fileLocation")]
-        public string FileLocation { get; set; }
-
-        [XmlAttribute("requestingComponent")] [JsonProperty("requestingComponent")]
-        public string RequestingComponent { get; set; }
-
-        [XmlArray("Resources")] [XmlArrayItem("Resource")] [JsonProperty("resources")]
-        public List<MessageQueueResource> Resources { get; set; }
     }
 
     [XmlRoot("MessageRequestResult")]

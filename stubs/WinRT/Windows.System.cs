@@ -1,7 +1,9 @@
-// Stand-in for the WinRT launcher (Windows.System.Launcher): no shell is here to open a link or an
-// app, so a launch fails as with no handler for the link.
+// Stand-in for the WinRT launcher (Windows.System.Launcher.LaunchUriAsync), which opens a URI with
+// its Windows handler (with options: the app package to open it in). No Windows shell runs here: the
+// launch answers false, as when no handler is found.
 using System;
 using System.Threading.Tasks;
+using Windows.Foundation;
 
 namespace Windows.System
 {
@@ -12,6 +14,8 @@ namespace Windows.System
 
     public static class Launcher
     {
-        public static Task<bool> LaunchUriAsync(Uri uri, LauncherOptions options) => Task.FromResult(false);
+        public static IAsyncOperation<bool> LaunchUriAsync(Uri uri) => Task.FromResult(false).AsAsyncOperation();
+
+        public static IAsyncOperation<bool> LaunchUriAsync(Uri uri, LauncherOptions options) => Task.FromResult(false).AsAsyncOperation();
     }
 }
