@@ -197,7 +197,7 @@ namespace Tests
                 var id = Guid.NewGuid();
                 var file = GenericMessagingAddinTests.MessageFile(id);
                 var answer = Plugin().SendRequest(Contract, "Queue-Message",
-                    "<MessageQueueRequest id=\"" + id + "\" associatedApp=\"" + AppId + "\" fileLocation=\"" + file + "\" />");
+                    new JObject { ["Id"] = id.ToString(), ["AssociatedApp"] = AppId, ["FileLocation"] = file }.ToString());
                 var result = XElement.Parse(Data(answer));
                 Assert.Equal("success", (string)result.Attribute("result"));
                 Assert.Equal("Message successfully added to queue", (string)result.Attribute("description"));
@@ -225,7 +225,7 @@ namespace Tests
                 Notifications(host);
                 var id = Guid.NewGuid();
                 var file = GenericMessagingAddinTests.MessageFile(id, "\"Aumid\":\"" + commercial + "\",\"Pfn\":\"E046963F.EvritraSettingsforEnterprise_k1h2ywk1493x8\"");
-                Plugin().SendRequest(Contract, "Queue-Message", "<MessageQueueRequest id=\"" + id + "\" associatedApp=\"" + AppId + "\" fileLocation=\"" + file + "\" />");
+                Plugin().SendRequest(Contract, "Queue-Message", new JObject { ["Id"] = id.ToString(), ["AssociatedApp"] = AppId, ["FileLocation"] = file }.ToString());
                 var stored = false;
                 for (var i = 0; i < 100 && !stored; i++)
                 {

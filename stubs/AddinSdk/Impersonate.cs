@@ -5,10 +5,12 @@ using System;
 
 namespace Evritra.VantageService.Utilities.Impersonate
 {
-    public class ImpersonateHelper : IDisposable
+    public partial class ImpersonateHelper : IDisposable
     {
         public void Dispose()
         {
         }
+
+        public bool SuccefullyImpersonated => true;
     }
 }
