@@ -97,6 +97,10 @@ namespace Example
                     Console.WriteLine("event: " + PluginHost.EventXml(group[0], group[1], last));
                     Console.WriteLine("response: " + plugin.RaiseEvent(group[0], group[1], last));
                 }
+                // The plug-in host keeps a plug-in loaded after its answer, so the work it started goes on:
+                // KEEP_PLUGIN_SECONDS keeps the plug-in (and this start) running that long after the answer.
+                int.TryParse(Environment.GetEnvironmentVariable("KEEP_PLUGIN_SECONDS"), out var keepSeconds);
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(keepSeconds));
             }
             else if (kind == "request")
             {
@@ -107,6 +111,7 @@ namespace Example
             else
             {
                 host.RaiseEvent(group[0], group.Length > 1 ? group[1] : null);
+                KeepAlive.Wait();
                 Console.WriteLine("event raised: " + group[0]);
             }
             return true;

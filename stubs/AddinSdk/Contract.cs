@@ -19,6 +19,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Success,
         Unknown,
         ProgressResult,
+        Void,
+        NOTSET,
         Sync,
         Data,
         Response,
@@ -31,7 +33,7 @@ namespace Evritra.VantageService.Utilities.Contract
         public string Command { get; set; }
         public string Payload { get; set; }
         public string ClientId { get; set; }
-        public int CallerPid { get; set; }
+        public uint CallerPid { get; set; }
     }
 
     public class Response : Serialization<Response>

@@ -98,7 +98,7 @@ namespace GenericMessagingPlugin.Services
 
         private readonly IConfigAgent _configAgent;
 
-        private PluginConfiguration _config;
+        private MessagingConfiguration _config;
 
         private bool _isInitialized;
 
@@ -331,6 +331,7 @@ namespace GenericMessagingPlugin.Services
             {
                 return;
             }
+            _config = await _configAgent.GetConfigurationAsync();
 
             var queueTimespan = await QueueAgent.GetInstance().GetQueuePaddingTimeSpanAsync();
             var displayTimespan = await QueueAgent.GetInstance().GetScheduleMessagePaddingTimeSpanAsync();
@@ -889,7 +890,7 @@ namespace GenericMessagingPlugin.Services
             }
         }
 
-        private void AdjustPreferenceItems(PluginConfiguration config, ref IEnumerable<PreferenceItem> preferenceItems)
+        private void AdjustPreferenceItems(MessagingConfiguration config, ref IEnumerable<PreferenceItem> preferenceItems)
         {
             var serviceCategory = config.CategoryList.FirstOrDefault(x => x.CategoryId == "Services");
             if (serviceCategory == null)

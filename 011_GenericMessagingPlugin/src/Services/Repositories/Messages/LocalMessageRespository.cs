@@ -53,7 +53,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
             {
                 List<String> digestNameList = new List<String>();
 
-                PluginConfiguration config = await _configAgent.GetConfigurationAsync();
+                MessagingConfiguration config = await _configAgent.GetConfigurationAsync();
                 MachineInformation machineInformation = await _machineInformationAgent.GetSystemInformationAsync();
                 foreach (var digest in config.CloudConfiguration.CmsDigests)
                 {
@@ -131,7 +131,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
         }
 
         /// <summary>
-        /// Runs the copy on a background task. A non-empty newFileName gets ".xml" appended here.
+        /// Runs the copy on a background task. A non-empty newFileName gets ".json" appended.
         /// </summary>
         public Task<bool> AddMessageFileAsync(FileInfo file, string newFileName = "")
         {
@@ -153,7 +153,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
 
                        if (!String.IsNullOrEmpty(newFileName))
                        {
-                           strFileName = newFileName + ".xml";
+                           strFileName = newFileName + ".json";
                        }
                        else
                        {
@@ -218,14 +218,14 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
         }
 
         /// <summary>
-        /// Deletes "&lt;digestId&gt;.xml" from the message folder. Returns false if that file is
+        /// Deletes "&lt;digestId&gt;.xml" from the digest folder. Returns false if that file is
         /// absent or cannot be deleted.
         /// </summary>
         public Task<bool> RemoveDigestAsync(Guid digestId)
         {
             return Task.Factory.StartNew(() =>
             {
-                var file = new FileInfo(Path.Combine(GetPathToMessageFiles(), digestId.ToString() + ".xml"));
+                var file = new FileInfo(Path.Combine(GetPathToDigestFiles(), digestId.ToString() + ".xml"));
 
                 try
                 {
@@ -252,7 +252,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
         /// <summary>
         /// Any exception is logged, and the caller gets an empty list.
         /// </summary>
-        private IEnumerable<Message> GetMessageCollection(List<string> digestNameList, PluginConfiguration config)
+        private IEnumerable<Message> GetMessageCollection(List<string> digestNameList, MessagingConfiguration config)
         {
             List<Message> results = new List<Message>();
 
@@ -279,7 +279,7 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
 
         }
 
-        private static IEnumerable<Message> GetMessagesCollection(List<string> digestNameList, PluginConfiguration config)
+        private static IEnumerable<Message> GetMessagesCollection(List<string> digestNameList, MessagingConfiguration config)
         {
             List<Message> messageCollection = new List<Message>();
 
