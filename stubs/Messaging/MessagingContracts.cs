@@ -157,6 +157,8 @@ namespace Evritra.Modern.CoreTypes.Contracts.SystemInformation
         public string Enclosure { get; set; }
         public string SerialNumber { get; set; }
         public DateTime FirstRunDate { get; set; }
+        public string OperatingSystemVerion { get; set; }
+        public string SubBrand { get; set; }
     }
 }
 
