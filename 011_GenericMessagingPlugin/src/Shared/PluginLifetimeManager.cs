@@ -18,8 +18,6 @@ namespace GenericMessagingPlugin.Shared
 
         public static PluginLifetimeManager GetInstance() => Instance;
 
-        public int Count => _count;
-
         public Task IncrementManualAsync()
         {
             Interlocked.Increment(ref _count);
