@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
 using System.Xml;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
@@ -14,11 +12,6 @@ using GarneVel.CoreAddin.Entry;
 using Evritra.VantageService.Utilities.Contract;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace Tests
@@ -219,26 +212,9 @@ namespace Tests
         [Fact]
         public void ASecondFetchSendsTheETagAndKeepsTheTrustedCachedConfigOn304()
         {
-            // Mono 6.8 has no CertificateRequest: the self-signed certificate comes from BouncyCastle.
-            var rsa = new RSACryptoServiceProvider(2048);
-            var keys = DotNetUtilities.GetRsaKeyPair(rsa);
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
-            generator.SetIssuerDN(new X509Name("CN=Config Signer"));
-            generator.SetSubjectDN(new X509Name("CN=Config Signer"));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(keys.Public);
-            var certificate = new X509Certificate2(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private)).GetEncoded());
             var doc = new XmlDocument { PreserveWhitespace = true };
             doc.LoadXml("<WebAppConfig revision=\"20990101-0000\" />");
-            var signed = new SignedXml(doc) { SigningKey = rsa };
-            var reference = new Reference("");
-            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-            signed.AddReference(reference);
-            signed.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
-            signed.ComputeSignature();
-            doc.DocumentElement.AppendChild(signed.GetXml());
+            var certificate = TestEnvironment.SignWithNewCertificate(doc, "Config Signer");
 
             var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             root.Open(OpenFlags.ReadWrite);

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
 using System.Xml;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
@@ -13,11 +11,6 @@ using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using GenericMessagingAddin.Entry;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace Tests
@@ -54,17 +47,6 @@ namespace Tests
         /// <summary>The config.xml of the engine, signed by a certificate of the user's trusted roots.</summary>
         private static void WriteSignedConfig(string path)
         {
-            // Mono 6.8 has no CertificateRequest: the self-signed certificate comes from BouncyCastle.
-            var rsa = new RSACryptoServiceProvider(2048);
-            var keys = DotNetUtilities.GetRsaKeyPair(rsa);
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
-            generator.SetIssuerDN(new X509Name("CN=Messaging Config Signer"));
-            generator.SetSubjectDN(new X509Name("CN=Messaging Config Signer"));
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(keys.Public);
-            var certificate = new X509Certificate2(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private)).GetEncoded());
             var doc = new XmlDocument { PreserveWhitespace = true };
             doc.LoadXml("<MessagingConfiguration>" +
                 "<CategoryList><Category CategoryId=\"Marketing\" AppId=\"" + AppId + "\" SessionDuration=\"1:0:00:00\" SessionSpacing=\"0:0:00:00\" PerSession=\"100\" />" +
@@ -73,13 +55,7 @@ namespace Tests
                 "<CloudConfiguration><CmsDigests /></CloudConfiguration>" +
                 "<Configuration QueuePaddingTimespan=\"0:0:00:00\" ScheduleMessagePaddingTimeSpan=\"0:0:00:00\" />" +
                 "</MessagingConfiguration>");
-            var signed = new SignedXml(doc) { SigningKey = rsa };
-            var reference = new Reference("");
-            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-            signed.AddReference(reference);
-            signed.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
-            signed.ComputeSignature();
-            doc.DocumentElement.AppendChild(signed.GetXml());
+            var certificate = TestEnvironment.SignWithNewCertificate(doc, "Messaging Config Signer");
             var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             root.Open(OpenFlags.ReadWrite);
             root.Add(certificate);

@@ -4,8 +4,17 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Threading.Tasks;
+using System.Xml;
 using Evritra.VantageService.Utilities.Contract;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using ServiceHost;
 using Xunit;
 
@@ -24,6 +33,33 @@ namespace Tests
             Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
             // the user's local application data (Mono: XDG_DATA_HOME) of this test run alone
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "LocalAppData"));
+        }
+
+        /// <summary>
+        /// Signs the document (enveloped XML signature) with a new self-signed certificate of the
+        /// given subject, and answers that certificate. Mono 6.8 has no CertificateRequest: the
+        /// certificate comes from BouncyCastle.
+        /// </summary>
+        public static X509Certificate2 SignWithNewCertificate(XmlDocument doc, string subject)
+        {
+            var rsa = new RSACryptoServiceProvider(2048);
+            var keys = DotNetUtilities.GetRsaKeyPair(rsa);
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
+            generator.SetIssuerDN(new X509Name("CN=" + subject));
+            generator.SetSubjectDN(new X509Name("CN=" + subject));
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            generator.SetPublicKey(keys.Public);
+            var certificate = new X509Certificate2(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private)).GetEncoded());
+            var signed = new SignedXml(doc) { SigningKey = rsa };
+            var reference = new Reference("");
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            signed.AddReference(reference);
+            signed.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
+            signed.ComputeSignature();
+            doc.DocumentElement.AppendChild(signed.GetXml());
+            return certificate;
         }
 
         /// <summary>A host with the add-in of the given assembly loaded, as the service loads it.</summary>
