@@ -28,6 +28,8 @@ namespace Tests
         public CoreTelemetryPluginTests()
         {
             Directory.CreateDirectory(TestEnvironment.Root);
+            Directory.CreateDirectory(Path.GetDirectoryName(AppList));
+            Directory.CreateDirectory(Path.GetDirectoryName(SyncTime));
             File.Delete(AppList);
             File.Delete(SyncTime);
             AddApp("UdcTestApp");

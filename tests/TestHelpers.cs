@@ -17,8 +17,11 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using ServiceHost;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestFramework("Tests.MachineStateFramework", "Tests")]
 
 namespace Tests
 {
@@ -86,6 +89,51 @@ namespace Tests
         public static Response Send(this AddinHost host, string contract, string command, string payload)
         {
             return host.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload }, null);
+        }
+    }
+
+    /// <summary>
+    /// xunit's own framework, which puts back at the end of a run what the tests changed in machine-wide
+    /// places: the Mono registry (machine and user) and the program's common application data folder.
+    /// </summary>
+    public sealed class MachineStateFramework : XunitTestFramework, IDisposable
+    {
+        private static readonly string[] Places =
+        {
+            "/etc/mono/registry",
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "registry"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra"),
+        };
+        private readonly string saved = Path.Combine(Path.GetTempPath(), "vantage-tests-machine-" + Guid.NewGuid().ToString("N"));
+
+        public MachineStateFramework(IMessageSink sink) : base(sink)
+        {
+            for (var i = 0; i < Places.Length; i++)
+                Copy(Places[i], Path.Combine(saved, i.ToString()));
+        }
+
+        void IDisposable.Dispose()
+        {
+            base.Dispose();
+            for (var i = 0; i < Places.Length; i++)
+            {
+                if (Directory.Exists(Places[i]))
+                    Directory.Delete(Places[i], true);
+                Copy(Path.Combine(saved, i.ToString()), Places[i]);
+            }
+            if (Directory.Exists(saved))
+                Directory.Delete(saved, true);
+        }
+
+        private static void Copy(string from, string to)
+        {
+            if (!Directory.Exists(from))
+                return;
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var folder in Directory.GetDirectories(from))
+                Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
         }
     }
 
