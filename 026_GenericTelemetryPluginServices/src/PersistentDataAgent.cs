@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Security.Cryptography;
-using Evritra.Modern.ImController.EventLogging;
+using Evritra.ImController.EventLogging;
 using Evritra.Modern.Utilities.Services.Logging;
 using GenericTelemetryPlugin.Model;
 using GenericTelemetryPlugin.Utilities;

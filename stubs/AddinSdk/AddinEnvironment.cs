@@ -44,7 +44,12 @@ namespace Evritra.VantageService.Utilities.Addin
             }
         }
 
-        public static void Exit() => ExitRequested?.Invoke();
+        /// <summary>The add-in asks to be unloaded: its keep-alive goes with it.</summary>
+        public static void Exit()
+        {
+            System.Threading.Interlocked.Exchange(ref keepAliveCount, 0);
+            ExitRequested?.Invoke();
+        }
 
         /// <summary>Sets up the add-in's environment: its cloud settings are read again.</summary>
         public static void Setup(string addinName) => cloudSettings = null;

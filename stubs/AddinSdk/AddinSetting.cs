@@ -64,7 +64,17 @@ namespace Evritra.VantageService.Utilities.Addin
                 var values = Load(file);
                 change(values);
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
-                File.WriteAllText(file, JsonConvert.SerializeObject(values, Formatting.Indented));
+                // written beside it and moved into place, so that a process that ends while writing leaves the file whole
+                var written = file + ".tmp";
+                File.WriteAllText(written, JsonConvert.SerializeObject(values, Formatting.Indented));
+                if (File.Exists(file))
+                {
+                    File.Replace(written, file, null);
+                }
+                else
+                {
+                    File.Move(written, file);
+                }
                 return true;
             }
         }

@@ -74,16 +74,15 @@ namespace ServiceHost
         public void RaiseEvent(string callbackName, string argsJson)
         {
             var callback = typeof(IAddin).GetMethod(callbackName) ?? throw new ArgumentException("No host event " + callbackName);
-            var parameters = callback.GetParameters()
-                .Select(p => JsonConvert.DeserializeObject(string.IsNullOrEmpty(argsJson) ? "{}" : argsJson, p.ParameterType))
-                .ToArray();
             foreach (var addin in Addins.ToList())
             {
-                Isolated(addin, () => callback.Invoke(addin, parameters));
+                Isolated(addin, () => callback.Invoke(addin, callback.GetParameters()
+                    .Select(p => JsonConvert.DeserializeObject(string.IsNullOrEmpty(argsJson) ? "{}" : argsJson, p.ParameterType))
+                    .ToArray()));
             }
         }
 
-        /// <summary>An add-in's failure in a host event is logged and does not reach the other add-ins or the host.</summary>
+        /// <summary>An add-in's failure in a host event (or in reading its arguments) is logged and does not reach the other add-ins or the host.</summary>
         private static void Isolated(IAddin addin, Action callback)
         {
             try

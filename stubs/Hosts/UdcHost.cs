@@ -80,7 +80,16 @@ namespace ServiceHost
             Call(plugin, "Init");
             foreach (var (command, data) in notifications)
             {
-                answer((string)Call(plugin, "OnNotification", command, data));
+                try
+                {
+                    answer((string)Call(plugin, "OnNotification", command, data));
+                }
+                catch (Exception e)
+                {
+                    // a plug-in's failure in a notification is logged, and the host goes on
+                    Evritra.VantageService.Utilities.LogUtil.Logger.Error($"{command}: {e}");
+                    Console.Error.WriteLine($"{command}: {e.GetType().Name}: {e.Message}");
+                }
                 Active(0);
                 var quiet = TimeSpan.FromSeconds((double?)config["runSeconds"] ?? 0);
                 while (!Quiet(quiet))
@@ -135,13 +144,14 @@ namespace ServiceHost
             Active(1);
             try
             {
-                switch (command)
+                // commands are matched without regard to case (008 sends Get-UdcStatus, 013 Get-UDCstatus)
+                switch (command.ToLowerInvariant())
                 {
-                    case "Get-UdcStatus":
+                    case "get-udcstatus":
                         return Answer(config["status"].ToString(Formatting.None));
-                    case "Get-DeviceConfig":
+                    case "get-deviceconfig":
                         return Answer(new JObject { ["configPolicy"] = config["deviceConfig"].ToString(Formatting.None) }.ToString(Formatting.None));
-                    case "Invoke-HttpRequest":
+                    case "invoke-httprequest":
                         return InvokeHttpRequest(JObject.Parse(data));
                     default:
                         return Failure("unknown command " + command);

@@ -1,6 +1,7 @@
 // Stand-in for plug-in SDK namespaces that the messaging plug-in imports with no member called
 // (Services.Storage.KeyValueStorage.FlatFileStorage, Services.Telemetry, ImServer.Models,
-// CoreTypes.Common.Enumerations, Contracts.CategorySettings, Contracts.Messaging): one empty marker class each.
+// CoreTypes.Common.Enumerations, Contracts.CategorySettings, Contracts.Messaging), and Evritra.ImController.EventLogging
+// that 026 imports: one empty marker class each.
 namespace Evritra.Modern.Utilities.Services.Storage.KeyValueStorage.FlatFileStorage
 {
     public static class FlatFileStorageNamespace { }
@@ -29,4 +30,9 @@ namespace Evritra.Modern.CoreTypes.Contracts.CategorySettings
 namespace Evritra.Modern.CoreTypes.Contracts.Messaging
 {
     public static class MessagingNamespace { }
+}
+
+namespace Evritra.ImController.EventLogging
+{
+    public static class ImControllerEventLoggingNamespace { }
 }

@@ -4,8 +4,10 @@
 // hands back in its envelope: {"isSuccess", "cppCliMessage": {"errorCode": {"errorCode"},
 // "response": {"data": <the plug-in's answer as a JSON string>}}}.
 // The service and its plug-ins are not here: the AppProvisioning plug-in is answered by
-// AppProvisioningPlugin (same folder); a notification to another plug-in, or one sent without a
-// started connection, gets no answer (null), as when the service cannot be reached.
+// AppProvisioningPlugin (same folder) while its Status in the registry says it runs; a notification to
+// another plug-in, or one sent without a started connection, gets no answer (null), as when the service
+// cannot be reached.
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 
 namespace Evritra.Udc.ClientBroker.Dotnet
@@ -68,6 +70,13 @@ namespace Evritra.Udc.ClientBroker.Dotnet
             if (connection == null || notification.TargetName != AppProvisioningPlugin.Name)
             {
                 return null;
+            }
+
+            // The service answers 17003 (component not running) while the plug-in's Status is missing or 0.
+            var status = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Evritra\UDC\UdcPlugins\" + AppProvisioningPlugin.Name, "Status", null)?.ToString();
+            if (status == null || status == "0")
+            {
+                return new JObject { ["isSuccess"] = true, ["cppCliMessage"] = new JObject { ["errorCode"] = new JObject { ["errorCode"] = 17003 } } };
             }
 
             var (success, answer) = AppProvisioningPlugin.OnNotification(notification.Command, notification.Data);

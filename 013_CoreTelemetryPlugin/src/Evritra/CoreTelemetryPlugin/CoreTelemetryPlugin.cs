@@ -70,7 +70,7 @@ namespace Evritra.CoreTelemetryPlugin
                 }
                 else
                 {
-                    _pluginHost.Send("Get-UdcStatus", "dummy-data");
+                    _pluginHost.Send("Get-UDCstatus", "dummy-data");
                 }
 
             }
