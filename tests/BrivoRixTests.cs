@@ -51,6 +51,7 @@ namespace Tests
             }
             if (Directory.Exists(StoreFolder)) Directory.Delete(StoreFolder, true);
             if (Directory.Exists(StartMenu)) Directory.Delete(StartMenu, true);
+            File.Delete(Path.Combine(TestEnvironment.Root, "PowerOverlay"));
             Registry.CurrentUser.DeleteSubKeyTree(Webcam, false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Evritra\CompanionApp", false);
             Registry.LocalMachine.DeleteSubKeyTree(PowerSlider, false);
@@ -110,14 +111,16 @@ namespace Tests
         public void GetStatesAnswersTheStoredModeStatesAndThePowerModeWhenAsked()
         {
             Send("AdaptiveModes.Wellness", "Toggle", "{\"Enable\":true}");
+            Send("AdaptiveModes.Eco", "Set-PowerMode", "{\"PowerMode\":0}");
 
+            // Eco's state is the stored one, whatever the power mode
             var states = Send("AdaptiveModes.All", "Get-States", "{\"Modes\":[\"Eco\",\"Focus\",\"Wellness\"]}");
             Assert.Equal("{\"eco\":false,\"focus\":false,\"wellness\":true}", states["States"].ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(JTokenType.Null, states["PowerMode"].Type);
 
-            // no process-management service here: the power overlay answers, and with no powrprof.dll it reads Other
+            // no process-management service here: the power overlay answers the mode that was set
             var withPower = Send("AdaptiveModes.All", "Get-States", "{\"Modes\":[],\"IncludePowerMode\":true}");
-            Assert.Equal(int.MaxValue, (int)withPower["PowerMode"]);
+            Assert.Equal(0, (int)withPower["PowerMode"]);
             Assert.Equal(JTokenType.Null, withPower["DispatcherMode"].Type);
         }
 
@@ -277,13 +280,16 @@ namespace Tests
         [Fact]
         public void PowerSchemeAndPowerSliderChangesRefreshThePowerModes()
         {
-            Send("AdaptiveModes.Eco", "Set-PowerMode", "{\"PowerMode\":2}");
+            // the overlay is set by another add-in instance, as by another process
+            using (var other = TestEnvironment.HostOf(typeof(AddinEntry).Assembly))
+            {
+                other.Send("AdaptiveModes.Eco", "Set-PowerMode", "{\"PowerMode\":2}");
+            }
             lock (events) events.Clear();
 
             host.RaiseEvent("OnRegistryChange", "{\"KeyPath\":\"HKEY_LOCAL_MACHINE\\\\SYSTEM\\\\CurrentControlSet\\\\Control\\\\Power\\\\User\\\\PowerSchemes\"}");
 
-            // powrprof.dll is not here, so the overlay reads Other
-            Assert.Contains(Fired(UpdateModesStateEvent), e => (int?)e["PowerMode"] == int.MaxValue);
+            Assert.Contains(Fired(UpdateModesStateEvent), e => (int?)e["PowerMode"] == 2);
 
             // the power slider's setting 1 is the dispatcher's Efficiency
             using (var key = Registry.LocalMachine.CreateSubKey(PowerSlider))

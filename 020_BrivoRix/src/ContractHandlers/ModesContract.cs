@@ -32,7 +32,7 @@ namespace BrivoRix.ContractHandlers
             var request = Serialization<GetStatesRequest>.FromJson(payload);
             var states = new ModeStates()
                 {
-                    States = request.Modes?.ToDictionary(mode => mode.ToString().ToLowerInvariant(), mode => mode == AdaptiveMode.Eco ? GetEcoState() : _storage.GetState(mode))
+                    States = request.Modes?.ToDictionary(mode => mode.ToString().ToLowerInvariant(), mode => _storage.GetState(mode))
                 };
 
             if (request.IncludePowerMode)
@@ -51,13 +51,6 @@ namespace BrivoRix.ContractHandlers
 
             return new Response {Payload = states.ToJson()};
         }
-
-        /// <summary>
-        /// Eco has no stored state: it is on while the power mode in use (the dispatcher's when
-        /// available) is Efficiency.
-        /// </summary>
-        private bool GetEcoState() =>
-            (_dispatcher.IsAvailable() ? _dispatcher.GetPowerMode() : _powerManager.GetPowerMode()) == PowerMode.Efficiency;
 
         /// <summary>
         /// Nothing is done here, but stopDefaultScan stays false, so the request dispatcher still

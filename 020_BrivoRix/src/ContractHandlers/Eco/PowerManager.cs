@@ -82,17 +82,7 @@ namespace BrivoRix.ContractHandlers.Eco
 
         public PowerMode GetPowerMode()
         {
-            uint powerStatus;
-            Guid guid;
-            try
-            {
-                powerStatus = PowerGetEffectiveOverlayScheme(out guid);
-            }
-            catch (TypeLoadException)
-            {
-                // powrprof.dll or its overlay API is missing (not Windows 10): a failed query.
-                return PowerMode.Other;
-            }
+            var powerStatus = PowerGetEffectiveOverlayScheme(out var guid);
             if (powerStatus == 0)
             {
                 return ConvertToPowerMode(guid);
@@ -110,15 +100,7 @@ namespace BrivoRix.ContractHandlers.Eco
                 return false;
             }
 
-            uint powerStatus;
-            try
-            {
-                powerStatus = PowerSetActiveOverlayScheme(powerId.Value);
-            }
-            catch (TypeLoadException)
-            {
-                return false;
-            }
+            var powerStatus = PowerSetActiveOverlayScheme(powerId.Value);
             if (powerStatus == 0)
             {
                 return true;
