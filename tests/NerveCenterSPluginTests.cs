@@ -94,6 +94,13 @@ namespace Tests
             Assert.Equal("Get-IGPUModeStatus:", Send("Gaming.GSync", "Get-IGPUModeStatus").Response.Data);
             Assert.Equal("Set-IGPUModeStatus:1", Send("Gaming.GSync", "Set-IGPUModeStatus", "1").Response.Data);
             Assert.True(SpinWait.SpinUntil(() => ReadLog().Contains("Metric DGPUDataEvent status=HybridIGPUMode"), 5000));
+
+            // The GSync status has its own driver exports: "on" is the driver's 0, answered Success with its metric.
+            var set = Send("Gaming.GSync", "Set-GSyncStatus", "{\"GSyncStatusSetting\":{\"Status\":\"on\"}}");
+            Assert.Equal("Success", Serializer.Deserialize<GamingZoneCommonResponse>(set.Response.Data).Didsuccess);
+            Assert.True(SpinWait.SpinUntil(() => ReadLog().Contains("Metric DGPUDataEvent status=HybridMode"), 5000));
+            var get = Send("Gaming.GSync", "Get-GSyncStatus");
+            Assert.Equal("on", Serializer.Deserialize<Evritra.Modern.Contracts.GSync.GSyncStatus>(get.Response.Data).GSyncStatusSetting.Status);
         }
 
         [Fact]

@@ -73,9 +73,9 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
                 _rpcClient = new RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
             }
 
-            public string MakeRequest(string request, Func<string, GarneVel.RpcCommon.RpcCallbackResult> progressCallBack = null)
+            public string MakeRequest(string request, RpcClient.ProgressCallBack progressCallBack = null)
             {
-                return _rpcClient.MakeRequest(request, progressCallBack, null);
+                return _rpcClient.MakeRequest(request, progressCallBack);
             }
         }
 

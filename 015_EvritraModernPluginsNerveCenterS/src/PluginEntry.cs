@@ -6,6 +6,7 @@ using Evritra.Modern.CoreTypes.Events.SystemEvent;
 using Evritra.Modern.CoreTypes.Events.WindowMessage;
 using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.ImController.ImClient.Plugin;
+using Evritra.Modern.Utilities.Services;
 using Evritra.Modern.Utilities.Services.Logging;
 using GameCommon = Evritra.Modern.Contracts.GameCommon;
 using GameDetect = Evritra.Modern.Contracts.GameDetect;
@@ -63,7 +64,10 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
 
         private Task<BrokerResponseTask> HandleGSyncRequestAsync(ContractRequest request, Func<string, bool> intermediateResponseFunction, CancellationToken cancellationToken)
         {
-            string result = GSyncAgent.GetInstance().HandleRequest(request);
+            // Get-/Set-GSyncStatus have their own driver exports; the other commands pass through.
+            string result = request.Command.Name == GSync.ContractConstants.Get.GetGSyncStatus ? Serializer.Serialize(GSyncAgent.GetInstance().GetGSyncStatus())
+                : request.Command.Name == GSync.ContractConstants.Get.SetGSyncStatus ? Serializer.Serialize(GSyncAgent.GetInstance().SetGSyncStatus(Serializer.Deserialize<GSync.GSyncStatus>(request.Command.Parameter)))
+                : GSyncAgent.GetInstance().HandleRequest(request);
             return Task.FromResult(new BrokerResponseTask
             {
                 IsComplete = true,

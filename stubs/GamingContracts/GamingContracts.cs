@@ -1,7 +1,7 @@
 // Stand-in for the gaming contract library (Evritra.Modern.Contracts.GameCommon, .GameDetect, .GSync,
-// .LedSet and the namespaces the gaming plug-in imports): the request and response types the gaming
-// plug-in exchanges with the app as XML, the contract, command and data-type names, and the registry
-// places where the gaming helpers publish their events.
+// .Gaming.Enums, .LedSet and the namespaces the gaming plug-in imports): the request and response
+// types the gaming plug-in exchanges with the app as XML, the capability bits, the contract, command
+// and data-type names, and the registry places where the gaming helpers publish their events.
 using System.Collections.Generic;
 
 namespace Evritra.Modern.Contracts.GameCommon
@@ -27,9 +27,7 @@ namespace Evritra.Modern.Contracts.GameCommon
         NetworkSettingsFbnet = 2,
         LedSwitchButtonFeature = 4,
         GameSwitchButtonFeature = 8,
-        GSyncTechFeatureMask = 16,
-        TouchpadLockCapability = 32,
-        WinKeyLockCapability = 64
+        GSyncTechFeatureMask = 16
     }
 
     public class Capability
@@ -119,6 +117,19 @@ namespace Evritra.Modern.Contracts.GSync
     }
 }
 
+namespace Evritra.Modern.Contracts.Gaming.Enums
+{
+    using Evritra.Modern.Contracts.GameCommon;
+
+    /// <summary>The capability bits the controls test in a CapabilityResponse; IsSupportGSync is the bit GSync's agent sets.</summary>
+    public static class Capabilities
+    {
+        public const CapabilityType IsSupportGSync = CapabilityType.GSyncTechFeatureMask;
+        public const CapabilityType TouchpadLockCapability = (CapabilityType)32;
+        public const CapabilityType WinKeyLockCapability = (CapabilityType)64;
+    }
+}
+
 namespace Evritra.Modern.Contracts.LedSet
 {
     public class LedStatusItem
@@ -178,13 +189,6 @@ namespace Evritra.Modern.Contracts.Fan
 namespace Evritra.Modern.Contracts.Broker
 {
     public static class BrokerNamespace
-    {
-    }
-}
-
-namespace Evritra.Modern.Contracts.Gaming.Enums
-{
-    public static class GamingEnumsNamespace
     {
     }
 }

@@ -28,9 +28,11 @@ namespace GarneVel
             EndpointId = endpointId;
         }
 
+        public delegate RpcCallbackResult ProgressCallBack(string progress);
+
         public string EndpointId { get; }
 
-        public string MakeRequest(string request, Func<string, RpcCallbackResult> progressCallback, Func<RpcCallbackResult> heartbeatCallback)
+        public string MakeRequest(string request, ProgressCallBack progressCallback, Func<RpcCallbackResult> heartbeatCallback = null)
         {
             var host = AddinHost.Current ?? StartHost() ?? throw new InvalidOperationException("The service endpoint " + EndpointId + " is not reachable");
             var cancelled = false;

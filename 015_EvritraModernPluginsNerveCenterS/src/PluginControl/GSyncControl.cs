@@ -1,5 +1,4 @@
 using Evritra.Modern.Contracts.Gaming.Enums;
-using Evritra.Modern.Contracts.GameCommon;
 using Evritra.Modern.Plugins.GamingUtilities;
 using Evritra.Modern.Utilities.Services.Logging;
 using System;
@@ -25,7 +24,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
             try
             {
                 var  isSupportCap = GSyncAgent.GetInstance().IsSupportGSync();
-                isSupportGync = (isSupportCap.Capabilities & CapabilityType.GSyncTechFeatureMask) == CapabilityType.GSyncTechFeatureMask;
+                isSupportGync = (isSupportCap.Capabilities & Capabilities.IsSupportGSync) == Capabilities.IsSupportGSync;
                 isSupportDGPU = GSyncAgent.GetInstance().GetDGPUPlugCapability().capabilityList.Count > 0;
                 // The control counts as supported when either the GSync capability bit is set or
                 // the dGPU plug capability list has at least one entry.

@@ -63,7 +63,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
         }
         /// <summary>
         /// Always returns true, so the isSupport check in HandleEvent never skips an event. The
-        /// Inputcontrol tag is written under the local machine only when a LED switch or game record
+        /// Inputcontrol tag is written under the current user only when a LED switch or game record
         /// button exists, and it is never removed here.
         /// </summary>
         public static bool getSupport()
@@ -71,7 +71,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
             HardwareInfoFromWMI systeminfo = new HardwareInfoFromWMI();
             if (systeminfo.IsSupportLedSwitchButton() || systeminfo.IsSupportGameRecordButton())
             {
-                GamingUtilities.RegistryHelper.GetInstance().SetRegistryData(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Evritra\\ImController\\Applicability\\Tags", "System.Profile.Gaming.Inputcontrol", "1");
+                GamingUtilities.RegistryHelper.GetInstance().SetRegistryData(Registry.CurrentUser, "SOFTWARE\\WOW6432Node\\Evritra\\ImController\\Applicability\\Tags", "System.Profile.Gaming.Inputcontrol", "1");
             }
             return true;
         }

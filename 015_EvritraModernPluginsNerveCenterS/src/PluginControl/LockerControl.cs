@@ -1,5 +1,4 @@
 using Evritra.Modern.Contracts.Gaming.Enums;
-using Evritra.Modern.Contracts.GameCommon;
 using Evritra.Modern.Plugins.GamingUtilities;
 using Evritra.Modern.Plugins.NerveCenterSPlugin;
 using Evritra.Modern.Utilities.Services.Logging;
@@ -36,7 +35,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
                 var isSupport = LockerAgent.GetInstance().GetCapability();
                 // Both the touchpad and Win-key capability bits must be set. Either one alone
                 // counts as unsupported.
-                if((isSupport.Capabilities & (CapabilityType.TouchpadLockCapability | CapabilityType.WinKeyLockCapability)) == (CapabilityType.TouchpadLockCapability | CapabilityType.WinKeyLockCapability))
+                if((isSupport.Capabilities & (Capabilities.TouchpadLockCapability | Capabilities.WinKeyLockCapability)) == (Capabilities.TouchpadLockCapability | Capabilities.WinKeyLockCapability))
                 {
                     
                     return true;
