@@ -134,7 +134,7 @@ namespace Tests
             {
                 Send(host, "NotificationCenter", "Get-Notifications", "{\"Type\":\"Count\",\"Category\":\"All\"}");
                 var set = Send(host, "SystemManagement.Messaging", "Set-MessagingPreference",
-                    "{\"appPreference\":{\"appId\":\"" + AppId + "\",\"categoryList\":[{\"categoryId\":\"Services\",\"value\":2}]}}");
+                    "{\"appPreference\":{\"appId\":\"" + AppId + "\",\"categoryList\":[{\"categoryId\":\"Services\",\"value\":\"DisallowAlways\"}]}}");
                 Assert.Equal("Success", (string)JObject.Parse(set.Payload)["result"]);
                 var get = JObject.Parse(Send(host, "SystemManagement.Messaging", "Get-MessagingPreference", "{\"appId\":\"" + AppId + "\",\"Lang\":\"en\"}").Payload);
                 var categories = get["appPreference"]["categoryList"].ToDictionary(c => (string)c["categoryId"], c => (int)c["value"]);
@@ -149,16 +149,18 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void APolicyManagedCategoryIsReportedAndCannotBeSet()
+        [Theory]
+        [InlineData("Marketing", true)]
+        [InlineData("DisableAll", false)]
+        public void APolicyManagedCategoryIsReportedAndCannotBeSet(string valueName, bool managed)
         {
             using (var policy = Registry.LocalMachine.CreateSubKey(@"Software\Policies\Evritra\" + AppId + @"\Messaging"))
             using (var host = Host())
             {
-                policy.SetValue("Marketing", 1, RegistryValueKind.DWord);
+                policy.SetValue(valueName, 1, RegistryValueKind.DWord);
                 var get = JObject.Parse(Send(host, "SystemManagement.Messaging", "Get-MessagingPreference", "{\"appId\":\"" + AppId + "\",\"Lang\":\"en\"}").Payload);
                 var marketing = get["appPreference"]["categoryList"].Single(c => (string)c["categoryId"] == "Marketing");
-                Assert.True((bool)marketing["isManaged"]);
+                Assert.Equal(managed, (bool)marketing["isManaged"]);
                 Assert.Equal(2, (int)marketing["value"]);
                 var set = Send(host, "SystemManagement.Messaging", "Set-MessagingPreference",
                     "{\"appPreference\":{\"appId\":\"" + AppId + "\",\"categoryList\":[{\"categoryId\":\"Marketing\",\"value\":1}]}}");

@@ -149,17 +149,19 @@ namespace Tests
             Assert.Equal("Enabled", categories["Marketing"]);
         }
 
-        [Fact]
-        public void APolicyManagedCategoryIsReportedWithThePolicyValueAndCannotBeSet()
+        [Theory]
+        [InlineData("Services", 0, "Showing", "true")]
+        [InlineData("DisableAll", 1, "Disabled", "false")]
+        public void APolicyManagedCategoryIsReportedWithThePolicyValueAndCannotBeSet(string valueName, int data, string value, string managed)
         {
             using (var policy = Registry.LocalMachine.CreateSubKey(@"Software\Policies\Evritra\" + AppId + @"\Messaging"))
             {
-                policy.SetValue("Services", 0, RegistryValueKind.DWord);
+                policy.SetValue(valueName, data, RegistryValueKind.DWord);
                 var plugin = Plugin();
                 var get = XElement.Parse(Data(plugin.SendRequest(Contract, "Get-MessagingPreference", "<MessagingPreferenceGetRequest appId=\"" + AppId + "\" />")));
                 var services = get.Descendants("Category").Single(c => (string)c.Attribute("categoryId") == "Services");
-                Assert.Equal("true", (string)services.Attribute("isManaged"));
-                Assert.Equal("Showing", (string)services.Attribute("value"));
+                Assert.Equal(managed, (string)services.Attribute("isManaged"));
+                Assert.Equal(value, (string)services.Attribute("value"));
                 var set = plugin.SendRequest(Contract, "Set-MessagingPreference",
                     "<MessagingPreferenceSetRequest><AppPreference appId=\"" + AppId + "\"><CategoryList><Category categoryId=\"Services\" value=\"Disabled\" /></CategoryList></AppPreference></MessagingPreferenceSetRequest>");
                 Assert.Equal("failure", (string)XElement.Parse(Data(set)).Attribute("result"));

@@ -11,8 +11,9 @@ using UserPreference = Evritra.Modern.CoreTypes.Contracts.Messaging.v2.Preferenc
 namespace GenericMessagingAddin.Services.Preferences
 {
     /// <summary>
-    /// The messaging preference of each category of an app: a category managed by policy has the
-    /// policy's value and cannot be set; otherwise the user's choice, and with none, Enabled.
+    /// The messaging preference of each category of an app: a category that the policy gives a value
+    /// (anything but NotSet: DisableAll, the enterprise toast switch or the category's own value) has
+    /// that value and cannot be set; otherwise the user's choice, and with none, Enabled.
     /// </summary>
     public class PreferencesManager
     {
@@ -43,7 +44,7 @@ namespace GenericMessagingAddin.Services.Preferences
                 .Concat(policies.Select(p => p.CategoryId)).Concat(userPreferences.Select(p => p.CategoryId))
                 .Where(id => !string.IsNullOrEmpty(id)).Distinct(StringComparer.OrdinalIgnoreCase);
             var categories = categoryIds.Select(id =>
-                policies.FirstOrDefault(p => p.IsManaged && string.Equals(p.CategoryId, id, StringComparison.OrdinalIgnoreCase))
+                policies.FirstOrDefault(p => p.Value != Preference.NotSet && string.Equals(p.CategoryId, id, StringComparison.OrdinalIgnoreCase))
                 ?? new CategoryGetPreference
                 {
                     CategoryId = id,
@@ -61,12 +62,12 @@ namespace GenericMessagingAddin.Services.Preferences
                 return new MessageRequestResult { Result = Result.Fail, Description = "Invalid request data" };
             }
             var managed = (await _policyAgent.GetAppCategoryPoliciesAsync(appId) ?? new List<CategoryGetPreference>())
-                .Where(p => p.IsManaged).Select(p => p.CategoryId).ToList();
+                .Where(p => p.Value != Preference.NotSet).Select(p => p.CategoryId).ToList();
             var refused = new List<string>();
             foreach (var category in request.AppPreference.CategoryList)
             {
                 if (managed.Contains(category.CategoryId, StringComparer.OrdinalIgnoreCase)
-                    || !_messagePreferenceAgent.AddToPreference(new PreferenceItem(appId, category.CategoryId, category.Value == Preference.Disabled ? 0 : 1)))
+                    || !_messagePreferenceAgent.AddToPreference(new PreferenceItem(appId, category.CategoryId, category.Value == Preference.Disabled || category.Value == Preference.DisallowAlways ? 0 : 1)))
                 {
                     refused.Add(category.CategoryId);
                 }

@@ -9,8 +9,9 @@ using GenericMessagingPlugin.Services.Repositories.Preference;
 namespace GenericMessagingPlugin.Services.Preferences
 {
     /// <summary>
-    /// The messaging preference of each category of an app: a category managed by policy has the
-    /// policy's value and cannot be set; otherwise the user's choice, and with none, Enabled.
+    /// The messaging preference of each category of an app: a category that the policy gives a value
+    /// (anything but NotSet: DisableAll, the enterprise toast switch or the category's own value) has
+    /// that value and cannot be set; otherwise the user's choice, and with none, Enabled.
     /// </summary>
     internal class PreferencesManager : IPreferencesManager
     {
@@ -40,7 +41,7 @@ namespace GenericMessagingPlugin.Services.Preferences
                 .Concat(policies.Select(p => p.CategoryId)).Concat(userPreferences.Select(p => p.CategoryId))
                 .Where(id => !string.IsNullOrEmpty(id)).Distinct(StringComparer.OrdinalIgnoreCase);
             return categoryIds.Select(id =>
-                policies.FirstOrDefault(p => p.IsManaged && string.Equals(p.CategoryId, id, StringComparison.OrdinalIgnoreCase))
+                policies.FirstOrDefault(p => p.Value != Preference.NotSet && string.Equals(p.CategoryId, id, StringComparison.OrdinalIgnoreCase))
                 ?? new CategoryGetPreference
                 {
                     CategoryId = id,
@@ -64,7 +65,7 @@ namespace GenericMessagingPlugin.Services.Preferences
                 return new MessageRequestResult { Result = Result.Failure, Description = "Invalid request data" };
             }
             var managed = (await _policyAgent.GetAppCategoryPoliciesAsync(appId) ?? new List<CategoryGetPreference>())
-                .Where(p => p.IsManaged).Select(p => p.CategoryId).ToList();
+                .Where(p => p.Value != Preference.NotSet).Select(p => p.CategoryId).ToList();
             var refused = new List<string>();
             foreach (var category in request.AppPreference.CategoryList)
             {
