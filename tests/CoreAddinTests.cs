@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Evritra.VantageService.Utilities;
@@ -113,6 +114,42 @@ namespace Tests
                 var startedWithinAnHour = Environment.TickCount >= 0 && Environment.TickCount < 3600 * 1000;
                 Assert.Equal("{\"isQuietPeriod\":" + (startedWithinAnHour ? "true" : "false") + "}", host.Send("VantageService.OOBE", "Calc-QuietPeriod", "").Payload);
                 AddinEnvironment.CloudSettings.Remove("NewWindowsMinVersion");
+            }
+        }
+
+        [Fact]
+        public void TheOobeTimeCountOfALogonTicksOnAMachineWhoseSetupIsComplete()
+        {
+            const string oobe = @"SOFTWARE\WOW6432Node\Evritra\OOBE";
+            var names = new[] { "OobeTimeCount", "OobeTimeCountInterval", "QuietPeriodMinutes" };
+            var saved = Array.ConvertAll(names, n => Registry.LocalMachine.OpenSubKey(oobe)?.GetValue(n));
+            Func<bool> stopped = () => Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs"))
+                .Any(f => File.ReadAllText(f).Contains("Stop count oobe time since is already outside quiet period."));
+            // a quiet period of 0 minutes ends the count at the first tick that finds the setup complete
+            AddinEnvironment.CloudSettings["QuietPeriodMinutes"] = "0";
+            try
+            {
+                using (var host = Host())
+                {
+                    host.RaiseEvent("OnSessionChange", "{\"Trigger\":\"SessionLogon\"}");
+                    // the first tick comes one minute after the count started (in this process)
+                    for (var i = 0; i < 140 && !stopped(); i++)
+                    {
+                        System.Threading.Thread.Sleep(500);
+                    }
+                    Assert.True(stopped());
+                }
+            }
+            finally
+            {
+                AddinEnvironment.CloudSettings.Remove("QuietPeriodMinutes");
+                using (var key = Registry.LocalMachine.CreateSubKey(oobe))
+                {
+                    for (var i = 0; i < names.Length; i++)
+                    {
+                        if (saved[i] == null) key.DeleteValue(names[i], false); else key.SetValue(names[i], saved[i]);
+                    }
+                }
             }
         }
 

@@ -257,7 +257,7 @@ namespace Tests
         [Fact]
         public void ReportedPackagesAreSeparatedByTheirRebootType()
         {
-            Repository("rb1 version=\"2.0\" reboot=\"REBOOT\"", "rb2 version=\"2.0\" reboot=\"REBOOT_DELAYED\"", "rb3 version=\"2.0\" reboot=\"NoReboot\"");
+            Repository("rb1 version=\"2.0\" reboot=\"ForceReboot\"", "rb2 version=\"2.0\" reboot=\"RebootDelayed\"", "rb3 version=\"2.0\" reboot=\"NoReboot\"");
             using (var host = Host())
             {
                 Send(host, "Get-AvailableUpdates", "{}");
@@ -320,6 +320,26 @@ namespace Tests
                     offline.Start();
                     offline.Join();
                     Assert.Empty(host.Addins);
+                }
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKey(VantagePackageKey);
+            }
+        }
+
+        [Fact]
+        public void ALogonWithNetworkKeepsTheAddinForTheUpdateTasks()
+        {
+            UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
+            Registry.CurrentUser.CreateSubKey(VantagePackageKey).Dispose();
+            try
+            {
+                using (var host = Host())
+                {
+                    // this machine's network adapter is up with an address
+                    host.RaiseEvent("OnSessionChange", "{\"Trigger\":\"SessionLogon\"}");
+                    Assert.Single(host.Addins);
                 }
             }
             finally

@@ -155,12 +155,13 @@ namespace Tvt.XmlPackageProcessor
 {
     /// <summary>
     /// Reboot types of a package descriptor: 0 to 5 are the numbers of the packaging
-    /// specification; the other names of the engine's generations follow.
+    /// specification; the other names of the engine's generations follow, REBOOT and
+    /// REBOOT_DELAYED being its other names of ForceReboot and RebootDelayed.
     /// </summary>
     public enum RebootType
     {
         NoReboot = 0, ForceReboot = 1, StageOnly = 2, REQUIRE = 3, Shutdown = 4, RebootDelayed = 5,
-        FORCE = 11, OPTIONAL, REBOOT, RestartUpdate, REBOOT_DELAYED, RebootImmediately, SaveWork, AnyTime, Delayed
+        FORCE = 11, OPTIONAL, REBOOT = ForceReboot, RestartUpdate = 14, REBOOT_DELAYED = RebootDelayed, RebootImmediately = 16, SaveWork, AnyTime, Delayed
     }
 
     /// <summary>Package types: 1 to 4 are the numbers of the packaging specification.</summary>

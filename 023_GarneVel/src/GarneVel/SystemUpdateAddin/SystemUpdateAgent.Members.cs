@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -43,14 +42,7 @@ namespace GarneVel.SystemUpdateAddin
 
         private bool IsNetworkAvailable()
         {
-            try
-            {
-                return InternetGetConnectedState(out _, 0);
-            }
-            catch (DllNotFoundException)
-            {
-                return false;
-            }
+            return InternetGetConnectedState(out _, 0);
         }
 
         /// <summary>
