@@ -242,9 +242,9 @@ namespace Tests
 
     internal static class MessagingPluginManifest
     {
-        /// <summary>The plug-in's manifest, read once a process, so written before anything reads it: the add-in may take
-        /// the daily schedule on devices in a hypothesis group.</summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        /// <summary>The plug-in's manifest, read once a process, so written before anything reads it (by the test
+        /// framework, after it has saved the machine's state): the add-in may take the daily schedule on devices in a
+        /// hypothesis group.</summary>
         internal static void Write()
         {
             var manifest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "ImController", "ImControllerSubscription.xml");
@@ -253,14 +253,5 @@ namespace Tests
                 "<Setting key=\"Migration.SupportedGMAFilter\" value=\"{&quot;!!&quot;:[{&quot;var&quot;:&quot;HypothesisGroups.MessagingDailySchedulerHandler&quot;}]}\" />" +
                 "</SettingList></Package></ImControllerSubscription>");
         }
-    }
-}
-
-namespace System.Runtime.CompilerServices
-{
-    /// <summary>The C# module initializer attribute, which net48 does not declare.</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
     }
 }

@@ -95,6 +95,9 @@ namespace Tests
     /// <summary>
     /// xunit's own framework, which puts back at the end of a run what the tests changed in machine-wide
     /// places: the Mono registry (machine and user) and the program's common application data folder.
+    /// xunit makes more than one framework in a run (discovery, execution, each in an application domain
+    /// of its own), so the first one saves the places and the last one to end puts them back; each keeps
+    /// a file in the saved folder while it lives.
     /// </summary>
     public sealed class MachineStateFramework : XunitTestFramework, IDisposable
     {
@@ -104,25 +107,41 @@ namespace Tests
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "registry"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra"),
         };
-        private readonly string saved = Path.Combine(Path.GetTempPath(), "vantage-tests-machine-" + Guid.NewGuid().ToString("N"));
+        private static readonly string Saved = Path.Combine(Path.GetTempPath(), "vantage-tests-machine");
+        private static readonly string Frameworks = Path.Combine(Saved, "frameworks");
+        private readonly string mine = Path.Combine(Frameworks, Guid.NewGuid().ToString("N"));
 
         public MachineStateFramework(IMessageSink sink) : base(sink)
         {
-            for (var i = 0; i < Places.Length; i++)
-                Copy(Places[i], Path.Combine(saved, i.ToString()));
+            lock (typeof(object))
+            {
+                if (!Directory.Exists(Frameworks))
+                {
+                    for (var i = 0; i < Places.Length; i++)
+                        Copy(Places[i], Path.Combine(Saved, i.ToString()));
+                    Directory.CreateDirectory(Frameworks);
+                }
+                File.WriteAllText(mine, "");
+            }
+            MessagingPluginManifest.Write();
         }
 
         void IDisposable.Dispose()
         {
             base.Dispose();
-            for (var i = 0; i < Places.Length; i++)
+            lock (typeof(object))
             {
-                if (Directory.Exists(Places[i]))
-                    Directory.Delete(Places[i], true);
-                Copy(Path.Combine(saved, i.ToString()), Places[i]);
+                File.Delete(mine);
+                if (Directory.GetFiles(Frameworks).Length > 0)
+                    return;
+                for (var i = 0; i < Places.Length; i++)
+                {
+                    if (Directory.Exists(Places[i]))
+                        Directory.Delete(Places[i], true);
+                    Copy(Path.Combine(Saved, i.ToString()), Places[i]);
+                }
+                Directory.Delete(Saved, true);
             }
-            if (Directory.Exists(saved))
-                Directory.Delete(saved, true);
         }
 
         private static void Copy(string from, string to)
