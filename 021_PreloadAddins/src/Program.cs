@@ -38,7 +38,7 @@ namespace PreloadAddins
                     var manifestFile = $@"{Evritra.VantageService.Utilities.VantageConfigUtil.AddinRootFolder}\{addin}\AddinManifest.xml";
                     var manifestContent = File.ReadAllText(manifestFile, System.Text.Encoding.UTF8);
                     var mfst = AddinManifest.FromXml(manifestContent);
-                    var filePath = $@"{Evritra.VantageService.Utilities.VantageConfigUtil.AddinRootFolder}\{addin}\{mfst.Version}\{addin}.cat";
+                    var filePath = $@"{Evritra.VantageService.Utilities.VantageConfigUtil.AddinRootFolder}\\{addin}\\{mfst.Version}\\{addin}.cat";
                     if(!File.Exists(filePath))
                     {
                         Logger.Trace($"{addin} catalogfile {filePath} not exist!");

@@ -30,9 +30,11 @@ namespace GarneVel
 
         public delegate RpcCallbackResult ProgressCallBack(string progress);
 
+        public delegate RpcCallbackResult HeartBeatCallBack();
+
         public string EndpointId { get; }
 
-        public string MakeRequest(string request, ProgressCallBack progressCallback, Func<RpcCallbackResult> heartbeatCallback = null)
+        public string MakeRequest(string request, ProgressCallBack progressCallback, HeartBeatCallBack heartbeatCallback = null)
         {
             var host = AddinHost.Current ?? StartHost() ?? throw new InvalidOperationException("The service endpoint " + EndpointId + " is not reachable");
             var cancelled = false;

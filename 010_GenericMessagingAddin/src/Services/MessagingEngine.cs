@@ -872,7 +872,7 @@ namespace GenericMessagingAddin.Services
         {
             var json = "{\"contract\":\"VantageService.OOBE\",\"command\":\"Calc-QuietPeriod\",\"payload\":null}";
             var response =
-                Evritra.VantageService.Utilities.Contract.Response.FromJson(_rpcClient.MakeRequest(json, null, null));
+                Evritra.VantageService.Utilities.Contract.Response.FromJson(_rpcClient.MakeRequest(json, (RpcClient.ProgressCallBack)null, (RpcClient.HeartBeatCallBack)null));
             if (response.ErrorCode != 0)
             {
                 throw new Exception($"ErrCode: {response.ErrorCode}, ErrDesc: {response.ErrorDesc}");

@@ -17,6 +17,7 @@ using Newtonsoft.Json.Linq;
 using SLSLib;
 using SLSLib.Defines;
 using Windows.Management.Deployment;
+using Constants = GenericMessagingPlugin.Constants;
 
 namespace SLRecs
 {
@@ -448,7 +449,7 @@ namespace SLRecs
             {
                 AssociatedApp = "E046963F.EvritraCompanion_k1h2ywk1493x8",
                 Id = messageID,
-                RequestingComponent = GenericMessagingPlugin.Constants.PluginName
+                RequestingComponent = Constants.PluginName
             };
 
             return messageQueueRequest;
@@ -496,7 +497,7 @@ namespace SLRecs
                 var pm = new PackageManager();
                 // An empty user security id makes PackageManager search the current user's
                 // packages. Any exception counts as not installed.
-                var appUxPackages = pm.FindPackagesForUser(string.Empty, GenericMessagingPlugin.Constants.VantageAppID);
+                var appUxPackages = pm.FindPackagesForUser(string.Empty, Constants.VantageAppID);
                 return appUxPackages.Any();
             }
             catch (Exception e)

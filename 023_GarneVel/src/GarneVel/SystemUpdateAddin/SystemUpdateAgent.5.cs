@@ -4,6 +4,7 @@ using Evritra.CertificateValidation;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using GarneVel.SystemUpdateAddin.Config;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
+using ScheduleUpdateXML = GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Impersonate;
 using Evritra.VantageService.Utilities.LogUtil;
@@ -47,7 +48,7 @@ namespace GarneVel.SystemUpdateAddin
             ///If it's critical update, or recommended when schedulePackageType is "CriticalAndRecommended"
             if ((item.PackageSeverity == SeverityType.Critical.ToString()) ||
                 (item.PackageSeverity == SeverityType.Recommended.ToString() 
-                && packagetype == ScheduleUpdate.ScheduleUpdateXML.SchedulePackageType.CriticalAndRecommended.ToString()))
+                && packagetype == ScheduleUpdateXML.SchedulePackageType.CriticalAndRecommended.ToString()))
             {
                 // Critical always qualifies here. Recommended severity qualifies only under
                 // CriticalAndRecommended.
@@ -56,7 +57,7 @@ namespace GarneVel.SystemUpdateAddin
             else if (Tvsu.Engine.UpateTaskListDataBase.Instance.IsFirstTimeScheduler() == false)
             {
                /// Secondary: if RecommendedAutoUpdates is on, recommended can also install
-               if ((RecommendedAutoUpdates.ToString().ToUpper() == ScheduleUpdate.ScheduleUpdateXML.RecommendedSwitch.ON.ToString()) &&
+               if ((RecommendedAutoUpdates.ToString().ToUpper() == ScheduleUpdateXML.RecommendedSwitch.ON.ToString()) &&
                    (item.PackageType != null))
                {
                     if ((item.PackageType == PackageType.Recommended.ToString()))

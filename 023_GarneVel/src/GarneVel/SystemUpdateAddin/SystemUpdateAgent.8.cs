@@ -37,14 +37,14 @@ namespace GarneVel.SystemUpdateAddin
 {
     public partial class SystemUpdateAgent
     {
-        internal async Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, string clientId, Action<Response> intermediateResponseFunction, bool isForContract = false)
+        private async Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, string clientId, Action<Response> intermediateResponseFunction, bool isForContract = false)
         {
             Tuple<DownloadAndInstallResponse, ThreadStatus> resultNow = null;
             bool IsRebootNeeded = false;
             IsCheckingOrInstalling = true;
             try
             {
-                resultNow = await StartDownloadAndInstallUpdatesAsync(requestXml, clientId, intermediateResponseFunction);
+                resultNow = await SystemUpdate_DownloadAndInstallUpdates(requestXml, clientId, intermediateResponseFunction);
 
                 DownloadAndInstallResponse result = resultNow.Item1;
                 // With no result items, the reboot fields are left as the installer returned them

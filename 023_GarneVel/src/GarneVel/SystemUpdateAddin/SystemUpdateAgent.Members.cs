@@ -10,6 +10,7 @@ using Tvsu.Environment;
 using Tvsu.Util;
 using Tvsu.Util.Log;
 using Tvt.Util.Enum;
+using ThreadStatus = Tvsu.Logic.ProgressThread.ThreadStatus;
 
 namespace GarneVel.SystemUpdateAddin
 {
@@ -67,6 +68,16 @@ namespace GarneVel.SystemUpdateAddin
                 .OrderBy(id => updates.TryGetValue(id, out var u) && u.Package.Reboot != null ? (int)u.Package.Reboot.Type : 0)
                 .ToArray();
         }
+
+        /// <summary>The download and install that the contract's command starts.</summary>
+        internal Task<System.Tuple<Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesForContract(
+            Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallRequest requestXml, string clientId, System.Action<Response> intermediateResponseFunction) =>
+            DownloadAndInstallUpdatesAndHandleResult(requestXml, clientId, intermediateResponseFunction, true);
+
+        /// <summary>The name under which the agent's callers start a download and install.</summary>
+        public Task<System.Tuple<Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallResponse, ThreadStatus>> SystemUpdate_DownloadAndInstallUpdates(
+            Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallRequest requestXml, string clientId, System.Action<Response> intermediateResponseFunction) =>
+            StartDownloadAndInstallUpdatesAsync(requestXml, clientId, intermediateResponseFunction);
 
         private void SendMetricWhenScheduleTaskDidNotRun(string info) => SendScheduleSubscriptionMetric(info);
 

@@ -28,7 +28,7 @@ namespace GarneVel.SystemUpdateAddin
         }
         public Task<Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>> SystemUpdate_DownloadAndInstallUpdates(DownloadAndInstallRequest requestXml, string clientId, Action<VantageService.Utilities.Contract.Response> intermediateResponseFunction)
         {
-            return _systemUpdateAgent.StartDownloadAndInstallUpdatesAsync(requestXml, clientId, intermediateResponseFunction);
+            return _systemUpdateAgent.SystemUpdate_DownloadAndInstallUpdates(requestXml, clientId, intermediateResponseFunction);
         }
         public Task<UpdateInformationResponse> SystemUpdate_GetAvailableUpdates(UpdateInformationRequest requestXml, Action<VantageService.Utilities.Contract.Response> intermediateResponseFunction, bool forDockFirmware = false)
         {

@@ -113,7 +113,7 @@ namespace GarneVel.SystemUpdateAddin.Entry
                 _agent.SendProgressMsgIfInstanceIsRunning(progressCallback, SystemUpdateAgent.MSG_TYPE.DownloadAndInstall);
                 return new DownloadAndInstallResponse { Status = StatusBusy };
             }
-            return _agent.DownloadAndInstallUpdatesAndHandleResult(Payload<DownloadAndInstallRequest>(req), req.ClientId, progressCallback, true).GetAwaiter().GetResult()?.Item1;
+            return _agent.DownloadAndInstallUpdatesForContract(Payload<DownloadAndInstallRequest>(req), req.ClientId, progressCallback).GetAwaiter().GetResult()?.Item1;
         }
 
         /// <summary>SUHelper's automatic update: search, then download and install what the options select.</summary>
