@@ -73,7 +73,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                     // Only app groups at UpdateLevel.High are updated by the schedule, after all
                     // folders have been validated.
                     UpdateManager.PerformWebAppUpdate(clientId, (AppGroup appGroup) => {
-                        return appGroup.Level == (int)AppGroup.UpdateLevel.High;
+                        return appGroup.Level == AppGroup.UpdateLevel.High;
                     });
                     LogUtil.Logger.Info("Update by Schedule task trigger.");
 

@@ -19,11 +19,11 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config.Entity
         /// <summary>
         /// The values of the level attribute; the scheduled update takes only High groups.
         /// </summary>
-        public enum UpdateLevel
+        public static class UpdateLevel
         {
-            Low = 0,
-            Normal = 1,
-            High = 2
+            public const int Low = 0;
+            public const int Normal = 1;
+            public const int High = 2;
         }
 
         [XmlAttribute("level")]
