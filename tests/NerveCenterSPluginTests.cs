@@ -29,6 +29,9 @@ namespace Tests
             {
                 gcc.WaitForExit();
             }
+            // Nor is the locker helper: a copy of this assembly, with LockerHelper below, stands in for it.
+            Directory.CreateDirectory(PathConstants.Get.GamingPluginFolder);
+            File.Copy(typeof(NerveCenterSPluginTests).Assembly.Location, PathConstants.Get.GamingPluginFolder + "LockerHelper.dll", true);
         }
 
         public NerveCenterSPluginTests()
@@ -69,7 +72,7 @@ namespace Tests
                 var capability = Serializer.Deserialize<CapabilityResponse>(answer.Response.Data);
 
                 Assert.Equal("CapabilityResponse", answer.Response.DataType);
-                Assert.Equal(CapabilityType.GSyncTechFeatureMask, capability.Capabilities);
+                Assert.Contains("<Capabilities>GSyncTechFeatureMask TouchpadLockCapability WinKeyLockCapability</Capabilities>", answer.Response.Data);
                 // No add-in serves Gaming.AdvancedLighting: the host's not-supported answer leaves it false.
                 Assert.Equal(new[] { "ledAdvancedSetFeature=false", "dGPUHotPlugFeature=1" }, capability.capabilityList.Select(c => c.Key + "=" + c.Value));
             }
@@ -144,5 +147,22 @@ namespace Tests
             LogOf("SystemEvent", "UserLogin", "");
             Assert.True(launched.WaitForExit(5000));
         }
+    }
+}
+
+namespace Evritra.Modern.Plugins.NerveCenterSPlugin
+{
+    using Evritra.Modern.Contracts.Gaming.Enums;
+
+    /// <summary>The locker helper double: it reports both lock capabilities and takes every call.</summary>
+    public class LockerHelper
+    {
+        public CapabilityResponse GetCapability() => new CapabilityResponse { Capabilities = Capabilities.TouchpadLockCapability | Capabilities.WinKeyLockCapability };
+
+        public void AgentEventHandle(int eventType) { }
+
+        public void TriggerChangeEvent() { }
+
+        public GamingZoneCommonResponse SetLock(int status) => new GamingZoneCommonResponse { Didsuccess = "Success" };
     }
 }

@@ -27,7 +27,9 @@ namespace Evritra.Modern.Contracts.GameCommon
         NetworkSettingsFbnet = 2,
         LedSwitchButtonFeature = 4,
         GameSwitchButtonFeature = 8,
-        GSyncTechFeatureMask = 16
+        GSyncTechFeatureMask = 16,
+        TouchpadLockCapability = 32,
+        WinKeyLockCapability = 64
     }
 
     public class Capability
@@ -125,8 +127,8 @@ namespace Evritra.Modern.Contracts.Gaming.Enums
     public static class Capabilities
     {
         public const CapabilityType IsSupportGSync = CapabilityType.GSyncTechFeatureMask;
-        public const CapabilityType TouchpadLockCapability = (CapabilityType)32;
-        public const CapabilityType WinKeyLockCapability = (CapabilityType)64;
+        public const CapabilityType TouchpadLockCapability = CapabilityType.TouchpadLockCapability;
+        public const CapabilityType WinKeyLockCapability = CapabilityType.WinKeyLockCapability;
     }
 }
 
