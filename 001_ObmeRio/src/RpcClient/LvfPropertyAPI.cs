@@ -336,6 +336,7 @@ namespace ObmeRio.RpcClient
                 if (NotifyIfAnyError(ret, "SetDeviceProperty_RpcInit"))
                 {
                     callResult = -1;
+                    return callResult;
                 }
                 if (RPCClient.GetSupported() == true)
                 {
@@ -406,6 +407,7 @@ namespace ObmeRio.RpcClient
                 {
                     LogUtil.Logger.Debug("RPCClient.RpcClientInitialize failed");
                     callResult = -1;
+                    return callResult;
                 }
 
                 var isAdequateBatteryLevel = false;
