@@ -117,7 +117,7 @@ namespace ObmeRio
             catch (Exception e)
             {
                 Logger.Debug("VideoEnhance--SetToggle is failed:" + e.Message);
-                return retValue;
+                return -1;
             }
         }
 
@@ -175,7 +175,7 @@ namespace ObmeRio
             catch (Exception e)
             {
                 Logger.Debug("VideoEnhance--SetLight is failed:" + e.Message);
-                return retValue;
+                return -1;
             }
         }
 
@@ -229,7 +229,7 @@ namespace ObmeRio
             catch (Exception e)
             {
                 Logger.Debug("VideoEnhance--SetIntensity is failed:" + e.Message);
-                return retValue;
+                return -1;
             }
         }
 
@@ -279,7 +279,7 @@ namespace ObmeRio
             catch (Exception e)
             {
                 Logger.Debug("VideoEnhance--SetColor is failed:" + e.Message);
-                return retValue;
+                return -1;
             }
         }
 
@@ -370,7 +370,7 @@ namespace ObmeRio
             catch (Exception e)
             {
                 Logger.Debug("VideoEnhance--SetEffect is failed:" + e.Message);
-                return retValue;
+                return -1;
             }
         }
 
