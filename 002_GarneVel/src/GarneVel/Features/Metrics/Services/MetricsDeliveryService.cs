@@ -261,9 +261,16 @@ namespace GarneVel.Features.Metrics.Services
                 {
                     // handle forced metrics repository
                     // even if collection disalbed, we need delivery it since it comes very rareyly
-                    SendMetricByRepository(_forcedMetricRepository, _loopWorker, true);
-                    // handle normal metric repository
-                    SendMetricByRepository(_metricRepository, _loopWorker, false);
+                    try
+                    {
+                        SendMetricByRepository(_forcedMetricRepository, _loopWorker, true).GetAwaiter().GetResult();
+                        // handle normal metric repository
+                        SendMetricByRepository(_metricRepository, _loopWorker, false).GetAwaiter().GetResult();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogUtil.Logger.Error("Metric delivery pass failed: " + ex.Message);
+                    }
                 }
             }
         }
