@@ -1,7 +1,6 @@
 using Evritra.VantageService.Utilities;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace GarneVel.Features.Storage
@@ -126,7 +125,7 @@ namespace GarneVel.Features.Storage
         public bool CreateSubContainer(string containerName)
         {
             var result = false;
-            var subContainer = GetContainerFromPath(Path.Combine(_relativeContainerPath, containerName), true);
+            var subContainer = GetContainerFromPath(_relativeContainerPath + "/" + containerName, true);
             if (subContainer != null)
             {
                 result = true;
@@ -143,10 +142,11 @@ namespace GarneVel.Features.Storage
         public bool DeleteSubContainer(string containerName)
         {
             var result = false;
-            var subContainer = GetContainerFromPath(containerName, false);
+            var current = string.IsNullOrEmpty(_relativeContainerPath) ? _rootContainer : GetContainerFromPath(_relativeContainerPath, true);
+            var subContainer = GetContainerFromPath(_relativeContainerPath + "/" + containerName, false);
             if (subContainer != null && subContainer.Containers != null && subContainer.Containers.Any())
             {
-                _rootContainer.DeleteContainer(containerName);
+                current.DeleteContainer(containerName);
                 result = true;
             }
 
@@ -180,11 +180,12 @@ namespace GarneVel.Features.Storage
         public SettingsContainer GetSubContainer(string containerName)
         {
             SettingsContainer container = null;
-            var subContainer = _rootContainer.Containers.Where(x => x.Key == containerName).FirstOrDefault();
+            var current = string.IsNullOrEmpty(_relativeContainerPath) ? _rootContainer : GetContainerFromPath(_relativeContainerPath, true);
+            var subContainer = current.Containers.Where(x => x.Key == containerName).FirstOrDefault();
             // A default KeyValuePair has a null Key, so a null Key means no match was found.
             if (subContainer.Key != null)
             {
-                container = new SettingsContainer(Path.Combine(_relativeContainerPath, containerName));
+                container = new SettingsContainer(_relativeContainerPath + "/" + containerName);
             }
 
             return container;
@@ -197,7 +198,8 @@ namespace GarneVel.Features.Storage
         public IEnumerable<string> GetSubContainerNames()
         {
             var list = new List<string>();
-            var keys = _rootContainer.Containers.Keys;
+            var current = string.IsNullOrEmpty(_relativeContainerPath) ? _rootContainer : GetContainerFromPath(_relativeContainerPath, true);
+            var keys = current.Containers.Keys;
             if (keys != null)
             {
                 foreach (var key in keys)
