@@ -98,6 +98,7 @@ namespace GarneVel.InjectionObject.Components
                 if (strict)
                 {
                     var host = url.Substring(url.IndexOf("//", System.StringComparison.Ordinal) + 2);
+                    host = host.Split('/', ':', '?', '#')[0];
                     cookies = cookies.Where(cookie => host.Equals(cookie.Domain, System.StringComparison.CurrentCultureIgnoreCase));
                 }
                 foreach (var cookie in cookies)
