@@ -48,8 +48,8 @@ namespace GarneVel.InjectionObject.Components.RpcClients
         public bool IsForteEnvrionmentVisible { get; private set; } = false;
         public bool IsClassicLayout { get; private set; } = false;
         /// <summary>
-        /// InitAPO runs only when GetInstance creates the instance. If GetInstanceAsync reads Value
-        /// first, InitAPO is skipped and every flag stays false.
+        /// InitAPO runs only when GetInstance creates the instance. GetInstanceAsync goes through
+        /// GetInstance, so it also runs InitAPO when it is called first.
         /// </summary>
         public static ForteRpcClient GetInstance()
         {
@@ -260,7 +260,7 @@ namespace GarneVel.InjectionObject.Components.RpcClients
         }
         private static Task<ForteRpcClient> GetInstanceTask()
         {
-            return Task.FromResult(_instance.Value);
+            return Task.FromResult(GetInstance());
         }
 
         private bool IsSynaptics()
