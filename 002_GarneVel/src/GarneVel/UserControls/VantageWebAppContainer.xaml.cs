@@ -349,6 +349,7 @@ namespace GarneVel.UserControls
                 return;
             }
 
+            _isDomContentLoaded = false;
             VantageAPI.Instance.StartUpInfo.NavigationStartingTime =
                 DateTimeOffset.Now.ToUnixTimeMilliseconds();
         }
