@@ -37,6 +37,10 @@ namespace GarneVel.Views.Dialog
                 {
                     // wait for _webViewInitializedEvent.WaitOne() to be set
                     _webViewInitializedEvent.WaitOne();
+                    if (_webViewInitFailed)
+                    {
+                        return;
+                    }
                     VantageUiDispatcher.Run(
                         delegate
                         {
@@ -58,6 +62,8 @@ namespace GarneVel.Views.Dialog
 
         private readonly ManualResetEvent _webViewInitializedEvent = new(false);
 
+        private volatile bool _webViewInitFailed;
+
         private async void InitWebView()
         {
             try
@@ -71,7 +77,7 @@ namespace GarneVel.Views.Dialog
                 // This records when the embedded browser finished initializing, as Unix
                 // milliseconds.
                 VantageAPI.Instance.StartUpInfo.EndWv2InitTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-                // The event is set only after EnsureCoreWebView2Async succeeds.
+                // On success the event is set only after EnsureCoreWebView2Async completes.
                 _webViewInitializedEvent.Set();
 
                 // Autofill, zoom, script dialogs, web messages from the page, swipe navigation,
@@ -90,6 +96,11 @@ namespace GarneVel.Views.Dialog
             catch (Exception e)
             {
                 LogUtil.Logger.Error($"NewVantageWindow: Exception while InitWebView. ErrMsg: {e.Message}");
+                if (!_webViewInitializedEvent.WaitOne(0))
+                {
+                    _webViewInitFailed = true;
+                    _webViewInitializedEvent.Set();
+                }
             }
         }
     }
