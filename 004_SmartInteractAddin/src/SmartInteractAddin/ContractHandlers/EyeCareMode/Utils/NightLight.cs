@@ -2180,10 +2180,10 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
                     _bVersion3 = ((string)(hKey.GetValue(regVersion3, string.Empty))) == "True" ? true : false;
                     _effectLabel = (int)(hKey.GetValue(regEffectLabel, 0));
 
-                    // DEFAULTECMVALUE - 1100 = 3400, so the stored ECM value must be
-                    // 3400.._nOOBEValueFor3; the display value below accepts 1200 upward. Both are
+                    // The stored ECM value and the display value below both accept
+                    // 1200.._nOOBEValueFor3, as SetColorTemp does. Both are
                     // rounded down to hundreds, and out-of-range values are deleted.
-                    if (tempUserset >= DEFAULTECMVALUE - 1100 && tempUserset <= _nOOBEValueFor3)
+                    if (tempUserset >= 1200 && tempUserset <= _nOOBEValueFor3)
                     {
                         tempUserset = tempUserset / 100 * 100;
                         if (_bVersion3)
