@@ -16,11 +16,12 @@ namespace Evritra.Modern.Plugins.MelneVan
     public class RequestResponder
     {
         /// <summary>
-        /// True only while DoOOBEProcess runs. It is set after the first-launch checks pass and
-        /// cleared in the finally block. One instance serves every trigger, so login and resume
-        /// share this flag.
+        /// True only while RunOOBEPluginAgent is processing a trigger. It is claimed under
+        /// mOOBELock before the first-launch checks and cleared in the finally block. One instance
+        /// serves every trigger, so login and resume share this flag.
         /// </summary>
         private bool mOOBEruning;
+        private readonly object mOOBELock = new object();
         private readonly PririZaPluginAgent m_oobeAgent;
 
         /// <summary>
@@ -310,7 +311,13 @@ namespace Evritra.Modern.Plugins.MelneVan
         private void RunOOBEPluginAgent(EventReaction eventDetails)
         {
             // A trigger that arrives during a run is logged and dropped, not queued.
-            if (!this.mOOBEruning)
+            bool alreadyRunning;
+            lock (this.mOOBELock)
+            {
+                alreadyRunning = this.mOOBEruning;
+                this.mOOBEruning = true;
+            }
+            if (!alreadyRunning)
             {
                 try {
                     if (RegistryAccessEx.IsFirstLaunch())
@@ -326,8 +333,8 @@ namespace Evritra.Modern.Plugins.MelneVan
 
                     Logger.Log(Logger.LogSeverity.Info, "Start to OOBE processing..., trigger=" + eventDetails.Trigger);
                 
-                    // This is set only once the launch checks pass, so the early return above
-                    // leaves it false.
+                    // The flag was already claimed above, and the finally block clears it even
+                    // after the early return.
                     this.mOOBEruning = true;
                     this.m_oobeAgent.DoOOBEProcess();
                 }
@@ -339,7 +346,10 @@ namespace Evritra.Modern.Plugins.MelneVan
                 {
                     // The flag is cleared on success, on failure and on the early return, so the
                     // next trigger can start a new run.
-                    this.mOOBEruning = false;
+                    lock (this.mOOBELock)
+                    {
+                        this.mOOBEruning = false;
+                    }
                 }
             }
             else
