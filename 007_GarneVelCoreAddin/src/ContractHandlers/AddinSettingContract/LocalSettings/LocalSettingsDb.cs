@@ -305,6 +305,11 @@ namespace GarneVel.CoreAddin.ContractHandlers.AddinSettingContract.LocalSettings
             catch (Exception e)
             {
                 LogUtil.Logger.Error(e.Message);
+                if (null != _dbConnection)
+                {
+                    _dbConnection.Dispose();
+                    _dbConnection = null;
+                }
             }
         }
 
