@@ -224,6 +224,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
         /// </summary>
         public void Dispose()
         {
+            AddinEntry.SessionLogonUnlockEvent -= this.OnRefreshNeeded;
             this._notifyEvent?.Dispose();
             this._monitorKey?.Dispose();
         }
