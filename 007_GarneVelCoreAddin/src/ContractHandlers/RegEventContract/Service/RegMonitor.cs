@@ -123,46 +123,52 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
             {
                 lock (_locker)
                 {
-                    // Iterates over a snapshot because the loop writes new values back into the
-                    // dictionary.
-                    foreach (var pair in _previousValues.ToArray())
+                    try
                     {
-                        var newValue = Registry.QueryValue(this.RegPath, pair.Key, this.Is64BitView);
-
-                        /*
-                         * RegMonitorManager will fire when any subkeys in the subtree have been changed.
-                         * But it can't provide the exact value which have been changed.
-                         * Deal with it in following way to over it:
-                         * Set subtree valuename to be an empty string. empty string means default value.
-                         * Ignore any subtree value change notification.
-                         */
-
-                        ///It's possible to send multiple valuechange events for one path because of 2 reasons.
-                        ///1. Someother tasks change a watched reg more than one time.
-                        ///2. WatchSubKey is set to true, if there are some changes in subkeys, those events also will be received here.
-                        if (newValue != pair.Value || pair.Key == string.Empty)
+                        // Iterates over a snapshot because the loop writes new values back into the
+                        // dictionary.
+                        foreach (var pair in _previousValues.ToArray())
                         {
-                            //all subscription value will be updated to send value change event. 
-                            //No matter RawData is same or not. this will make vanty and wcp send RegChange event to UI 
-                            //when some reg key rewrite with same value. 
-                            var arg = new RegistryChangeEventArgs
-                            {
-                                Is32BitView = !this.Is64BitView,
-                                KeyPath = this.RegPath,
-                                ValueName = pair.Key,
-                                OldValue = pair.Value,
-                                NewValue = newValue
-                            };
-                            EventHelper.FireCustomEvent(new Event { Name = KnownEvents.RegistryChangeEvent.ToString(), EventArgs = arg.ToJson() });
+                            var newValue = Registry.QueryValue(this.RegPath, pair.Key, this.Is64BitView);
 
-                            // The new value becomes the baseline for the next notification.
-                            _previousValues[pair.Key] = newValue;
-                            RegistryChangeEvent?.Invoke(this, this.RegPath);
+                            /*
+                             * RegMonitorManager will fire when any subkeys in the subtree have been changed.
+                             * But it can't provide the exact value which have been changed.
+                             * Deal with it in following way to over it:
+                             * Set subtree valuename to be an empty string. empty string means default value.
+                             * Ignore any subtree value change notification.
+                             */
+
+                            ///It's possible to send multiple valuechange events for one path because of 2 reasons.
+                            ///1. Someother tasks change a watched reg more than one time.
+                            ///2. WatchSubKey is set to true, if there are some changes in subkeys, those events also will be received here.
+                            if (newValue != pair.Value || pair.Key == string.Empty)
+                            {
+                                //all subscription value will be updated to send value change event. 
+                                //No matter RawData is same or not. this will make vanty and wcp send RegChange event to UI 
+                                //when some reg key rewrite with same value. 
+                                var arg = new RegistryChangeEventArgs
+                                {
+                                    Is32BitView = !this.Is64BitView,
+                                    KeyPath = this.RegPath,
+                                    ValueName = pair.Key,
+                                    OldValue = pair.Value,
+                                    NewValue = newValue
+                                };
+                                EventHelper.FireCustomEvent(new Event { Name = KnownEvents.RegistryChangeEvent.ToString(), EventArgs = arg.ToJson() });
+
+                                // The new value becomes the baseline for the next notification.
+                                _previousValues[pair.Key] = newValue;
+                                RegistryChangeEvent?.Invoke(this, this.RegPath);
+                            }
                         }
                     }
-                    // Rearms the one-shot notification after all values have been compared. An
-                    // exception earlier in the loop skips this call.
-                    RegistryMonitor.RegisterMonitor();
+                    finally
+                    {
+                        // Rearms the one-shot notification after all values have been compared. An
+                        // exception earlier in the loop still reaches this call.
+                        RegistryMonitor.RegisterMonitor();
+                    }
                 }
             }
             catch (Exception e)
