@@ -105,11 +105,13 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
 
                 waitHandles.Clear();
                 waitHandles.Add(StopEvent);
-                waitHandles.AddRange(RegistryMonitorEventMap.Keys);
+                var notifyEvents = RegistryMonitorEventMap.Keys.ToArray();
+                waitHandles.AddRange(notifyEvents.Take(63));
 
                 // Index 0 is StopEvent, which only restarts the loop. WaitAny allows at most 64
-                // handles, so at most 63 monitors can be waited on. The timeout makes sure
-                // unregistered keys are retried every 10 seconds.
+                // handles, so at most 63 monitors can be waited on; the others are polled below
+                // after each wait. The timeout makes sure unregistered keys are retried every 10
+                // seconds.
                 var nEvent = WaitHandle.WaitAny(waitHandles.ToArray(), TimeSpan.FromSeconds(10));
                 if (nEvent != WaitHandle.WaitTimeout && nEvent != 0)
                 {
@@ -119,6 +121,11 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
                         regMonitor.FireRegistryChangeEvents();
                     }
 
+                }
+
+                foreach (var eventHandle in notifyEvents.Skip(63).Where(it => it.WaitOne(0)))
+                {
+                    RegistryMonitorEventMap[eventHandle].FireRegistryChangeEvents();
                 }
             }
         }
