@@ -71,6 +71,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
                     preloadRevision = WebAppValidator.ReadSubscriptionFile(subscriptionPath).Revision;
                     // May delete the whole preload client folder when the offline copy is newer.
                     DeletePreloadFolderIfNeeded(clientId, preloadRevision);
+                    if (Directory.Exists(preloadClientPath) == false)
+                        preloadRevision = null;
                 }
                 
                 var subscription = new WebAppConfigFetcher(clientId).LatestSubscription;
