@@ -102,12 +102,12 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
         /// </summary>
         public static void ReleaseLockedFolder(DirectoryInfo validatedFolder)
         {
-            if (validatedFolder == null || !TrustedWebApp.ContainsKey(validatedFolder.FullName))
+            if (validatedFolder == null || !TrustedWebApp.TryRemove(validatedFolder.FullName, out var lockedStreams))
             {
                 return;
             }
 
-            foreach (FileStream fileStream in TrustedWebApp[validatedFolder.FullName])
+            foreach (FileStream fileStream in lockedStreams)
             {
                 fileStream.Dispose();
             }
@@ -189,13 +189,13 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                 WebAppConfig installedWebAppConfig = GetWebAppConfig(folderPath, fList);
                 // get preload subscription
                 var preloadFolderPath = UpdateConfig.PreloadBasePath + "/" + clientId;
-                if (!Directory.Exists(preloadFolderPath))
+                WebAppConfig perloadWebAppConfig = null;
+                string lastRevision = null;
+                if (Directory.Exists(preloadFolderPath))
                 {
-                    return;
+                    perloadWebAppConfig = GetWebAppConfig(preloadFolderPath, fList);
+                    UpdateManager.GetLatestRevisionFolder(preloadFolderPath,out lastRevision);
                 }
-
-                var perloadWebAppConfig = GetWebAppConfig(preloadFolderPath, fList);
-                UpdateManager.GetLatestRevisionFolder(preloadFolderPath,out string lastRevision);
                 var folderName = new DirectoryInfo(folderPath).Name;
 
                 // subscription should match the revision of the folder or the latest of preload folder or default(Consumer)
