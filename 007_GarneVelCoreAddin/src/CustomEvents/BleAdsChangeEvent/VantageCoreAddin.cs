@@ -267,9 +267,9 @@ namespace GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent
         /// and returns instead of waiting.
         /// </summary>
         private static readonly ManualResetEventSlim ResetEvent = new ManualResetEventSlim(true);
-        private static BluetoothLEAdvertisementWatcher _bleWatcher;
-        private static byte _dataTypeByte;
-        private static BleDeviceInfo _bleDeviceInfo;
+        private BluetoothLEAdvertisementWatcher _bleWatcher;
+        private byte _dataTypeByte;
+        private BleDeviceInfo _bleDeviceInfo;
 
         public BleAdsWatcher(BleDeviceInfo deviceInfo, string samplingInterval)
         {
@@ -362,7 +362,7 @@ namespace GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent
             }
         }
 
-        private static void BleAdvertisement_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
+        private void BleAdvertisement_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
         {
             try
             {
@@ -381,7 +381,7 @@ namespace GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent
             }
         }
 
-        private static void FireChangedEvent(ulong bleAddress, byte[] advertisementData)
+        private void FireChangedEvent(ulong bleAddress, byte[] advertisementData)
         {
             // Bytes 9 to 14 reversed, e.g. 01 02 03 04 05 06 gives "06-05-04-03-02-01". Skip and
             // Take do not throw on short data, so 9 bytes or fewer give an empty string.
