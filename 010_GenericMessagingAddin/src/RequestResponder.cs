@@ -215,9 +215,11 @@ namespace GenericMessagingAddin
                 return InvalidParamResponse;
             }
 
+            var semaphoreAcquired = false;
             try
             {
                 await RespondToEventSemaphore.WaitAsync(cancellationToken);
+                semaphoreAcquired = true;
 
                 var result = await MessagingEngine.GetInstance().CollectAndDisplayMessageAsync(request, cancellationToken);
 
@@ -235,7 +237,10 @@ namespace GenericMessagingAddin
             }
             finally
             {
-                RespondToEventSemaphore.Release();
+                if (semaphoreAcquired)
+                {
+                    RespondToEventSemaphore.Release();
+                }
             }
 
             return null;
