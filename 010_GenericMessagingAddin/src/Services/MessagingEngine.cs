@@ -165,22 +165,28 @@ namespace GenericMessagingAddin.Services
             }
 
             _isHandlingNonRequestedMessagesTriggerByEvent = true;
-            await InitializeAsync();
-            var localMessages = await _messageRepository.GetAllMessagesAsync();
-            localMessages.ForEach(msg => msg.SourceType = MessageSourceType.CMS);
-            var cmsMessages = await _campaignDigestManager.GetAllMessagesAsync();
-            cmsMessages.ForEach(msg => msg.SourceType = MessageSourceType.UPE);
-            CmsMessagesList = cmsMessages.ToList();
+            try
+            {
+                await InitializeAsync();
+                var localMessages = await _messageRepository.GetAllMessagesAsync();
+                localMessages.ForEach(msg => msg.SourceType = MessageSourceType.CMS);
+                var cmsMessages = await _campaignDigestManager.GetAllMessagesAsync();
+                cmsMessages.ForEach(msg => msg.SourceType = MessageSourceType.UPE);
+                CmsMessagesList = cmsMessages.ToList();
 
-            var messages = new List<Message>();
-            messages.AddRange(localMessages);
-            messages.AddRange(cmsMessages);
-            LogUtil.Logger.Info($"Pull Cms and Upe message count: {messages.Count}");
-            RecordMessageInstallHistory(messages, null);
+                var messages = new List<Message>();
+                messages.AddRange(localMessages);
+                messages.AddRange(cmsMessages);
+                LogUtil.Logger.Info($"Pull Cms and Upe message count: {messages.Count}");
+                RecordMessageInstallHistory(messages, null);
 
-            var allScheduledMessages = GetNoRequestedScheduledMessages(messages);
-            await ShowNoRequestedScheduleMessageWithEvaluate(allScheduledMessages);
-            _isHandlingNonRequestedMessagesTriggerByEvent = false;
+                var allScheduledMessages = GetNoRequestedScheduledMessages(messages);
+                await ShowNoRequestedScheduleMessageWithEvaluate(allScheduledMessages);
+            }
+            finally
+            {
+                _isHandlingNonRequestedMessagesTriggerByEvent = false;
+            }
         }
 
         public async Task<MessageRequestResult> CollectAndDisplayMessageAsync(QueueMessageCommand.MessageQueueRequest messageQueueRequest, CancellationToken cancelToken)
