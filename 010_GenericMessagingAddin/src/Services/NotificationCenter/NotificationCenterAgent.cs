@@ -389,7 +389,7 @@ namespace GenericMessagingAddin.Services.NotificationCenter
             const string AppKey = "YOUR_METRICS_APP_KEY";
             try
             {
-                BatchMetricsEventPayload batchEvent = new BatchMetricsEventPayload { AppKey = AppKey, AppName = "GenericMessagingAddin", AppVersion = Constants.AddinVersion, EventDate = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:sszzz") };
+                BatchMetricsEventPayload batchEvent = new BatchMetricsEventPayload { AppKey = AppKey, AppName = "GenericMessagingAddin", AppVersion = Constants.AddinVersion, EventDate = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:sszzz") };
 
                 var events = new List<BatchMetricsEventItem>();
                 foreach (var x in items)
@@ -398,13 +398,13 @@ namespace GenericMessagingAddin.Services.NotificationCenter
                     {
                         EventType = 0,
                         EventName = "NotificationsDetailAction",
-                        EventDate = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:sszzz"),
+                        EventDate = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:sszzz"),
                         EData = new NotificationsDetail
                         {
                             Id = x.Id.ToString(),
                             Title = x.Title,
                             Initiative = x.Initiative,
-                            Time = (new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddSeconds(x.Timestamp).ToString("yyyy-MM-ddTHH:mm:sszzz"),
+                            Time = (new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero)).AddSeconds(x.Timestamp).ToString("yyyy-MM-ddTHH:mm:sszzz"),
                             Read = x.Read
                         }
                     });
