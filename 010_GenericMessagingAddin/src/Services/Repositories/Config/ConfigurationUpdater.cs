@@ -245,7 +245,7 @@ namespace GenericMessagingAddin.Services.Repositories.Config
                 var previousTag = GetLastEtag();
                 
                 var headers = await _networkAgent.GetHttpResponseHeadersAsync(new Uri(ConfigFileDownloadUrl));
-                string eTag = headers.FirstOrDefault(h => h.Key.Equals("etag", StringComparison.OrdinalIgnoreCase)).Value.FirstOrDefault();
+                string eTag = headers.FirstOrDefault(h => h.Key.Equals("etag", StringComparison.OrdinalIgnoreCase)).Value?.FirstOrDefault();
 
                 if (!string.IsNullOrWhiteSpace(eTag))
                 {
