@@ -194,8 +194,8 @@ namespace GenericMessagingAddin.Services.Repositories.Messages
         {
             return Task.Factory.StartNew(() =>
             {
-                string localMessagePath = GetPathToMessageFiles();
-                FileInfo file = new FileInfo(System.IO.Path.Combine(localMessagePath, digestId.ToString() + ".xml"));
+                string localMessagePath = GetPathToDigestFiles();
+                FileInfo file = new FileInfo(System.IO.Path.Combine(localMessagePath, digestId.ToString() + ".json"));
                 try
                 {
                     if (file == null || !file.Exists)

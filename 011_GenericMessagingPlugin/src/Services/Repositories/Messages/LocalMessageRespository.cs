@@ -218,14 +218,14 @@ namespace GenericMessagingPlugin.Services.Repositories.Messages
         }
 
         /// <summary>
-        /// Deletes "&lt;digestId&gt;.xml" from the digest folder. Returns false if that file is
+        /// Deletes "&lt;digestId&gt;.json" from the digest folder. Returns false if that file is
         /// absent or cannot be deleted.
         /// </summary>
         public Task<bool> RemoveDigestAsync(Guid digestId)
         {
             return Task.Factory.StartNew(() =>
             {
-                var file = new FileInfo(Path.Combine(GetPathToDigestFiles(), digestId.ToString() + ".xml"));
+                var file = new FileInfo(Path.Combine(GetPathToDigestFiles(), digestId.ToString() + ".json"));
 
                 try
                 {
