@@ -131,26 +131,32 @@ namespace GenericMessagingPlugin
         {
             Logger.Log(LogSeverity.Debug, "GenericMessagePlugin received the request in  RequestResponder - NotificaitonInvokedAsync, ");
             _pluginLifetimeManager.IncrementManualAsync();
-            if (request?.Command == null || string.IsNullOrWhiteSpace(request.Command.Parameter))
+            try
             {
-                Log(LogSeverity.Error, "RequestResponder: InvalidArgs for NotificaitonInvoked");
-                throw new ArgumentNullException(
-                    "RequestResponder: InvalidArgs for NotificaitonInvoked");
-            }
-            await NotificationResponder
-                .GetInstance().HandleNotificationAsync(request);
-            // Success is reported only after HandleNotificationAsync returns. An exception from it
-            // propagates to the caller instead of becoming a failure result.
-            var responseTask = new BrokerResponseTask(
-                Serializer.Serialize<MessageRequestResult>(new MessageRequestResult()
+                if (request?.Command == null || string.IsNullOrWhiteSpace(request.Command.Parameter))
                 {
-                    Result = Result.Success,
-                    Description = "GenericMessagingPlugin has successfully received and processed the request"
-                }), true, 100);
-            // A click always answers with the default keep-alive, whatever the popup flags say.
-            responseTask.KeepAliveMinutes = DefaultKeepAliveMinutes;
-            _pluginLifetimeManager.DecrementManual();
-            return responseTask;
+                    Log(LogSeverity.Error, "RequestResponder: InvalidArgs for NotificaitonInvoked");
+                    throw new ArgumentNullException(
+                        "RequestResponder: InvalidArgs for NotificaitonInvoked");
+                }
+                await NotificationResponder
+                    .GetInstance().HandleNotificationAsync(request);
+                // Success is reported only after HandleNotificationAsync returns. An exception from it
+                // propagates to the caller instead of becoming a failure result.
+                var responseTask = new BrokerResponseTask(
+                    Serializer.Serialize<MessageRequestResult>(new MessageRequestResult()
+                    {
+                        Result = Result.Success,
+                        Description = "GenericMessagingPlugin has successfully received and processed the request"
+                    }), true, 100);
+                // A click always answers with the default keep-alive, whatever the popup flags say.
+                responseTask.KeepAliveMinutes = DefaultKeepAliveMinutes;
+                return responseTask;
+            }
+            finally
+            {
+                _pluginLifetimeManager.DecrementManual();
+            }
         }
         #endregion
 
@@ -185,8 +191,15 @@ namespace GenericMessagingPlugin
         {
             Logger.Log(LogSeverity.Debug, "GetMessagingPreferenceAsync");
             _pluginLifetimeManager.IncrementManualAsync();
-            BrokerResponseTask response = await GetMessagingPreferenceAsync(request);
-            _pluginLifetimeManager.DecrementManual();
+            BrokerResponseTask response;
+            try
+            {
+                response = await GetMessagingPreferenceAsync(request);
+            }
+            finally
+            {
+                _pluginLifetimeManager.DecrementManual();
+            }
             return response;
 
         }
@@ -235,8 +248,15 @@ namespace GenericMessagingPlugin
         {
             Logger.Log(LogSeverity.Debug, "In SetMessagingPreferenceAsync");
             _pluginLifetimeManager.IncrementManualAsync();
-            BrokerResponseTask response = await SetMessagingPreferenceAsync(request);
-            _pluginLifetimeManager.DecrementManual();
+            BrokerResponseTask response;
+            try
+            {
+                response = await SetMessagingPreferenceAsync(request);
+            }
+            finally
+            {
+                _pluginLifetimeManager.DecrementManual();
+            }
             return response;
         }
 
@@ -333,16 +353,16 @@ namespace GenericMessagingPlugin
                 {
                     Log(LogSeverity.Debug, "In QueueMessageAsync");
                     _pluginLifetimeManager.IncrementManualAsync();
-                    // Cleared before collection so the check in finally sees only values set after
-                    // this point, not a popup flag left from an earlier run.
-                    PluginLifetimeManager.HasDesktopPopupInQueue = false;
-                    PluginLifetimeManager.HasSLRecsPopupInQueue = false;
-                    Log(LogSeverity.Debug, "QueueMessageAsync: HasDesktopPopupInQueue,HasSLRecsPopupInQueue set default as false");
                     // If cancellation fires while waiting, the exception comes before
                     // semaphoreAcquired is set, so finally does not release a slot this call never
                     // held.
                     await RespondToEventSemaphore.WaitAsync(cancellationToken);
                     semaphoreAcquired = true;
+                    // Cleared before collection so the check in finally sees only values set after
+                    // this point, not a popup flag left from an earlier run.
+                    PluginLifetimeManager.HasDesktopPopupInQueue = false;
+                    PluginLifetimeManager.HasSLRecsPopupInQueue = false;
+                    Log(LogSeverity.Debug, "QueueMessageAsync: HasDesktopPopupInQueue,HasSLRecsPopupInQueue set default as false");
                     reslultEx = await MessagingEngine.GetInstance().CollectAndDisplayMessageAsync(messageRequest, cancellationToken);
                     result = reslultEx.Item2;
                 }
@@ -355,17 +375,17 @@ namespace GenericMessagingPlugin
                 }
                 finally
                 {
-                    if (semaphoreAcquired)
-                    {
-                        RespondToEventSemaphore.Release();
-                    }
                     Logger.Log(LogSeverity.Debug, $"QueueMessageAsync: HasDesktopPopupInQueue : {PluginLifetimeManager.HasDesktopPopupInQueue} and HasSLRecsPopupInQueue : {PluginLifetimeManager.HasSLRecsPopupInQueue}");
                     // With a popup queued, the count stays raised so the plugin remains alive for
                     // the user's response.
-                    if (!PluginLifetimeManager.HasDesktopPopupInQueue && !PluginLifetimeManager.HasSLRecsPopupInQueue)
+                    if (!semaphoreAcquired || (!PluginLifetimeManager.HasDesktopPopupInQueue && !PluginLifetimeManager.HasSLRecsPopupInQueue))
                     {
                         Logger.Log(LogSeverity.Debug, "QueueMessageAsync: No critical popup in queue. No need to wait user response so decrement PluginLifetimeManager's semaphore");
                         _pluginLifetimeManager.DecrementManual();
+                    }
+                    if (semaphoreAcquired)
+                    {
+                        RespondToEventSemaphore.Release();
                     }
                 }
             }
