@@ -69,9 +69,9 @@ namespace GenericMessagingPlugin.Services.Evaluation
                 var startDate = DateTime.ParseExact(displayStartDate, "MM/dd/yyyy", CultureInfo.InvariantCulture);
                 var endDate = DateTime.ParseExact(displayEndDate, "MM/dd/yyyy", CultureInfo.InvariantCulture);
 
-                // Both dates parse to midnight, so only the first instant of the end day is still
-                // in range; any later time on that day fails.
-                if (currentTime >= startDate && currentTime <= endDate)
+                // Both dates parse to midnight; the end day is compared by date, so the whole end
+                // day is still in range.
+                if (currentTime >= startDate && currentTime.Date <= endDate)
                 {
                     return new DisplayDateResult(EvaluationResult.Pass, ReasonType.TimeInDisplayRange);
                 }
