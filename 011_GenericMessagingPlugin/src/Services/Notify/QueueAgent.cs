@@ -307,49 +307,56 @@ namespace GenericMessagingPlugin.Services.Notify
                 {
                     if (this._displayingMsg != null)
                     {
-                        var evalAgent = _evaluationAgent;
-
-                        var message = _displayingMsg;
-                        // RequestRequired must be "true" or "false" in any letter case; bool.Parse
-                        // throws on anything else.
-                        var requestRequired = bool.Parse(_displayingMsg.RequestRequired);
-                        var config = _config;
-                        var sysInfo = await Shared.MachineInformationAgent.GetInstance().GetSystemInformationAsync();
-
-                        var evaluationResuilt = await evalAgent.EvaluateMessageAsync(
-                            message,
-                            requestRequired,
-                            config,
-                            sysInfo,
-                            await EvaluationHelper.GetInstance().GetAppCategoryPoliciesAsync(_displayingMsg),
-                            EvaluationHelper.GetInstance().GetPreferencesByApp(_config),
-                            EvaluationHelper.GetInstance().GetCategoryDisplayHistory(_config, new System.Collections.Generic.List<string> { _displayingMsg.Category }),
-                            _messageRepository,
-                            _campaignDigestManager,
-                            _noRequestedMessageScheduleAgent);
-
-                        if (evaluationResuilt.OverallResult == EvaluationResult.Pass)
+                        try
                         {
-                            Logger.Log(Logger.LogSeverity.Info, $"Message {_displayingMsg.Id} has passed message evaluation... attempting to display");
+                            var evalAgent = _evaluationAgent;
 
-                            // Display is given 30 seconds through the token, which is disposed
-                            // once DisplayItemAsync returns.
-                            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                            var message = _displayingMsg;
+                            // RequestRequired must be "true" or "false" in any letter case; bool.Parse
+                            // throws on anything else.
+                            var requestRequired = bool.Parse(_displayingMsg.RequestRequired);
+                            var config = _config;
+                            var sysInfo = await Shared.MachineInformationAgent.GetInstance().GetSystemInformationAsync();
+
+                            var evaluationResuilt = await evalAgent.EvaluateMessageAsync(
+                                message,
+                                requestRequired,
+                                config,
+                                sysInfo,
+                                await EvaluationHelper.GetInstance().GetAppCategoryPoliciesAsync(_displayingMsg),
+                                EvaluationHelper.GetInstance().GetPreferencesByApp(_config),
+                                EvaluationHelper.GetInstance().GetCategoryDisplayHistory(_config, new System.Collections.Generic.List<string> { _displayingMsg.Category }),
+                                _messageRepository,
+                                _campaignDigestManager,
+                                _noRequestedMessageScheduleAgent);
+
+                            if (evaluationResuilt.OverallResult == EvaluationResult.Pass)
                             {
-                                await this._notificationAgent.DisplayItemAsync(_displayingMsg, cts.Token);
+                                Logger.Log(Logger.LogSeverity.Info, $"Message {_displayingMsg.Id} has passed message evaluation... attempting to display");
 
-                                // Set after every passing message, whatever DisplayItemAsync
-                                // returned, including Error.
-                                LastDisplayTime = DateTime.Now;
+                                // Display is given 30 seconds through the token, which is disposed
+                                // once DisplayItemAsync returns.
+                                using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                                {
+                                    await this._notificationAgent.DisplayItemAsync(_displayingMsg, cts.Token);
+
+                                    // Set after every passing message, whatever DisplayItemAsync
+                                    // returned, including Error.
+                                    LastDisplayTime = DateTime.Now;
+                                }
+                            }
+                            else
+                            {
+                                //SLRecs variation message. If the SLRecs meassage is filtered out, then reset the HasSLRecsPopupInQueue to false.
+                                if (Utilities.MessageAcquisitionHelper.GetMessageFromResource(_displayingMsg.Id) != null)
+                                    PluginLifetimeManager.HasSLRecsPopupInQueue = false;
+                                SendEvaluateResultMetrics(_displayingMsg, evaluationResuilt);
+                                Logger.Log(Logger.LogSeverity.Info, $"Message {_displayingMsg.Id} has failed message evaluation, will not display it.");
                             }
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            //SLRecs variation message. If the SLRecs meassage is filtered out, then reset the HasSLRecsPopupInQueue to false.
-                            if (Utilities.MessageAcquisitionHelper.GetMessageFromResource(_displayingMsg.Id) != null)
-                                PluginLifetimeManager.HasSLRecsPopupInQueue = false;
-                            SendEvaluateResultMetrics(_displayingMsg, evaluationResuilt);
-                            Logger.Log(Logger.LogSeverity.Info, $"Message {_displayingMsg.Id} has failed message evaluation, will not display it.");
+                            Logger.Log(Logger.LogSeverity.Error, "QueueAgent: Error while processing queued message!", ex);
                         }
 
                         // Cleared before the padding delay, so during the wait the message no
