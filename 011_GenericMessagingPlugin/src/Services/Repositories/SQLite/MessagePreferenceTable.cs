@@ -316,9 +316,9 @@ namespace GenericMessagingPlugin.Services.Repositories.SQLite
 			{
                 if (!string.IsNullOrEmpty(item.AppID))
                 {
-                    // Only IsEnabled changes. The match is case-sensitive, and true is returned
+                    // Only IsEnabled changes. The match ignores ASCII letter case, and true is returned
                     // whether or not a row matched.
-                    using (var sqliteCommand = new SQLiteCommand("UPDATE MessagePreference SET IsEnabled= @isEnabled WHERE AppID= @appId AND PreferenceType = @prefType"))
+                    using (var sqliteCommand = new SQLiteCommand("UPDATE MessagePreference SET IsEnabled= @isEnabled WHERE AppID COLLATE nocase = @appId AND PreferenceType COLLATE nocase = @prefType"))
                     {
                         sqliteCommand.Parameters.Add(new SQLiteParameter("@isEnabled", item.IsEnabled));
                         sqliteCommand.Parameters.Add(new SQLiteParameter("@appId", item.AppID));
@@ -353,7 +353,7 @@ namespace GenericMessagingPlugin.Services.Repositories.SQLite
             {
                 foreach (DataRow row in messagePreferences.Rows)
                 {
-                    Convert.ToInt16(row["ID"]);
+                    Convert.ToInt64(row["ID"]);
                     var type = Convert.ToString(row["PreferenceType"]);
                     var appId = Convert.ToString(row["AppID"]);
                     // IsEnabled is read as a 16-bit number and passed to PreferenceItem as that
