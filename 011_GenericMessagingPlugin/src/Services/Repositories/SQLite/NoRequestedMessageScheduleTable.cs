@@ -329,7 +329,7 @@ namespace GenericMessagingPlugin.Services.Repositories.SQLite
             {
                 foreach (DataRow row in messageSchedule.Rows)
                 {
-                    var key = Convert.ToInt16(row["ID"]);
+                    var key = Convert.ToInt32(row["ID"]);
                     // MessageID holds text written by Guid.ToString(). Text in any other form
                     // throws FormatException, which the public readers log and rethrow.
                     var messageId = new Guid(Convert.ToString(row["MessageID"]));
