@@ -96,7 +96,7 @@ namespace GenericMessagingPlugin.Services.Transform
             string encrResult = HttpUtility.HtmlEncode(replaceWith);
             // The match text is escaped, so brackets and percent signs match literally. Matching
             // ignores case.
-            return Regex.Replace(sourceString, Regex.Escape(matchString), encrResult, RegexOptions.IgnoreCase);
+            return Regex.Replace(sourceString, Regex.Escape(matchString), encrResult?.Replace("$", "$$"), RegexOptions.IgnoreCase);
         }
     }
 }
