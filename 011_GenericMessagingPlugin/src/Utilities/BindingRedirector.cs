@@ -28,9 +28,9 @@ namespace GenericMessagingPlugin.Utilities
 
                 foreach (var assemblyInDir in assemblyDirFilePathDictionary)
                 {
-                    // The requested version is not compared. The first file whose name starts with
-                    // the simple assembly name is loaded.
-                    if (assemblyInDir.Key.StartsWith(assemblyName.Name))
+                    // The requested version is not compared. The first file whose name, without
+                    // extension, equals the simple assembly name is loaded.
+                    if (string.Equals(Path.GetFileNameWithoutExtension(assemblyInDir.Key), assemblyName.Name, StringComparison.OrdinalIgnoreCase))
                     {
                         return Assembly.Load(AssemblyName.GetAssemblyName(assemblyInDir.Value));
                     }
