@@ -75,14 +75,9 @@ namespace GenericMessagingPlugin.Utilities
                 for (int i = 0; i < payloadArr.Length; i++)
                 {
                     var keyValue = payloadArr[i];
-                    var value = keyValue.Value;
-                    // Only string values get quotes; every other value is written as its ToString
-                    // text. Example: a payload of iss "a" and n 5 gives "iss":"a", and "n":5 on
-                    // separate lines.
-                    if (keyValue.Value is string)
-                    {
-                        value = $"\"{keyValue.Value}\"";
-                    }
+                    var value = JsonExtensions.SerializeToJson(keyValue.Value);
+                    // Every value is written as its JSON text. Example: a payload of iss "a" and
+                    // n 5 gives "iss":"a", and "n":5 on separate lines.
                     json += $"\"{keyValue.Key}\":{value}";
                     // A comma follows every entry except the last, so the output has no trailing
                     // comma.
