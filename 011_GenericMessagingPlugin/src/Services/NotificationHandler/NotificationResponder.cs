@@ -176,15 +176,15 @@ namespace GenericMessagingPlugin.Services.NotificationHandler
                 {
                     foreach (string queryParam in queryParams)
                     {
-                        if (queryParam.ToLowerInvariant() == "notificationid")
+                        if (queryParam?.ToLowerInvariant() == "notificationid")
                         {
                             notificationID = queryParams[queryParam];
                         }
-                        else if (queryParam.ToLowerInvariant() == "plugin")
+                        else if (queryParam?.ToLowerInvariant() == "plugin")
                         {
                             pluginName = queryParams[queryParam];
                         }
-                        else if (queryParam.ToLowerInvariant()=="buttonclicked")
+                        else if (queryParam?.ToLowerInvariant()=="buttonclicked")
                         {
                             buttonClicked = queryParams[queryParam];
                         }

@@ -121,7 +121,7 @@ namespace GenericMessagingPlugin.Visualization.Popup
 
             foreach (string key in paramDictionary)
             {
-                if (key.ToLowerInvariant() == "uiresult")
+                if (key?.ToLowerInvariant() == "uiresult")
                 {
                     return paramDictionary[key];
                 }
@@ -186,30 +186,35 @@ namespace GenericMessagingPlugin.Visualization.Popup
                 }
 
                 _semaphoreSlimSlRecs.Wait();
-
-                var displaySLRecsMessageWindowTask = messageManager.DisplaySLRecsMessageAsync(slrecsDesktopMessage, cancelToken);
-                var runner = MessageDisplayViewRunner.GetInstance();
-                string slrecsWindowName = String.Empty;
-                // These comparisons are exact and case-sensitive, unlike the dispatch in
-                // DisplayMessageAsync. A name matching neither leaves the window name empty.
-                if (message.TemplateName == Constants.DesktopTemplateType.SLRecsVariation1.ToString())
+                try
                 {
-                    // two page slrecs
-                    slrecsWindowName = Constants.SLRecsTwoPageWindow;
-                }
-                else if (message.TemplateName == Constants.DesktopTemplateType.SLRecsVariation2.ToString())
-                {
-                    // one page slrecs
-                    slrecsWindowName = Constants.SLRecsOnePageWindow;
-                }
+                    var displaySLRecsMessageWindowTask = messageManager.DisplaySLRecsMessageAsync(slrecsDesktopMessage, cancelToken);
+                    var runner = MessageDisplayViewRunner.GetInstance();
+                    string slrecsWindowName = String.Empty;
+                    // These comparisons are exact and case-sensitive, unlike the dispatch in
+                    // DisplayMessageAsync. A name matching neither leaves the window name empty.
+                    if (message.TemplateName == Constants.DesktopTemplateType.SLRecsVariation1.ToString())
+                    {
+                        // two page slrecs
+                        slrecsWindowName = Constants.SLRecsTwoPageWindow;
+                    }
+                    else if (message.TemplateName == Constants.DesktopTemplateType.SLRecsVariation2.ToString())
+                    {
+                        // one page slrecs
+                        slrecsWindowName = Constants.SLRecsOnePageWindow;
+                    }
 
-                runner.ShowMessageWindow(slrecsWindowName);
-                displaySLRecsMessageWindowTask.Wait();
-                var result = displaySLRecsMessageWindowTask.Result;
-                // Released only after the window task has produced its result, so the slot stays
-                // taken for the whole time the popup is shown.
-                _semaphoreSlimSlRecs.Release();
-                return result;
+                    runner.ShowMessageWindow(slrecsWindowName);
+                    displaySLRecsMessageWindowTask.Wait();
+                    var result = displaySLRecsMessageWindowTask.Result;
+                    return result;
+                }
+                finally
+                {
+                    // Released once the window task has finished or failed, so the slot stays
+                    // taken for the whole time the popup is shown.
+                    _semaphoreSlimSlRecs.Release();
+                }
             });
         }
 
