@@ -111,8 +111,12 @@ namespace Evritra.CoreTelemetryPlugin
                     }
                     if (command == networkUDCStatusUpdate )
                     {
-                        // This acts only when an upload was deferred while offline. Otherwise a
-                        // "connected" notification changes nothing here.
+                        // This uploads only when an upload was deferred while offline. Otherwise a
+                        // "connected" notification only records that the network is up.
+                        if (data == "connected")
+                        {
+                            ApplicationListAgent.isNetworkConnected = true;
+                        }
                         if (data == "connected" && ApplicationListAgent.uploadAppListOnReconnect)
                         {
                             ApplicationListAgent.uploadAppListOnReconnect = false;
