@@ -35,7 +35,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
         private const int WmDeviceChange = 0x0219;
         private const int WmWtsSessionChange = 0x02B1;
         private const int PbtPowerSettingChange = 0x8013;
-        private const int WtsSessionUnlock = 0x5;
+        private const int WtsSessionUnlock = 0x8;
         private const uint PowerSourceAC = 0;
         private const uint PowerSourceDC = 1;
         /// <summary>
@@ -607,8 +607,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
                     }
                     Logger.Log(Logger.LogSeverity.Debug, "Get game detect event!\n");
 
-                    // Any exception in this loop ends the thread for good. That includes a missing
-                    // value, where the null cast throws, and a non-integer value. regKey is then
+                    // Any exception in this loop ends the thread for good. regKey is then
                     // left unclosed, and later Set calls wake nothing.
                     RegistryKey regKey = Registry.LocalMachine.CreateSubKey(GameDetectRegString.RegGameEventPath);
                     if (regKey != null)
@@ -618,11 +617,11 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin
 
                         // 1 or more means a game is running, 0 means none, and negative values
                         // raise no event.
-                        if ((int)attribute >= 1)
+                        if (attribute is int && (int)attribute >= 1)
                         {
                             _controlManageInstance.HandleEvent(EventType.GameEnter);
                         }
-                        else if ((int)attribute == 0)
+                        else if (attribute is int && (int)attribute == 0)
                         {
                             _controlManageInstance.HandleEvent(EventType.GameExit);
                         }
