@@ -136,8 +136,15 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
             {
                 // Clearing processId and the run flag lets a later call launch the monitor again.
                 Logger.Log(Logger.LogSeverity.Info,"HotKey is killed.");
-                Process pro = Process.GetProcessById(processId);
-                pro.Kill();
+                try
+                {
+                    Process pro = Process.GetProcessById(processId);
+                    pro.Kill();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log(Logger.LogSeverity.Info,"Failed to kill HotKey.{0}\n",ex.Message);
+                }
                 processId = 0;
                 _IsAlreadyRun = false;
             }
