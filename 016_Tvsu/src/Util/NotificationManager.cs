@@ -365,11 +365,18 @@ namespace Tvsu.Util
                 {
                     DllImportWrapper.StartImpersonateLoggedOnUserFunc();
                 }
-                CultureInfo preferedLanguage = new CultureInfo(PreferredLanguageUtilities.GetPreferredLanguage());
-                logger.Info("get preferred language name is " + preferedLanguage.Name);
-                if (DllImportWrapper.StopImpersonateLoggedOnUserFunc != null)
+                CultureInfo preferedLanguage;
+                try
                 {
-                    DllImportWrapper.StopImpersonateLoggedOnUserFunc();
+                    preferedLanguage = new CultureInfo(PreferredLanguageUtilities.GetPreferredLanguage());
+                    logger.Info("get preferred language name is " + preferedLanguage.Name);
+                }
+                finally
+                {
+                    if (DllImportWrapper.StopImpersonateLoggedOnUserFunc != null)
+                    {
+                        DllImportWrapper.StopImpersonateLoggedOnUserFunc();
+                    }
                 }
                 // An empty culture name, as for the invariant culture, gives null without trying
                 // the English fallback.
