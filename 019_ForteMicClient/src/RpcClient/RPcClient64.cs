@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace ForteMicClient.RpcClient
 {
@@ -264,15 +265,15 @@ namespace ForteMicClient.RpcClient
 
             // int GetVersionNumber(TCHAR* retVer, uint16_t bufSize)
             [DllImport(NativeDllName, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern int GetVersionNumber(string retVer, int bufSize);
+            internal static extern int GetVersionNumber(StringBuilder retVer, int bufSize);
 
             // int GetUIVersionNumber(TCHAR* retVer, uint16_t bufSize)
             [DllImport(NativeDllName, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern int GetUIVersionNumber(string retVer, int bufSize);
+            internal static extern int GetUIVersionNumber(StringBuilder retVer, int bufSize);
 
             // int GetVendorName(TCHAR* retName, uint16_t bufSize)
             [DllImport(NativeDllName, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern int GetVendorName(string retVer, int bufSize);
+            internal static extern int GetVendorName(StringBuilder retVer, int bufSize);
         }
 
         /// <summary>

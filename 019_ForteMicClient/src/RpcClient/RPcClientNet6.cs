@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace ForteMicClient.RpcClient
 {
@@ -513,13 +514,13 @@ namespace ForteMicClient.RpcClient
 
             ///extern "C" __declspec(dllexport) int GetVersionNumber(WCHAR* retVer, int bufSize)
             [DllImport(NativeDllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-            internal static extern int GetVersionNumber(string retVer, int bufSize);
+            internal static extern int GetVersionNumber(StringBuilder retVer, int bufSize);
             ///extern "C" __declspec(dllexport) int GetUIVersionNumber(WCHAR* retVer, int bufSize)
             [DllImport(NativeDllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-            internal static extern int GetUIVersionNumber(string retVer, int bufSize);
+            internal static extern int GetUIVersionNumber(StringBuilder retVer, int bufSize);
             ///extern "C" __declspec(dllexport) int GetVendorName(WCHAR* retVer, int bufSize)
             [DllImport(NativeDllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-            internal static extern int GetVendorName(string retVer, int bufSize);
+            internal static extern int GetVendorName(StringBuilder retVer, int bufSize);
 
         }//end protected static class NativeMethods
     }

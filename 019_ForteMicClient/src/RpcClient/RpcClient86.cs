@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace ForteMicClient.RpcClient
 {
@@ -223,13 +224,13 @@ namespace ForteMicClient.RpcClient
             internal static extern int GetAllSettings(string ep, out int ret_BF, out int ret_AEC, out int ret_NS, out int ret_FFP, out int ret_KSS, out int ret_VR, out int ret_BYPASS);
 
             [DllImport(NativeDllName, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern int GetVersionNumber(string retVer, int bufSize);
+            internal static extern int GetVersionNumber(StringBuilder retVer, int bufSize);
 
             [DllImport(NativeDllName, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern int GetUIVersionNumber(string retVer, int bufSize);
+            internal static extern int GetUIVersionNumber(StringBuilder retVer, int bufSize);
 
             [DllImport(NativeDllName, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern int GetVendorName(string retVer, int bufSize);
+            internal static extern int GetVendorName(StringBuilder retVer, int bufSize);
         }
 
         /// <summary>
