@@ -13,6 +13,7 @@ namespace BrivoRix.Common
         private readonly Action<T> _limitFunction;
         private readonly Func<T> _currentFunction;
         private Task _task;
+        private bool _isRunning;
         private readonly object _lock = new object();
         private readonly IList<T> _parameters = new List<T>();
 
@@ -89,11 +90,12 @@ namespace BrivoRix.Common
         private void ExecuteTask()
         {
             // Only one draining task runs at a time; a new one starts only after the previous one
-            // ran to completion.
-            if (_task != null && _task.Status != TaskStatus.RanToCompletion)
+            // found the list empty or stopped.
+            if (_isRunning)
             {
                 return;
             }
+            _isRunning = true;
 
             _task = new Task(() =>
             {
@@ -106,7 +108,19 @@ namespace BrivoRix.Common
                         break;
                     }
 
-                    _limitFunction.Invoke(param);
+                    try
+                    {
+                        _limitFunction.Invoke(param);
+                    }
+                    catch
+                    {
+                        lock (_lock)
+                        {
+                            _isRunning = false;
+                            RemoveFirstParam();
+                        }
+                        throw;
+                    }
                     // Removed after the call, so Enqueue still sees the value in flight in
                     // _parameters[0].
                     RemoveFirstParam();
@@ -134,7 +148,11 @@ namespace BrivoRix.Common
             lock (_lock)
             {
                 hasValue = _parameters.Count > 0;
-                if (!hasValue) return default(T);
+                if (!hasValue)
+                {
+                    _isRunning = false;
+                    return default(T);
+                }
                 // Current moves to the value before it is applied.
                 Current = _parameters[0];
                 return _parameters[0];
