@@ -128,6 +128,11 @@ namespace System.Windows.Automation
         public object GetCurrentPropertyValue(AutomationProperty property) =>
             property == NameProperty ? (object)string.Empty : null;
 
+        /// <summary>No desktop here: there is no window to take the keyboard focus.</summary>
+        public void SetFocus()
+        {
+        }
+
         public object GetCurrentPattern(AutomationPattern pattern) =>
             throw new InvalidOperationException("The pattern is not supported by this element.");
 

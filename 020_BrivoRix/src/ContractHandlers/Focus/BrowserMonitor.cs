@@ -165,11 +165,12 @@ namespace BrivoRix.ContractHandlers.Focus
         {
             if (!string.IsNullOrEmpty(domain))
             {
-                // Suffix match on the sanitised host, so the entry "example.com" blocks
-                // "mail.example.com". The host is lowercased but the entries are not, so only
-                // lowercase entries can match.
+                // Matches the entry itself or a subdomain of it on the sanitised host, so the entry
+                // "example.com" blocks "mail.example.com" but not "myexample.com". The host is
+                // lowercased but the entries are not, so only lowercase entries can match.
                 if (this._blockDomains?.Count() > 0 && domain != this._replacedUrlHost &&
-                    this._blockDomains.Any(x => !string.IsNullOrEmpty(x) && DomainUtil.SanitiseUrl(domain).EndsWith(x)))
+                    this._blockDomains.Any(x => !string.IsNullOrEmpty(x) &&
+                        ("." + DomainUtil.SanitiseUrl(domain).Split('/').Last()).EndsWith("." + x)))
                 {
                     SetBrowserToReplacedUrl(element);
                 }
@@ -185,6 +186,7 @@ namespace BrivoRix.ContractHandlers.Focus
                     return;
                 }
 
+                control.SetFocus();
                 valuePattern.SetValue(this._replacedUrl);
                 // SendKeys types Enter into the active window to load the address just written.
                 SendKeys.SendWait(BrowserMonitor.EnterKeyString);
@@ -230,7 +232,7 @@ namespace BrivoRix.ContractHandlers.Focus
 
                 if (browsers.Any())
                 {
-                    await browsers.Max()?.AddBrowserMonitor(window);
+                    await browsers.OrderByDescending(b => name.LastIndexOf(b.Name)).First().AddBrowserMonitor(window);
                 }
             }
             catch (Exception e)
