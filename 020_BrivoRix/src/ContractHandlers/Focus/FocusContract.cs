@@ -166,8 +166,18 @@ namespace BrivoRix.ContractHandlers.Focus
         /// </summary>
         private void OnProcessExited(object sender, EventArgs e)
         {
+            var process = sender as Process;
+            lock (_lock)
+            {
+                if (process != _focusProcess)
+                {
+                    process?.Dispose();
+                    AddinEnvironment.CancelKeepAlive();
+                    return;
+                }
+            }
             _browserMonitor.Stop();
-            var exitCode = (sender as Process)?.ExitCode;
+            var exitCode = process?.ExitCode;
 
             LogUtil.Logger.Trace($"exitCode is {exitCode}");
             if (exitCode == 0)
@@ -178,7 +188,9 @@ namespace BrivoRix.ContractHandlers.Focus
             lock (_lock)
             {
                 _pipe?.Dispose();
-                _focusProcess.Dispose();
+                _focusProcess?.Dispose();
+                _pipe = null;
+                _focusProcess = null;
             }
             AddinEnvironment.CancelKeepAlive();
         }
