@@ -20,6 +20,8 @@ namespace NETWORKLIST
         [return: MarshalAs(UnmanagedType.BStr)]
         string GetName();
 
+        void _VtblGap1_10();
+
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(12)]
         NLM_NETWORK_CATEGORY GetCategory();
