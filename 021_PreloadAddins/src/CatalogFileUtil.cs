@@ -30,7 +30,7 @@ namespace PreloadAddins
                 return false;
             }
 
-            var hCat = NativeMethods.CryptCATAdminAddCatalog(hcatadmin, strFullPath, strFilePart, 0L);
+            var hCat = NativeMethods.CryptCATAdminAddCatalog(hcatadmin, strFullPath, strFilePart, 0);
             if(hCat == IntPtr.Zero)
             {
                 // The admin context has to be released on this failure path too, or its handle
@@ -58,8 +58,9 @@ namespace PreloadAddins
                 return false;
             }
 
+            var removed = NativeMethods.CryptCATAdminRemoveCatalog(hcatadmin, strFile, 0);
             Logger.Trace(
-                !NativeMethods.CryptCATAdminRemoveCatalog(hcatadmin, strFile, 0)
+                !removed
                     ? "CAPI Error: Unable to remove catalog"
                     : $"{strFile} removed successfully");
 
@@ -69,7 +70,7 @@ namespace PreloadAddins
                 Logger.Trace($"{strFile} cleanup successfully");
             }
 
-            return true;
+            return removed;
         }
 
         /// <summary>
@@ -109,7 +110,7 @@ namespace PreloadAddins
                 SetLastError = true)]
             public static extern IntPtr CryptCATAdminAddCatalog([In] IntPtr catAdminHandle,
                 [In] [MarshalAs(UnmanagedType.LPWStr)] string strFile,
-                [In] [MarshalAs(UnmanagedType.LPWStr)] string strBase, [In] long flags);
+                [In] [MarshalAs(UnmanagedType.LPWStr)] string strBase, [In] int flags);
 
             [DllImport(WintrustDll, CharSet = CharSet.Unicode, EntryPoint = "CryptCATAdminRemoveCatalog",
                 SetLastError = true)]
