@@ -113,12 +113,12 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
             }
 
             string daysOfMonthString;
-            if (items.TryGetValue(DAYS_OF_MONTH_XML_KEY, out daysOfMonthString))
+            int[] daysOfMonth;
+            if (items.TryGetValue(DAYS_OF_MONTH_XML_KEY, out daysOfMonthString) &&
+                TryParseDaysOfMonth(daysOfMonthString, out daysOfMonth))
             {
-                // Select is deferred, so int.Parse runs each time DaysOfMonth is enumerated, not
-                // here. A non-numeric entry therefore throws later, at first use. "1, 15" yields 1
-                // and 15.
-                IEnumerable<int> daysOfMonth = daysOfMonthString.Split(new[] { ',' }).Select(day => int.Parse(day.Trim()));
+                // The day list is parsed here; a non-numeric entry makes the item count as
+                // absent. "1, 15" yields 1 and 15.
                 updateScheduleXMLData.DaysOfMonth = daysOfMonth;
                 // An explicit day list and a week/day pattern are kept exclusive, so the pattern
                 // fields are cleared.
@@ -127,8 +127,8 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
             }
             else
             {
-                // Without a DaysOfMonth item, any earlier day list is dropped and the week/day
-                // pattern applies.
+                // Without a parsable DaysOfMonth item, any earlier day list is dropped and the
+                // week/day pattern applies.
                 updateScheduleXMLData.DaysOfMonth = null;
 
                 string weeksOfMonthStateString;
@@ -145,6 +145,21 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
                     updateScheduleXMLData.DayOfWeekState = dayOfWeekState;
                 }
             }
+        }
+
+        private static bool TryParseDaysOfMonth(string daysOfMonthString, out int[] daysOfMonth)
+        {
+            string[] parts = daysOfMonthString.Split(new[] { ',' });
+            daysOfMonth = new int[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
+            {
+                if (!int.TryParse(parts[i].Trim(), out daysOfMonth[i]))
+                {
+                    daysOfMonth = null;
+                    return false;
+                }
+            }
+            return true;
         }
 
         /// <summary>
@@ -192,8 +207,7 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
                 monthsOfYear = updateScheduleXMLData.MonthOfYearState.ToString();
             }
             scheduleItemList.Add(new ScheduleItem { name = MONTHS_OF_YEAR_XML_KEY, value = monthsOfYear });
-            // Count() enumerates DaysOfMonth, which parses the stored day strings when they came
-            // from ToUpdateScheduleXMLData.
+            // Count() enumerates DaysOfMonth.
             if ((updateScheduleXMLData.DaysOfMonth != null) && (updateScheduleXMLData.DaysOfMonth.Count() > 0))
             {
                 // Days 1 and 15 become "1, 15". Reading trims each entry, so the extra space
