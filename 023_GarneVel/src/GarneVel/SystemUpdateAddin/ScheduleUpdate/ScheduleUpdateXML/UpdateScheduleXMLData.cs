@@ -73,7 +73,7 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
                 // Two instances are equal only when all ten fields match. A null or a different
                 // type is never equal.
                 if (other.DayOfWeekState == this.DayOfWeekState
-                && other.DaysOfMonth == this.DaysOfMonth
+                && SameDays(other.DaysOfMonth, this.DaysOfMonth)
                 && other.MonthOfYearState == this.MonthOfYearState
                 && other.RecommendedSwitchState == this.RecommendedSwitchState
                 && other.ScheduleActionState == this.ScheduleActionState
@@ -107,7 +107,7 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
             hashCode = hashCode * -1521134295 + RecommendedSwitchState.GetHashCode();
             hashCode = hashCode * -1521134295 + ScheduleActionState.GetHashCode();
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(UTCTimeToCheck);
-            hashCode = hashCode * -1521134295 + EqualityComparer<IEnumerable<int>>.Default.GetHashCode(DaysOfMonth);
+            hashCode = hashCode * -1521134295 + (DaysOfMonth == null ? 0 : DaysOfMonth.Aggregate(17, (h, d) => h * 31 + d));
             return hashCode;
         }
 
@@ -205,7 +205,7 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
 
 
                 var isChangedDayOfMonth = otherXmlData.ScheduleFrequencyState == ScheduleFrequency.Monthly &&
-                     (otherXmlData.DaysOfMonth != this.DaysOfMonth ||
+                     (!SameDays(otherXmlData.DaysOfMonth, this.DaysOfMonth) ||
                      otherXmlData.MonthOfYearState != this.MonthOfYearState);
 
                 if (isChangedScheduleSwitch || isChangedFrequency || isChangedDayOfWeek || isChangedMonthOfYear|| isChangedDayOfMonth)
@@ -224,6 +224,21 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
         public UpdateScheduleXMLData Clone()
         {
             return (UpdateScheduleXMLData)MemberwiseClone();
+        }
+
+        private static bool SameDays(IEnumerable<int> first, IEnumerable<int> second)
+        {
+            if (ReferenceEquals(first, second))
+            {
+                return true;
+            }
+
+            if (first == null || second == null)
+            {
+                return false;
+            }
+
+            return first.SequenceEqual(second);
         }
 
     }
