@@ -177,7 +177,7 @@ namespace GarneVel.SystemUpdateAddin
 
                     // Only NotInstalled updates are counted here. NeverChecked entries serve only
                     // for the empty check above.
-                    var queryAvailable = updatesPkDownloaded.Where(e => e.Package.Severity.Type == SeverityType.Critical);
+                    var queryAvailable = updatesPkDownloaded.Where(e => e.Package.Severity != null && e.Package.Severity.Type == SeverityType.Critical);
                     if (queryAvailable != null && queryAvailable.Count() > 0)
                     {
                         foreach (var updt in queryAvailable)
@@ -198,7 +198,7 @@ namespace GarneVel.SystemUpdateAddin
                                     foreach (Update Pkg in updt.Detector.CoreqUpdates)
                                     {
                                         Update CoreqUpdate = updatesInreset.ToList().FirstOrDefault(e => e.Package.Id == Pkg.Package.Id);
-                                        if (CoreqUpdate == null && Pkg.Package.Severity.Type != SeverityType.Critical)
+                                        if (CoreqUpdate == null && Pkg.Package.Severity?.Type != SeverityType.Critical)
                                         {
                                             IsAllCoReqPackagesCritical = false;
                                             break;
@@ -642,7 +642,7 @@ namespace GarneVel.SystemUpdateAddin
                                 new UpdateAttributeItem()
                                 {
                                     name = "RebootType",
-                                    value = update.Package.Reboot.Type.ToString(),
+                                    value = update.Package.Reboot != null ? update.Package.Reboot.Type.ToString() : null,
                                 }
                             }
                         };
