@@ -345,9 +345,8 @@ namespace GarneVel.SystemUpdateAddin
                         string exceptionMessage = PluginController.Instance.ExceptionMessage();
                         // Only a download timeout whose plugin message reads "unable to connect to
                         // the remote server" (compared ignoring case) becomes StatusNetAuthFailed.
-                        // ExceptionMessage must be non-null here, because a null throws on ToLower
-                        // and the catch below then reports StatusCommonError.
-                        if ("unable to connect to the remote server" == exceptionMessage.ToLower(CultureInfo.InvariantCulture) &&
+                        // A null ExceptionMessage does not match and keeps the original status.
+                        if ("unable to connect to the remote server" == exceptionMessage?.ToLower(CultureInfo.InvariantCulture) &&
                             ProgressThread.ResultStatus.StatusDownloadTimeOut == resultStatus)
                         {
                             resultStatus = ProgressThread.ResultStatus.StatusNetAuthFailed;
