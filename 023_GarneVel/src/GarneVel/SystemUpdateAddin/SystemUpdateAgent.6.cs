@@ -27,6 +27,7 @@ namespace GarneVel.SystemUpdateAddin
 {
     public partial class SystemUpdateAgent
     {
+        private static readonly object _checkUpdateTasklistSync = new object();
         /// <summary>
         /// Resumes whatever the stored task stage calls for: pending or in-progress installs
         /// resume, a CHECKED stage runs an automatic search and install, and finished stages reset
@@ -35,10 +36,15 @@ namespace GarneVel.SystemUpdateAddin
         /// </summary>
         public async System.Threading.Tasks.Task CheckUpdateTasklist(Action<SystemUpdateOptions>[] systemUpdateOptions = null)
         {
-            if (IsCheckUpdateTaskRunning)
+            lock (_checkUpdateTasklistSync)
             {
-                //avoid repeat, avoid interface call repeat
-                return;
+                if (IsCheckUpdateTaskRunning)
+                {
+                    //avoid repeat, avoid interface call repeat
+                    return;
+                }
+
+                IsCheckUpdateTaskRunning = true;
             }
 
             try
@@ -53,7 +59,6 @@ namespace GarneVel.SystemUpdateAddin
                     UpateTaskListDataBase.Instance.WriteHistoryAfterRestart();
                 }
 
-                IsCheckUpdateTaskRunning = true;
                 // The cached percent is reset before detect-install so a value from an earlier run
                 // is not reported.
                 UpateTaskListDataBase.Instance.SetCachedInstallPercent(0);
