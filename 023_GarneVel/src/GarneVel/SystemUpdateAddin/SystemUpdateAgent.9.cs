@@ -287,6 +287,8 @@ namespace GarneVel.SystemUpdateAddin
                                     continue;
                                 }
 
+                                bool bPrevFailed = bFailed;
+                                bFailed = false;
                                 switch (updateTaskStatus)
                                 {
                                     case UpdateTaskStatus.installed:
@@ -333,6 +335,7 @@ namespace GarneVel.SystemUpdateAddin
                                     }
                                     processInstaller.ChangePendingStatus();
                                 }
+                                bFailed = bFailed || bPrevFailed;
                                 resultitemlist[resultitemcount] = resultitem;
                                 resultitemcount++;
                             }
