@@ -460,6 +460,7 @@ namespace ThinkSmartSenseAddin
             }
             catch
             {
+                return -1;
             }
             finally
             {
