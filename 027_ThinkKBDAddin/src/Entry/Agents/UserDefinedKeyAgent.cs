@@ -151,6 +151,7 @@ namespace ThinkKBDAddin.Entry.Agents
                 if (UDKProcessInstance != null)
                 {
                     UDKProcessInstance.Kill();
+                    retVal = true;
                 }
             }
             catch (Exception)
@@ -239,7 +240,10 @@ namespace ThinkKBDAddin.Entry.Agents
                                     }
                                     udkType.UDKSettingsList[0].Items.Add(udkActionSetting);
                                 }
-                                udkTypeList.Items.Add(udkType);
+                                if (!udkTypeList.Items.Contains(udkType))
+                                {
+                                    udkTypeList.Items.Add(udkType);
+                                }
                             }
                         }
 
