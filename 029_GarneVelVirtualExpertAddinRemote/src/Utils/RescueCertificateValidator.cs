@@ -4,13 +4,14 @@ namespace GarneVel.VirtualExpertAddin.RemoteDesktop.Utils
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Runtime.InteropServices;
     using System.Security.Cryptography.X509Certificates;
     using GarneVel.VirtualExpertAddin.Common;
     using Evritra.VantageService.Utilities.LogUtil;
 
     /// <summary>
-    /// A download passes only if its signer certificate verifies and its public key equals that of
-    /// the bundled certificate.
+    /// A download passes only if its Authenticode signature verifies, its signer certificate
+    /// verifies and its public key equals that of the bundled certificate.
     /// </summary>
     public class RescueCertificateValidator
     {
@@ -71,6 +72,14 @@ namespace GarneVel.VirtualExpertAddin.RemoteDesktop.Utils
         {
             try
             {
+                // WinVerifyTrust checks the file's Authenticode signature against its contents, so
+                // an altered file fails even though it still carries the genuine signer certificate.
+                if (!this.VerifyFileSignature())
+                {
+                    Logger.Error("Verify signature of Rescue failed");
+                    return null;
+                }
+
                 // For a signed executable this reads the Authenticode signer certificate; an
                 // unsigned file throws and yields null.
                 X509Certificate2 certificate = new X509Certificate2(this.filePath);
@@ -90,6 +99,63 @@ namespace GarneVel.VirtualExpertAddin.RemoteDesktop.Utils
             {
                 Logger.Error(ex.Message);
                 return null;
+            }
+        }
+
+        private static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public IntPtr pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", ExactSpelling = true)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        private bool VerifyFileSignature()
+        {
+            IntPtr path = Marshal.StringToHGlobalUni(this.filePath);
+            IntPtr fileInfo = IntPtr.Zero;
+            try
+            {
+                var info = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = path };
+                fileInfo = Marshal.AllocHGlobal(info.cbStruct);
+                Marshal.StructureToPtr(info, fileInfo, false);
+
+                // No UI (2), file union choice (1).
+                var data = new WinTrustData { cbStruct = Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = fileInfo };
+                return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                if (fileInfo != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(fileInfo);
+                }
+
+                Marshal.FreeHGlobal(path);
             }
         }
     }
