@@ -184,12 +184,41 @@ namespace Tests
         }
 
         [Fact]
+        public void ALimitationQueueAppliesLaterValuesAfterOneFails()
+        {
+            var applied = new List<int>();
+            var queue = new BrivoRix.Common.LimitationQueue<int>(() => 0, v =>
+            {
+                if (v == 1) throw new InvalidOperationException();
+                applied.Add(v);
+            });
+
+            Assert.ThrowsAny<Exception>(() => queue.Enqueue(1));
+            queue.Enqueue(2);
+
+            Assert.Equal(new[] { 2 }, applied);
+            Assert.Equal(2, queue.Current);
+        }
+
+        [Fact]
         public void FeatureChangesKeepTheirStartTimeInTheMetrics()
         {
             Send("AdaptiveModes.Wellness", "Set-Config", "{\"EyeCare\":{\"Value\":true}}");
 
             var metrics = JObject.Parse((string)Stored()["Wellness.Metrics"]);
             Assert.True((long)metrics["EyeCare"] > 0);
+        }
+
+        [Fact]
+        public void TheEffectSettersFailWhenTheServiceCannotBeOpenedOrAnswersNothing()
+        {
+            var enhancement = new ObmeRio.VideoEnhancement();
+            var service = AttachLvfService();
+            service.Answer = request => "";
+            Assert.Equal(-1, enhancement.SetLight(50));
+
+            service.InitCode = (long)LvfPropertyAPI.ErrorMessages.NTServiceSupport;
+            Assert.Equal(-1, LvfPropertyAPI.Instance().SetDeviceProperty());
         }
 
         [Fact]
@@ -382,7 +411,8 @@ namespace Tests
 
             public bool GetSupported() => true;
             public void SetSupported(bool flag) { }
-            public long RpcClientInitialize(out IntPtr rpcClient) { rpcClient = IntPtr.Zero; return 0; }
+            public long InitCode;
+            public long RpcClientInitialize(out IntPtr rpcClient) { rpcClient = IntPtr.Zero; return InitCode; }
             public long RpcClientClose(IntPtr rpcClient) => 0;
             public long EnableEffectsRequest(IntPtr h) => 0;
             public long DisableEffectsRequest(IntPtr h) => 0;

@@ -71,6 +71,41 @@ namespace Tests
         }
 
         [Fact]
+        public void EachOfMoreThan63WatchedKeysStillRaisesItsChangeEvent()
+        {
+            // OnExiting of an earlier host ends the monitor thread of this process; this test runs its own.
+            var manager = typeof(AddinEntry).Assembly.GetType("GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service.RegMonitorManager");
+            var exit = manager.GetField("Exit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var paths = Enumerable.Range(0, 64).Select(i => @"HKEY_LOCAL_MACHINE\SOFTWARE\EVRITRATESTS\MANY" + i).ToList();
+            var changed = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
+            Action<Event> onEvent = e => { if (e.Name == "RegistryChangeEvent") changed[(string)JObject.Parse(e.EventArgs)["KeyPath"]] = true; };
+            EventHelper.CustomEventFired += onEvent;
+            using (var host = Host())
+            {
+                exit.SetValue(null, false);
+                var monitor = System.Threading.Tasks.Task.Factory.StartNew(() => manager.GetMethod("MonitorThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null),
+                    System.Threading.Tasks.TaskCreationOptions.LongRunning);
+                try
+                {
+                    // a whole-key subscription (no value name) raises one change event as soon as it is watched
+                    Assert.Equal(0, host.Send("GarneVel.RegistryEvent", "SubscribeRegChange",
+                        "{\"Keys\":[" + string.Join(",", paths.Select(p => "{\"KeyPath\":\"" + p.Replace(@"\", @"\\") + "\"}")) + "]}").ErrorCode);
+                    for (var i = 0; i < 60 && !monitor.IsCompleted && !paths.All(changed.ContainsKey); i++)
+                    {
+                        System.Threading.Thread.Sleep(500);
+                    }
+                    Assert.False(monitor.IsFaulted, monitor.Exception?.ToString());
+                    Assert.DoesNotContain(paths, p => !changed.ContainsKey(p));
+                }
+                finally
+                {
+                    EventHelper.CustomEventFired -= onEvent;
+                    exit.SetValue(null, true);
+                }
+            }
+        }
+
+        [Fact]
         public void SelfSelectUpdatesMergeIntoTheStoredConfigAndTheRegistry()
         {
             var events = CaptureEvents();
@@ -224,6 +259,12 @@ namespace Tests
                 Assert.Equal(0, host.Send("Vantage.UpdateUI", "NotifyWebAppStatus", "{\"LatestPreloadFolder\":\"20230101-0000\"}").ErrorCode);
                 Assert.Equal("{\"result\":true}", Send(host, "Vantage.UpdateUI", "NeedRefresh", "", "c1").Payload);
                 Assert.Equal("{\"result\":false}", Send(host, "Vantage.UpdateUI", "NeedRefresh", "20240101-0000", "c1").Payload);
+
+                // Without a preload folder, a revision of zips with no subscription is not served unchecked.
+                var folder = Path.Combine(VantageConfigUtil.ConfigurationRoot, "Experiences", "c9", "20240101-0000");
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "app.zip"), "zip content");
+                Assert.Null(Send(host, "Vantage.UpdateUI", "GetLatestFolder", "", "c9").Payload);
             }
         }
 

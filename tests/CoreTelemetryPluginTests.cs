@@ -143,6 +143,9 @@ namespace Tests
             Assert.Empty(uploads);
             RunUser(Host(), "networkUDCStatusUpdate", "disconnected", "registerUDCStatusUpdate", "registered", "networkUDCStatusUpdate", "connected");
             Assert.Single(uploads);
+            // A reconnect with nothing deferred still lets the next upload go.
+            RunUser(Host(), "networkUDCStatusUpdate", "disconnected", "networkUDCStatusUpdate", "connected", "registerUDCStatusUpdate", "registered");
+            Assert.Equal(2, uploads.Count);
         }
 
         [Fact]

@@ -100,7 +100,21 @@ namespace Tests
                 var result = Queue(host, Guid.NewGuid());
                 Assert.Equal("Success", (string)result["result"]);
                 Assert.Equal("Message successfully added to queue", (string)result["description"]);
+                // The end date is a whole day: a message shown only today is queued.
+                var today = DateTime.Now.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                Assert.Equal("Success", (string)Queue(host, Guid.NewGuid(), "\"DisplayStartDate\":\"" + today + "\",\"DisplayEndDate\":\"" + today + "\"")["result"]);
             }
+        }
+
+        [Fact]
+        public void ACancelledQueueMessageDoesNotFreeASecondSlot()
+        {
+            GenericMessagingAddin.AddinConfiguration.EnsureConfigured();
+            var payload = new JObject { ["id"] = Guid.NewGuid().ToString(), ["associatedApp"] = AppId }.ToString();
+            Assert.Null(GenericMessagingAddin.RequestResponder.GetInstance().QueueMessageAsync(payload, null, new System.Threading.CancellationToken(true)).Result);
+            var semaphore = (System.Threading.SemaphoreSlim)typeof(GenericMessagingAddin.RequestResponder)
+                .GetField("RespondToEventSemaphore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Assert.Equal(1, semaphore.CurrentCount);
         }
 
         [Theory]

@@ -147,6 +147,15 @@ namespace Tests
             var categories = get.Descendants("Category").ToDictionary(c => (string)c.Attribute("categoryId"), c => (string)c.Attribute("value"));
             Assert.Equal("Disabled", categories["Services"]);
             Assert.Equal("Enabled", categories["Marketing"]);
+
+            // A category named in other letter case replaces the stored value.
+            Func<string, string, string> setMarketing = (category, value) => (string)XElement.Parse(Data(plugin.SendRequest(Contract, "Set-MessagingPreference",
+                "<MessagingPreferenceSetRequest><AppPreference appId=\"" + AppId + "\"><CategoryList><Category categoryId=\"" + category + "\" value=\"" + value +
+                "\" /></CategoryList></AppPreference></MessagingPreferenceSetRequest>"))).Attribute("result");
+            Assert.Equal("success", setMarketing("MARKETING", "Disabled"));
+            get = XElement.Parse(Data(plugin.SendRequest(Contract, "Get-MessagingPreference", "<MessagingPreferenceGetRequest appId=\"" + AppId + "\" />")));
+            setMarketing("Marketing", "Enabled");
+            Assert.Equal("Disabled", (string)get.Descendants("Category").Single(c => (string)c.Attribute("categoryId") == "Marketing").Attribute("value"));
         }
 
         [Theory]
@@ -170,9 +179,10 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("Forward-MessageInvocation")]
-        [InlineData("ForwardMessageInvocation")]
-        public void AClickIsForwardedToTheNamedPluginAndFiredAsItsMessagingEvent(string command)
+        [InlineData("Forward-MessageInvocation", "")]
+        [InlineData("ForwardMessageInvocation", "")]
+        [InlineData("Forward-MessageInvocation", "&amp;closed")]
+        public void AClickIsForwardedToTheNamedPluginAndFiredAsItsMessagingEvent(string command, string argumentWithoutValue)
         {
             var events = new List<Event>();
             var id = Guid.NewGuid();
@@ -180,7 +190,7 @@ namespace Tests
             using (Host())
             {
                 var answer = Plugin().SendRequest(Contract, command,
-                    "<NotificationInvokedDetails arguments=\"notificationId=" + id + "&amp;plugin=DemoPlugin&amp;buttonClicked=ok\" />");
+                    "<NotificationInvokedDetails arguments=\"notificationId=" + id + "&amp;plugin=DemoPlugin&amp;buttonClicked=ok" + argumentWithoutValue + "\" />");
                 Assert.Equal("success", (string)XElement.Parse(Data(answer)).Attribute("result"));
             }
             EventHelper.CustomEventFired -= events.Add;
@@ -237,6 +247,17 @@ namespace Tests
                 settings.SetValue("Enabled", 1, RegistryValueKind.DWord);
                 Assert.True(stored);
             }
+        }
+
+        [Fact]
+        public void ASubstitutionValueWithDollarSignsIsInsertedAsWritten()
+        {
+            var message = new GenericMessagingPlugin.Model.Message { TemplateData = "Save %Price% today" };
+            var resources = new[] { new GenericMessagingPlugin.Services.Repositories.Resources.ResourceItem(Guid.Empty,
+                GenericMessagingAddin.Services.Repositories.Resources.ResourceType.Substitution, "Price", "$0 or $$5") };
+            Assert.True(GenericMessagingPlugin.Services.Transform.MessageResourceModifier.ResolveResource(resources, message,
+                new Evritra.Modern.CoreTypes.Contracts.SystemInformation.MachineInformation()));
+            Assert.Equal("Save $0 or $$5 today", message.TemplateData);
         }
     }
 

@@ -111,6 +111,17 @@ namespace Tests
         {
             Assert.Contains("LockerControl HandleEvent evtype=UserLogoff", LogOf("WindowMessage", "Session", "{\"SessionId\":1,\"WtsSessionValue\":6}"));
             Assert.DoesNotContain("HandleEvent", LogOf("WindowMessage", "Session", "{\"SessionId\":1,\"WtsSessionValue\":7}"));
+            // The window-message watcher hands session changes to WindowsMesasge: unlock (8) resumes, logon (5) does not.
+            var responder = typeof(PluginEntry).Assembly.GetType("Evritra.Modern.Plugins.NerveCenterSPlugin.EventControlResponder");
+            var instance = responder.GetProperty("Instance").GetValue(null);
+            Func<int, string> logOfSessionMessage = wts =>
+            {
+                var before = File.Exists(Log) ? new FileInfo(Log).Length : 0;
+                responder.GetMethod("WindowsMesasge").Invoke(instance, new object[] { 0x02B1, wts, IntPtr.Zero });
+                return ReadLog(before);
+            };
+            Assert.Contains("LockerControl HandleEvent evtype=SystemResume", logOfSessionMessage(8));
+            Assert.DoesNotContain("HandleEvent", logOfSessionMessage(5));
             Assert.Contains("LockerControl HandleEvent evtype=MouseChange", LogOf("WindowMessage", "Device", "{\"DbtEventValue\":32768,\"DevInterfaceClassGuid\":\"378DE44C-56EF-11D1-BC8C-00A0C91405DD\"}"));
             Assert.DoesNotContain("HandleEvent", LogOf("WindowMessage", "Device", "{\"DbtEventValue\":32768,\"DevInterfaceClassGuid\":\"5B45201D-F2F2-4F3B-85BB-30FF1F953599\"}"));
             Assert.Contains("LockerControl HandleEvent evtype=UserLogon", LogOf("WindowMessage", "Power", ""));
@@ -146,6 +157,25 @@ namespace Tests
             profile.SetValue("Valid", 1);
             LogOf("SystemEvent", "UserLogin", "");
             Assert.True(launched.WaitForExit(5000));
+
+            // A monitor that exited on its own is launched again by a later login.
+            Func<Process> launch = () =>
+            {
+                File.Delete(marker);
+                profile.SetValue("Valid", 0);
+                LogOf("SystemEvent", "UserLogin", "");
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(marker) && File.ReadAllText(marker).Trim().Length > 0, 5000));
+                return Process.GetProcessById(int.Parse(File.ReadAllText(marker).Trim()));
+            };
+            var exited = launch();
+            exited.Kill();
+            Assert.True(exited.WaitForExit(5000));
+            profile.SetValue("Valid", 1);
+            LogOf("SystemEvent", "UserLogin", "");
+            var relaunched = launch();
+            profile.SetValue("Valid", 1);
+            LogOf("SystemEvent", "UserLogin", "");
+            Assert.True(relaunched.WaitForExit(5000));
         }
     }
 }

@@ -181,6 +181,27 @@ namespace Tests
         }
 
         [Fact]
+        public void TheDaysOfMonthOfAMonthlyScheduleAreComparedByValueAndAnUnreadableListIsLeftUnset()
+        {
+            Func<string, GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML.UpdateScheduleXMLData> monthly = days =>
+                Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.SetScheduleRequestExtension.ToUpdateScheduleXMLData(
+                    new Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.SetScheduleRequest
+                    {
+                        ScheduleleItem = new[]
+                        {
+                            new Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.ScheduleItem { name = "Frequency", value = "Monthly" },
+                            new Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.ScheduleItem { name = "DaysOfMonth", value = days },
+                        },
+                    });
+            Assert.Equal(0, monthly("1, 15").Compare(monthly("1, 15")));
+
+            var items = Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.SetScheduleRequestExtension.ToScheduleItems(monthly("1, x"))
+                .ToDictionary(i => i.name, i => i.value);
+            Assert.False(items.ContainsKey("DaysOfMonth"));
+            Assert.Equal("All", items["WeeksOfMonth"]);
+        }
+
+        [Fact]
         public void HistoryItemsAreInsertedForKnownPackagesAndDeleted()
         {
             Repository("hi1 version=\"2.0\" severity=\"Critical\" reboot=\"REQUIRE\"");

@@ -174,6 +174,7 @@ namespace Tests
             Assert.Equal(new[] { "01-01-08-00-28-00-00-00" }, distance.messages);
             Assert.Equal("{\"ErrorCode\":\"-1\"}", Send("Set-HPDSetting", Request("ApproachDistance", "-4")));
             Assert.Equal("{\"ErrorCode\":\"-2\"}", Send("Set-HPDSetting", Request("Video", "true")));
+            Assert.Equal("{\"ErrorCode\":\"-1\"}", Send("Set-HPDSetting", Request("EllipticSetting", "on")));
         }
 
         [Fact]
