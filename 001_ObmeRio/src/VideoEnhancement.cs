@@ -318,44 +318,44 @@ namespace ObmeRio
                     // Once one value fails, the checks after it also fail. A value assigned before
                     // the failure stays on the shared instance, even though SetDeviceProperty is
                     // not called.
-                    bool visitable = true;
+                    bool allInRange = true;
                     if (0 == retValue)
                     {
 
                         if ((LvfPropertyAPI.Instance().lightScopeMin <= (long)uLight)
                             && ((long)uLight <= LvfPropertyAPI.Instance().lightScopeMax)
-                            && visitable)
+                            && allInRange)
                         {
                             LvfPropertyAPI.Instance().brightness = uLight;
                         }
                         else
                         {
-                            visitable = false;
+                            allInRange = false;
                         }
 
                         if ((LvfPropertyAPI.Instance().intensityScopeMin <= iIntensity)
                             && (iIntensity <= LvfPropertyAPI.Instance().intensityScopeMax)
-                            && visitable)
+                            && allInRange)
                         {
                             LvfPropertyAPI.Instance().contrast = iIntensity;
                         }
                         else
                         {
-                            visitable = false;
+                            allInRange = false;
                         }
 
                         if ((LvfPropertyAPI.Instance().colorScopeMin <= iColor)
                             && (iColor <= LvfPropertyAPI.Instance().colorScopeMax)
-                            && visitable)
+                            && allInRange)
                         {
                             LvfPropertyAPI.Instance().saturation = iColor;
                         }
                         else
                         {
-                            visitable = false;
+                            allInRange = false;
                         }
 
-                        if (visitable)
+                        if (allInRange)
                         {
                             retValue = LvfPropertyAPI.Instance().SetDeviceProperty();
                         }
@@ -584,7 +584,7 @@ namespace ObmeRio
                                 // A JSON boolean turns into "True" or "False", which TryParse
                                 // accepts without regard to case. Any other text sets bState to
                                 // false.
-                                bool.TryParse(((object)responseFieldJson["Active"]).ToString(), out bState);
+                                bool.TryParse(responseFieldJson["Active"].ToString(), out bState);
                             }
                             // Active is read before ErrorCode is checked, so bState may be updated
                             // even when a nonzero ErrorCode is returned.

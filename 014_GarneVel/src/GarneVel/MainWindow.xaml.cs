@@ -96,11 +96,11 @@ namespace GarneVel
             NativeMethod.SetWindowLong(
                 hwnd,
                 NativeMethod.GWL_EXSTYLE,
-                exStyle | 0x0001);
+                exStyle | NativeMethod.WS_EX_DLGMODALFRAME);
 
             // The size, move and z-order flags leave the window where it is.
             NativeMethod.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0,
-                NativeMethod.SWP_NOSIZE | NativeMethod.SWP_NOMOVE | NativeMethod.SWP_NOZORDER | 0x0020);
+                NativeMethod.SWP_NOSIZE | NativeMethod.SWP_NOMOVE | NativeMethod.SWP_NOZORDER | NativeMethod.SWP_FRAMECHANGED);
         }
     }
 }

@@ -66,8 +66,7 @@ namespace Utilities
 
                     // Matches any claim whose value contains the Administrators SID string,
                     // whatever the claim type.
-                    var isInAdmin = new WindowsPrincipal(winIdentity).UserClaims.Any(x => x.Value.Contains(securityIdentifier.Value));
-                    return isInAdmin;
+                    return new WindowsPrincipal(winIdentity).UserClaims.Any(x => x.Value.Contains(securityIdentifier.Value));
                 }
 
                 return false;

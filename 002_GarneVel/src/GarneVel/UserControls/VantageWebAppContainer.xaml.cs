@@ -297,9 +297,9 @@ namespace GarneVel.UserControls
             {
                 e.State = CoreWebView2PermissionState.Deny;
                 Uri uri = new Uri(e.Uri);
-                Uri uri1 = new Uri(ConfigAgent.RouteRoot);
+                Uri routeRootUri = new Uri(ConfigAgent.RouteRoot);
 
-                if (uri.Host.Equals(uri1.Host, StringComparison.InvariantCultureIgnoreCase))
+                if (uri.Host.Equals(routeRootUri.Host, StringComparison.InvariantCultureIgnoreCase))
                 {
                     e.State = CoreWebView2PermissionState.Allow;
                 }

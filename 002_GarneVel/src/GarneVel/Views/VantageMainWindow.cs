@@ -81,8 +81,7 @@ namespace GarneVel.Views
                 VantageAPI.Instance.Shell.ForceReCreateWebView = false;
             }
 
-            var appConfiguration = AppConfiguration.Instance;
-            appConfiguration.HomePage ??= CreateHomePageInstance();
+            AppConfiguration.Instance.HomePage ??= CreateHomePageInstance();
 
             AppConfiguration.Instance.HomePage.OnNavigate(url);
             OnNavigate(AppConfiguration.Instance.HomePage);
@@ -90,10 +89,9 @@ namespace GarneVel.Views
 
         public void RestoreMainWindow()
         {
-            var window = this;
             // A minimized window is restored first, because activating it alone does not restore
             // it.
-            if (window is { WindowState: WindowState.Minimized })
+            if (this is { WindowState: WindowState.Minimized })
             {
                 WindowState = WindowState.Normal;
             }
@@ -197,8 +195,7 @@ namespace GarneVel.Views
 
         private void VantageMainWindow_StateChanged(object sender, EventArgs e)
         {
-            var window = this;
-            if (window is { WindowState: WindowState.Minimized })
+            if (this is { WindowState: WindowState.Minimized })
             {
                 Evritra.VantageService.Utilities.LogUtil.Logger.Info("ShellPerformanceLog: FreeMemory due to Vantage minimized");
                 // Freeing memory runs on the thread pool so the UI thread is not blocked.

@@ -52,7 +52,7 @@ namespace GarneVel.Features.Metrics.Utilities
                     Version = MetricPacker.GetVersionString(),
                     AppGeography = string.Empty,
                     EventName = metricEvent.EventName,
-                    Data = ((object)metricEvent.EventData)?.ToJson(),
+                    Data = metricEvent.EventData?.ToJson(),
                     EventDate = FormatLudpDateTime(DateTimeOffset.Now)
                 }.ToJson()
             };

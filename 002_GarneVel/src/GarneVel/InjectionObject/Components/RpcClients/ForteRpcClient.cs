@@ -363,7 +363,7 @@ namespace GarneVel.InjectionObject.Components.RpcClients
         /// </summary>
         private void ConnectEndpoint(string endId)
         {
-            int r = default;
+            int uiType = default;
 
             bool isInited = _fmControl.init();
             if (!isInited)
@@ -380,14 +380,14 @@ namespace GarneVel.InjectionObject.Components.RpcClients
                 return;
             }
 
-            isInited = _fmControl.GetFMUIType(out r);
+            isInited = _fmControl.GetFMUIType(out uiType);
             if (!isInited)
             {
                 ErrorCode = ForteErrorCode.GetLayoutFailed;
                 return;
             }
             // UI type 0 is the classic layout. Any other value selects the newer mode flags.
-            IsClassicLayout = r == 0;
+            IsClassicLayout = uiType == 0;
 
             isInited = _fmControl.IsSupport(endId);
             if (!isInited)
