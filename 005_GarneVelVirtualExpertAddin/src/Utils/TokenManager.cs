@@ -124,8 +124,7 @@ namespace GarneVel.VirtualExpertAddin.Utils
         
         private string FetchRefreshToken()
         {
-            var r = CredentialManagerHelper.Read(VESchedulerAppName);
-            return r;
+            return CredentialManagerHelper.Read(VESchedulerAppName);
         }
 
         private async Task<UDSToken> RefreshAccessTokenAsync(string refreshToken)

@@ -26,8 +26,7 @@ namespace SmartInteractAddin.Entry
         /// </summary>
         public override Response HandleRequest(Request req, Action<Response> progressCallback)
         {
-            var response = RequestDispatcher.HandleRequest(req, progressCallback);
-            return response;
+            return RequestDispatcher.HandleRequest(req, progressCallback);
         }
 
         public override void OnAppxDeploymentEvent(AppxDeploymentEventArgs eventArgs)

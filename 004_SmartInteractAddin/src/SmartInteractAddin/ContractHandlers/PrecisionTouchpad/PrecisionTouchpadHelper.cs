@@ -32,19 +32,19 @@ namespace SmartInteractAddin.ContractHandlers.PrecisionTouchpad
             // cbSize must equal the INPUT struct size, or SendInput rejects the whole batch.
             int iSize = Marshal.SizeOf(default(INPUT));
             INPUT[] pInputs = new INPUT[6];
-            pInputs[0].type = (int)0x01;
+            pInputs[0].type = 0x01;
             pInputs[0].ui.ki.wVk = (ushort)0x11;
-            pInputs[1].type = (int)0x01;
+            pInputs[1].type = 0x01;
             pInputs[1].ui.ki.wVk = (ushort)0x5b;
-            pInputs[2].type = (int)0x01;
+            pInputs[2].type = 0x01;
             pInputs[2].ui.ki.wVk = (ushort)0x87;
-            pInputs[3].type = (int)0x01;
+            pInputs[3].type = 0x01;
             pInputs[3].ui.ki.wVk = (ushort)0x87;
             pInputs[3].ui.ki.dwFlags = (uint)0x0002;
-            pInputs[4].type = (int)0x01;
+            pInputs[4].type = 0x01;
             pInputs[4].ui.ki.wVk = (ushort)0x5b;
             pInputs[4].ui.ki.dwFlags = (uint)0x0002;
-            pInputs[5].type = (int)0x01;
+            pInputs[5].type = 0x01;
             pInputs[5].ui.ki.wVk = (ushort)0x11;
             pInputs[5].ui.ki.dwFlags = (uint)0x0002;
             SendInput((uint)6, pInputs, iSize);
@@ -84,8 +84,8 @@ namespace SmartInteractAddin.ContractHandlers.PrecisionTouchpad
         {
             try
             {
-                var baseRegistryKeyInstance = Type.GetType("Microsoft.Win32.RegistryKey");
-                var hkeyFieldInfo = baseRegistryKeyInstance?.GetField("hkey",
+                var registryKeyType = Type.GetType("Microsoft.Win32.RegistryKey");
+                var hkeyFieldInfo = registryKeyType?.GetField("hkey",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (hkeyFieldInfo?.GetValue(pRegistryKey) is SafeHandle safeHandle)
                 {

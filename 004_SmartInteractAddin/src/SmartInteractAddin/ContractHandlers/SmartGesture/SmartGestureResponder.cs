@@ -93,13 +93,13 @@ namespace SmartInteractAddin.ContractHandlers.SmartGesture
                 switch (sGRequest.SettingList[i].Key)
                 {
                     case "Touchpad":
-                        SmartGestureAgent.GetInstance().SetFeatureStatus(1, sGRequest.SettingList[i].Value);
+                        SmartGestureAgent.GetInstance().SetFeatureStatus(SmartGestureWrapper.TouchPad, sGRequest.SettingList[i].Value);
                         break;
                     case "Touchscreen":
-                        SmartGestureAgent.GetInstance().SetFeatureStatus(2, sGRequest.SettingList[i].Value);
+                        SmartGestureAgent.GetInstance().SetFeatureStatus(SmartGestureWrapper.TouchPanel, sGRequest.SettingList[i].Value);
                         break;
                     case "AirGesture":
-                        SmartGestureAgent.GetInstance().SetFeatureStatus(3, sGRequest.SettingList[i].Value);
+                        SmartGestureAgent.GetInstance().SetFeatureStatus(SmartGestureWrapper.Tof, sGRequest.SettingList[i].Value);
                         break;
                     default:
                         continue;

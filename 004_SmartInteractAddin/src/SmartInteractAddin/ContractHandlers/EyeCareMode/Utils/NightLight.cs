@@ -35,11 +35,11 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
         /// <summary>
         /// Windows night-light state key; only SetImmediateButton writes it.
         /// </summary>
-        private static string dirt1 = @"Software\Microsoft\Windows\CurrentVersion\CloudStore\Store\Cache\DefaultAccount\$$windows.data.bluelightreduction.bluelightreductionstate\Current";
+        private static string nightLightStateRegPath = @"Software\Microsoft\Windows\CurrentVersion\CloudStore\Store\Cache\DefaultAccount\$$windows.data.bluelightreduction.bluelightreductionstate\Current";
         private static string windowsCurrentVersionRegistryKey = "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion";
-        private static string dirt = @"Software\Evritra\IMController\PluginData\EvritraVisionProtectionPlugin";
+        private static string pluginRegPath = @"Software\Evritra\IMController\PluginData\EvritraVisionProtectionPlugin";
 
-        private static string dirtBG = @"Software\Evritra\IMController\PluginData\EvritraVisionProtectionPlugin\BG";
+        private static string pluginRegBGPath = @"Software\Evritra\IMController\PluginData\EvritraVisionProtectionPlugin\BG";
 
         private static string addinRegPath = @"Software\Evritra\VantageService\AddinData\SmartInteractAddin\ECM";
 
@@ -75,7 +75,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
 
         private static string varAPICapability = "APICapability";
 
-        private static string windowsMajorVersionNumberRegistryValue = "CurrentBuildNumber";
+        private static string windowsBuildNumberRegistryValue = "CurrentBuildNumber";
 
         /// <summary>
         /// Never reassigned, so it always equals DEFAULTOOBE (6500). It is the upper bound for
@@ -1378,23 +1378,23 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
         /// already exist; if RegOpenKeyEx fails, the thread logs the return code and ends. The
         /// filter covers name, attribute, value and security changes in the whole subtree.
         /// </summary>
-        private void StartRegMonitor(uint hive, string dirt, PInvokeHelper.RegSAM samDesired, Action action)
+        private void StartRegMonitor(uint hive, string subKey, PInvokeHelper.RegSAM samDesired, Action action)
         {
             var thread = new Thread(() =>
             {
                 try
                 {
-                    if (string.IsNullOrWhiteSpace(dirt))
+                    if (string.IsNullOrWhiteSpace(subKey))
                     {
                         return;
                     }
                     IntPtr hKey = IntPtr.Zero;
-                    int major = REG_NOTIFY_CHANGE_NAME | REG_NOTIFY_CHANGE_ATTRIBUTES | REG_NOTIFY_CHANGE_LAST_SET | REG_NOTIFY_CHANGE_SECURITY;
+                    int notifyFilter = REG_NOTIFY_CHANGE_NAME | REG_NOTIFY_CHANGE_ATTRIBUTES | REG_NOTIFY_CHANGE_LAST_SET | REG_NOTIFY_CHANGE_SECURITY;
                     // samDesired picks the registry view. Init watches the machine device key and
                     // the BG key in the 64-bit view, and the per-user permission keys in the
                     // 32-bit view.
-                    int nRet = PInvokeHelper.RegOpenKeyEx(hive, dirt, PInvokeHelper.RegOption.NonVolatile, PInvokeHelper.RegSAM.Notify | samDesired, ref hKey);
-                    LogUtil.Logger.Info($"**********start reg monitor: {nRet} {hive} {samDesired} {dirt}");
+                    int nRet = PInvokeHelper.RegOpenKeyEx(hive, subKey, PInvokeHelper.RegOption.NonVolatile, PInvokeHelper.RegSAM.Notify | samDesired, ref hKey);
+                    LogUtil.Logger.Info($"**********start reg monitor: {nRet} {hive} {samDesired} {subKey}");
                     if (0 == nRet)
                     {
                         try
@@ -1402,7 +1402,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
                             using (AutoResetEvent hEvent = new AutoResetEvent(false))
                             {
                                 WaitHandle[] wait = new WaitHandle[] { hEvent, _hTerminate };
-                                PInvokeHelper.RegNotifyChangeKeyValue(hKey, true, major, hEvent.SafeWaitHandle.DangerousGetHandle(), true);
+                                PInvokeHelper.RegNotifyChangeKeyValue(hKey, true, notifyFilter, hEvent.SafeWaitHandle.DangerousGetHandle(), true);
                                 while (true)
                                 {
                                     int index = WaitHandle.WaitAny(wait);
@@ -1414,7 +1414,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
                                         // so it is re-armed after each signal. Changes made
                                         // between the signal and this call, including action's own
                                         // writes, raise no further notification.
-                                        PInvokeHelper.RegNotifyChangeKeyValue(hKey, true, major, hEvent.SafeWaitHandle.DangerousGetHandle(), true);
+                                        PInvokeHelper.RegNotifyChangeKeyValue(hKey, true, notifyFilter, hEvent.SafeWaitHandle.DangerousGetHandle(), true);
                                     }
                                     else if (1 == index)
                                     {
@@ -1931,7 +1931,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
         }
 
         /// <summary>
-        /// Writes the Windows night-light state blob under dirt1, built from fixed bytes, the
+        /// Writes the Windows night-light state blob under nightLightStateRegPath, built from fixed bytes, the
         /// current FILETIME and CaculateCurrentValue. enabled adds two bytes; without them the blob
         /// is the off form. It is only called with false, on first run.
         /// </summary>
@@ -1939,7 +1939,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
         {
             try
             {
-                using (RegistryKey hKey = Registry.CurrentUser.OpenSubKey(dirt1, true))
+                using (RegistryKey hKey = Registry.CurrentUser.OpenSubKey(nightLightStateRegPath, true))
                 {
                     if (hKey != null)
                     {
@@ -2048,7 +2048,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
         /// </summary>
         private void UpdateRegisterFromPlugin()
         {
-            using (RegistryKey hKey = Registry.CurrentUser.OpenSubKey(dirt))
+            using (RegistryKey hKey = Registry.CurrentUser.OpenSubKey(pluginRegPath))
             {
                 RegistryKey hKey2 = Registry.CurrentUser.OpenSubKey(addinRegPath);
                 if (hKey2 == null && hKey != null && hKey2 == null)
@@ -2099,7 +2099,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
         /// </summary>
         private void UpdateBGRegisterFromPlugin()
         {
-            using (RegistryKey hKey = Registry.CurrentUser.OpenSubKey(dirtBG))
+            using (RegistryKey hKey = Registry.CurrentUser.OpenSubKey(pluginRegBGPath))
             {
                 RegistryKey hKey2 = Registry.CurrentUser.OpenSubKey(addinRegBGPath);
                 if (hKey2 == null && hKey != null)
@@ -2291,8 +2291,8 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
             {
                 if (hKey != null)
                 {
-                    var major = hKey.GetValue(windowsMajorVersionNumberRegistryValue);
-                    if (major != null && Convert.ToInt32(major) >= WIN11Number)
+                    var buildNumber = hKey.GetValue(windowsBuildNumberRegistryValue);
+                    if (buildNumber != null && Convert.ToInt32(buildNumber) >= WIN11Number)
                     {
                         bWindows11OrGreater = true;
                     }
