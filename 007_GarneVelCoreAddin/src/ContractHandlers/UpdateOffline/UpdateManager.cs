@@ -229,7 +229,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
         /// </summary>
         private static DirectoryInfo GetNewestLocalFolder(string clientId)
         {
-            var folderInfo = new DirectoryInfo(UpdateConfig.LocalDownloadBasePath + "/" + clientId)
+            return new DirectoryInfo(UpdateConfig.LocalDownloadBasePath + "/" + clientId)
                 .GetDirectories("????????-????")
                 .Where(it =>
                 {
@@ -239,7 +239,6 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
                 })
                 .OrderByDescending(p => DateTime.ParseExact(p.Name, "yyyyMMdd-HHmm", CultureInfo.InvariantCulture))
                 .FirstOrDefault();
-            return folderInfo;
         }
 
         /// <summary>

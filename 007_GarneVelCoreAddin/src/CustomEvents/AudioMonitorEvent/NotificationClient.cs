@@ -45,7 +45,7 @@ namespace GarneVel.CoreAddin.CustomEvents.AudioMonitorEvent
                 });
 
                 // 0 is S_OK.
-                return 0;
+                return HRESULT.S_OK;
             }
             catch (Exception ex)
             {
@@ -73,7 +73,7 @@ namespace GarneVel.CoreAddin.CustomEvents.AudioMonitorEvent
                     EventArgs = audioDeviceAddedEventArgs.ToJson()
                 });
 
-                return 0;
+                return HRESULT.S_OK;
             }
             catch (Exception ex)
             {
@@ -101,7 +101,7 @@ namespace GarneVel.CoreAddin.CustomEvents.AudioMonitorEvent
                     EventArgs = audioDeviceRemovedEventArgs.ToJson()
                 });
 
-                return 0;
+                return HRESULT.S_OK;
             }
             catch (Exception ex)
             {
@@ -130,7 +130,7 @@ namespace GarneVel.CoreAddin.CustomEvents.AudioMonitorEvent
                     EventArgs = eventArgs.ToJson()
                 });
                 
-                return 0;
+                return HRESULT.S_OK;
             }
             catch (Exception ex)
             {
@@ -145,14 +145,14 @@ namespace GarneVel.CoreAddin.CustomEvents.AudioMonitorEvent
         /// </summary>
         public HRESULT OnPropertyValueChanged(string pwstrDeviceId, PROPERTYKEY key)
         {
-            return 0;
+            return HRESULT.S_OK;
         }
 
         /// <summary>
         /// True when any present device of the given setup class has a base container ID equal to
-        /// containerIdVarName. Any failure gives false.
+        /// containerId. Any failure gives false.
         /// </summary>
-        private static bool IsDeviceContained(Guid guid, string containerIdVarName)
+        private static bool IsDeviceContained(Guid guid, string containerId)
         {
             try
             {
@@ -184,7 +184,7 @@ namespace GarneVel.CoreAddin.CustomEvents.AudioMonitorEvent
                                 var id = System.Runtime.InteropServices.Marshal.PtrToStringAuto(buffer)
                                     ?.TrimStart('{')
                                     .TrimEnd('}');
-                                if (id == containerIdVarName)
+                                if (id == containerId)
                                 {
                                     return true;
                                 }

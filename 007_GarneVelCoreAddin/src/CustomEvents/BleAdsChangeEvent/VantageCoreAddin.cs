@@ -154,9 +154,9 @@ namespace GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent
             {
                 foreach (var key in _bleDeviceDict.Select(bleDevice => bleDevice.Key))
                 {
-                    if (BleAdsWatchers.TryGetValue(key, out var csrWatcherSingleton))
+                    if (BleAdsWatchers.TryGetValue(key, out var watcher))
                     {
-                        csrWatcherSingleton.Stop();
+                        watcher.Stop();
                     }
 
                     // Removing the entry makes the next subscribe build a fresh watcher for this
@@ -212,9 +212,9 @@ namespace GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent
                 // Must keep BluetoothControlPanelTasks as the last segment, since OnRegistryChange
                 // filters on it.
                 const string serviceKey = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\bthserv\Parameters\BluetoothControlPanelTasks";
-                var filter = RegMonitorManager.GetInstance(serviceKey, false);
-                filter.Subscribe("State");
-                filter.RegistryChangeEvent += OnRegistryChange;
+                var regMonitor = RegMonitorManager.GetInstance(serviceKey, false);
+                regMonitor.Subscribe("State");
+                regMonitor.RegistryChangeEvent += OnRegistryChange;
                 LogUtil.Logger.Info(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\bthserv\Parameters\BluetoothControlPanelTasks is added to monitor.");
             }
             catch (Exception exception)

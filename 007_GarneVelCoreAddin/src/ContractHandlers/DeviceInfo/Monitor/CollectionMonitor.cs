@@ -50,9 +50,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.DeviceInfo.Monitor
 
             for (var i = 0; i < (long) itemCount; i++)
             {
-                var ptr = buffer;
                 // Item i starts at byte offset i * ItemSize.
-                var item = ptr.ToStructure<Pdh.PDH_FMT_COUNTERVALUE_ITEM>(default(SizeT), i * ItemSize);
+                var item = buffer.ToStructure<Pdh.PDH_FMT_COUNTERVALUE_ITEM>(default(SizeT), i * ItemSize);
 
                 // Drops zero and negative values.
                 if (item.FmtValue.doubleValue > 0)
@@ -80,8 +79,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.DeviceInfo.Monitor
 
             for (var i = 0; i < (long)itemCount; i++)
             {
-                var ptr = buffer;
-                var item = ptr.ToStructure<Pdh.PDH_FMT_COUNTERVALUE_ITEM>(default(SizeT), i * ItemSize);
+                var item = buffer.ToStructure<Pdh.PDH_FMT_COUNTERVALUE_ITEM>(default(SizeT), i * ItemSize);
 
                 dictionary[item.szName] = item.FmtValue.doubleValue;
             }

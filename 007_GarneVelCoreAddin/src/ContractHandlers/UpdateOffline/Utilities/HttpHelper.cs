@@ -153,7 +153,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                 {
                     using (var responseStream = httpWebResponse.GetResponseStream())
                     {
-                        // #210, the values was deleted by someone conditionally, so an exception will be thrown here becauce the stream is null
+                        // the values was deleted by someone conditionally, so an exception will be thrown here becauce the stream is null
                         if (responseStream == null)
                         {
                             throw new NullReferenceException("the stream from internet is null");

@@ -151,8 +151,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                 throw new Exception($"subscription not trusted:{subscriptionPath}, {debugInfo}");
             }
 
-            WebAppConfig subscription = WebAppConfig.FromXml(subscriptionStr);
-            return subscription;
+            return WebAppConfig.FromXml(subscriptionStr);
         }
         #endregion
 

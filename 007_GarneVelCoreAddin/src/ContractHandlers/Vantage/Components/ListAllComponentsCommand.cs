@@ -26,11 +26,10 @@ namespace GarneVel.CoreAddin.ContractHandlers.Vantage.Components
             GetImcComponentsInfo(dict);
 
             // ErrorCode and ErrorDesc are left at their defaults.
-            var response = new Response
+            return new Response
             {
                 Payload = dict.ToJson()
             };
-            return response;
         }
 
         private static Dictionary<string, string> GetVantageServiceComponents()
