@@ -385,9 +385,7 @@ namespace GenericMessagingAddin
             IMessagePreferenceAgent messagePreferenceRepository = new MessagePreferenceRepository();
             UserPreferenceAgent userPreferenceAgent = new UserPreferenceAgent(messagePreferenceRepository);
             MachineInformationAgent machineInformationAgent = MachineInformationAgent.GetInstance();
-            PreferencesManager preferencesManager =
-                new PreferencesManager(policyAgent, userPreferenceAgent, machineInformationAgent, configAgent, messagePreferenceRepository);
-            return preferencesManager;
+            return new PreferencesManager(policyAgent, userPreferenceAgent, machineInformationAgent, configAgent, messagePreferenceRepository);
         }
 
         /// <summary>

@@ -71,15 +71,13 @@ namespace GenericMessagingAddin.Entry
                 // one contract always goes to the payload-only handler.
                 if (ContractHandlerMap.ContainsKey(req.Contract) && ContractHandlerMap[req.Contract].ContainsKey(req.Command))
                 {
-                    var response = ContractHandlerMap[req.Contract][req.Command](req.Payload, progressCallback);
-                    return response;
+                    return ContractHandlerMap[req.Contract][req.Command](req.Payload, progressCallback);
                 }
                 else
                 {
                     if (CompleteContractHandlerMap.ContainsKey(req.Contract) && CompleteContractHandlerMap[req.Contract].ContainsKey(req.Command))
                     {
-                        var response = CompleteContractHandlerMap[req.Contract][req.Command](req, progressCallback);
-                        return response;
+                        return CompleteContractHandlerMap[req.Contract][req.Command](req, progressCallback);
                     }
                 }
 

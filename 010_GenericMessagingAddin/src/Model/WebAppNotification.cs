@@ -106,7 +106,7 @@ namespace GenericMessagingAddin.Model
         /// </summary>
         public bool IsExpired()
         {
-            long value = Convert.ToInt64(Timestamp);
+            long value = Timestamp;
             var date = DateTimeOffset.FromUnixTimeSeconds(value);
             var difference = DateTimeOffset.UtcNow - date;
             return difference.TotalDays > 30;

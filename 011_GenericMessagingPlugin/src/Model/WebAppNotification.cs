@@ -84,7 +84,7 @@ namespace GenericMessagingPlugin.Model
         /// </summary>
         public static AddNotificationRequest FromWebAppNotification(WebAppNotification request)
         {
-            var addNotificationRequest = new AddNotificationRequest
+            return new AddNotificationRequest
             {
                 Id = request.MessageId,
                 Title = request.Title,
@@ -92,8 +92,6 @@ namespace GenericMessagingPlugin.Model
                 Initiative = request.Initiative,
                 Actions = request.Launch == null ? null : JsonConvert.DeserializeObject<Dictionary<string, WebAppNotificationAction>>(request.Launch)
             };
-
-            return addNotificationRequest;
         }
 
         public static AddNotificationRequest FromMessageToAddNotificationRequest(Message message)

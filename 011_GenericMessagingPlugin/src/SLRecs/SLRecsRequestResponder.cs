@@ -429,7 +429,7 @@ namespace SLRecs
         {
             var messageRequest = BuildMessageQueueRequest(messageID);
             // Wraps the queue request as the serialized parameter of a queue-message command.
-            var contractRequest = new ContractRequest
+            return new ContractRequest
             {
                 Name = ContractConstants.Get.ContractName,
                 Command = new ContractCommandRequest
@@ -439,20 +439,16 @@ namespace SLRecs
                     RequestType = string.Empty
                 }
             };
-
-            return contractRequest;
         }
 
         private MessageQueueRequest BuildMessageQueueRequest(string messageID)
         {
-            var messageQueueRequest = new MessageQueueRequest
+            return new MessageQueueRequest
             {
                 AssociatedApp = "E046963F.EvritraCompanion_k1h2ywk1493x8",
                 Id = messageID,
                 RequestingComponent = Constants.PluginName
             };
-
-            return messageQueueRequest;
         }
 
         private SLRecsRequestResponder()

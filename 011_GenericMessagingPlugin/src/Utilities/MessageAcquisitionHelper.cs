@@ -40,8 +40,7 @@ namespace GenericMessagingPlugin.Utilities
                 return null;
             }
 
-            Message msg = Serialization<Message>.FromJson(sourceJson);
-            return msg;
+            return Serialization<Message>.FromJson(sourceJson);
         }
     }
 }

@@ -11,9 +11,7 @@ namespace GenericMessagingAddin.ContractHandlers.NotificationCenter
         {
             // Unlike the other notification commands, this call is synchronous and returns a
             // Response directly.
-            var res = RequestResponder.GetInstance().GetNotification(payload, progressCallback, CancellationToken.None);
-
-            return res;
+            return RequestResponder.GetInstance().GetNotification(payload, progressCallback, CancellationToken.None);
         }
     }
 }

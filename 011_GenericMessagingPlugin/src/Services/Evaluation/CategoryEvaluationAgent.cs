@@ -214,12 +214,12 @@ namespace GenericMessagingPlugin.Services.Evaluation
                     if (msgId == scheduledMessage.MessageId)
                         continue;
                     // Scheduled Ids found in neither source are not counted.
-                    var message2 = allMessages.FirstOrDefault(m => m.Id == scheduledMessage.MessageId);
-                    if (null != message2)
+                    var message = allMessages.FirstOrDefault(m => m.Id == scheduledMessage.MessageId);
+                    if (null != message)
                     {
                         // This comparison is case-sensitive against the config's CategoryId,
                         // unlike the case-insensitive lookups in Evaluate.
-                        if (message2.Category?.Equals(categoryId) == true)
+                        if (message.Category?.Equals(categoryId) == true)
                         {
                             countInQueue += 1;
                         }

@@ -312,8 +312,8 @@ namespace GenericMessagingPlugin.Services.Evaluation
                     return false;
                 }
 
-                var lastDisplay1 = displayHistory.OrderBy<TransactionItem, DateTime>(d => d.Occurance).LastOrDefault();
-                var timegapSinceLastRepeat = DateTime.Now - lastDisplay1.Occurance;
+                var lastOwnDisplay = displayHistory.OrderBy<TransactionItem, DateTime>(d => d.Occurance).LastOrDefault();
+                var timegapSinceLastRepeat = DateTime.Now - lastOwnDisplay.Occurance;
                 // Same day-based gap as the duplicate check, applied to this message's own latest
                 // display.
                 if (timegapSinceLastRepeat.TotalDays < daysBetweenRepeat)

@@ -206,8 +206,7 @@ namespace GenericMessagingPlugin.Visualization.Popup
 
                     runner.ShowMessageWindow(slrecsWindowName);
                     displaySLRecsMessageWindowTask.Wait();
-                    var result = displaySLRecsMessageWindowTask.Result;
-                    return result;
+                    return displaySLRecsMessageWindowTask.Result;
                 }
                 finally
                 {

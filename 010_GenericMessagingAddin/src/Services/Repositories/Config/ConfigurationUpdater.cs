@@ -280,11 +280,11 @@ namespace GenericMessagingAddin.Services.Repositories.Config
         /// Returns false instead of throwing when the folder cannot be created or the download
         /// fails.
         /// </summary>
-        private async Task<bool> DownloadFileToTempFolderAsync(string downloadUri1)
+        private async Task<bool> DownloadFileToTempFolderAsync(string downloadUri)
         {
             var isDownloaded = false;
 
-            var uri = new Uri(downloadUri1);
+            var uri = new Uri(downloadUri);
 
             try
             {

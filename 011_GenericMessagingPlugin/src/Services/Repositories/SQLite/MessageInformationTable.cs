@@ -205,8 +205,7 @@ namespace GenericMessagingPlugin.Services.Repositories.SQLite
                 using (SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM MessageInformation"))
                 {
                     DataTable dt = MessagingDatabase.GetInstance().ExecuteQuery(cmd);
-                    List<MessageInformationItem> listItems = GetTableInfo(dt);
-                    return listItems;
+                    return GetTableInfo(dt);
                 }
             }
             catch (Exception ex)
@@ -233,8 +232,7 @@ namespace GenericMessagingPlugin.Services.Repositories.SQLite
                     cmd.Parameters.Add(new SQLiteParameter("@association", Association));
                     cmd.Parameters.Add(new SQLiteParameter("@messageId", messageId.ToString()));
                     DataTable dt = MessagingDatabase.GetInstance().ExecuteQuery(cmd);
-                    List<MessageInformationItem> listItems = GetTableInfo(dt);
-                    return listItems;
+                    return GetTableInfo(dt);
                 }
             }
             catch (Exception ex)
