@@ -84,11 +84,10 @@ namespace VPPWrapper
                 // Get information about the system
                 string[] properties = new string[1];
                 properties[0] = "manufacturer";
-                Task<List<string>> qt = Task<List<string>>.Run(() =>
+                await Task<List<string>>.Run(() =>
                 {
                     return func.GetWin32Property(functions.Win32Table.ComputerSystem, properties);
                 });
-                await qt;
                 machineInformation machineInformation = new machineInformation
                 {
                     biosName = func.GetBios().Result.name,
@@ -99,9 +98,9 @@ namespace VPPWrapper
                 // The properties array is reused only after the first query has been awaited, so
                 // that query is unaffected.
                 properties[0] = "SystemFamily";
-                List<string> manufacturer = func.GetWin32Property(functions.Win32Table.ComputerSystemProduct, properties).Result;
+                List<string> systemFamily = func.GetWin32Property(functions.Win32Table.ComputerSystemProduct, properties).Result;
                 // An empty result throws here, and the catch turns that into false.
-                machineInformation.modelName = manufacturer[0];
+                machineInformation.modelName = systemFamily[0];
 
                 // Get info about the operating system
                 machineInformation.operatingSystemName = SanitizeOSName(Device.Os.OsName);

@@ -18,7 +18,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
     {
         private bool bIsSetting;
         public LedSettingControl(bool gameModeSupport)
-            : base(getSupportAsync(), gameModeSupport)
+            : base(getSupport(), gameModeSupport)
         {
             if (isSupport())
             {
@@ -26,7 +26,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
             }
             Logger.Log(Logger.LogSeverity.Info, "{0} bsupport={1} gameModeSupport={2}", getName(), isSupport(), getGameModeSupport());
         }
-        public static bool getSupportAsync()
+        public static bool getSupport()
         {
             try
             {

@@ -14,7 +14,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
     class LockerControl : BaseControl
     {
         public LockerControl(bool gameModeSupport)
-            : base(getSupportAsync(), gameModeSupport)
+            : base(getSupport(), gameModeSupport)
         {
             RegistryHelper rh = RegistryHelper.GetInstance();
            
@@ -28,7 +28,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
             }
             Logger.Log(Logger.LogSeverity.Info, "{0} bsupport={1} gameModeSupport={2}", getName(), isSupport(), getGameModeSupport());
         }
-        public static bool getSupportAsync()
+        public static bool getSupport()
         {
             try
             {
@@ -137,8 +137,7 @@ namespace Evritra.Modern.Plugins.NerveCenterSPlugin.PluginControl
         {
             if (isSupport())
             {
-                string ds = string.Format("\"name\":\"TouchpadLock\", \"value\":\"{0}\"", GetLockOpenStatus());
-                statusList.Add(ds);
+                statusList.Add(string.Format("\"name\":\"TouchpadLock\", \"value\":\"{0}\"", GetLockOpenStatus()));
             }
         }
         /// <summary>

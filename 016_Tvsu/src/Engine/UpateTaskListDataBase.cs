@@ -547,15 +547,15 @@ namespace Tvsu.Engine
             string[] files = Directory.GetFiles(dir);
             if (files != null)
             {
-                foreach (string str4 in files)
+                foreach (string filePath in files)
                 {
                     // Listed paths are compared as exact strings against the full paths
                     // Directory.GetFiles returns, so the case and separators must match.
-                    if (!arrList.Contains(str4))
+                    if (!arrList.Contains(filePath))
                     {
                         try
                         {
-                            File.Delete(str4);
+                            File.Delete(filePath);
                         }
                         catch
                         {

@@ -266,9 +266,9 @@ namespace GarneVel.ModernPreloadAddin.ContractHandlers
                 {
                     // Quotes are stripped so the code parses whether it arrives as a number or a
                     // string. A nonzero code skips this pass and polls again after the delay.
-                    if (int.Parse(((JObject)getAppDownloadAndInstallProgressResult).SelectToken("cppCliMessage.response.data.code").ToString(Formatting.None).Replace("\"", string.Empty)) == 0)
+                    if (int.Parse(getAppDownloadAndInstallProgressResult.SelectToken("cppCliMessage.response.data.code").ToString(Formatting.None).Replace("\"", string.Empty)) == 0)
                     {
-                        var progressResult = ((JObject)getAppDownloadAndInstallProgressResult).SelectToken("cppCliMessage.response.data.payload");
+                        var progressResult = getAppDownloadAndInstallProgressResult.SelectToken("cppCliMessage.response.data.payload");
                         var progress = int.Parse(progressResult.SelectToken("progress").ToString(Formatting.None).Replace("\"", string.Empty));
                         var operation = int.Parse(progressResult.SelectToken("status").ToString(Formatting.None).Replace("\"", string.Empty));
                         string showStatus;
