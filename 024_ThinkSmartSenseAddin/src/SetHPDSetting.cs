@@ -274,14 +274,14 @@ namespace ThinkSmartSenseAddin
         /// <summary>
         /// API to set HPD attention tracking function
         /// </summary>
-        /// <param name="tmp_pipe">0: Disable Attention Tracking; 1: Enable Attention Tracking</param>
-        public int SetHPDAttentionTrackingSetting(string tmp_pipe)
+        /// <param name="param_string">0: Disable Attention Tracking; 1: Enable Attention Tracking</param>
+        public int SetHPDAttentionTrackingSetting(string param_string)
         {
             try
             {
                 int param = 0;
                 IntelligentSensingPipe pipe = new IntelligentSensingPipe();
-                param = Convert.ToBoolean(tmp_pipe) ? 1 : 0;
+                param = Convert.ToBoolean(param_string) ? 1 : 0;
                 return pipe.ChangeSetting(pipe.EVRITRA_SETTING_ENABLE_ATTENTION_TRACKING, param);
 
             }

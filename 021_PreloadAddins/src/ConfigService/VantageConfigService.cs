@@ -62,8 +62,7 @@ namespace PreloadAddins.ConfigService
         {
             try
             {
-                var config = VantageConfigCache.FromJson(File.ReadAllText(CacheConfigLocation));
-                _cache = config;
+                _cache = VantageConfigCache.FromJson(File.ReadAllText(CacheConfigLocation));
                 _lastETag = _cache.ETag;
                 _settings = _cache.Settings ?? _settings;
                 _subscriptionChoices = _cache.Subscription ?? _subscriptionChoices;
@@ -85,12 +84,11 @@ namespace PreloadAddins.ConfigService
         private VantageSubscription GenerateSubscription(VantageConfig vantageCfg)
         {
             var subscriptions = vantageCfg.GetSubscription();
-            var vantageSubscription = new VantageSubscription
+            return new VantageSubscription
             {
                 Service = subscriptions.GetService(),
                 Addins = subscriptions.GetAddins(),
             };
-            return vantageSubscription;
         }
 
         /// <summary>

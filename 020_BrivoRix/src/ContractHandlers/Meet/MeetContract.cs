@@ -106,7 +106,7 @@ namespace BrivoRix.ContractHandlers.Meet
 
         protected override MeetingModeSettings GetDefaultSettings()
         {
-            var settings = new MeetingModeSettings()
+            return new MeetingModeSettings()
             {
                 AutoFraming = false,
                 BackgroundBlur = false,
@@ -115,7 +115,6 @@ namespace BrivoRix.ContractHandlers.Meet
                 AutoEnable = false,
                 Preview = false,
             };
-            return settings;
         }
 
         protected override MeetingModeSettings SettingsDeserialize(string source)
@@ -151,12 +150,12 @@ namespace BrivoRix.ContractHandlers.Meet
         {
             if (Enabled)
             {
-                hasError = (long)_videoEnhancement.SetLLEActiveState(Settings.LowLightEnhancer ?? false) != 0 || hasError;
+                hasError = _videoEnhancement.SetLLEActiveState(Settings.LowLightEnhancer ?? false) != 0 || hasError;
             }
             else
             {
-                hasError = (long)_videoEnhancement.SetLLEActiveState(false) != 0 || hasError;
-                hasError = (long)_awareService.SetVirtuaPresenterActiveState(false) != 0 || hasError;
+                hasError = _videoEnhancement.SetLLEActiveState(false) != 0 || hasError;
+                hasError = _awareService.SetVirtuaPresenterActiveState(false) != 0 || hasError;
             }
         }
 

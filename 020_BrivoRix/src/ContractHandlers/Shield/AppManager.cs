@@ -24,9 +24,8 @@ namespace BrivoRix.ContractHandlers.Shield
                 // Drops null or blank-named entries and keeps one entry per exact name. Because
                 // the list is filled in parallel, which duplicate survives depends on completion
                 // order. The result is sorted by name.
-                var apps = GetAppsFromShellFolder().Where(p => p != null && !string.IsNullOrWhiteSpace(p.Name)).GroupBy(p => p.Name)
+                return GetAppsFromShellFolder().Where(p => p != null && !string.IsNullOrWhiteSpace(p.Name)).GroupBy(p => p.Name)
                             .Select(p => p.First()).OrderBy(p => p.Name);
-                return apps;
             }
             catch (System.Exception e)
             {

@@ -20,7 +20,7 @@ namespace PreloadAddins.ConfigService.Algorithm
             if(subscriptions == null) return null;
             if(!subscriptions.TryGetValue("Evritra Vantage Service", out var abService))
                 return null;
-            var service = new UpdateComponent
+            return new UpdateComponent
             {
                 Name = "Evritra Vantage Service",
                 File = abService.File,
@@ -29,7 +29,6 @@ namespace PreloadAddins.ConfigService.Algorithm
                 IsRollback = abService.IsRollback,
                 LicenseHash = abService.LicenseHash
             };
-            return service;
         }
 
         /// <summary>
@@ -40,7 +39,7 @@ namespace PreloadAddins.ConfigService.Algorithm
         public static AddinManifest[] GetAddins(this Dictionary<string, AbRollOutComponent> subscriptions)
         {
             if(subscriptions == null) return Array.Empty<AddinManifest>();
-            var addins = subscriptions.Values
+            return subscriptions.Values
                 .Where(component => component.Name.EndsWith("Addin"))
                 .Where(component => !AddinIsDisabled(component.Name))
                 .Select(component =>
@@ -56,7 +55,6 @@ namespace PreloadAddins.ConfigService.Algorithm
                         LicenseHash = component.LicenseHash
                     })
                 .ToArray();
-            return addins;
         }
         
         /// <summary>
