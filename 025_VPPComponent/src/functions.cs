@@ -426,11 +426,11 @@ namespace VPPComponent
         {
             if (date.Length > 7)
             {
-                string operatingSystemYear = date.Substring(0, 4);
-                string operatingSystemMonth = date.Substring(4, 2);
-                string operatingSystemDay = date.Substring(6, 2);
+                string year = date.Substring(0, 4);
+                string month = date.Substring(4, 2);
+                string day = date.Substring(6, 2);
 
-                return operatingSystemYear + "-" + operatingSystemMonth + "-" + operatingSystemDay;
+                return year + "-" + month + "-" + day;
             }
             else
             {

@@ -52,19 +52,19 @@ namespace GenericTelemetryPlugin.Services
 
                 // A null field is shown as "<NULL>", and every field ends with ".| ", e.g.
                 // "Country: US.| ".
-                Action<string, string> data = (name, accessor) => sb.Append($"{name}: {accessor ?? "<NULL>"}.| ");
+                Action<string, string> append = (name, value) => sb.Append($"{name}: {value ?? "<NULL>"}.| ");
 
-                data("TransmitterVersion", details.TransmitterVersion);
-                data("SystemId", details.SystemId);
-                data("DeviceId", details.DeviceId);
-                data("Mtm", details.DeviceMtm);
-                data("Brand", details.DeviceBrand);
-                data("subbrand", details.DeviceSubBrand);
-                data("Family", details.DeviceFamily);
-                data("OSVersion", details.DeviceOsVersion);
-                data("Country", details.Country);
-                data("Locale", details.Locale);
-                data("SdkVer", details.SdkVersion);
+                append("TransmitterVersion", details.TransmitterVersion);
+                append("SystemId", details.SystemId);
+                append("DeviceId", details.DeviceId);
+                append("Mtm", details.DeviceMtm);
+                append("Brand", details.DeviceBrand);
+                append("subbrand", details.DeviceSubBrand);
+                append("Family", details.DeviceFamily);
+                append("OSVersion", details.DeviceOsVersion);
+                append("Country", details.Country);
+                append("Locale", details.Locale);
+                append("SdkVer", details.SdkVersion);
 
                 return sb.ToString();
             }
@@ -225,9 +225,9 @@ namespace GenericTelemetryPlugin.Services
                 using (var sha256 = SHA256.Create())
                 {
                     var saltedObfuscatedSerial = PersistentDataConstants.Salt + serialNumber;
-                    var hasher = new UTF8Encoding();
+                    var encoding = new UTF8Encoding();
                     // SHA-256 yields 32 bytes, which become 64 lowercase hex characters below.
-                    var hashBytes = sha256.ComputeHash(hasher.GetBytes(saltedObfuscatedSerial));
+                    var hashBytes = sha256.ComputeHash(encoding.GetBytes(saltedObfuscatedSerial));
 
                     var sb = new StringBuilder();
                     foreach (var b in hashBytes)

@@ -50,8 +50,7 @@ namespace GarneVel.SystemUpdateAddin
                 // the current user, not from the request's value.
                 if (requestXml.Language != null)
                 {
-                    var env = GetCurrentUserLanguage();
-                    NlsResources.Instance.PluginLanguage = env;
+                    NlsResources.Instance.PluginLanguage = GetCurrentUserLanguage();
                 }
 
 
@@ -74,14 +73,14 @@ namespace GarneVel.SystemUpdateAddin
                     var eventForCheckForUpdates = MetricEventFactory.Constants.Trigger.Manual;
                     MetricEventFactory.LaunchMode = eventForCheckForUpdates.ToString();
 
-                    UpdateInformationRequest protocol = new UpdateInformationRequest();
+                    UpdateInformationRequest updateInfoRequest = new UpdateInformationRequest();
                     // The fresh check always asks for English data, whatever language the request
                     // carried.
-                    protocol.Language = "en";
+                    updateInfoRequest.Language = "en";
 
-                    UpdateInformationResponse response1 = await SystemUpdate_GetAvailableUpdates(protocol, null, ExecuteType.SlwOverWinRM, false);
+                    UpdateInformationResponse response1 = await SystemUpdate_GetAvailableUpdates(updateInfoRequest, null, ExecuteType.SlwOverWinRM, false);
 
-                    var updatesInreset = sdk.GetUpdatesByStatus(UpdateStatus.Installed);
+                    var installedUpdates = sdk.GetUpdatesByStatus(UpdateStatus.Installed);
                     // If the fresh check returns no updates, Status and CriticalUpdateNumber are
                     // left at their defaults. Success is set only when the check returned at least
                     // one update.
@@ -158,13 +157,13 @@ namespace GarneVel.SystemUpdateAddin
                     //get Update list from db
                     var updatesAvailableList = sdk.GetUpdatesByStatus(UpdateStatus.NeverChecked);
                     var updatesPkDownloaded = sdk.GetUpdatesByStatus(UpdateStatus.NotInstalled);
-                    CoreqProcessor migrator = new CoreqProcessor();
-                    var updatesInreset = sdk.GetUpdatesByStatus(UpdateStatus.Installed);
+                    CoreqProcessor coreqProcessor = new CoreqProcessor();
+                    var installedUpdates = sdk.GetUpdatesByStatus(UpdateStatus.Installed);
 
                     // Dependency filtering runs before the empty check below. If it removes every
                     // downloaded update and nothing is in NeverChecked, the result is
                     // "NeverChecked" rather than "Success" with a zero count.
-                    updatesPkDownloaded = migrator.DependPackageCheck( updatesPkDownloaded);
+                    updatesPkDownloaded = coreqProcessor.DependPackageCheck( updatesPkDownloaded);
 
                     // "NeverChecked" is a distinct status string. Callers can use it to tell
                     // "never scanned" apart from "scanned, zero critical".
@@ -185,7 +184,7 @@ namespace GarneVel.SystemUpdateAddin
                             // Critical updates whose package ID already appears among installed
                             // updates are skipped, so a package is not counted twice if it also
                             // has an installed record.
-                            Update Pk1 = updatesInreset.ToList().FirstOrDefault(e => e.Package.Id == updt.Package.Id);
+                            Update Pk1 = installedUpdates.ToList().FirstOrDefault(e => e.Package.Id == updt.Package.Id);
                             if (Pk1 == null)
                             {
                                 //check whether it is a dependent package
@@ -197,7 +196,7 @@ namespace GarneVel.SystemUpdateAddin
                                 {
                                     foreach (Update Pkg in updt.Detector.CoreqUpdates)
                                     {
-                                        Update CoreqUpdate = updatesInreset.ToList().FirstOrDefault(e => e.Package.Id == Pkg.Package.Id);
+                                        Update CoreqUpdate = installedUpdates.ToList().FirstOrDefault(e => e.Package.Id == Pkg.Package.Id);
                                         if (CoreqUpdate == null && Pkg.Package.Severity?.Type != SeverityType.Critical)
                                         {
                                             IsAllCoReqPackagesCritical = false;
@@ -438,10 +437,10 @@ namespace GarneVel.SystemUpdateAddin
             List<UpdateHistoryItem> updateHistoryList = new List<UpdateHistoryItem>();
             try
             {
-                bool GetCurrentUapVersionStatus = false;
+                bool isVantageLE = false;
                 // The Vantage version is assigned before the support check below. The check then
                 // decides whether pending history from before a restart is written first.
-                Tvsu.Environment.EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref GetCurrentUapVersionStatus);
+                Tvsu.Environment.EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isVantageLE);
                 if(!Tvsu.Environment.EnvironmentManager.Instance.IsShowRealResultSupported)
                 {
                 Tvsu.Engine.UpateTaskListDataBase.Instance.WriteHistoryAfterRestart();

@@ -155,8 +155,8 @@ namespace GarneVel.SystemUpdateAddin
             // including when the search throws.
             IsCheckingOrInstalling = true;
             UpdateInformation[] updates = null;
-            bool installerUapExist = false;
-            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref installerUapExist);
+            bool isVantageLE = false;
+            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isVantageLE);
             var taskDurationTimer = new Stopwatch();
 
             if (executeType == ExecuteType.SCAN)

@@ -218,7 +218,7 @@ namespace GarneVel.SystemUpdateAddin
             return ret;
         }
 
-        private void mydelegate(Response response)
+        private void IgnoreProgressResponse(Response response)
         {
         }
         public static bool IsRunOnceTaskDisabled()
@@ -410,10 +410,10 @@ namespace GarneVel.SystemUpdateAddin
             // options.
             Action<SystemUpdateOptions>[] scheduleUpdateOptions = null;
 
-            bool isConnected = false;
+            bool isVantageLE = false;
             // Side effect: the current Vantage version is stored on EnvironmentManager; the
-            // connection result is discarded.
-            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isConnected);
+            // LE flag is discarded.
+            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isVantageLE);
 
             if (EnvironmentManager.Instance.IsAutoUdpateCancelSupported)
             {
@@ -652,7 +652,7 @@ namespace GarneVel.SystemUpdateAddin
             return isNeedScheduler;
         }
 
-        //add for UIA009, AV054, AV054, AV055, AV056, AV057, AV058, when no need restart packages updated, need to remove it for next schedule time
+        //when no need restart packages updated, need to remove it for next schedule time
         public void RemoveInstalledLastTimePackage(UpdateInformationResponse result, Dictionary<string, DetailedUpdateHistory> history)
         {
             if (result != null && result.UpdateInfo != null)

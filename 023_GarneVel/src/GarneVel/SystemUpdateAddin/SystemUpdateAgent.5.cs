@@ -77,14 +77,14 @@ namespace GarneVel.SystemUpdateAddin
             {
                 logger.Info($"Starting DownloadAndInstallAction supportDefer: {supportDefer}");
                 SystemUpdateOptions options = SystemUpdateOptions.ConfigOptionsOrDefault(systemUpdateOptions);
-                bool isRequiredBios = false;
+                bool hasForceReboot = false;
                 bool hasRestartUpdate = false;
                 bool hasRebootDelayed = false;
                 string[] normalupdatelist = null;
                 string[] forcedupdatelist = null;
 
                 //sort original update list into normal list and forcested list
-                Dictionary<string, Update> AvailableupdateList = SeparateListByRebootType(updatelist, ref normalupdatelist, ref hasRebootDelayed, ref isRequiredBios, ref hasRestartUpdate);
+                Dictionary<string, Update> AvailableupdateList = SeparateListByRebootType(updatelist, ref normalupdatelist, ref hasRebootDelayed, ref hasForceReboot, ref hasRestartUpdate);
                 ProgressThread.ThreadStatus status = ProgressThread.ThreadStatus.Stopped;
 
                 if (normalupdatelist != null && normalupdatelist.Length != 0)

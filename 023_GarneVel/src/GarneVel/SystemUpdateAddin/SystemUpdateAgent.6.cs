@@ -49,8 +49,8 @@ namespace GarneVel.SystemUpdateAddin
 
             try
             {
-                bool clientCentered = false;
-                EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref clientCentered);
+                bool isVantageLE = false;
+                EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isVantageLE);
 
                 // The history after restart is written only when showing real results is not
                 // supported.
@@ -238,7 +238,7 @@ namespace GarneVel.SystemUpdateAddin
             Modern.Contracts.SystemOptimization.SystemUpdate.SystemUpdateStatusResponse statresponse = new Modern.Contracts.SystemOptimization.SystemUpdate.SystemUpdateStatusResponse();
             statresponse.StatusCode = Convert.ToUInt32(Tvsu.Logic.ProgressThread.ResultStatus.SUCCESS).ToString();
 
-            #region Fix Defect #491920 may checking for updates after schedule task fail!
+            #region Report a cancelled scheduled download and install
             if (systemUpdateOptions != null &&
                 SystemUpdateOptions.ConfigOptionsOrDefault(systemUpdateOptions).CheckScheduleUpdateStatus &&
                 ScheduleUpdateStatusManager.Instance.Status == ScheduleUpdateStatus.DownloadAndInstallCanceled)
@@ -367,7 +367,7 @@ namespace GarneVel.SystemUpdateAddin
                     // progress, not with search progress or None.
                     if (SystemUpdateAgent.PROGRESS_TYPE.SearchProgress != progresstype && PROGRESS_TYPE.None != progresstype)
                     {
-                        //Fix defect #499982 SEV-3 check for updates button is frozen.
+                        //Fixes a frozen check for updates button.
                         Modern.Contracts.SystemOptimization.SystemUpdate.PackageItem[] itemlist = GetUpdateTaskList();
                         if (itemlist != null)
                         {
@@ -508,7 +508,7 @@ namespace GarneVel.SystemUpdateAddin
 
                     var updateInfoRequest = new Modern.Contracts.SystemOptimization.SystemUpdate.UpdateInformationRequest {Language = "en"};
 
-                    var response = await SystemUpdate_GetAvailableUpdates(updateInfoRequest, mydelegate, Tvt.Util.Enum.ExecuteType.CheckUpdateVerReset, false);
+                    var response = await SystemUpdate_GetAvailableUpdates(updateInfoRequest, IgnoreProgressResponse, Tvt.Util.Enum.ExecuteType.CheckUpdateVerReset, false);
                     // A null or empty UpdateInfo leaves newPendingList empty, so the method
                     // returns an empty list without marking any item NOAPPLICABLE.
                     if (response.UpdateInfo != null && response.UpdateInfo.Length != 0)

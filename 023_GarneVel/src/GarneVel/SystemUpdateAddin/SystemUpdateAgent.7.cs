@@ -54,7 +54,7 @@ namespace GarneVel.SystemUpdateAddin
                             // IsCancelingWhenChecking is set only when the stage equals
                             // "searching". SendSystemUpdateStatusResponse() then reports a stored
                             // "checking" status as GetList_Canceled instead of its own code.
-                            string currentstage = (string)UpateTaskListDataBase.Instance.GetUpdateTaskStage();
+                            string currentstage = UpateTaskListDataBase.Instance.GetUpdateTaskStage();
                             if (currentstage == UpdateTaskStage.checking.ToString())
                             {
                                 IsCancelingWhenChecking = true;

@@ -52,8 +52,8 @@ namespace GarneVel.SystemUpdateAddin
                 if (result.UpdateResultItem != null && result.UpdateResultItem.Length > 0)
                 {
                     Dictionary<string, Update> idMapPackage = new Dictionary<string, Update>();
-                    Dictionary<Update, string> packagePath = new Dictionary<Update, string>();
-                    PluginDataBase.Instance.GetPluginDataBase(ref idMapPackage, ref packagePath);
+                    Dictionary<Update, string> reverseDataBase = new Dictionary<Update, string>();
+                    PluginDataBase.Instance.GetPluginDataBase(ref idMapPackage, ref reverseDataBase);
 
                     bool isNeedConfiremReboot = false;
                     bool isAlreadyReboot = false;
@@ -187,7 +187,7 @@ namespace GarneVel.SystemUpdateAddin
                     DownloadAndInstallRequest requestXml = new DownloadAndInstallRequest();
                     requestXml.UpdateItem = DownloadAndInstallList.ToArray(typeof(Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.Item)) as Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.Item[];
 
-                    var resultTuple = await DownloadAndInstallUpdatesAndHandleResult(requestXml, null, mydelegate);
+                    var resultTuple = await DownloadAndInstallUpdatesAndHandleResult(requestXml, null, IgnoreProgressResponse);
                     // A null tuple, for example after an exception inside the call, leaves the
                     // status as Running.
                     threadStatusNow = resultTuple == null ? threadStatusNow : resultTuple.Item2;
@@ -219,10 +219,10 @@ namespace GarneVel.SystemUpdateAddin
 
                 var updateIdList = DownloadAndInstallList.Select(u => u.Package.Id).ToArray();
                 string[] NormalRebootUptadelist = new string[0];
-                bool isContainSaveWork = false, isContainRebootSystem = false, isContainShutdown = false;
+                bool hasRebootDelayed = false, hasForceReboot = false, hasRestartUpdate = false;
 
-                var filterAfterSeparate = SeparateListByRebootType(updateIdList, ref NormalRebootUptadelist, ref isContainSaveWork,
-                ref isContainRebootSystem, ref isContainShutdown);
+                var filterAfterSeparate = SeparateListByRebootType(updateIdList, ref NormalRebootUptadelist, ref hasRebootDelayed,
+                ref hasForceReboot, ref hasRestartUpdate);
                 // Ids not in the normal-reboot list are treated as force updates and pass through
                 // the extra filter below.
                 var forceUpdateList = updateIdList.Where(updateId => !NormalRebootUptadelist.Contains(updateId)).ToArray();
@@ -302,7 +302,7 @@ namespace GarneVel.SystemUpdateAddin
                 UpdateInformationRequest updateInformationRequestXml = new UpdateInformationRequest();
                 updateInformationRequestXml.Language = GetCurrentUserLanguage();
 
-                UpdateInformationResponse updateInformationResult = await SystemUpdate_GetAvailableUpdates(updateInformationRequestXml, mydelegate, executeType, isNeedChkUpdateFirst);
+                UpdateInformationResponse updateInformationResult = await SystemUpdate_GetAvailableUpdates(updateInformationRequestXml, IgnoreProgressResponse, executeType, isNeedChkUpdateFirst);
 
                 #region RemoveInstalledLastTimePackage
 

@@ -92,9 +92,8 @@ namespace GarneVel.SystemUpdateAddin
             // The cached install percentage is reset so progress from an earlier run is not
             // reported for this one.
             UpateTaskListDataBase.Instance.SetCachedInstallPercent(0);
-            bool bCheckXml = false;
-            string crrentXml = GetCurrentVantageVersion(ref bCheckXml);
-            EnvironmentManager.CurrentUapVersion = crrentXml;
+            bool isVantageLE = false;
+            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isVantageLE);
             // The preload flag is only the presence of this file, stored as the strings "yes" or
             // "no", not a bool.
             EnvironmentManager.IsPreloadSystem = File.Exists(@"C:\Windows\modules.log") ? "yes" : "no";
@@ -119,8 +118,8 @@ namespace GarneVel.SystemUpdateAddin
                     Update[] availableInstallArr = null;
                     Update[] availableBothArr = null;
                     Dictionary<string, Update> availableUpdateList = new Dictionary<string, Update>();
-                    Dictionary<Update, string> updatePostReboot = new Dictionary<Update, string>();
-                    PluginDataBase.Instance.GetPluginDataBase(ref availableUpdateList, ref updatePostReboot);
+                    Dictionary<Update, string> reverseDataBase = new Dictionary<Update, string>();
+                    PluginDataBase.Instance.GetPluginDataBase(ref availableUpdateList, ref reverseDataBase);
                     // A null UpdateItem array, or a null PackageID or action, throws here and ends
                     // in the catch below. The caller then gets the empty response with retStatus
                     // still OK.

@@ -96,11 +96,11 @@ namespace ThinkKBDAddin.Entry.Agents
             bool bRet = false;
             BaseUtilityAgent baseUtilityAgent = new BaseUtilityAgent();
             // reboot is written only on success. location is passed by ref but never changed.
-            bool flag = false;
+            bool tempReboot = false;
 
-            if (baseUtilityAgent.SetFnKeyLocation(location, ref flag))
+            if (baseUtilityAgent.SetFnKeyLocation(location, ref tempReboot))
             {
-                reboot = flag;
+                reboot = tempReboot;
                 bRet = true;
             }
 

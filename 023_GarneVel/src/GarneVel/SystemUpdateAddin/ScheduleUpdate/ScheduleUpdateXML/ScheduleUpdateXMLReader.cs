@@ -73,9 +73,9 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
         {
             UpdateScheduleXMLData returnSchedulerXMLData = UpdateScheduleXMLData.Default;
 
-            var packageFile = EnvironmentManager.InstallDirectory + "UpdateScheduleSchema.xsd";
+            var xsdFile = EnvironmentManager.InstallDirectory + "UpdateScheduleSchema.xsd";
 
-            if (_File.Exists(xmlFile) && PackageProcessor.ValidateDescriptor(xmlFile, packageFile))
+            if (_File.Exists(xmlFile) && PackageProcessor.ValidateDescriptor(xmlFile, xsdFile))
             {
                 using (var stream = _File.Open(xmlFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
