@@ -1,13 +1,36 @@
+using GarneVel.VirtualExpertAddin.Common;
+using GarneVel.VirtualExpertAddin.RemoteDesktop;
+using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.SerializeUtil;
 using System;
 
 namespace GarneVel.VirtualExpertAddin.RemoteDesktopContract
 {
     public static class GetCurrentSessionCommand
     {
-        public static VantageService.Utilities.Contract.Response Handle(string gatewayConn, Action<VantageService.Utilities.Contract.Response> progressCallback = null)
+        public static Response Handle(string payload, Action<Response> progressCallback = null)
         {
-            string result = VantageService.Utilities.RemoteDesktop.Subscriber.GetCurrentRdConnection();
-            return new VantageService.Utilities.Contract.Response { ErrorCode = 0, Payload = result, Type = VantageService.Utilities.Contract.ResponseType.Result };
+            LogUtil.Logger.Trace("GetCurrentSessionCommand handle()");
+
+            var rescue = new Rescue();
+
+            var sessionExit = rescue.GetCurrentSession();
+            var pid = sessionExit < 0 ? "" : sessionExit.ToString();
+            
+            return new Response
+            {
+                ErrorCode = (int)ErrorCode.Success,
+                ErrorDesc = ErrorCode.Success.ToMessage(),
+                Payload = new GetCurrentSessionResponse()
+                {
+                    LastError = (int)ErrorCode.Success,
+                    LastErrorMessage = ErrorCode.Success.ToMessage(),
+                    Pid = pid
+                }.ToJson(),
+                Type = ResponseType.Single
+
+            };
         }
     }
 }

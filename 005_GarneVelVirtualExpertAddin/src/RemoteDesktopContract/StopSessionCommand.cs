@@ -1,23 +1,33 @@
+using GarneVel.VirtualExpertAddin.Common;
+using GarneVel.VirtualExpertAddin.RemoteDesktop;
+using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.SerializeUtil;
 using System;
 
 namespace GarneVel.VirtualExpertAddin.RemoteDesktopContract
 {
     public static class StopSessionCommand
     {
-        public static VantageService.Utilities.Contract.Response Handle(string gatewayConn, Action<VantageService.Utilities.Contract.Response> progressCallback = null)
+        public static Response Handle(string payload, Action<Response> progressCallback = null)
         {
-            string errMsg = string.Empty;
-            try 
+            LogUtil.Logger.Trace("StopSessionCommand handle()");
+            var rescue = new Rescue();
+
+            rescue.StopSession();
+
+            return new Response
             {
-                errMsg = VantageService.Utilities.RemoteDesktop.Subscriber.UnSubscribeRdConnection(gatewayConn);
-                bool succeeded = string.IsNullOrEmpty(errMsg);
-                errMsg = succeeded ? "Success" : "RemoteDesktop VantageFramework stop session failed: " + errMsg;
-                return new VantageService.Utilities.Contract.Response { ErrorCode = succeeded ? 0 : 1, ErrorDesc = errMsg, Payload = errMsg, Type = VantageService.Utilities.Contract.ResponseType.Result };
-            }
-            catch (Exception e) 
-            {
-                return new VantageService.Utilities.Contract.Response { ErrorCode = 1, ErrorDesc = "RemoteDesktop stop session failed with an exception: "+e.Message, Payload = "RemoteDesktop stop session failed with an exception: " + e.Message, Type = VantageService.Utilities.Contract.ResponseType.Error };
-            }
+                ErrorCode = (int)ErrorCode.Success,
+                ErrorDesc = ErrorCode.Success.ToMessage(),
+                Payload = new StopSessionResponse()
+                {
+                    LastError = (int)ErrorCode.Success, 
+                    LastErrorMessage = ErrorCode.Success.ToMessage() 
+                }.ToJson(),
+                Type = ResponseType.Single
+
+            };
         }
     }
 }

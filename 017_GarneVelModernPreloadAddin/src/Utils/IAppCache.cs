@@ -1,4 +1,4 @@
-// IAppCache as AppCache.2.cs declares it (AppCache.2.cs stays out of the build, see README).
+// IAppCache as AppCache.InMemory.cs declares it (AppCache.InMemory.cs stays out of the build, see README).
 using Newtonsoft.Json.Linq;
 
 namespace GarneVel.ModernPreloadAddin.Utils

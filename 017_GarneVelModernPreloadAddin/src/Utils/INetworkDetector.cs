@@ -1,4 +1,4 @@
-// INetworkDetector as NetworkDetector.2.cs declares it (NetworkDetector.2.cs stays out of the build, see README).
+// INetworkDetector as NetworkDetector.AnyNetwork.cs declares it (NetworkDetector.AnyNetwork.cs stays out of the build, see README).
 namespace GarneVel.ModernPreloadAddin.Utils
 {
     /// <summary>
