@@ -159,7 +159,7 @@ namespace Tests
             var names = new[] { "OobeTimeCount", "OobeTimeCountInterval", "QuietPeriodMinutes" };
             var saved = Array.ConvertAll(names, n => Registry.LocalMachine.OpenSubKey(oobe)?.GetValue(n));
             Func<bool> stopped = () => Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs"))
-                .Any(f => File.ReadAllText(f).Contains("Stop count oobe time since is already outside quiet period."));
+                .Any(f => TestEnvironment.ReadLog(f).Contains("Stop count oobe time since is already outside quiet period."));
             // a quiet period of 0 minutes ends the count at the first tick that finds the setup complete
             AddinEnvironment.CloudSettings["QuietPeriodMinutes"] = "0";
             try

@@ -39,6 +39,18 @@ namespace Tests
         }
 
         /// <summary>
+        /// A log's text, read so that the logger can still append: under Mono a reader that shares
+        /// only reading makes a concurrent append fail, and the SDK logger drops that line.
+        /// </summary>
+        public static string ReadLog(string path)
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
         /// Signs the document (enveloped XML signature) with a new self-signed certificate of the
         /// given subject, and answers that certificate. Mono 6.8 has no CertificateRequest: the
         /// certificate comes from BouncyCastle.
