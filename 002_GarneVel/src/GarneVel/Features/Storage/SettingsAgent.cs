@@ -142,7 +142,7 @@ namespace GarneVel.Features.Storage
         public bool DeleteSubContainer(string containerName)
         {
             var result = false;
-            var current = string.IsNullOrEmpty(_relativeContainerPath) ? _rootContainer : GetContainerFromPath(_relativeContainerPath, true);
+            var current = GetCurrentContainer();
             var subContainer = GetContainerFromPath(_relativeContainerPath + "/" + containerName, false);
             if (subContainer != null && subContainer.Containers != null && subContainer.Containers.Any())
             {
@@ -180,7 +180,7 @@ namespace GarneVel.Features.Storage
         public SettingsContainer GetSubContainer(string containerName)
         {
             SettingsContainer container = null;
-            var current = string.IsNullOrEmpty(_relativeContainerPath) ? _rootContainer : GetContainerFromPath(_relativeContainerPath, true);
+            var current = GetCurrentContainer();
             var subContainer = current.Containers.Where(x => x.Key == containerName).FirstOrDefault();
             // A default KeyValuePair has a null Key, so a null Key means no match was found.
             if (subContainer.Key != null)
@@ -198,7 +198,7 @@ namespace GarneVel.Features.Storage
         public IEnumerable<string> GetSubContainerNames()
         {
             var list = new List<string>();
-            var current = string.IsNullOrEmpty(_relativeContainerPath) ? _rootContainer : GetContainerFromPath(_relativeContainerPath, true);
+            var current = GetCurrentContainer();
             var keys = current.Containers.Keys;
             if (keys != null)
             {
@@ -286,6 +286,12 @@ namespace GarneVel.Features.Storage
 
             return result;
         }
+
+        /// <summary>
+        /// The container this agent stands for: LocalSettings itself for an empty path.
+        /// </summary>
+        private Windows.Storage.ApplicationDataContainer GetCurrentContainer() =>
+            string.IsNullOrEmpty(_relativeContainerPath) ? _rootContainer : GetContainerFromPath(_relativeContainerPath, true);
 
         /// <summary>
         /// According to the sub level path, find the container.
