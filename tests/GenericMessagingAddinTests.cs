@@ -284,7 +284,7 @@ namespace Tests
             for (var i = 0; i < 100 && count <= before || i == 0; i++)
             {
                 System.Threading.Thread.Sleep(i == 0 ? 0 : 200);
-                var logs = string.Concat(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).Where(f => !f.EndsWith("GenericMessagingPlugin.log")).Select(TestEnvironment.ReadLog));
+                var logs = string.Concat(Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).Where(f => !f.EndsWith("GenericMessagingPlugin.log")).Select(f => TestEnvironment.ReadLog(f)));
                 count = (logs.Length - logs.Replace(text, "").Length) / text.Length;
             }
             return count;

@@ -52,7 +52,7 @@ namespace Tests
         /// lines say "[Info]", the add-in SDK's "[INFO]").</summary>
         private static Dictionary<string, string> Logs()
         {
-            return Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).ToDictionary(f => f, TestEnvironment.ReadLog);
+            return Directory.GetFiles(Path.Combine(TestEnvironment.Root, "Logs")).ToDictionary(f => f, f => TestEnvironment.ReadLog(f));
         }
 
         /// <summary>Waits until the logs, after what they held <paramref name="before"/>, hold every line part.</summary>

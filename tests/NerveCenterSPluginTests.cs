@@ -46,14 +46,7 @@ namespace Tests
         }
 
         /// <summary>The plug-in log from the given offset, read without keeping the logger from writing.</summary>
-        private static string ReadLog(long from = 0)
-        {
-            using (var reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-            {
-                reader.BaseStream.Seek(from, SeekOrigin.Begin);
-                return reader.ReadToEnd();
-            }
-        }
+        private static string ReadLog(long from = 0) => TestEnvironment.ReadLog(Log, from);
 
         /// <summary>What the plug-in logged while the event was handled.</summary>
         private string LogOf(string monitor, string trigger, string parameter)

@@ -42,10 +42,11 @@ namespace Tests
         /// A log's text, read so that the logger can still append: under Mono a reader that shares
         /// only reading makes a concurrent append fail, and the SDK logger drops that line.
         /// </summary>
-        public static string ReadLog(string path)
+        public static string ReadLog(string path, long from = 0)
         {
             using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
             {
+                reader.BaseStream.Seek(from, SeekOrigin.Begin);
                 return reader.ReadToEnd();
             }
         }
