@@ -8,6 +8,9 @@ using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config.Entity;
 using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities;
 using GarneVel.CoreAddin.Entry;
 using Evritra.VantageService.Utilities.Contract;
@@ -357,12 +360,24 @@ namespace Tests
                 hash = BitConverter.ToString(sha.ComputeHash(content)).Replace("-", "").ToLowerInvariant();
             }
             var target = Path.Combine(TestEnvironment.Root, "downloads", "app.zip");
-            using (var server = new LocalHttpServer((path, body) => (200, "zip content")))
+            var requests = new List<string>();
+            using (var server = new LocalHttpServer((path, body) => { requests.Add(path); return (200, "zip content"); }))
             {
                 Assert.False(HttpHelper.Download(server.BaseUri + "app.zip", target, new string('0', 64)));
                 Assert.False(File.Exists(target));
                 Assert.True(HttpHelper.Download(server.BaseUri + "app.zip", target, hash));
                 Assert.Equal(content, File.ReadAllBytes(target));
+
+                // A client's fetch server serves that client only; a client without one is not sent there.
+                AddinEnvironment.CloudSettings["SupportedClients"] = "[{\"Id\":\"c10\",\"FetchServer\":\"" + server.BaseUri.TrimEnd('/') + "\"},{\"Id\":\"c11\"}]";
+                Directory.CreateDirectory(UpdateConfig.LocalDownloadBasePath);
+                var apps = new List<AppComponent> { new AppComponent { Name = "a", Version = "1.0", Hash = hash, FileName = "a.zip" } };
+                Assert.True(AppDownloader.DownloadApps("c10", Path.Combine(UpdateConfig.LocalDownloadBasePath, "c10"), apps));
+                apps = new List<AppComponent> { new AppComponent { Name = "b", Version = "1.0", Hash = new string('0', 64), FileName = "b.zip" } };
+                AppDownloader.DownloadApps("c11", Path.Combine(UpdateConfig.LocalDownloadBasePath, "c11"), apps);
+                AddinEnvironment.CloudSettings.Remove("SupportedClients");
+                Assert.DoesNotContain("/enm/vantage30/packages/apps/c11/b-app-1.0.zip", requests);
+                Assert.Contains("/enm/vantage30/packages/apps/c10/a-app-1.0.zip", requests);
             }
         }
     }

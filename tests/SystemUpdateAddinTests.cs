@@ -294,6 +294,25 @@ namespace Tests
         }
 
         [Fact]
+        public void APackageInstalledLastTimeIsLeftOutOfTheListUnlessItNeedsAReboot()
+        {
+            var installed = Tvsu.UpdateHistory.UpdateHistoryRecorder.ParseStatus(Tvsu.Beans.UpdateStatus.INSTALLED);
+            var history = new[] { "nr", "fr" }.ToDictionary(id => id, id => new Tvsu.UpdateHistory.DetailedUpdateHistory { Id = id, Version = "1.0", Status = installed, Crc = "c", InstallDate = DateTime.Now.AddDays(-1).Ticks });
+            var result = new Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.UpdateInformationResponse
+            {
+                UpdateInfo = new[]
+                {
+                    new Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.UpdateInformation { PackageID = "nr", PackageRebootType = "NoReboot", Crc = "c" },
+                    new Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.UpdateInformation { PackageID = "fr", PackageRebootType = Tvt.XmlPackageProcessor.RebootType.FORCE.ToString(), Crc = "c" },
+                }
+            };
+
+            new SystemUpdateAgent().RemoveInstalledLastTimePackage(result, history);
+
+            Assert.Equal("fr", Assert.Single(result.UpdateInfo).PackageID);
+        }
+
+        [Fact]
         public void AScheduledRunUnloadsWithoutVantageAndSearchesWithIt()
         {
             Registry.CurrentUser.DeleteSubKey(VantagePackageKey, false);

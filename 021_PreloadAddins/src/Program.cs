@@ -190,10 +190,10 @@ namespace PreloadAddins
             var assemblyName = new AssemblyName(args.Name);
 
             // The resource name is the simple name plus ".dll", prefixed by the culture folder for
-            // satellite assemblies. For example, "Foo, Culture=neutral" maps to "Foo.dll", and
-            // "Foo.resources, Culture=de" maps to "de\Foo.resources.dll".
+            // satellite assemblies. For example, "Foo" and "Foo, Culture=neutral" map to "Foo.dll",
+            // and "Foo.resources, Culture=de" maps to "de\Foo.resources.dll".
             var path = assemblyName.Name + ".dll";
-            if(assemblyName.CultureInfo.Equals(System.Globalization.CultureInfo.InvariantCulture) == false) path = $"{assemblyName.CultureInfo}\\{path}";
+            if(assemblyName.CultureInfo?.Equals(System.Globalization.CultureInfo.InvariantCulture) == false) path = $"{assemblyName.CultureInfo}\\{path}";
 
             using(var stream = executingAssembly.GetManifestResourceStream(path))
             {

@@ -247,7 +247,7 @@ namespace CoreTelemetryPlugin
                 }
             }
             frequencyTimer.Dispose();
-            // One-shot timer. The next period is armed only after a successful upload.
+            // One-shot timer. Each attempt that gets past the guards arms the next period.
             frequencyTimer = new Timer(new TimerCallback(eventTryUploadApplicationList), null, uploadTimer*1000, Timeout.Infinite);
            
         }
@@ -308,17 +308,18 @@ namespace CoreTelemetryPlugin
                         isRetryStrategyExceeds = false;
                         isNewRegisteration = false;
                     }
-                    // An unchanged list sends no request and keeps the current schedule.
+                    // An unchanged list sends no request.
                     if (uploadAction && TryInvokeHttpRequest(0) == true)
                     {
                         generateSyncTime();
                         // The elevated instance writes this to appList.json, which becomes the
                         // baseline for the next comparison.
                         _pluginHost.SendToTarget("SaveAppListToFile", appListJsonString, "fd9955eb-4fa6-4653-82d6-8c9785a95427", "CoreTelemetryPlugin.System");
-                        frequencyTimer.Dispose();
-                        // The next sync is one full period from now.
-                        frequencyTimer = new Timer(new TimerCallback(eventTryUploadApplicationList), null, dayFrequencyInSeconds * 1000, Timeout.Infinite);
                     }
+                    frequencyTimer.Dispose();
+                    // The next sync is one full period from now, also after an unchanged list or
+                    // a failed upload.
+                    frequencyTimer = new Timer(new TimerCallback(eventTryUploadApplicationList), null, dayFrequencyInSeconds * 1000, Timeout.Infinite);
                 } 
                 catch (Exception ex)
                 {

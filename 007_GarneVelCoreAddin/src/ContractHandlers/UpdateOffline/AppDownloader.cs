@@ -103,17 +103,18 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
                     return true;
                 }
 
+                var packageBaseUrl = _packageBaseUrl;
                 var fetchServer= GetFetchServer(clientId);
                 if (fetchServer != null)
                 {
-                    // This changes the static base URL. Later downloads, including for clients
-                    // without a fetch server, keep using it.
-                    _packageBaseUrl = fetchServer + "/enm/vantage30/packages/apps/";
+                    // The client's fetch server is used for this client's download only; clients
+                    // without one keep the default base URL.
+                    packageBaseUrl = fetchServer + "/enm/vantage30/packages/apps/";
                 }
                 
                 // Example: clientId "c1", Name "a", Version "1.0" gives ".../c1/a-app-1.0.zip".
                 // The hash is passed on for verification.
-                return HttpHelper.Download($"{_packageBaseUrl}{clientId}/{app.Name}-app-{app.Version}.zip", savePath,
+                return HttpHelper.Download($"{packageBaseUrl}{clientId}/{app.Name}-app-{app.Version}.zip", savePath,
                     app.Hash);
             }
             catch (Exception ex)

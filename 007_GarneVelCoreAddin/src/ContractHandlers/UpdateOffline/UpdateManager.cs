@@ -629,7 +629,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
         }
 
         /// <summary>
-        /// Only subfolders named as revisions are removed, so per-client folders survive.
+        /// Only subfolders named as revisions are removed, so per-client folders survive. Links are
+        /// kept: the revision link CreateSymbolicLinkToPreloadFolder has just made lies here too.
         /// </summary>
         private static void RemoveLegacyFolders(string removeDir)
         {
@@ -644,7 +645,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
                 foreach (var dirs in di.GetDirectories())
                 {
                     DateTime revision;
-                    if (DateTime.TryParseExact(dirs.Name, "yyyyMMdd-HHmm", CultureInfo.InvariantCulture, DateTimeStyles.None, out revision))
+                    if (!dirs.Attributes.HasFlag(FileAttributes.ReparsePoint) &&
+                        DateTime.TryParseExact(dirs.Name, "yyyyMMdd-HHmm", CultureInfo.InvariantCulture, DateTimeStyles.None, out revision))
                     {
                         WebAppValidator.ReleaseLockedFolder(dirs);
                         dirs.Delete(true);

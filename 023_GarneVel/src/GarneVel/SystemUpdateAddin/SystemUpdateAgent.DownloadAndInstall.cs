@@ -89,7 +89,7 @@ namespace GarneVel.SystemUpdateAddin
                         }
                         else if (update.Package.Reboot.Type == RebootType.SaveWork)
                         {
-                            if (packageResult.actionResult == UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.installed.ToString()))
+                            if (packageResult.actionResult == successResult)
                             {
                                 //SaveWork
                                 isNeedReboot = true;
@@ -217,6 +217,8 @@ namespace GarneVel.SystemUpdateAddin
 
                 #region filter and store reboot s3 delayed item
 
+                // A download-only run may come without an install list.
+                DownloadAndInstallList = DownloadAndInstallList ?? new Update[0];
                 var updateIdList = DownloadAndInstallList.Select(u => u.Package.Id).ToArray();
                 string[] NormalRebootUptadelist = new string[0];
                 bool hasRebootDelayed = false, hasForceReboot = false, hasRestartUpdate = false;
@@ -233,8 +235,9 @@ namespace GarneVel.SystemUpdateAddin
                 // preserved.
                 DownloadAndInstallList = DownloadAndInstallList.Where(u => forceUpdateList.Contains(u.Package.Id) || NormalRebootUptadelist.Contains(u.Package.Id)).ToArray();
                 #endregion
-                // If filtering removed every package, the controller is not called.
-                if (DownloadAndInstallList.Count() <= 0)
+                // If filtering removed every package and there is nothing to download only, the
+                // controller is not called.
+                if (DownloadAndInstallList.Count() <= 0 && (DownloadOnlyList == null || DownloadOnlyList.Length == 0))
                 {
                     return Tuple.Create(currentUpdates, threadStatusNow);
                 }

@@ -663,7 +663,7 @@ namespace GarneVel.SystemUpdateAddin
                 foreach (UpdateInformation ui in result.UpdateInfo)
                 {
                     //Only remove no reboot or optional reboot packages
-                    if (!ui.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.FORCE.ToString()) && !ui.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.REQUIRE.ToString()) && !ui.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.OPTIONAL.ToString()))
+                    if (ui.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.FORCE.ToString()) || ui.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.REQUIRE.ToString()))
                     {
                         continue;
                     }

@@ -31,8 +31,16 @@ namespace GarneVel.InjectionObject.Components
         {
             Task.Run(async () =>
             {
-                var devices = await DeviceInformation.FindAllAsync((DeviceClass)deviceClass);
-                COMHelper.InvokeJsCallBack(resultCallback, new object[] { ExtractInfoFromDevices(devices) });
+                try
+                {
+                    var devices = await DeviceInformation.FindAllAsync((DeviceClass)deviceClass);
+                    COMHelper.InvokeJsCallBack(resultCallback, new object[] { ExtractInfoFromDevices(devices) });
+                }
+                catch (Exception e)
+                {
+                    LogUtil.Logger.Warn($"FindAllByDeviceClassAsync {deviceClass} failed: {e.Message}");
+                    COMHelper.InvokeJsCallBack(resultCallback, new object[] { JsonConvert.SerializeObject(null) });
+                }
             });
         }
 
@@ -40,17 +48,25 @@ namespace GarneVel.InjectionObject.Components
         {
             Task.Run(async () =>
              {
-                 DeviceInformationCollection devices;
-                 if (string.IsNullOrEmpty(additionalProperties))
+                 try
                  {
-                     devices = await DeviceInformation.FindAllAsync(selector);
+                     DeviceInformationCollection devices;
+                     if (string.IsNullOrEmpty(additionalProperties))
+                     {
+                         devices = await DeviceInformation.FindAllAsync(selector);
+                     }
+                     else
+                     {
+                         var properties = JsonConvert.DeserializeObject<List<string>>(additionalProperties);
+                         devices = await DeviceInformation.FindAllAsync(selector, properties);
+                     }
+                     COMHelper.InvokeJsCallBack(resultCallback, new object[] { ExtractInfoFromDevices(devices) });
                  }
-                 else
+                 catch (Exception e)
                  {
-                     var properties = JsonConvert.DeserializeObject<List<string>>(additionalProperties);
-                     devices = await DeviceInformation.FindAllAsync(selector, properties);
+                     LogUtil.Logger.Warn($"FindAllBySelectorAsync {selector} failed: {e.Message}");
+                     COMHelper.InvokeJsCallBack(resultCallback, new object[] { JsonConvert.SerializeObject(null) });
                  }
-                 COMHelper.InvokeJsCallBack(resultCallback, new object[] { ExtractInfoFromDevices(devices) });
              });
         }
 
@@ -58,9 +74,17 @@ namespace GarneVel.InjectionObject.Components
         {
             Task.Run(async () =>
             {
-                var battery = await Battery.FromIdAsync(id);
-                var report = battery?.GetReport();
-                COMHelper.InvokeJsCallBack(resultCallback, new object[] { report.ToJson() });
+                try
+                {
+                    var battery = await Battery.FromIdAsync(id);
+                    var report = battery?.GetReport();
+                    COMHelper.InvokeJsCallBack(resultCallback, new object[] { report.ToJson() });
+                }
+                catch (Exception e)
+                {
+                    LogUtil.Logger.Warn($"BatteryFromIdAsync {id} failed: {e.Message}");
+                    COMHelper.InvokeJsCallBack(resultCallback, new object[] { JsonConvert.SerializeObject(null) });
+                }
             });
         }
 
@@ -68,9 +92,17 @@ namespace GarneVel.InjectionObject.Components
         {
             Task.Run(async () =>
             {
-                var properties = JsonConvert.DeserializeObject<List<string>>(requestedProperties);
-                var pnpObject = await PnpObject.CreateFromIdAsync((PnpObjectType)type, id, properties);
-                COMHelper.InvokeJsCallBack(resultCallback, new object[] { pnpObject.ToJson() });
+                try
+                {
+                    var properties = JsonConvert.DeserializeObject<List<string>>(requestedProperties);
+                    var pnpObject = await PnpObject.CreateFromIdAsync((PnpObjectType)type, id, properties);
+                    COMHelper.InvokeJsCallBack(resultCallback, new object[] { pnpObject.ToJson() });
+                }
+                catch (Exception e)
+                {
+                    LogUtil.Logger.Warn($"CreatePnpObjectFromIdAsync {id} failed: {e.Message}");
+                    COMHelper.InvokeJsCallBack(resultCallback, new object[] { JsonConvert.SerializeObject(null) });
+                }
             });
         }
 
